@@ -1,4 +1,4 @@
-using DayZHygiene.App.Update;
+using static DayZHygiene.App.HygieneAppUpdater;
 using DayZHygiene.Core;
 using System;
 using System.Collections.Concurrent;

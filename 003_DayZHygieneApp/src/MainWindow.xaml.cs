@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using DayZHygiene.Core;
-using HygieneAppUpdater;
+using static DayZHygiene.App.HygieneAppUpdater;
 
 namespace DayZHygiene.App;
 
