@@ -25,18 +25,6 @@ namespace DayZHygiene.Core
     }
 
     /// <summary>
-    /// Unknown is 0, so an unchecked mod never reads as up to date.
-    /// </summary>
-    public enum ModSteamFreshness
-    {
-        Unknown = 0,
-        UpToDate,
-        Outdated,
-        Missing,
-        Updating,
-    }
-
-    /// <summary>
     /// Waiting is 0. Later members stand for later stages.
     /// </summary>
     public enum ModDlStage

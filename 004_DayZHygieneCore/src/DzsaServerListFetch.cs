@@ -16,6 +16,13 @@ public static class DzsaServerListFetch
     public const string ApiUrl = "https://dayzsalauncher.com/api/v1/launcher/servers/dayz";
 
     /// <summary>
+    /// The list URL actually fetched: <see cref="ApiUrl"/> unless DAYZHYGIENE_SERVER_LIST_URL or a
+    /// caller (tests) points it elsewhere, e.g. at a listener on this machine.
+    /// </summary>
+    public static string ServerListUrl { get; set; } =
+        Environment.GetEnvironmentVariable("DAYZHYGIENE_SERVER_LIST_URL") is { Length: > 0 } u ? u : ApiUrl;
+
+    /// <summary>
     /// One shared client for the process; the long timeout allows for the large list body.
     /// </summary>
     static readonly HttpClient Http = new()
@@ -68,7 +75,7 @@ public static class DzsaServerListFetch
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, ApiUrl);
+            using var req = new HttpRequestMessage(HttpMethod.Get, ServerListUrl);
             req.Headers.TryAddWithoutValidation("User-Agent", "DayZHygiene/1.3");
 
             // ResponseHeadersRead lets the status check run before the body is buffered; the body

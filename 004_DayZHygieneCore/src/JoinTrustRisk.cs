@@ -6,6 +6,6 @@ namespace DayZHygiene.Core
         /// None is 0, the default when there is no risk.
         /// </summary>
         None = 0,
-        Soft,
+        LooksOff,
     }
 }

@@ -167,7 +167,7 @@ public static class ServerFolderMods
         if (!clientSlot)
             kind = ServerModKind.ServerSide;
         else if (pid > 0)
-            kind = isReparse ? ServerModKind.LocalBuild : ServerModKind.SteamWorkshop;
+            kind = isReparse ? ServerModKind.LocalBuild : ServerModKind.WorkshopCopy;
         else
             kind = fallbackKind;
 
@@ -382,7 +382,7 @@ public static class ServerFolderMods
         {
             // Only real-folder Steam copies are refreshed; linked local builds and server-side
             // mods are never overwritten.
-            if (mod.Kind != ServerModKind.SteamWorkshop || !wanted.Contains(mod.PublishedId)) continue;
+            if (mod.Kind != ServerModKind.WorkshopCopy || !wanted.Contains(mod.PublishedId)) continue;
             var source = Path.Combine(workshopContent, mod.PublishedId.ToString());
             if (!Directory.Exists(source) || !WorkshopCopyIsNewer(source, mod.Path)) continue;
             try
@@ -399,7 +399,7 @@ public static class ServerFolderMods
     public static bool WorkshopCopyPending(string serverRoot, string workshopContent, ulong publishedId)
     {
         if (publishedId == 0 || !Directory.Exists(workshopContent)) return false;
-        var mod = Read(serverRoot).FirstOrDefault(m => m.Kind == ServerModKind.SteamWorkshop && m.PublishedId == publishedId);
+        var mod = Read(serverRoot).FirstOrDefault(m => m.Kind == ServerModKind.WorkshopCopy && m.PublishedId == publishedId);
         if (mod == null) return false;
         var source = Path.Combine(workshopContent, publishedId.ToString());
         return Directory.Exists(source) && WorkshopCopyIsNewer(source, mod.Path);

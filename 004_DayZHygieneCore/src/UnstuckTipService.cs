@@ -38,6 +38,13 @@ namespace DayZHygiene.Core
         };
 
         public const string DefaultWorkerBase = "https://tips-worker.example";
+
+        /// <summary>
+        /// The worker actually called: <see cref="DefaultWorkerBase"/> unless DAYZHYGIENE_TIPS_WORKER
+        /// or a caller (tests) points it elsewhere, e.g. at a listener on this machine.
+        /// </summary>
+        public static string WorkerBase { get; set; } =
+            Environment.GetEnvironmentVariable("DAYZHYGIENE_TIPS_WORKER") is { Length: > 0 } w ? w : DefaultWorkerBase;
         private static IReadOnlyList<ulong>? _memoryIds;
         private static DateTimeOffset _memoryAt = DateTimeOffset.MinValue;
 
@@ -54,7 +61,7 @@ namespace DayZHygiene.Core
             {
                 var json = JsonSerializer.Serialize(request, JsonOptions);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
-                using var res = await Http.PostAsync(DefaultWorkerBase + "/api/unstuck-tip", content, ct).ConfigureAwait(false);
+                using var res = await Http.PostAsync(WorkerBase + "/api/unstuck-tip", content, ct).ConfigureAwait(false);
                 return res.IsSuccessStatusCode;
             }
             catch
@@ -85,7 +92,7 @@ namespace DayZHygiene.Core
 
             try
             {
-                using var res = await Http.GetAsync(DefaultWorkerBase + "/api/unstuck-tips", ct).ConfigureAwait(false);
+                using var res = await Http.GetAsync(WorkerBase + "/api/unstuck-tips", ct).ConfigureAwait(false);
                 // A failed status keeps whatever is in memory, even if stale; with nothing cached
                 // the result is empty, not an error.
                 if (!res.IsSuccessStatusCode) return _memoryIds ?? Array.Empty<ulong>();

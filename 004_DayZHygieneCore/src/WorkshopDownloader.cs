@@ -424,9 +424,9 @@ public static class WorkshopDownloader
                 list.Add(new ModSteamState(
                     Id: id,
                     Freshness: freshness,
-                    IsInstalled: el.TryGetProperty("isInstalled", out var ins) && ins.GetBoolean(),
+                    IsInstalled: el.TryGetProperty("enabled", out var ins) && ins.GetBoolean(),
                     NeedsUpdate: el.TryGetProperty("needsUpdate", out var nu) && nu.GetBoolean(),
-                    IsDownloading: el.TryGetProperty("isDownloading", out var dl) && dl.GetBoolean(),
+                    IsDownloading: el.TryGetProperty("downloading", out var dl) && dl.GetBoolean(),
                     Title: el.TryGetProperty("title", out var te) ? te.GetString() : null,
                     RemoteUpdatedUtc: remoteUpdatedUtc,
                     RemoteSizeBytes: remoteSizeBytes));
