@@ -1,0 +1,2 @@
+name = "Community Framework";
+publishedid = 1559212036;
