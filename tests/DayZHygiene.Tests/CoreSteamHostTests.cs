@@ -1,0 +1,175 @@
+using System.Diagnostics;
+using System.Text.Json;
+using DayZHygiene.Core;
+using static DayZHygiene.Tests.CoreTestEnv;
+
+namespace DayZHygiene.Tests;
+
+// Core's Workshop jobs run the real helper (SteamHostClient → DayZHygiene.SteamHost beside the
+// tests) on the Steamworks stand-in. The helper inherits the catalogue through the environment,
+// and Core asks for a running process named "steam": a copy of sleep under that name stands in.
+[Collection(nameof(CoreProcessWide))]
+public sealed class CoreSteamHostTests : IDisposable
+{
+    private const ulong Cf = 1559212036, Dabs = 2545327648;
+
+    private readonly string _dir = NewDir("core-steamhost-");
+    private readonly string _catalogue;
+    private readonly string _content;
+    private readonly string? _savedCatalogue = Environment.GetEnvironmentVariable("STEAMWORKS_CATALOGUE");
+    private readonly Process _steam;
+
+    public CoreSteamHostTests()
+    {
+        _catalogue = Path.Combine(_dir, "catalogue.json");
+        _content = Path.Combine(_dir, "steamapps", "workshop", "content", "221100");
+        Write(_dir, $"remote/{Cf}/meta.cpp", "name = \"CF\";");
+        Write(_dir, $"remote/{Cf}/addons/cf.pbo", new string('x', 100));
+        WriteCatalogue("2024-05-01T10:00:00Z");
+        Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", _catalogue);
+
+        var steam = Path.Combine(_dir, "steam");
+        File.Copy("/bin/sleep", steam);
+        _steam = Process.Start(steam, "600");
+    }
+
+    public void Dispose()
+    {
+        _steam.Kill();
+        _steam.Dispose();
+        Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", _savedCatalogue);
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private void WriteCatalogue(string cfUpdated) => File.WriteAllText(_catalogue, JsonSerializer.Serialize(new
+    {
+        appId = 221100,
+        installDir = "steamapps/workshop/content/221100",
+        items = new object[]
+        {
+            new { id = Cf, title = "Community Framework", updated = cfUpdated, contentDir = $"remote/{Cf}" },
+            new { id = Dabs, title = "Dabs Framework", updated = "2023-11-02T17:00:00Z" },
+        },
+    }));
+
+    [Fact]
+    public async Task Download_InstallsThroughTheHelper_AndQueryReportsInstalledState()
+    {
+        var result = await WorkshopDownloader.StartDownloadsAsync([Cf, Cf], workshopContentPath: _content);
+
+        Assert.False(result.Aborted, result.Message);
+        Assert.Equal((1, 1), (result.Subscribed, result.DownloadStarted));
+        Assert.Empty(result.Errors);
+        Assert.True(File.Exists(Path.Combine(_content, Cf.ToString(), "addons", "cf.pbo")));
+        Assert.Contains("STEAM", File.ReadAllText(Path.Combine(LocalAppData, "DayZHygiene", "download-watch.log")));
+
+        var states = await WorkshopDownloader.QueryModSteamStateAsync([Cf, Dabs]);
+
+        Assert.Equal(ModSteamFreshness.UpToDate, states[0].Freshness);
+        Assert.True(states[0].IsInstalled);
+        Assert.Equal("Community Framework", states[0].Title);
+        Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc), states[0].RemoteUpdatedUtc);
+        Assert.Equal(ModSteamFreshness.Missing, states[1].Freshness);
+        Assert.False(states[1].IsInstalled);
+    }
+
+    [Fact]
+    public async Task Download_OfOnlyFailingIds_KeepsTheHelpersErrors()
+    {
+        // The helper exits 1 here but still reports ok:true with its error list.
+        var host = await SteamHostClient.RunAsync("download", ["999"], 60_000);
+        Assert.True(host.Ok);
+        Assert.Equal(1, host.ExitCode);
+
+        var result = await WorkshopDownloader.StartDownloadsAsync([999]);
+
+        Assert.False(result.Aborted);
+        Assert.Equal(0, result.DownloadStarted);
+        Assert.Equal(["999: Workshop item not found"], result.Errors);
+        Assert.Contains("999: Workshop item not found", result.Message);
+    }
+
+    [Fact]
+    public async Task Verify_QueuesModsSteamHasNewer_AndRepairsThem()
+    {
+        await WorkshopDownloader.StartDownloadsAsync([Cf], workshopContentPath: _content);
+        var current = await WorkshopDownloader.VerifyOrUpdateAsync([Cf], forceRepair: false, workshopContentPath: _content);
+        Assert.Equal((1, 0, "All 1 mod(s) look current."), (current.AlreadyCurrent, current.Outdated, current.Message));
+
+        WriteCatalogue("2030-01-01T00:00:00Z");
+        var verify = await WorkshopDownloader.VerifyOrUpdateAsync([Cf], forceRepair: false, workshopContentPath: _content);
+
+        Assert.False(verify.Aborted, verify.Message);
+        Assert.Equal((1, 0, 1), (verify.Outdated, verify.AlreadyCurrent, verify.DownloadStarted));
+        Assert.Equal([Cf], verify.QueuedIds);
+        Assert.Equal(ModSteamFreshness.UpToDate, (await WorkshopDownloader.QueryModSteamStateAsync([Cf]))[0].Freshness);
+    }
+
+    [Fact]
+    public void GameFileVerify_MarksTheGameContentCorrupt()
+    {
+        Assert.Null(WorkshopDownloader.RequestDayZGameFileVerify());
+
+        using var state = JsonDocument.Parse(File.ReadAllText(_catalogue + ".state.json"));
+        Assert.True(state.RootElement.TryGetProperty("contentCorrupt", out var mark) && mark.ValueKind == JsonValueKind.Object);
+    }
+
+    [Fact]
+    public async Task Delete_UnsubscribesRemovesTheFolderAndItsJunction_AndWritesALog()
+    {
+        await WorkshopDownloader.StartDownloadsAsync([Cf], workshopContentPath: _content);
+        var folder = Path.Combine(_content, Cf.ToString());
+        var junctions = Path.Combine(_dir, "junctions");
+        Directory.CreateDirectory(junctions);
+        // The link's target leaf is the id. (It points at a second copy: off Windows a link whose
+        // target is already gone cannot be removed through DirectoryInfo.Delete.)
+        Directory.CreateSymbolicLink(Path.Combine(junctions, "@CF"), Directory.CreateDirectory(Path.Combine(_dir, "mirror", Cf.ToString())).FullName);
+        Directory.CreateSymbolicLink(Path.Combine(junctions, "@Other"), _dir);
+        var progress = new List<DeleteProgress>();
+
+        var result = await WorkshopDeleter.DeleteMarkedAsync(
+            [new WorkshopModInfo { Id = Cf, Name = "CF", FolderPath = folder }],
+            junctions, trySteamUnsub: true, DeleteDestination.Permanent, progress.Add, shutdownSteamWhenDone: false);
+
+        Assert.False(result.Aborted, result.Message);
+        Assert.Equal((1, 1, 1), (result.Unsubscribed, result.Removed, result.JunctionsRemoved));
+        Assert.False(Directory.Exists(folder));
+        Assert.Equal(["@Other"], Directory.GetFileSystemEntries(junctions).Select(Path.GetFileName));
+        Assert.StartsWith(Path.Combine(LocalAppData, "DayZHygiene", "logs", "delete-"), result.LogPath);
+        Assert.Contains("Unsub OK", File.ReadAllText(result.LogPath));
+        Assert.Equal(["Steam", "Deleting permanently", "Done"], progress.Select(p => p.Phase).Distinct());
+        Assert.Equal(1.0, progress[^1].Fraction);
+    }
+
+    [Fact]
+    public async Task HostRun_ThatHangs_IsKilledOnTimeout_AndOnCancel()
+    {
+        // A catalogue that is a FIFO with no writer blocks the helper while it reads it.
+        var fifo = Path.Combine(_dir, "hang.json");
+        Process.Start("mkfifo", fifo).WaitForExit();
+        Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", fifo);
+
+        var timedOut = await SteamHostClient.RunAsync("ready", null, 1500);
+
+        Assert.False(timedOut.Ok);
+        Assert.Equal((-1, "SteamHost ready timed out after 1500 ms.", "{}"), (timedOut.ExitCode, timedOut.Error, timedOut.DataJson));
+        using var cts = new CancellationTokenSource(500);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SteamHostClient.RunAsync("ready", null, 60_000, cts.Token));
+        await Task.Delay(200);
+        Assert.False(SteamHostClient.IsHostRunning());
+    }
+
+    [Fact]
+    public async Task HostErrors_ComeBackAsNotOk_WithTheHelpersMessage()
+    {
+        var host = await SteamHostClient.RunAsync("query", null, 60_000);
+
+        Assert.False(host.Ok);
+        Assert.Equal("query needs workshop ids", host.Error);
+        Assert.Equal("{}", host.DataJson);
+        // Without the catalogue the helper cannot start Steam; the query falls back to Unknown.
+        Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", null);
+        var states = await WorkshopDownloader.QueryModSteamStateAsync([Cf]);
+        Assert.Equal(new ModSteamState(Cf, ModSteamFreshness.Unknown, false, false, false, null), Assert.Single(states));
+    }
+}
