@@ -1079,6 +1079,8 @@ namespace EvnoZa.Range
         public event EventHandler<ScoreEvent>? RoundCompleted;
 
         public bool IsPaused => _session.Paused;
+        /// <summary>True while a round is running, paused included.</summary>
+        public bool IsRunning => _session.Running;
         public Difficulty Difficulty => _settings.Difficulty;
         public bool Mute => _settings.Mute;
         public string FireSoundId => _settings.FireSoundId;

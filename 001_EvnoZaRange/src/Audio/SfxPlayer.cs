@@ -68,15 +68,15 @@ public sealed class SfxPlayer : IDisposable
 
     // ---- playback ----
 
-    /// <summary>Fire-and-forget playback of <paramref name="name"/>; gain 0-1, delayMs schedules the start, vary requests random variation.</summary>
-    public void Play(string name, double gain = 1.0, double delayMs = 0, bool vary = true)
+    /// <summary>Fire-and-forget playback of <paramref name="name"/>; gain 0-1, delayMs schedules the start, vary requests random variation, permitOverlap false restarts a playing voice of the same name.</summary>
+    public void Play(string name, double gain = 1.0, double delayMs = 0, bool vary = true, bool permitOverlap = true)
     {
         if (Mute) return;
         // EnsureDevice runs only while not in fallback; a failure inside it sets _fallback, and
         // this same call then falls through to FallbackPlay.
         if (!_fallback && EnsureDevice())
         {
-            _engine.Play(name, gain, delayMs, vary);
+            _engine.Play(name, gain, delayMs, vary, permitOverlap);
             return;
         }
         FallbackPlay(name, gain);
