@@ -101,14 +101,17 @@ public sealed class SfxEngine
         float g = (float)(Math.Max(0, gain) * (vary ? 0.9 + 0.1 * _rng.NextDouble() : 1.0));
         ISampleProvider voice = new Voice(pcm, g);
         if (delayMs > 0) voice = new OffsetSampleProvider(voice) { DelayBy = TimeSpan.FromMilliseconds(delayMs) };
+        // The mixer raises MixerInputEnded under its own lock, so it is never called while _voices is held.
+        var cut = new List<ISampleProvider>();
         lock (_voices)
         {
             if (!permitOverlap)
                 foreach (var v in _voices.Where(v => string.Equals(v.name, name, StringComparison.OrdinalIgnoreCase)).ToList())
-                { _mixer.RemoveMixerInput(v.voice); _voices.Remove(v); }
-            while (_voices.Count >= _maxVoices) { _mixer.RemoveMixerInput(_voices[0].voice); _voices.RemoveAt(0); }
+                { cut.Add(v.voice); _voices.Remove(v); }
+            while (_voices.Count >= _maxVoices) { cut.Add(_voices[0].voice); _voices.RemoveAt(0); }
             _voices.Add((name, voice));
         }
+        foreach (var c in cut) _mixer.RemoveMixerInput(c);
         _mixer.AddMixerInput(voice);
     }
 
