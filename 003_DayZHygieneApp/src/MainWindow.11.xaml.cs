@@ -25,7 +25,7 @@ namespace DayZHygiene.App
                     var needsUpdate = System.Linq.Enumerable.Count(
                         _mods,
                         static (ModRow m) => !m.IsLocalBuild && !m.IsServerSide
-                            && m.UpdateStatus is ModSteamFreshness.NeedsUpdate or ModSteamFreshness.Missing);
+                            && m.UpdateStatus is ModSteamFreshness.Outdated or ModSteamFreshness.Missing);
                     var localBuilds = System.Linq.Enumerable.Count(_mods, static (ModRow m) => m.IsLocalBuild);
                     var serverOnly = System.Linq.Enumerable.Count(_mods, static (ModRow m) => m.IsServerSide);
                     // Example: 2 local builds and 1 server-only mod give " 2 are local builds, not
@@ -170,8 +170,8 @@ namespace DayZHygiene.App
 
             // With always-keep hidden, tagged or pinned rows are left out of the counts, so the
             // chip agrees with the visible list.
-            var rows = _settings.ShowAlwaysKeep ? _mods : System.Linq.Enumerable.Where(_mods, m => m.Tag != ModTag.AlwaysKeep && !m.Model.IsPinned);
-            var outdated = System.Linq.Enumerable.Count(rows, m => m.UpdateStatus == ModSteamFreshness.NeedsUpdate);
+            var rows = _settings.ShowAlwaysKeep ? _mods : System.Linq.Enumerable.Where(_mods, m => m.Tag != ModTag.Pinned && !m.Model.IsPinned);
+            var outdated = System.Linq.Enumerable.Count(rows, m => m.UpdateStatus == ModSteamFreshness.Outdated);
             var missing = System.Linq.Enumerable.Count(rows, m => m.UpdateStatus == ModSteamFreshness.Missing);
             // Clearing the text as well keeps a stale count from reappearing when the chip is
             // shown again.
@@ -325,7 +325,7 @@ namespace DayZHygiene.App
         {
             var acfStale = _service.WorkshopModAcfStale(row.Id);
             var localBehind = _service.WorkshopLocalBehindRemote(row.Id, st.RemoteUpdatedUtc, st.RemoteSizeBytes);
-            var stagingBusy = st.Freshness == ModSteamFreshness.Downloading
+            var stagingBusy = st.Freshness == ModSteamFreshness.Updating
                 || _service.WorkshopDownloadStagingPresent(row.Id);
 
             // The checks run in priority order: an active download or staging folder wins over
@@ -333,7 +333,7 @@ namespace DayZHygiene.App
             // as Missing or NeedsUpdate.
             if (stagingBusy)
             {
-                row.UpdateStatus = ModSteamFreshness.Downloading;
+                row.UpdateStatus = ModSteamFreshness.Updating;
                 row.JustUpdatedFlash = false;
                 return;
             }
@@ -346,14 +346,14 @@ namespace DayZHygiene.App
 
             // Any single signal marks the row outdated: Steam's flag, Steam's freshness, a stale
             // ACF record, or the local copy being behind the remote time or size.
-            if (st.NeedsUpdate || st.Freshness == ModSteamFreshness.NeedsUpdate || acfStale || localBehind)
+            if (st.NeedsUpdate || st.Freshness == ModSteamFreshness.Outdated || acfStale || localBehind)
             {
-                row.UpdateStatus = ModSteamFreshness.NeedsUpdate;
+                row.UpdateStatus = ModSteamFreshness.Outdated;
                 row.JustUpdatedFlash = false;
                 return;
             }
 
-            row.UpdateStatus = ModSteamFreshness.Ok;
+            row.UpdateStatus = ModSteamFreshness.UpToDate;
             // The flash shows once per update. Remove consumes the id, so the next scan shows a
             // plain OK.
             if (_modJustUpdatedIds.Remove(row.Id))
@@ -528,7 +528,7 @@ namespace DayZHygiene.App
                 // Always-keep mods count whatever server they are on. Any other mod counts only if
                 // some IP/port that uses it matches an active server, with the IP compared
                 // case-insensitively.
-                var active = m.Tag == ModTag.AlwaysKeep
+                var active = m.Tag == ModTag.Pinned
                     || System.Linq.Enumerable.Any(m.Model.UsedBy, u =>
                         _service.ActiveState.Servers.Any(s =>
                             s.IsActive && s.Ip.Equals(u.Ip, StringComparison.OrdinalIgnoreCase) && s.Port == u.Port));

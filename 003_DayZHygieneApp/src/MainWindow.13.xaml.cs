@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         // Ready requires both the presence check and zero shared-file clashes, so a complete pack
         // with clashes falls through to the kick-risk branch below.
         var packReady =
-            _service.GetPackPresence(row.Entry) == PackPresence.ReadyToJoin
+            _service.GetPackPresence(row.Entry) == PackPresence.Complete
             && packConflicts.Count == 0;
 
         FavDeskUnfavBtn.Content = "Unfav";
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             // Gap panel: the server's list itself is partial, yet everything it named is on disk
             // with no clashes, so Play is offered alongside Download.
             var showGapPanel =
-                _service.GetPackPresence(row.Entry) == PackPresence.PartialGaps
+                _service.GetPackPresence(row.Entry) == PackPresence.CutOff
                 && missingForDisk.Count == 0
                 && packConflicts.Count == 0;
 

@@ -397,7 +397,7 @@ public partial class MainWindow : Window
     {
         var trust = new JoinTrustResult
         {
-            Risk = JoinTrustRisk.Safe,
+            Risk = JoinTrustRisk.None,
             ConnectIp = entry.Ip,
             ConnectPort = entry.Port
         };

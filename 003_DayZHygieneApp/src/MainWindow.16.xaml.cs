@@ -358,7 +358,7 @@ public partial class MainWindow : Window
             }
 
             var tag = row.Tag;
-            var pinned = tag == ModTag.Steam || row.Model.IsPinned;
+            var pinned = tag == ModTag.Pinned || row.Model.IsPinned;
             var othersHave = !pinned
                 && otherKeys.Any(o => byEp[o].Contains(id) && !selectedIps.Contains(o.Ip));
             // The conflict flag does not depend on the id. Any short list on the same IP as a

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         if (row.IsLocalBuild || row.IsServerSide || row.Id == 0) return null;
 
         string? activity = null;
-        if (row.UpdateStatus is ModSteamFreshness.WorkshopOnDiskNotCopied or ModSteamFreshness.WorkshopDownloading)
+        if (row.UpdateStatus is ModSteamFreshness.WorkshopOnDiskNotCopied or ModSteamFreshness.Updating)
         {
             // A known block reason wins over the generic states. Otherwise the note says whether a
             // download runs now, waits for auto update, or cannot happen because auto update is
@@ -93,11 +93,11 @@ public partial class MainWindow : Window
         {
             // Hidden always-keep rows are unmarked here, so a mark can never sit on a row the user
             // cannot see.
-            foreach (var pinned in _allMods.Where(m => m.Tag == ModTag.Favourite || m.Model.IsPinned))
+            foreach (var pinned in _allMods.Where(m => m.Tag == ModTag.Pinned || m.Model.IsPinned))
                 pinned.IsSelected = false;
             // This query is lazy. Every later filter and the role assignment below run only when
             // the sorted result is enumerated into _mods.
-            source = source.Where(m => m.Tag != ModTag.Favourite && !m.Model.IsPinned);
+            source = source.Where(m => m.Tag != ModTag.Pinned && !m.Model.IsPinned);
         }
 
         // With no pane open the list stays empty. Only the headers are refreshed, and no Steam
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         }
         else if (_pane == PaneMode.Leftovers)
         {
-            source = source.Where(m => m.Tag == ModTag.Unknown);
+            source = source.Where(m => m.Tag == ModTag.Unused);
         }
         else
         {
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
             {
                 source = OwnerSelectionMods();
                 if (!_settings.ShowAlwaysKeep)
-                    source = source.Where(m => m.Tag != ModTag.Favourite && !m.Model.IsPinned);
+                    source = source.Where(m => m.Tag != ModTag.Pinned && !m.Model.IsPinned);
 
                 source = _selSlice switch
                 {
@@ -146,13 +146,13 @@ public partial class MainWindow : Window
                     {
                         IsLocalBuild: false, IsServerSide: false,
                         SelectionRole: SelectionRole.UniqueToSelection,
-                        SameIpOnly: false, Tag: not ModTag.Favourite, Model.IsPinned: false
+                        SameIpOnly: false, Tag: not ModTag.Pinned, Model.IsPinned: false
                     }),
                     SelectionSlice.SharedWithOtherActive => source.Where(m => m is
                     {
                         IsLocalBuild: false, IsServerSide: false
                     } && (m.SelectionRole == SelectionRole.SharedWithOtherActive || m.SameIpOnly) &&
-                    m.Tag != ModTag.Favourite && !m.Model.IsPinned),
+                    m.Tag != ModTag.Pinned && !m.Model.IsPinned),
                     _ => source
                 };
             }
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
                 // enumeration. The slice filter below reads them in the same pass.
                 source = source.Select(m =>
                 {
-                    if (m.Tag == ModTag.Favourite || m.Model.IsPinned)
+                    if (m.Tag == ModTag.Pinned || m.Model.IsPinned)
                     {
                         m.SelectionRole = SelectionRole.None;
                         m.SameIpOnly = false;
@@ -198,12 +198,12 @@ public partial class MainWindow : Window
                     SelectionSlice.UniqueToSelection => source.Where(m =>
                         m.SelectionRole == SelectionRole.UniqueToSelection && m is
                         {
-                            Tag: not ModTag.Favourite, Model.IsPinned: false
+                            Tag: not ModTag.Pinned, Model.IsPinned: false
                         }),
                     SelectionSlice.SharedWithOtherActive => source.Where(m =>
                         m.SelectionRole == SelectionRole.SharedWithOtherActive && m is
                         {
-                            Tag: not ModTag.Favourite, Model.IsPinned: false
+                            Tag: not ModTag.Pinned, Model.IsPinned: false
                         }),
                     _ => source
                 };
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             if (m.IsLocalBuild || m.IsServerSide) return 5;
             return m.UpdateStatus switch
             {
-                ModSteamFreshness.WorkshopDownloading => 0,
+                ModSteamFreshness.Updating => 0,
                 ModSteamFreshness.WorkshopOnDiskNotCopied => 1,
                 ModSteamFreshness.ServerFolderOutdated => 2,
                 ModSteamFreshness.CheckFailed => 3,
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         {
             // Always-keep rows can be in _mods only when ShowAlwaysKeep is on. This check clears
             // any stray marks on them when it is off.
-            if (!_settings.ShowAlwaysKeep && (m.Tag == ModTag.Favourite || m.Model.IsPinned))
+            if (!_settings.ShowAlwaysKeep && (m.Tag == ModTag.Pinned || m.Model.IsPinned))
             {
                 m.IsSelected = false;
                 continue;
@@ -466,5 +466,5 @@ public partial class MainWindow : Window
     /// Favourite and pinned rows are never returned, even when they are marked.
     /// </summary>
     private List<ModRow> MarkedModRows() =>
-        ListedModRows().Where(m => m.IsSelected && m.Tag != ModTag.Favourite && !m.Model.IsPinned).ToList();
+        ListedModRows().Where(m => m.IsSelected && m.Tag != ModTag.Pinned && !m.Model.IsPinned).ToList();
 }

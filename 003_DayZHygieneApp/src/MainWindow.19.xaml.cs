@@ -469,7 +469,7 @@ public partial class MainWindow
                 Name = name,
                 FolderPath = dir,
                 SizeBytes = size,
-                Tag = ModTag.Garbage,
+                Tag = ModTag.Unused,
                 IsPinned = false
             });
         }
@@ -611,7 +611,7 @@ public partial class MainWindow
                 Name = n,
                 FolderPath = dir,
                 SizeBytes = size,
-                Tag = ModTag.Garbage,
+                Tag = ModTag.Unused,
                 IsPinned = false
             });
         }

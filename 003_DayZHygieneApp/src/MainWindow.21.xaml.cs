@@ -39,7 +39,7 @@ public partial class MainWindow : Window
                     _modJustUpdatedIds.Add(id);
                 foreach (var row in _allMods.Where(m => doneIds.Contains(m.Id)))
                 {
-                    row.UpdateStatus = ModSteamFreshness.Current;
+                    row.UpdateStatus = ModSteamFreshness.UpToDate;
                     row.JustUpdatedFlash = true;
                 }
 
@@ -75,8 +75,8 @@ public partial class MainWindow : Window
                     {
                         if (!goneIds.Contains(m.Id))
                             continue;
-                        if (m.Stage == ModDlStage.Mounting)
-                            m.Stage = ModDlStage.Staging;
+                        if (m.Stage == ModDlStage.NearlyThere)
+                            m.Stage = ModDlStage.Growing;
                         // Resetting StableTicks makes each still-missing mod pass a full stability
                         // window again before completion is tried.
                         m.StableTicks = 0;

@@ -625,7 +625,7 @@ namespace DayZHygiene.App
 
             // FixedLocal mods and mods without a published id are left out, since only Workshop
             // items can be checked against Steam.
-            var workshop = installed.Where(m => m.Kind != ServerModKind.FixedLocal && m.PublishedId != 0).ToList();
+            var workshop = installed.Where(m => m.Kind != ServerModKind.LocalBuild && m.PublishedId != 0).ToList();
             // The same published id can appear in more than one mod folder; ids are de-duplicated
             // and the first display name wins.
             var ids = workshop.Select(m => m.PublishedId).Distinct().ToList();

@@ -195,7 +195,7 @@ public partial class MainWindow
         {
             var outdated = m.PublishedId > 0 && needs.Any(x => x.Id == m.PublishedId);
             var line = outdated ? $"• {m.DisplayName} — {m.KindLabel} — outdated" : $"• {m.DisplayName} — {m.KindLabel}";
-            if (m.Kind != ServerModKind.ServerOnly
+            if (m.Kind != ServerModKind.ServerSide
                 && onStart.Count > 0
                 && !onStart.Contains(m.FolderName.TrimStart('@')))
             {
@@ -538,7 +538,7 @@ public partial class MainWindow
             // Only Required mods with a published id are refreshed. Server-only and unknown
             // folders are left as they are.
             var refreshIds = ServerFolderMods.Read(root)
-                .Where(m => m.Kind == ServerModKind.Required && m.PublishedId > 0)
+                .Where(m => m.Kind == ServerModKind.WorkshopCopy && m.PublishedId > 0)
                 .Select(m => m.PublishedId)
                 .ToList();
             var seedIds = !install && wantedByRoot.TryGetValue(root, out var wanted)

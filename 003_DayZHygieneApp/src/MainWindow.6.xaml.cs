@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         // Pinned names are de-duplicated and sorted. When the list is empty but the last scan
         // counted pinned mods, the mods exist on disk but are not in _allMods, so the summary
         // points to the show setting instead.
-        var pinned = _allMods.Where(m => m.Tag == ModTag.AlwaysKeep).Select(m => m.Name).Distinct().OrderBy(n => n).ToList();
+        var pinned = _allMods.Where(m => m.Tag == ModTag.Pinned).Select(m => m.Name).Distinct().OrderBy(n => n).ToList();
         if (pinned.Count == 0 && _last is { PinnedCount: > 0 })
             SettingsPinnedSummary.Text = $"{_last.PinnedCount} always-keep mod(s) on disk (enable show to list them).";
         else if (pinned.Count == 0)
@@ -194,8 +194,8 @@ public partial class MainWindow : Window
             // they are.
             if (!_service.WorkshopModReadyOnDisk(row.Id))
             {
-                if (row.Model.SizeBytes <= 0 && row.UpdateStatus is ModSteamFreshness.Unknown or ModSteamFreshness.UpdateAvailable)
-                    row.UpdateStatus = ModSteamFreshness.UpdateAvailable;
+                if (row.Model.SizeBytes <= 0 && row.UpdateStatus is ModSteamFreshness.Unknown or ModSteamFreshness.Outdated)
+                    row.UpdateStatus = ModSteamFreshness.Outdated;
                 continue;
             }
 

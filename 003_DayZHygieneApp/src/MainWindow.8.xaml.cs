@@ -336,7 +336,7 @@ public partial class MainWindow : Window
 
         // The header subline reports readiness only while collapsed; an open cluster shows the
         // members instead.
-        var readyCount = members.Count(m => m.Presence == PackPresence.Ready);
+        var readyCount = members.Count(m => m.Presence == PackPresence.Complete);
         string sub;
         if (expanded)
             sub = "";
@@ -351,20 +351,20 @@ public partial class MainWindow : Window
             sub = $"{members.Count} ready";
         else if (readyCount > 0)
             sub = $"{readyCount} ready";
-        else if (members.Any(m => m.Presence == PackPresence.MissingWorkshopModIds))
+        else if (members.Any(m => m.Presence == PackPresence.CutOff))
             sub = "Mod list incomplete";
         else
             sub = "";
 
         // Aggregate presence: Ready only if all members are ready, else TuningChanges beats
         // MissingWorkshopModIds beats Unknown.
-        var agg = members.All(m => m.Presence == PackPresence.Ready)
-            ? PackPresence.Ready
-            : members.Any(m => m.Presence == PackPresence.TuningChanges)
-                ? PackPresence.TuningChanges
-                : members.Any(m => m.Presence == PackPresence.MissingWorkshopModIds)
-                    ? PackPresence.MissingWorkshopModIds
-                    : PackPresence.Unknown;
+        var agg = members.All(m => m.Presence == PackPresence.Complete)
+            ? PackPresence.Complete
+            : members.Any(m => m.Presence == PackPresence.Partial)
+                ? PackPresence.Partial
+                : members.Any(m => m.Presence == PackPresence.CutOff)
+                    ? PackPresence.CutOff
+                    : PackPresence.None;
 
         var ownerTab = _serverTab is ServerListTab.Mine or ServerListTab.Community;
         // ownerTab already covers Mine, so this equals ownerTab.

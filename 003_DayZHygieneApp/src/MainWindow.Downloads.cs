@@ -366,8 +366,8 @@ public partial class MainWindow
         {
             var diskOk = _service.WorkshopModReadyOnDisk(m.Id);
             if (m.Stage == ModDlStage.Done && !diskOk)
-                m.Stage = _service.WorkshopDownloadStagingPresent(m.Id) ? ModDlStage.Downloading : ModDlStage.Extracting;
-            else if (diskOk && m.StableTicks >= 1 && m.Stage is ModDlStage.Started or ModDlStage.Downloading or ModDlStage.Extracting)
+                m.Stage = _service.WorkshopDownloadStagingPresent(m.Id) ? ModDlStage.Growing : ModDlStage.NearlyThere;
+            else if (diskOk && m.StableTicks >= 1 && m.Stage is ModDlStage.Appeared or ModDlStage.Growing or ModDlStage.NearlyThere)
             {
                 m.Stage = ModDlStage.Done;
                 m.EverGrew = true;
@@ -393,13 +393,13 @@ public partial class MainWindow
                     m.EverGrew = true;
                 }
                 else if (fromLog && f > 0.85f)
-                    m.Stage = diskOk ? ModDlStage.Extracting : ModDlStage.Downloading;
+                    m.Stage = diskOk ? ModDlStage.NearlyThere : ModDlStage.Growing;
                 else if (fromLog && f > 0.02f)
-                    m.Stage = ModDlStage.Downloading;
+                    m.Stage = ModDlStage.Growing;
                 else if (fromLog && f > 0f)
-                    m.Stage = ModDlStage.Started;
-                else if (!fromLog && f > 0f && m.Stage == ModDlStage.Subscribed)
-                    m.Stage = ModDlStage.Started;
+                    m.Stage = ModDlStage.Appeared;
+                else if (!fromLog && f > 0f && m.Stage == ModDlStage.Waiting)
+                    m.Stage = ModDlStage.Appeared;
             }
         }
         catch
@@ -422,7 +422,7 @@ public partial class MainWindow
                         continue;
                     if (st.IsDownloading)
                     {
-                        m.Stage = ModDlStage.Downloading;
+                        m.Stage = ModDlStage.Growing;
                         m.EverGrew = true;
                     }
                     else if (!st.NeedsUpdate && st.IsInstalled && diskOk)
@@ -432,7 +432,7 @@ public partial class MainWindow
                         m.EverGrew = true;
                     }
                     else if ((st.NeedsUpdate || !diskOk || !st.IsInstalled) && m.Stage == ModDlStage.Done)
-                        m.Stage = ModDlStage.Started;
+                        m.Stage = ModDlStage.Appeared;
                 }
             }
             catch
@@ -453,7 +453,7 @@ public partial class MainWindow
         // The nudge happens at most once per 20 seconds, and only when Steam is running, no
         // blocking process holds the game session, no host client runs and no nudge is already in
         // flight. If a blocking process exists, the banner lists it instead.
-        if (allMods.Count > 0 && allMods.All(m => m.Stage == ModDlStage.Subscribed))
+        if (allMods.Count > 0 && allMods.All(m => m.Stage == ModDlStage.Waiting))
         {
             if (!_dlVerifyMode && WorkshopDownloader.IsSteamRunning() &&
                 ProcessLock.GetBlockingProcesses().Count == 0 &&

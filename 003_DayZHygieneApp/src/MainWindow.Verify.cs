@@ -94,7 +94,7 @@ public partial class MainWindow
         foreach (var id in result.QueuedIds)
         {
             var r = _allMods.FirstOrDefault(m => m.Id == id);
-            if (r != null) r.UpdateStatus = ModSteamFreshness.Behind;
+            if (r != null) r.UpdateStatus = ModSteamFreshness.Outdated;
         }
 
         var pending = result.QueuedIds

@@ -252,7 +252,7 @@ public partial class MainWindow : Window
             var ok = DevBuilder.IsOnDisk(workshop, entry.Id);
             var role = entry.Role switch
             {
-                DevBuilderModRole.ConflictsWithDeploy => " · deploy",
+                DevBuilderModRole.ServerDeploy => " · deploy",
                 DevBuilderModRole.EditorOnly => " · editor",
                 _ => ""
             };

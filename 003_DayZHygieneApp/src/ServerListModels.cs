@@ -592,9 +592,9 @@ public sealed class DownloadSectionVm : INotifyPropertyChanged
 
 public sealed class DownloadModRow : INotifyPropertyChanged
 {
-    private readonly MissingModStatus _status;
+    private readonly DownloadWatchMod _status;
 
-    public DownloadModRow(MissingModStatus status) => _status = status;
+    public DownloadModRow(DownloadWatchMod status) => _status = status;
 
     public string Name => _status.Name;
     public string Id => _status.Id.ToString();

@@ -10,7 +10,13 @@ public enum ModSteamFreshness
     Missing,    // subscribed but item not installed on disk
     UpToDate,   // installed and current
     Outdated,   // installed but Steam says an update is available
-    Updating    // Steam is currently downloading it
+    Updating,   // Steam is currently downloading it
+    Downloaded, // on disk, not yet compared with Steam
+    Updated,    // updated during this session
+    NotInDataset,            // a server lists it but it is not in the Workshop folder
+    WorkshopOnDiskNotCopied, // owner: Workshop has it, the server folder copy is missing
+    ServerFolderOutdated,    // owner: the server folder copy is older than the Workshop one
+    CheckFailed              // the Steam compare could not run
 }
 
 /// <summary>

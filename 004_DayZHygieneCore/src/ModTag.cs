@@ -9,5 +9,7 @@ namespace DayZHygiene.Core
         Unique,
         Pinned,
         Unused,
+        /// <summary>A server lists the mod but it is not among the mods on disk.</summary>
+        NotInData,
     }
 }

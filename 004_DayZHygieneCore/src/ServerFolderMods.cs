@@ -554,7 +554,7 @@ public static class ServerFolderMods
         catch { return 0; }
     }
 
-    private static string? ReadMetaName(string modFolder)
+    internal static string? ReadMetaName(string modFolder)
     {
         var meta = FindMeta(modFolder);
         if (meta == null) return null;

@@ -157,7 +157,7 @@ public static class ServerLaunch
             if (!byFolder.TryGetValue(name, out var mod)) continue;
             // Workshop copies and local builds (no-id or linked folders) always go to -mod. Any other folder goes there only if it
             // carries a .bisign, either its own or under its link target.
-            if (mod.Kind is ServerModKind.WorkshopCopy or ServerModKind.LocalBuild
+            if (mod.Kind is ServerModKind.WorkshopCopy || mod is { Kind: ServerModKind.LocalBuild, PublishedId: 0 }
                 || HasClientSignature(mod))
                 clientMods.Add(name);
             else

@@ -446,7 +446,7 @@ public static class WorkshopDownloader
     /// True when local mod bytes are older than Steam's last build even though the ACF buildid
     /// did not advance (e.g. InstalledDepots stale after a partial update).
     /// </summary>
-    private static bool LocalBehindRemote(
+    internal static bool LocalBehindRemote(
         string workshopContentPath,
         ulong workshopId,
         DateTime? remoteUpdatedUtc,
