@@ -134,12 +134,12 @@ public partial class MainWindow : Window
             {
             LiveListSort.Players when _liveListSortAsc => flat
                 .OrderBy(r => ServerListOnline.IsOffline(r.LiveOnline))
-                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePing, r.LivePlayers, r.LiveAnswered))
+                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePingMs, r.LivePlayers, r.LiveOnline))
                 .ThenBy(r => ClusterSortPlayers(flat, r) ?? (groupIp ? (r.LivePlayers ?? 0) : (int?)null))
                 .ThenBy(r => r.Entry.Name, StringComparer.OrdinalIgnoreCase),
             LiveListSort.Players => flat
                 .OrderBy(r => ServerListOnline.IsOffline(r.LiveOnline))
-                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePing, r.LivePlayers, r.LiveAnswered))
+                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePingMs, r.LivePlayers, r.LiveOnline))
                 .ThenByDescending(r =>
                     ClusterSortAnswered(flat, r)
                     && (ClusterSortPlayers(flat, r) ?? (groupIp ? (r.LivePlayers ?? -1) : -1)) >= 0)
@@ -147,12 +147,12 @@ public partial class MainWindow : Window
                 .ThenBy(r => r.Entry.Name, StringComparer.OrdinalIgnoreCase),
             LiveListSort.Ping when _liveListSortAsc => flat
                 .OrderBy(r => ServerListOnline.IsOffline(r.LiveOnline))
-                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePing, r.LivePlayers, r.LiveAnswered))
+                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePingMs, r.LivePlayers, r.LiveOnline))
                 .ThenBy(r => ClusterSortPing(flat, r) ?? (int?)null)
                 .ThenBy(r => r.Entry.Name, StringComparer.OrdinalIgnoreCase),
             _ => flat
                 .OrderBy(r => ServerListOnline.IsOffline(r.LiveOnline))
-                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePing, r.LivePlayers, r.LiveAnswered))
+                .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePingMs, r.LivePlayers, r.LiveOnline))
                 .ThenByDescending(r => ClusterSortAnswered(flat, r) && ClusterSortPing(flat, r).HasValue)
                 .ThenByDescending(r => ClusterSortPing(flat, r) ?? int.MinValue)
                 .ThenBy(r => r.Entry.Name, StringComparer.OrdinalIgnoreCase)

@@ -483,7 +483,7 @@ public partial class MainWindow
             ReloadServers();
             try
             {
-                var job = _dlJobs.FirstOrDefault(j => j.Kind == DownloadTaskKind.Join && !j.Tracker.AllDone)
+                var job = _dlJobs.FirstOrDefault(j => j.Kind == DownloadJobKind.Chosen && !j.Tracker.AllDone)
                           ?? _dlJobs.FirstOrDefault(j => !j.Tracker.AllDone);
                 if (job == null)
                 {
