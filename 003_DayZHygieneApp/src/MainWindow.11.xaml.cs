@@ -432,7 +432,7 @@ namespace DayZHygiene.App
 
         private async void VerifySelectedMods_Click(object sender, RoutedEventArgs e)
         {
-            await RunModVerifyAsync(ModsForVerifyAction().Select(m => m.Id).ToList(), forceRepair: false).ConfigureAwait(true);
+            await VerifyModsAsync(ModsForVerifyAction().Select(m => m.Id).ToList(), forceRepair: false).ConfigureAwait(true);
         }
 
         /// <summary>Download missing / broken Workshop folders for the marked or selected rows.</summary>
@@ -454,10 +454,10 @@ namespace DayZHygiene.App
                 // If everything marked was dropped, nothing runs. If nothing was marked at all,
                 // repair runs with an empty list.
                 if (dropped.Count > 0) return;
-                await RunModVerifyAsync(new List<ulong>(), forceRepair: true).ConfigureAwait(true);
+                await VerifyModsAsync(new List<ulong>(), forceRepair: true).ConfigureAwait(true);
                 return;
             }
-            await RunModVerifyAsync(ids, forceRepair: true).ConfigureAwait(true);
+            await VerifyModsAsync(ids, forceRepair: true).ConfigureAwait(true);
         }
 
         /// <summary>
@@ -517,7 +517,7 @@ namespace DayZHygiene.App
                 return;
             }
 
-            await RunModVerifyAsync(ids, forceRepair: false).ConfigureAwait(true);
+            await VerifyModsAsync(ids, forceRepair: false).ConfigureAwait(true);
         }
 
         private List<ulong> CollectActiveAndPinnedModIds()

@@ -552,7 +552,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                await StartPackDownloadAsync(row.Entry, pack.Needs, andPlayAfter: true).ConfigureAwait(true);
+                await ServiceDownloadForActiveAsync(row.Entry, pack.Needs, joinWhenDone: true).ConfigureAwait(true);
                 return;
             }
 

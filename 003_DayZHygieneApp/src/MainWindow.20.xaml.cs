@@ -376,7 +376,7 @@ public partial class MainWindow : Window
                 var missing = _service.GetMissingMods(entry);
                 if (missing.Count > 0)
                 {
-                    await StartPackDownloadAsync(entry, missing, joinWhenDone: true).ConfigureAwait(true);
+                    await ServiceDownloadForActiveAsync(entry, missing, joinWhenDone: true).ConfigureAwait(true);
                     return;
                 }
 
@@ -415,7 +415,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            await StartPackDownloadAsync(entry, packCheck.Needs, joinWhenDone: true).ConfigureAwait(true);
+            await ServiceDownloadForActiveAsync(entry, packCheck.Needs, joinWhenDone: true).ConfigureAwait(true);
         }
         finally
         {

@@ -143,7 +143,7 @@ public partial class MainWindow
             var siblingMapsUnknown = _service.ActiveState.Servers
                 .Where(s => s.IsActive && selectedIps.Contains(s.Ip)
                     && !selectedEps.Contains(new EndpointKey(s.Ip, s.Port)))
-                .Select(s => (Name: ActiveServerDisplayName(s), Known: _service.TryGetServerMods(s.Ip, s.Port) != null))
+                .Select(s => (Name: FriendlyName(s), Known: _service.TryGetServerMods(s.Ip, s.Port) != null))
                 .Where(x => !x.Known)
                 .Select(x => x.Name)
                 .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -448,6 +448,8 @@ namespace DayZHygiene.App
 
             await Dispatcher.InvokeAsync(() =>
             {
+                // The pass is over: from here a key missing from the answered set reads as offline.
+                _liveQueryPassDone = true;
                 // With no live filter active, the live player fields are cleared before the full
                 // apply rewrites them from _liveQuery.
                 if (AllLiveFiltersOff())
