@@ -188,7 +188,7 @@ public partial class MainWindow
         if (action == null) return;
 
         var destination = string.Equals(action, "Delete permanently", StringComparison.Ordinal)
-            ? DeleteDestination.PermanentDelete
+            ? DeleteDestination.Permanent
             : DeleteDestination.RecycleBin;
 
         // The action buttons stay disabled until the finally block, so a second cleanup cannot
@@ -201,7 +201,7 @@ public partial class MainWindow
         DeleteProgressBar.Minimum = 0;
         DeleteProgressBar.Maximum = 1;
         DeleteProgressBar.Value = 0;
-        ProgressText.Text = destination == DeleteDestination.PermanentDelete
+        ProgressText.Text = destination == DeleteDestination.Permanent
             ? "Starting permanent delete…"
             : "Starting Steam cleanup…";
         try

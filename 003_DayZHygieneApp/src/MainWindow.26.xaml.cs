@@ -24,13 +24,6 @@ public partial class MainWindow : Window
         StuckCoach = 2,
     }
 
-    private enum LiveListSort
-    {
-        None = 0,
-        Players = 1,
-        Ping = 2,
-    }
-
     private enum StuckCoachStep
     {
         Intro = 0,

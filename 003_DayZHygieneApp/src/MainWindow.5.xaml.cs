@@ -63,8 +63,8 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<ModRow> _mods = [];
     private readonly ObservableCollection<DownloadModRow> _downloads = [];
     private readonly List<ModRow> _allMods = [];
-    /// <summary>Live-run mod identity by endpoint (ses/rhsSes + EX .bin match when matched).</summary>
-    private readonly Dictionary<string, (int Ses, int RhsSes, int ExBin, bool Binned, string ExMatchPath, string ServerName)> _liveQuery =
+    /// <summary>Last A2S answer by "ip:port": players, max players, ping, password, map, hostname.</summary>
+    private readonly Dictionary<string, (int Players, int Max, int Ping, bool Password, string Map, string Hostname)> _liveQuery =
         new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Endpoints where A2S answered, even when all IDs are zero (vanilla).</summary>
     private readonly HashSet<string> _liveAnsweredKeys = new(StringComparer.OrdinalIgnoreCase);

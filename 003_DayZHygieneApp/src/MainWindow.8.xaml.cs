@@ -98,8 +98,8 @@ public partial class MainWindow : Window
         {
             if (_liveQuery.TryGetValue(row.Key, out var live))
             {
-                row.SetPlayers(live.online, live.max);
-                row.SetPing(live.pingMs);
+                row.SetPlayers(live.Players, live.Max);
+                row.SetPing(live.Ping);
                 row.SetLiveOnline(true);
             }
         }
@@ -318,10 +318,10 @@ public partial class MainWindow : Window
                 m.SetClusterChildTitle(sub);
                 if (_liveQuery.TryGetValue(m.Key, out var live))
                 {
-                    m.SetPlayers(live.online, live.max);
-                    m.SetPing(live.pingMs);
+                    m.SetPlayers(live.Players, live.Max);
+                    m.SetPing(live.Ping);
                     if (_serverTab == ServerListTab.Mine)
-                        m.SetMap(ResolveOwnerMapLabel(m.Entry, live.mission));
+                        m.SetMap(ResolveOwnerMapLabel(m.Entry, live.Map));
                     m.SetLiveOnline(true);
                 }
                 display.Add(m);
@@ -373,12 +373,10 @@ public partial class MainWindow : Window
             members[0].Entry,
             agg,
             members[0].Score,
-            recommendShow: ownerTab,
-            recommendUnknown: false,
-            hideReadinessWhenLive: clusterSub,
-            clusterHeaderFontSize: _ownerDesk ? 16 : 13,
-            subline: clusterSub ? sub : null,
-            subIsWarn: clusterSub);
+            showPackStatus: ownerTab,
+            titleFontSize: _ownerDesk ? 16 : 13,
+            statusOverride: clusterSub ? sub : null,
+            uniformStatusSlot: clusterSub);
         // The label falls back to the IP, then to "Cluster", when members share no usable name
         // prefix.
         header.MarkAsCluster(members, brand.Length > 0 ? brand : (members[0].Entry.Ip ?? "Cluster"), "", expanded);
@@ -400,16 +398,16 @@ public partial class MainWindow : Window
             if (_liveQuery.TryGetValue(m.Key, out var live))
             {
                 anyAnswered = true;
-                m.SetPlayers(live.online, live.max);
-                m.SetPing(live.pingMs);
+                m.SetPlayers(live.Players, live.Max);
+                m.SetPing(live.Ping);
                 m.SetLiveOnline(true);
-                if (bestPlayers is null || live.online > bestPlayers.Value)
+                if (bestPlayers is null || live.Players > bestPlayers.Value)
                 {
-                    bestPlayers = live.online;
-                    bestMax = live.max;
+                    bestPlayers = live.Players;
+                    bestMax = live.Max;
                 }
-                if (bestPing is null || live.pingMs < bestPing.Value)
-                    bestPing = live.pingMs;
+                if (bestPing is null || live.Ping < bestPing.Value)
+                    bestPing = live.Ping;
                 continue;
             }
 
@@ -564,9 +562,9 @@ public partial class MainWindow : Window
         {
             // Not full needs a real answer with a positive max; an unknown or zero max fails the
             // filter.
-            if (!inAnsweredBatch || !hasLive || live.max <= 0)
+            if (!inAnsweredBatch || !hasLive || live.Max <= 0)
                 return false;
-            if (live.online >= live.max)
+            if (live.Players >= live.Max)
                 return false;
         }
 
@@ -574,7 +572,7 @@ public partial class MainWindow : Window
         {
             if (inAnsweredBatch && hasLive)
             {
-                if (live.pass) return false;
+                if (live.Password) return false;
             }
             else if (_liveQueryPassDone)
             {
@@ -592,11 +590,11 @@ public partial class MainWindow : Window
             // Any player-count filter hides rows that have no live answer.
             if (!hasLive || !inAnsweredBatch)
                 return false;
-            if (_settings.FindFilterNotEmpty && live.online <= 0)
+            if (_settings.FindFilterNotEmpty && live.Players <= 0)
                 return false;
-            if (_settings.FindFilterMinPlayers > 0 && live.online < _settings.FindFilterMinPlayers)
+            if (_settings.FindFilterMinPlayers > 0 && live.Players < _settings.FindFilterMinPlayers)
                 return false;
-            if (_settings.FindFilterMaxPlayers > 0 && live.online > _settings.FindFilterMaxPlayers)
+            if (_settings.FindFilterMaxPlayers > 0 && live.Players > _settings.FindFilterMaxPlayers)
                 return false;
         }
 

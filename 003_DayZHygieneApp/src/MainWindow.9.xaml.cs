@@ -115,12 +115,12 @@ namespace DayZHygiene.App
                     false,
                     false,
                     false,
-                    liveCached?.PlayerCount,
-                    liveCached?.MaxPlayers,
-                    liveCached?.BotCount,
+                    liveCached?.Players,
+                    liveCached?.Max,
+                    liveCached?.Ping,
                     info.Map,
-                    fromWorkshopCache: true,
-                    displayLiveEmpty: liveAnswered);
+                    findPlain: true,
+                    liveOnline: liveAnswered);
 
                 // Only a definite true marks the row here. False and null leave it unmarked until
                 // RefreshFindHostNoteMarksAsync answers.
@@ -290,12 +290,12 @@ namespace DayZHygiene.App
                     false,
                     false,
                     false,
-                    liveCached?.PlayerCount,
-                    liveCached?.MaxPlayers,
-                    liveCached?.BotCount,
+                    liveCached?.Players,
+                    liveCached?.Max,
+                    liveCached?.Ping,
                     info.Map,
-                    fromWorkshopCache: true,
-                    displayLiveEmpty: liveAnswered);
+                    findPlain: true,
+                    liveOnline: liveAnswered);
                 // These rows came from the note lists, so the mark is set without a lookup.
                 row.SetHasHostNote(true);
 
@@ -345,8 +345,8 @@ namespace DayZHygiene.App
                 60,
                 12,
                 "chernarusplus",
-                fromWorkshopCache: true,
-                displayLiveEmpty: true);
+                findPlain: true,
+                liveOnline: true);
             row.SetHasHostNote(true);
             return row;
         }
@@ -566,16 +566,16 @@ namespace DayZHygiene.App
                 entry.Name = info!.Name;
         }
 
-        private static string FormatMissingModLines(IReadOnlyList<(ulong Id, string PublishedName)> missing, int maxLines)
+        private static string FormatMissingModLines(IReadOnlyList<(ulong Id, string Name)> missing, int maxLines)
         {
             if (missing.Count == 0)
                 return "";
             var take = missing.Take(maxLines)
                 .Select(m =>
                 {
-                    var label = string.IsNullOrWhiteSpace(m.PublishedName)
+                    var label = string.IsNullOrWhiteSpace(m.Name)
                         ? m.Id.ToString()
-                        : m.PublishedName!.Trim();
+                        : m.Name!.Trim();
                     // Long labels are cut to 39 characters plus an ellipsis, so each line stays at
                     // most 40 characters.
                     if (label.Length > 42)
@@ -589,7 +589,7 @@ namespace DayZHygiene.App
         }
 
         private static string FormatPresentModSummary(
-            IReadOnlyList<(ulong Id, string PublishedName)> present,
+            IReadOnlyList<(ulong Id, string Name)> present,
             int maxLines)
         {
             if (present.Count == 0)
@@ -603,9 +603,9 @@ namespace DayZHygiene.App
 
             var names = string.Join(", ", present.Take(maxLines).Select(m =>
             {
-                var label = string.IsNullOrWhiteSpace(m.PublishedName)
+                var label = string.IsNullOrWhiteSpace(m.Name)
                     ? m.Id.ToString()
-                    : m.PublishedName!.Trim();
+                    : m.Name!.Trim();
                 return label.Length > 28 ? label[..25] + "…" : label;
             }));
             var body = $"Already on disk ({present.Count}):\n{names}";
@@ -616,8 +616,8 @@ namespace DayZHygiene.App
         }
 
         private static string FormatFavPackGapBlock(
-            IReadOnlyList<(ulong Id, string PublishedName)> missing,
-            IReadOnlyList<(ulong Id, string PublishedName)> present,
+            IReadOnlyList<(ulong Id, string Name)> missing,
+            IReadOnlyList<(ulong Id, string Name)> present,
             string conflictBlock)
         {
             var parts = new List<string>();
