@@ -395,7 +395,7 @@ namespace DayZHygiene.App
             foreach (var row in roster)
             {
                 // A failing server is skipped so the others in the roster still refresh.
-                try { await EnsureLiveModsForEntryAsync(row.Entry, forceRefresh: true).ConfigureAwait(true); }
+                try { await EnsureLiveModsForEntryAsync(row.Entry, force: true).ConfigureAwait(true); }
                 catch { /* best effort */ }
                 // Runs again after each own server's refresh so the local install picks up the new
                 // list before its start command is rewritten.
@@ -476,7 +476,7 @@ namespace DayZHygiene.App
                 var beforeIds = row.Entry.CachedModIds?.ToList() ?? new List<ulong>();
                 var beforeNames = row.Entry.CachedModNames;
 
-                await EnsureLiveModsForEntryAsync(row.Entry, forceRefresh: true).ConfigureAwait(true);
+                await EnsureLiveModsForEntryAsync(row.Entry, force: true).ConfigureAwait(true);
 
                 var after = new HashSet<ulong>(row.Entry.CachedModIds ?? new List<ulong>());
                 foreach (var id in beforeIds)

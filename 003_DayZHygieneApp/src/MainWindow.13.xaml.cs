@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             }
             PopulateFindPackModsList(row.Entry);
             // Find always uses the not-ready tone, whatever is on disk.
-            SetFavDeskDetailTone(packReady: false);
+            SetFavDeskDetailTone(warningNotMissing: true);
             return;
         }
 
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
                     "Some mods are missing from the list this server sent. The ones Hygiene could " +
                     "see are on disk. Play can still kick for a mod that never arrived.";
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(packReady: true);
+                SetFavDeskDetailTone(warningNotMissing: false);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
                     : $"Ready · kick risk ({conflictCount} shared file{(conflictCount == 1 ? "" : "s")})";
                 FavDeskMissingList.Text = conflictList;
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(packReady: true);
+                SetFavDeskDetailTone(warningNotMissing: false);
                 FavDeskDownloadBtn.Visibility = Visibility.Collapsed;
                 FavDeskPlayBtn.Visibility = Visibility.Visible;
                 FavDeskPlayBtn.IsEnabled = true;
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
                 FavDeskStatus.Text = $"Missing {missingForDisk.Count} · {focusScore.Overlap}/{focusScore.Total} on disk";
                 FavDeskMissingList.Text = FormatFavPackGapBlock(missingForDisk, presentMods, conflictList);
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(packReady: false);
+                SetFavDeskDetailTone(warningNotMissing: true);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
                 FavDeskStatus.Text = $"Missing {missingForDisk.Count} — download to join";
                 FavDeskMissingList.Text = FormatFavPackGapBlock(missingForDisk, presentMods, conflictList);
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(packReady: false);
+                SetFavDeskDetailTone(warningNotMissing: true);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                     "Hygiene doesn’t know which Workshop mods this pack needs while the host is down.\n" +
                     "When it’s up: Sync (or Play once) — then gaps show by name here.";
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(packReady: false);
+                SetFavDeskDetailTone(warningNotMissing: true);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 // If ModListKnown is true here then Total is zero, so Download remains enabled.
                 FavDeskDownloadBtn.IsEnabled = focusScore.ModListKnown;
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
                     + (packConflicts.Count > 0 ? "\n\n" + conflictList : "");
                 FavDeskMissingList.Visibility = Visibility.Visible;
                 // The tone turns ready once every listed folder counts as present.
-                SetFavDeskDetailTone(packReady: focusScore.Overlap >= focusScore.Total);
+                SetFavDeskDetailTone(warningNotMissing: focusScore.Overlap < focusScore.Total);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -440,7 +440,7 @@ public partial class MainWindow : Window
             BeginPlayLaunchUi(row, "Checking which mods this server uses…");
             try
             {
-                await EnsureLiveModsForEntryAsync(row.Entry, forceFromSteam: true)
+                await EnsureLiveModsForEntryAsync(row.Entry, force: true)
                     .ConfigureAwait(true);
             }
             finally
@@ -518,7 +518,7 @@ public partial class MainWindow : Window
         BeginPlayLaunchUi(row, "Checking which mods this server uses…");
         try
         {
-            await EnsureLiveModsForEntryAsync(row.Entry, forceFromSteam: true)
+            await EnsureLiveModsForEntryAsync(row.Entry, force: true)
                 .ConfigureAwait(true);
             row = FocusFavouriteRow() ?? row;
 
@@ -640,7 +640,7 @@ public partial class MainWindow : Window
             ReloadServers();
             BannerSubText.Text = "Starting DayZ (BattlEye + mods)…";
             FavDeskStatus.Text = "Loading server…";
-            WatchPlayUntilReady(FriendlyName(row.Entry), queueConnectWhenReady: true);
+            WatchPlayUntilReady(FriendlyName(row.Entry), busyAlreadyHeld: true);
         }
         catch
         {

@@ -236,13 +236,13 @@ public partial class MainWindow : Window
             if (!IsFindTab)
             {
                 FavDeskStatus.Text = $"Update {probe.Needs.Count} · {fav.Overlap}/{fav.Total} on disk (Steam outdated or missing)";
-                FavDeskMissingList.Text = FormatFavPackGapBlock(probe.Needs, pack);
+                FavDeskMissingList.Text = FormatFavPackGapBlock(probe.Needs, pack, FormatPackConflictLines(_service.GetPackPboConflicts(row.Entry), 8));
                 FavDeskMissingList.Visibility = Visibility.Visible;
                 SetFavDeskDetailTone(false);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.Content = "Download / update";
-                FavDeskDownloadBtn.ToolTip = "Needs update or missing:\n" + FormatMissingModLines(probe.Needs);
+                FavDeskDownloadBtn.ToolTip = "Needs update or missing:\n" + FormatMissingModLines(probe.Needs, 8);
                 FavDeskPlayBtn.Visibility = Visibility.Visible;
                 FavDeskPlayBtn.IsEnabled = true;
                 BannerSubText.Text = $"{probe.Needs.Count} Workshop mod(s) need download/update before Play.";
@@ -449,15 +449,10 @@ public partial class MainWindow : Window
                 liveAnswered = true;
                 liveHostname = s.Name;
                 livePlayers = s.Players;
-                _liveQuery[key] = (s.Players, s.MaxPlayers, s.PingMs, s.PasswordRequired, s.Map, s.Name ?? "");
+                _liveQuery[key] = (s.Players, s.MaxPlayers, s.PingMs, s.PasswordRequired, s.Map ?? "", s.Name ?? "");
                 _liveAnsweredKeys.Add(key);
             }
         }
-
-        string? etaDoubt = null;
-        // Direct-connect entries pass their address as etaDoubt. Other sources pass null.
-        if (entry.Source.Contains("direct-connect", StringComparison.OrdinalIgnoreCase))
-            etaDoubt = $"{entry.Ip}:{entry.Port}";
 
         trust = JoinTrustEvaluator.Evaluate(
             entry,
@@ -467,8 +462,7 @@ public partial class MainWindow : Window
             livePlayers: livePlayers,
             cachePlayers: cachePlayers,
             liveQueryAttempted: liveQueryAttempted,
-            liveAnswered: liveAnswered,
-            etaDoubt: etaDoubt);
+            liveAnswered: liveAnswered);
 
         if (!trust.HasRisk)
             return (JoinTrustDecision.Proceed, trust);

@@ -240,7 +240,7 @@ public partial class MainWindow
         var buttons = offerPlayAnyway
             ? new[] { "Delete server mods", "Join game anyways" }
             : new[] { "Delete server mods", "OK" };
-        var pick = AskCentered(title, body, buttons, recommendedButton: "Delete server mods");
+        var pick = AskCentered(title, body, buttons, defaultButton: "Delete server mods");
         if (string.Equals(pick, "Delete server mods", StringComparison.OrdinalIgnoreCase))
         {
             // Nothing to delete. The Workshop folder is opened so the user can remove mods by
@@ -248,7 +248,7 @@ public partial class MainWindow
             if (deleteIds.Count == 0)
             {
                 Alert(title, "No Workshop ids to delete. Open the Workshop folder and remove them in Steam.");
-                TryOpenExplorerPath(workshopFolder, selectFirstSubfolder: false);
+                TryOpenExplorerPath(workshopFolder, selectFile: false);
                 return false;
             }
 
@@ -335,10 +335,10 @@ public partial class MainWindow
                     "Workshop red flags",
                     hardBody,
                     new[] { "Open Workshop folder", "Stuck on one server?", "OK" },
-                    recommendedButton: "OK");
+                    defaultButton: "OK");
 
                 if (string.Equals(pick, "Open Workshop folder", StringComparison.OrdinalIgnoreCase))
-                    TryOpenExplorerPath(folder, selectFirstSubfolder: false);
+                    TryOpenExplorerPath(folder, selectFile: false);
                 else if (string.Equals(pick, "Stuck on one server?", StringComparison.OrdinalIgnoreCase))
                     ShowStuckOnOneServerCoachAsync();
                 return;
@@ -363,7 +363,7 @@ public partial class MainWindow
                     body + "\n\nReview threats in Windows Security. " +
                     "Prefer Stuck / unsubscribe over Play until cleared.",
                     new[] { "OK", "Stuck on one server?" },
-                    recommendedButton: "OK");
+                    defaultButton: "OK");
                 if (string.Equals(pick, "Stuck on one server?", StringComparison.OrdinalIgnoreCase))
                     ShowStuckOnOneServerCoachAsync();
             }
@@ -612,14 +612,14 @@ public partial class MainWindow
                 var del = await WorkshopDeleter.DeleteMarkedAsync(
                     uniques,
                     _service.Paths.WorkshopJunctions,
-                    backup: true,
+                    trySteamUnsub: true,
                     destination: dest,
-                    progress: p =>
+                    onProgress: p =>
                     {
                         DeleteProgressBar.Value = p.Fraction;
                         ProgressText.Text = string.IsNullOrWhiteSpace(p.Detail) ? $"{p.Phase} ({p.Current}/{p.Total})" : $"{p.Phase}: {p.Detail} · {p.Current}/{p.Total}";
                     },
-                    skipSteamConflict: _dlTracker is null);
+                    shutdownSteamWhenDone: _dlTracker is null);
 
                 if (del.Aborted)
                     Alert("Unfav", "Unfav done, but Unique delete aborted.\n\n" + del.Message);

@@ -295,7 +295,7 @@ public partial class MainWindow : Window
     private void DiskMods_Click(object sender, RoutedEventArgs e)
     {
         if (_settingsOpen)
-            CloseSettings(applyChanges: false);
+            CloseSettings(refreshFind: false);
         if (_dlTrackerUiOpen)
             ShowDownloadPane(false);
 

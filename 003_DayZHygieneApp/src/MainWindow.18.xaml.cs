@@ -240,7 +240,7 @@ public partial class MainWindow : Window
                     // None means cancelled, Back returns to the intro, and Nuclear leaves the
                     // targeted flow. Only a normal pick continues, and it must come with an entry.
                     var (pick, entry) = AskPickStuckServer();
-                    if (pick == StuckServerPickKind.None)
+                    if (pick == StuckServerPickKind.Cancel)
                         return;
                     if (pick == StuckServerPickKind.Back)
                     {
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
                         if (!string.Equals(packPreview, "Unsubscribe", StringComparison.OrdinalIgnoreCase))
                             return;
 
-                        var mergedUnsub = await RunStuckUnsubscribeIdsAsync(merged, plan.Names, "unstuck + entire landing", promptFolders: true);
+                        var mergedUnsub = await RunStuckUnsubscribeIdsAsync(merged, plan.Names, "unstuck + entire landing", quietAlert: false);
                         try
                         {
                             // Every merged id is blocked, not only those confirmed unsubscribed,
@@ -468,10 +468,10 @@ public partial class MainWindow : Window
                     if (!string.Equals(go, "Unsubscribe", StringComparison.OrdinalIgnoreCase))
                         return;
 
-                    // promptFolders lets the unsubscribe step ask about folders. The
+                    // quietAlert is off, so the unsubscribe step shows its own alerts. The
                     // leftover-folder dialog below is shown as well.
                     var unsubscribed = await RunStuckUnsubscribeIdsAsync(
-                        plan.AllUnsubIds, plan.Names, "unstuck scan", promptFolders: true);
+                        plan.AllUnsubIds, plan.Names, "unstuck scan", quietAlert: false);
                     try
                     {
                         // The blocklist gets the full planned list, including ids whose
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
             return StuckNav.Back;
         // Skip falls through to the wipe question, so folders can be wiped without unsubscribing.
         if (string.Equals(choice, "Unsubscribe all", StringComparison.OrdinalIgnoreCase))
-            await RunStuckUnsubscribeAllAsync(deleteWorkshopFolders: false);
+            await RunStuckUnsubscribeAllAsync(wipeFolders: false);
 
         var wipeButtons = allowBack
             ? new[] { "Wipe folders", "Skip", "Back", "Cancel" }
@@ -549,7 +549,7 @@ public partial class MainWindow : Window
         // Wiping is a separate call, so the unsubscribe-all step and the folder wipe each run only
         // when chosen.
         if (string.Equals(wipe, "Wipe folders", StringComparison.OrdinalIgnoreCase))
-            await RunStuckUnsubscribeAllAsync(deleteWorkshopFolders: true);
+            await RunStuckUnsubscribeAllAsync(wipeFolders: true);
         OfferStuckOfficialTest();
         return StuckNav.Done;
     }

@@ -322,16 +322,15 @@ public partial class MainWindow
         {
             if (mods.Count > 0)
             {
-                // keepSteamSessionAlive leaves the session open for the id-only unsubscribe that
-                // may follow; UnsubWorkshopIdsOnlyAsync closes it at the end.
+                // shutdownSteamWhenDone is off, leaving the session open for the id-only unsubscribe
+                // that may follow; UnsubWorkshopIdsOnlyAsync closes it at the end.
                 var result = await WorkshopDeleter.DeleteMarkedAsync(
                     mods,
                     _service.Paths.WorkshopJunctions,
-                    allowWipeUnsubscribed: true,
+                    trySteamUnsub: true,
                     destination: DeleteDestination.RecycleBin,
-                    progress: p => BannerSubText.Text = p.Phase + ": " + p.Detail,
-                    markHygieneDeleteReasons: true,
-                    keepSteamSessionAlive: true).ConfigureAwait(true);
+                    onProgress: p => BannerSubText.Text = p.Phase + ": " + p.Detail,
+                    shutdownSteamWhenDone: false).ConfigureAwait(true);
                 // The deleter can report unsubscribes and removals separately; the larger of the
                 // two is the count, and if both are zero it falls back to the number of local
                 // folders handed in, so the caller never sees 0 after a non-empty delete run.
@@ -501,7 +500,7 @@ public partial class MainWindow
             + (wipeFolders
                 ? "Folders go to the Recycle Bin."
                 : "Folders stay on disk until you wipe them (or run Wipe next)."),
-            isDestructive: false))
+            defaultOk: false))
             return;
 
         SetAppBusy(true, wipeFolders ? "Unsubscribing + wiping Workshop…" : "Unsubscribing all DayZ Workshop…");
@@ -512,11 +511,11 @@ public partial class MainWindow
                 var result = await WorkshopDeleter.DeleteMarkedAsync(
                     mods,
                     _service.Paths.WorkshopJunctions,
-                    allowWipeUnsubscribed: true,
+                    trySteamUnsub: true,
                     destination: DeleteDestination.RecycleBin,
-                    progress: p => BannerSubText.Text = p.Phase + ": " + p.Detail,
-                    markHygieneDeleteReasons: true,
-                    keepSteamSessionAlive: true).ConfigureAwait(true);
+                    onProgress: p => BannerSubText.Text = p.Phase + ": " + p.Detail,
+                    shutdownSteamWhenDone: false,
+                    allowPinnedMods: true).ConfigureAwait(true);
                 Alert("Stuck cleanup", result.Message + "\n\nReopen Hygiene → Sync, then Direct connect / Favourites with a known IP.");
             }
             else
@@ -666,7 +665,7 @@ public partial class MainWindow
             "Remove these server(s) from Active?\n\n• " + names + "\n\n"
             + "Mods only used by them can show under Unused mods.\n"
             + "Mods also used by your other Active servers stay protected.",
-            isDestructive: false))
+            defaultOk: false))
             return;
 
         // Besides clearing IsActive, ActiveDismissed is set so the row also leaves the Last joined

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                 }
                 // force: true starts a new live query even if one ran recently. The await below
                 // waits for that run, so the counts reflect it.
-                KickLivePlayerRefresh(force: true);
+                KickLivePlayerRefresh(findResortAfterPass: true);
                 await _liveRefreshTask!.ConfigureAwait(true);
                 var liveAnsweredRefresh = _liveAnsweredKeys.Count;
                 // A cluster header stands for all its members, so it adds its member count rather
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         SetAppBusy(true, "Checking which mods this server uses…");
         try
         {
-            await EnsureLiveModsForEntryAsync(entry, forceLive: true).ConfigureAwait(true);
+            await EnsureLiveModsForEntryAsync(entry, force: true).ConfigureAwait(true);
             var info = _service.ResolveModList(entry)
                         ?? _service.Cache?.Resolve(entry.Ip, entry.Port);
             var name = string.IsNullOrWhiteSpace(entry.Name) ? $"{entry.Ip}:{entry.Port}" : entry.Name;
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
                 : null;
 
             BannerSubText.Text = "Checking Steam for mod updates…";
-            var packCheck = await CollectPackDownloadNeedsAsync(entry, forceRefresh: true).ConfigureAwait(true);
+            var packCheck = await CollectPackDownloadNeedsAsync(entry, allowSteamInit: true).ConfigureAwait(true);
             // Busy state is cleared before any dialog, so prompts are not shown under the busy
             // overlay.
             SetAppBusy(false);

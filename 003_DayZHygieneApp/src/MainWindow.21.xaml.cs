@@ -61,7 +61,7 @@ public partial class MainWindow : Window
                 BannerSubText.Text = tracker.Summary + " — checking mods…";
                 // The live mod list for the server is refreshed first, so GetMissingMods compares
                 // against current server data rather than a stale cache.
-                await EnsureLiveModsForEntryAsync(tracker.Server, preferSeedMerge: true).ConfigureAwait(true);
+                await EnsureLiveModsForEntryAsync(tracker.Server, force: true).ConfigureAwait(true);
                 _service.ReloadServersCache();
                 ReloadServers();
                 Reclassify();
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         _dlJoinWhenDone = false;
         _dlVerifyMode = false;
         DownloadWatchState.Clear();
-        ClearDownloadJobs();
+        ClearDownloadJobs(shutdownSteam: true);
         // Fullscreen is left before the wait game stops, so the window is not stuck in fullscreen
         // mode.
         if (WaitGameHost.IsFullscreen)

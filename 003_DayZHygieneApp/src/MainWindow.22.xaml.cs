@@ -272,7 +272,7 @@ public partial class MainWindow
         if (!Confirm(
                 "Reset to recent plays",
                 "Rebuild the working server list from joins in the last 45 days?\nActive servers are kept.",
-                danger: false))
+                defaultOk: false))
             return;
 
         // Pinned packs are re-seeded after the reset so the rebuilt list keeps installed mods
@@ -340,7 +340,7 @@ public partial class MainWindow
                 "Replace this PC’s Hygiene settings, server list, and tip progress with the backup?\n\n" +
                 "Path overrides are cleared so folders re-detect on this drive.\n" +
                 "Workshop mods are not restored (use Steam or a Workshop zip).",
-                danger: false))
+                defaultOk: false))
             return;
 
         try
@@ -420,7 +420,7 @@ public partial class MainWindow
                 "Need free space ≈ that size on the destination drive.\n" +
                 "Steam may lock a few files — those are skipped.\n\n" +
                 "Continue?",
-                danger: false))
+                defaultOk: false))
             return;
 
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);

@@ -39,7 +39,7 @@ public partial class MainWindow
                     "If the server is running, stop it first. Hygiene will not stop it.\n\n" +
                     "Remove = take them off\nCancel = stop",
                     ["Remove", "Cancel"],
-                    cancelChoice: "Cancel");
+                    defaultButton: "Cancel");
                 if (!string.Equals(rem, "Remove", StringComparison.OrdinalIgnoreCase))
                     return;
                 // Server removal must succeed before any Steam cleanup; on failure the message is
@@ -58,7 +58,7 @@ public partial class MainWindow
                     ReloadServers();
                     var still = FocusedMineServer();
                     if (still != null)
-                        ApplyOwnerPlayRow(force: true, FolderForServer(still));
+                        ApplyOwnerPlayRow(hasServer: true, FolderForServer(still));
                 }
             }
 
@@ -215,7 +215,7 @@ public partial class MainWindow
                         ? $"{p.Phase} ({p.Current}/{p.Total})"
                         : $"{p.Phase}: {p.Detail} · {p.Current}/{p.Total}";
                 },
-                unsubscribeInSteam: _dlTracker == null);
+                shutdownSteamWhenDone: _dlTracker == null);
             if (result.Aborted)
             {
                 Alert("Delete aborted", result.Message);

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         _dlJoinPort = gamePort;
 
         // A non-null result is the message to show; Steam is not launched here.
-        var steam = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowLaunch: false);
+        var steam = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer: false);
         if (steam != null)
         {
             Alert("Download mods", steam);

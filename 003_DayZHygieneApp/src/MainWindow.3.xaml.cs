@@ -282,11 +282,11 @@ namespace DayZHygiene.App
                     "Stop DayZServer for this folder (closes the process; same as closing its console).";
                 // A server that is already running is watched again without animating the banner,
                 // unlike a fresh start.
-                KickOwnerStartButtonWatch(folder, animateBanner: false);
+                KickOwnerStartButtonWatch(folder, justStarted: false);
                 return;
             }
 
-            ClearOwnerStartButtonWatch();
+            ClearOwnerStartButtonWatch(keepFolder: false);
             OwnerStopServerBtn.Visibility = Visibility.Collapsed;
             OwnerStartServerBtn.Content = _settings.OwnerStartThenPlay ? "Start & Play" : "Start server";
             OwnerStartServerBtn.IsEnabled = true;
@@ -332,7 +332,7 @@ namespace DayZHygiene.App
             catch { }
 
             var stopped = ProcessLock.StopDayZServer(folder);
-            ClearOwnerStartButtonWatch();
+            ClearOwnerStartButtonWatch(keepFolder: false);
             // A zero count alone is not treated as failure, because the server may have exited on
             // its own in the meantime; only a server still running raises the alert.
             if (stopped == 0 && ProcessLock.IsDayZServerRunning(folder))
@@ -396,7 +396,7 @@ namespace DayZHygiene.App
             OwnerStopServerBtn.IsEnabled = true;
             OwnerStopServerBtn.ToolTip =
                 "Stop DayZServer for this folder (closes the process; same as closing its console).";
-            KickOwnerStartButtonWatch(folder, animateBanner: true, console: console);
+            KickOwnerStartButtonWatch(folder, justStarted: true, console: console);
 
             if (!_settings.OwnerStartThenPlay)
             {
@@ -633,7 +633,7 @@ namespace DayZHygiene.App
                 .ToDictionary(g => g.Key, g => g.First().DisplayName);
 
             var installChanged = SyncOwnerCachedPack(seed, ids, names,
-                saveStore: true, writeServerFolder: ServerFolderMods.IsServerInstall(root));
+                tagServerFolder: true, reconcileToDisk: ServerFolderMods.IsServerInstall(root));
             if (installChanged)
                 storeChanged = true;
 
@@ -661,8 +661,8 @@ namespace DayZHygiene.App
                     continue;
                 }
 
-                if (SyncOwnerCachedPack(entry, ids, names, saveStore: false,
-                        writeServerFolder: ServerFolderMods.IsServerInstall(root)))
+                if (SyncOwnerCachedPack(entry, ids, names, tagServerFolder: false,
+                        reconcileToDisk: ServerFolderMods.IsServerInstall(root)))
                     storeChanged = true;
             }
 

@@ -224,9 +224,9 @@ public partial class MainWindow
                 continue;
             }
 
-            // The probe is called with notifyDiscord: false, so a player pass never sends owner
-            // webhook alerts.
-            var probe = await CollectPackDownloadNeedsAsync(entry, tryStart: false, ct: default, notifyDiscord: false, updateUi: true)
+            // The probe only collects needs; it sends no owner webhook alerts, so a player pass
+            // never does.
+            var probe = await CollectPackDownloadNeedsAsync(entry, allowSteamInit: false, ct: default)
                 .ConfigureAwait(true);
             if (probe.Needs.Count == 0)
             {
@@ -363,7 +363,7 @@ public partial class MainWindow
 
         // A non-null result is Steam's busy message. Its first line is shown and the download is
         // deferred, not failed.
-        var busy = WorkshopDownloader.EnsureSteamReadyForWorkshop(autoStart: true);
+        var busy = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer: true);
         if (busy is not null)
         {
             _ownerWatchNote = "Steam is busy, so the download waits. " + FirstLine(busy);
@@ -373,8 +373,8 @@ public partial class MainWindow
         var live = _service.ResolveModList(entry) ?? _service.Cache?.Resolve(entry.Ip, entry.Port);
         // The game port from the live mod list is preferred. The entry port is used when that port
         // is missing or 0.
-        var port = live?.GamePort is > 0 ? live.GamePort : entry.Port;
-        if (!StartDownloadWatch(entry, needs, kind, preserveLaunch: false))
+        var port = live?.GamePort is > 0 ? live.GamePort!.Value : entry.Port;
+        if (!StartDownloadWatch(entry, needs, kind, replace: false))
         {
             return false;
         }

@@ -616,7 +616,7 @@ public partial class MainWindow : Window
         while (true)
         {
             var pick = AskCentered("Update available", body,
-                ["Update", "Release notes", "Later"], defaultAction: "Later");
+                ["Update", "Release notes", "Later"], defaultButton: "Later");
 
             // Release notes opens the page and asks again. Update applies and restarts. Any other
             // answer, including a dismissed dialog, defers this version for the rest of the

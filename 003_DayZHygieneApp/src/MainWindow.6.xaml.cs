@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         foreach (var id in OwnerClientFacingWorkshopIdsOnThisPc())
             protect.Add(id);
         foreach (var id in DevBuilder.WorkshopIdsReferenced(_settings.DevBuilderProfiles,
-                     ownerModelWhenRigSelected: _settings.ShowDevBuilder))
+                     includeCatalogTools: _settings.ShowDevBuilder))
             protect.Add(id);
         // _allMods is rebuilt from the fresh result before freshness seeding and the view refresh,
         // so those steps see only the new rows.

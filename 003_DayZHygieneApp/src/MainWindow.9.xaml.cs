@@ -219,7 +219,7 @@ namespace DayZHygiene.App
                 ServersHintText.Visibility = Visibility.Visible;
             }
             // The live refresh is forced so the rows merged in from the index get probed as well.
-            KickLivePlayerRefresh(forceReprobe: true);
+            KickLivePlayerRefresh(findResortAfterPass: true);
         }
 
         private void AddFindRowsForNoteIps(

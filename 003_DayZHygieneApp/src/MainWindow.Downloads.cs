@@ -462,7 +462,7 @@ public partial class MainWindow
                 DateTime.UtcNow - _lastDlSteamNudgeUtc > TimeSpan.FromSeconds(20))
             {
                 _lastDlSteamNudgeUtc = DateTime.UtcNow;
-                PushSteamDownloadsAsync(silent: true);
+                PushSteamDownloadsAsync(quiet: true);
             }
             else if (allMods.Count > 0 && ProcessLock.GetBlockingProcesses().Count > 0)
             {
@@ -519,7 +519,7 @@ public partial class MainWindow
                 {
                     job.HoldForJoin = false;
                     job.CompletionStarted = true;
-                    FinishDownloadJobAsync(job, launchJoin: true);
+                    FinishDownloadJobAsync(job, joinNow: true);
                 }
 
                 continue;
@@ -528,7 +528,7 @@ public partial class MainWindow
             if (job.Tracker.AllDone && !job.CompletionStarted)
             {
                 job.CompletionStarted = true;
-                FinishDownloadJobAsync(job, launchJoin: false);
+                FinishDownloadJobAsync(job, joinNow: false);
             }
         }
 

@@ -118,7 +118,7 @@ public partial class MainWindow
         // the downloads finish.
         _dlJoinWhenDone = false;
         _dlVerifyMode = true;
-        StartDownloadWatch(entry, pending, DownloadJobKind.Verify, expectFresh: true);
+        StartDownloadWatch(entry, pending, DownloadJobKind.Verify, replace: true);
 
         // Opening Steam's downloads page is best effort, and a failure there does not stop
         // tracking.

@@ -491,7 +491,7 @@ public partial class MainWindow : Window
         }
         var profile = CurrentDevBuilderProfile();
         if (profile is null) return;
-        if (!Confirm("Delete profile", $"Delete “{profile.Name}”?", destructive: false)) return;
+        if (!Confirm("Delete profile", $"Delete “{profile.Name}”?", defaultOk: false)) return;
         _settings.DevBuilderProfiles.RemoveAll(p => p.Id == profile.Id);
         _settings.DevBuilderSelectedProfileId = _settings.DevBuilderProfiles[0].Id;
         _settings.SaveIncludingDevBuilder();
