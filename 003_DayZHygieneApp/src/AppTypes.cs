@@ -95,7 +95,7 @@ public sealed class ModRow : INotifyPropertyChanged
     /// folder, an id-less row or an always-keep mod.
     /// </summary>
     public bool CanSelect =>
-        Id != 0 && !IsLocalBuild && !IsServerSide && !Model.IsPinned && Tag != ModTag.Favourite;
+        Id != 0 && !IsLocalBuild && !IsServerSide && !Model.IsPinned && Tag != ModTag.Pinned;
 
     public bool IsSelected
     {

@@ -218,7 +218,7 @@ namespace DayZHygiene.App
                     // single release would leave the window stuck busy.
                     while (owner._appBusyDepth > 0)
                     {
-                        owner.SetAppBusy(busy: false);
+                        owner.SetAppBusy(on: false);
                     }
 
                     owner.BannerSubText.Foreground = (Brush)owner.FindResource("MutedBrush");
@@ -250,7 +250,7 @@ namespace DayZHygiene.App
                     owner.EndPlayLaunchUi();
                     while (owner._appBusyDepth > 0)
                     {
-                        owner.SetAppBusy(busy: false);
+                        owner.SetAppBusy(on: false);
                     }
 
                     owner.BannerSubText.Foreground = (Brush)owner.FindResource("MutedBrush");
@@ -271,12 +271,12 @@ namespace DayZHygiene.App
                     // depth always ends at zero.
                     if (endBusyWhenDone || owner._appBusyDepth > 0)
                     {
-                        owner.SetAppBusy(busy: false);
+                        owner.SetAppBusy(on: false);
                     }
 
                     while (owner._appBusyDepth > 0)
                     {
-                        owner.SetAppBusy(busy: false);
+                        owner.SetAppBusy(on: false);
                     }
 
                     owner.ShowPlayingBanner(serverLabel);
@@ -318,7 +318,7 @@ namespace DayZHygiene.App
                         parent.owner._playLaunchUiTimer?.Stop();
                         while (parent.owner._appBusyDepth > 0)
                         {
-                            parent.owner.SetAppBusy(busy: false);
+                            parent.owner.SetAppBusy(on: false);
                         }
                     }
 
@@ -556,7 +556,7 @@ namespace DayZHygiene.App
 
             internal bool IsLastJoinedCandidate(ActiveServerEntry s)
             {
-                if (il(s) && HasRememberedPack(s))
+                if (IsRemoteServer(s) && HasRememberedPack(s))
                 {
                     return owner._service.IsRecentJoin(s);
                 }
@@ -568,7 +568,7 @@ namespace DayZHygiene.App
             {
                 // Dismissed servers are never offered. Inactive ones are offered only if they look
                 // favourited.
-                if (il(s) && HasRememberedPack(s) && !s.ActiveDismissed)
+                if (IsRemoteServer(s) && HasRememberedPack(s) && !s.ActiveDismissed)
                 {
                     if (!s.IsActive)
                     {
@@ -856,60 +856,6 @@ namespace DayZHygiene.App
                 // number of cleaned mods.
                 return cleanedIds.Contains(m.Id);
             }
-        }
-    }
-}
-namespace DayZHygiene.App
-{
-    public partial class MainWindow
-    {
-        [StructLayout(LayoutKind.Auto)]
-        private partial struct BuildStuckBaitPlanStateMachine : IAsyncStateMachine
-        {
-            public int state;
-
-            public AsyncTaskMethodBuilder<StuckBaitUnstuckPlan> builder;
-
-            public MainWindow owner;
-
-            public ActiveServerEntry sticky;
-
-            private StuckBaitClosure closure;
-
-            private List<StuckPackSnapshot> snapshots;
-
-            private List<(ulong, string)> names;
-
-            private IReadOnlyList<ulong> modIds;
-
-            private ConfiguredTaskAwaitable<IReadOnlyList<ulong>>.ConfiguredTaskAwaiter awaiter;
-
-            [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-            {
-                builder.SetStateMachine(stateMachine);
-            }
-        }
-    }
-}
-namespace DayZHygiene.App
-{
-    public partial class MainWindow
-    {
-        [StructLayout(LayoutKind.Auto)]
-        private partial struct CleanModsStateMachine : IAsyncStateMachine
-        {
-            public int state;
-
-            public AsyncVoidMethodBuilder builder;
-
-            public MainWindow owner;
-
-            private CleanedModsClosure closure;
-
-            private List<WorkshopModInfo> mods;
-
-            private TaskAwaiter<DeleteResult> awaiter;
         }
     }
 }
