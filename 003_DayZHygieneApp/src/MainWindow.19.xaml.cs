@@ -468,7 +468,7 @@ public partial class MainWindow
                 Name = name,
                 FolderPath = dir,
                 SizeBytes = size,
-                Tag = ModTag.Garbage,
+                Tag = ModTag.Unused,
                 IsPinned = false
             });
         }
@@ -610,7 +610,7 @@ public partial class MainWindow
                 Name = n,
                 FolderPath = dir,
                 SizeBytes = size,
-                Tag = ModTag.Garbage,
+                Tag = ModTag.Unused,
                 IsPinned = false
             });
         }

@@ -163,7 +163,7 @@ public partial class MainWindow
 
         // Ignored or unused mods count as unique, so the reassuring note shows only when every
         // marked mod is unique or unused.
-        var uniqueCount = marks.Count(m => m.SelectionRole == SelectionRole.UniqueToSelection || m.Tag == ModTag.IgnoredOrUnused);
+        var uniqueCount = marks.Count(m => m.SelectionRole == SelectionRole.UniqueToSelection || m.Tag == ModTag.Unused);
         var bytes = marked.Sum(m => m.SizeBytes);
         var sizeText = FormatGb(bytes);
         var allUnique = uniqueCount == marked.Count;
