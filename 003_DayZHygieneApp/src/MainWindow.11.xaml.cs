@@ -395,7 +395,7 @@ namespace DayZHygiene.App
             foreach (var row in roster)
             {
                 // A failing server is skipped so the others in the roster still refresh.
-                try { await EnsureLiveModsForEntryAsync(row.Entry, forceRefresh: true).ConfigureAwait(true); }
+                try { await EnsureLiveModsForEntryAsync(row.Entry, force: true).ConfigureAwait(true); }
                 catch { /* best effort */ }
                 // Runs again after each own server's refresh so the local install picks up the new
                 // list before its start command is rewritten.
@@ -432,7 +432,7 @@ namespace DayZHygiene.App
 
         private async void VerifySelectedMods_Click(object sender, RoutedEventArgs e)
         {
-            await RunModVerifyAsync(ModsForVerifyAction().Select(m => m.Id).ToList(), forceRepair: false).ConfigureAwait(true);
+            await VerifyModsAsync(ModsForVerifyAction().Select(m => m.Id).ToList(), forceRepair: false).ConfigureAwait(true);
         }
 
         /// <summary>Download missing / broken Workshop folders for the marked or selected rows.</summary>
@@ -454,10 +454,10 @@ namespace DayZHygiene.App
                 // If everything marked was dropped, nothing runs. If nothing was marked at all,
                 // repair runs with an empty list.
                 if (dropped.Count > 0) return;
-                await RunModVerifyAsync(new List<ulong>(), forceRepair: true).ConfigureAwait(true);
+                await VerifyModsAsync(new List<ulong>(), forceRepair: true).ConfigureAwait(true);
                 return;
             }
-            await RunModVerifyAsync(ids, forceRepair: true).ConfigureAwait(true);
+            await VerifyModsAsync(ids, forceRepair: true).ConfigureAwait(true);
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace DayZHygiene.App
                 var beforeIds = row.Entry.CachedModIds?.ToList() ?? new List<ulong>();
                 var beforeNames = row.Entry.CachedModNames;
 
-                await EnsureLiveModsForEntryAsync(row.Entry, forceRefresh: true).ConfigureAwait(true);
+                await EnsureLiveModsForEntryAsync(row.Entry, force: true).ConfigureAwait(true);
 
                 var after = new HashSet<ulong>(row.Entry.CachedModIds ?? new List<ulong>());
                 foreach (var id in beforeIds)
@@ -517,7 +517,7 @@ namespace DayZHygiene.App
                 return;
             }
 
-            await RunModVerifyAsync(ids, forceRepair: false).ConfigureAwait(true);
+            await VerifyModsAsync(ids, forceRepair: false).ConfigureAwait(true);
         }
 
         private List<ulong> CollectActiveAndPinnedModIds()

@@ -24,13 +24,6 @@ public partial class MainWindow : Window
         StuckCoach = 2,
     }
 
-    private enum LiveListSort
-    {
-        None = 0,
-        Players = 1,
-        Ping = 2,
-    }
-
     private enum StuckCoachStep
     {
         Intro = 0,
@@ -104,7 +97,7 @@ public partial class MainWindow : Window
         _dlJoinPort = gamePort;
 
         // A non-null result is the message to show; Steam is not launched here.
-        var steam = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowLaunch: false);
+        var steam = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer: false);
         if (steam != null)
         {
             Alert("Download mods", steam);
