@@ -92,7 +92,7 @@ public static class DzsaServerListFetch
             var root = doc.RootElement;
             // A numeric non-zero "status" marks an API error even when the body is otherwise well
             // formed; a missing or non-numeric status is treated as success.
-            if (root.TryGetProperty("status", out var status) && status.ValueKind == JsonValueKind.Number && status.GetInt32() != 0)
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("status", out var status) && status.ValueKind == JsonValueKind.Number && status.GetInt32() != 0)
             {
                 var err = root.TryGetProperty("error", out var e) ? e.GetString() : null;
                 return (false, 0, string.IsNullOrWhiteSpace(err) ? "Server list API returned an error." : err!);

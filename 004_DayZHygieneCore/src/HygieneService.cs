@@ -579,8 +579,10 @@ public sealed class HygieneService
     private static bool SameEndpoint(ActiveServerEntry s, string ip, int port) =>
         s.Port == port && s.Ip.Equals(ip, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>Readers name rows "ip:port" when the launcher gives no name (with the port as read).</summary>
     private static bool IsPlaceholderName(ActiveServerEntry e) =>
-        string.IsNullOrWhiteSpace(e.Name) || e.Name == $"{e.Ip}:{e.Port}";
+        string.IsNullOrWhiteSpace(e.Name)
+        || (e.Name.StartsWith(e.Ip + ":", StringComparison.OrdinalIgnoreCase) && int.TryParse(e.Name[(e.Ip.Length + 1)..], out _));
 
     // ---------------------------------------------------------------- favourites in both launchers
 
