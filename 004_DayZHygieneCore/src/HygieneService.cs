@@ -65,7 +65,7 @@ public sealed class HygieneService
         catch (Exception ex)
         {
             Pins = PinPolicyLoader.LoadDefaults();
-            Paths.Warnings.Add($"pins.json could not be read, built-in pins used ({ex.Message})");
+            Warn($"pins.json could not be read, built-in pins used ({ex.Message})");
         }
 
         ReloadServersCache();
@@ -151,6 +151,12 @@ public sealed class HygieneService
         };
     }
 
+    private void Warn(string warning)
+    {
+        if (!Paths.Warnings.Contains(warning))
+            Paths.Warnings.Add(warning);
+    }
+
     private static IEnumerable<string> Under(string root, params string[] parts) =>
         string.IsNullOrWhiteSpace(root) ? [] : [Path.Combine([root, .. parts])];
 
@@ -200,7 +206,7 @@ public sealed class HygieneService
         catch (Exception ex)
         {
             // A broken file keeps the list already loaded.
-            Paths.Warnings.Add("Server list could not be read: " + ex.Message);
+            Warn("Server list could not be read: " + ex.Message);
         }
     }
 
@@ -278,16 +284,18 @@ public sealed class HygieneService
                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>
-    /// Official means the official hive: a version tag that says so, else the official naming
-    /// ("DayZ US 1-23 …"). A privHive tag always means community.
+    /// Official means the official hive: the hive tag of the version string when it carries one
+    /// (<see cref="VersionFilterMatcher"/>), else the official naming ("DayZ US 1-23 …").
     /// </summary>
     public static bool MatchesAudience(ServerInfo info, ServerAudienceFilter filter)
     {
         if (filter == ServerAudienceFilter.All)
             return true;
         var version = info.Version ?? "";
-        var official = !version.Contains("privHive", StringComparison.OrdinalIgnoreCase)
-                       && (version.Contains("official", StringComparison.OrdinalIgnoreCase) || OfficialName.IsMatch(info.Name));
+        if (VersionFilterMatcher.MatchesAudience(version, ServerAudienceFilter.Official)
+            || VersionFilterMatcher.MatchesAudience(version, ServerAudienceFilter.Community))
+            return VersionFilterMatcher.MatchesAudience(version, filter);
+        var official = OfficialName.IsMatch(info.Name);
         return filter == ServerAudienceFilter.Official ? official : !official;
     }
 
@@ -304,7 +312,7 @@ public sealed class HygieneService
         }
         catch (Exception ex)
         {
-            Paths.Warnings.Add("Saved server list could not be read: " + ex.Message);
+            Warn("Saved server list could not be read: " + ex.Message);
         }
 
         ActiveState.Servers.Clear();
@@ -353,7 +361,7 @@ public sealed class HygieneService
             }
             catch (Exception ex)
             {
-                Paths.Warnings.Add("DZSA settings.json could not be read: " + ex.Message);
+                Warn("DZSA settings.json could not be read: " + ex.Message);
             }
         }
 
@@ -365,7 +373,7 @@ public sealed class HygieneService
             }
             catch (Exception ex)
             {
-                Paths.Warnings.Add("DayZ_Favourites.xml could not be read: " + ex.Message);
+                Warn("DayZ_Favourites.xml could not be read: " + ex.Message);
             }
         }
 
