@@ -186,6 +186,35 @@ public sealed class CoreFilesTests : IDisposable
         Assert.Contains(@"-serverMod=servermods\@Admin", script);
         Assert.Contains($"-profiles={Path.Combine(root, "logs")}", script);
         Assert.Contains("-port=2402", script);
+        Assert.Equal(["CF", "Keys", "Local"], ServerLaunch.ReadStartCmdClientMods(root).Order());
+    }
+
+    [Fact]
+    public void ServerFolder_SeedsMissingWorkshopCopies_StagesNewerBuilds_AndDeletesCopies()
+    {
+        var ws = Path.Combine(_dir, "ws");
+        Write(_dir, "ws/111/meta.cpp", "publishedid = 111;\nname = \"Kit One\";\n");
+        Write(_dir, "ws/222/meta.cpp", "publishedid = 222;\nname = \"Two\";\n");
+        Write(_dir, "ws/333/readme.txt", "not downloaded");
+        Write(_dir, "dev/@Two/meta.cpp", "publishedid = 222;\nname = \"Two\";\n");
+        var root = Path.Combine(_dir, "dev");
+
+        Assert.Equal([111UL], ServerFolderMods.SeedMissingWorkshopCopies(root, ws, [111, 222, 333, 0]));
+        var seeded = Path.Combine(root, "@Kit One");
+        Assert.True(File.Exists(Path.Combine(seeded, "meta.cpp")));
+
+        // A newer Workshop build is staged over the copy; a real server install is never seeded.
+        Write(_dir, "ws/222/addons/new.pbo", "new");
+        File.SetLastWriteTimeUtc(Path.Combine(root, "@Two", "meta.cpp"), DateTime.UtcNow.AddDays(-2));
+        Assert.True(ServerFolderMods.WorkshopCopyPending(root, ws, 222));
+        Assert.Equal([222UL], ServerFolderMods.StageWorkshopCopies(root, ws, [222]));
+        Assert.True(File.Exists(Path.Combine(root, "@Two", "addons", "new.pbo")));
+        Write(_dir, "dev/DayZServer.exe", "");
+        Directory.Delete(seeded, true);
+        Assert.Empty(ServerFolderMods.SeedMissingWorkshopCopies(root, ws, [111]));
+
+        Assert.True(ServerFolderMods.TryDeleteWorkshopCopy(root, 222));
+        Assert.False(Directory.Exists(Path.Combine(root, "@Two")));
     }
 
     [Fact]

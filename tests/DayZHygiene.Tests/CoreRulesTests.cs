@@ -167,6 +167,44 @@ public sealed class CoreRulesTests : IDisposable
     }
 
     [Fact]
+    public void DevBuilder_FindsInstalledWorlds_AndCopiesTheNewestEditorExport()
+    {
+        Write(_dir, "client/enoch/readme.txt", "");
+        Write(_dir, "client/Addons/worlds_sakhal_data.pbo", "");
+        Assert.Equal(["ChernarusPlus", "enoch", "sakhal"], DevBuilder.AvailableVanillaMaps(Path.Combine(_dir, "client")).Select(m => m.Key));
+
+        var editor = Path.Combine(_dir, "Editor");
+        Assert.False(DevBuilder.TryCopyLatestExport(editor, Path.Combine(_dir, "dest"), out var none, out _));
+        Assert.Equal("No .dze / .json / .c export found in the Editor folder yet.", none);
+        File.SetLastWriteTimeUtc(Write(_dir, "Editor/old.dze", "old"), DateTime.UtcNow.AddHours(-1));
+        Write(_dir, "Editor/sub/new.json", "new");
+        Write(_dir, "Editor/newer.txt", "ignored");
+
+        Assert.True(DevBuilder.TryCopyLatestExport(editor, Path.Combine(_dir, "dest"), out _, out var copied));
+        Assert.Equal(Path.Combine(_dir, "dest", "new.json"), copied);
+        Assert.Equal("new", File.ReadAllText(copied!));
+    }
+
+    [Theory]
+    [InlineData("1.29.162510", 162510)]
+    [InlineData("1.29.1000", null)]
+    [InlineData("1.29", null)]
+    [InlineData("1.29.x.5", null)]
+    public void GameBuild_IsTheThirdVersionPart_AboveAThousand(string version, int? build) =>
+        Assert.Equal(build, GameBuild.ParseBuild(version));
+
+    [Fact]
+    public void DirectConnect_NeedsTheClientFolderAndItsExe()
+    {
+        Assert.False(WorkshopDownloader.TryLaunchDirectConnect(Path.Combine(_dir, "none"), "1.2.3.4", 2302, out var noDir));
+        Assert.StartsWith("DayZ client folder not set.", noDir);
+        Assert.False(WorkshopDownloader.TryLaunchDirectConnect(_dir, "1.2.3.4", 2302, out var noExe));
+        Assert.StartsWith("DayZ_x64.exe not found.", noExe);
+        Write(_dir, "BattlEye/DayZ_BE.exe", "");
+        Assert.Equal(Path.Combine(_dir, "BattlEye", "DayZ_BE.exe"), WorkshopDownloader.FindDayZBattlEyeExe(_dir));
+    }
+
+    [Fact]
     public void DevBuilderProfile_ExportsAndImports_AsSharedJson()
     {
         var profile = new DevBuilderProfile { Name = "Map work", MapVanillaKey = "Enoch", ExtraModIds = [5, 6], LinkedServerKey = null };

@@ -28,9 +28,7 @@ public sealed class CoreSteamHostTests : IDisposable
         WriteCatalogue("2024-05-01T10:00:00Z");
         Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", _catalogue);
 
-        var steam = Path.Combine(_dir, "steam");
-        File.Copy("/bin/sleep", steam);
-        _steam = Process.Start(steam, "600");
+        _steam = StartNamed("steam");
     }
 
     public void Dispose()
@@ -139,6 +137,31 @@ public sealed class CoreSteamHostTests : IDisposable
         Assert.Contains("Unsub OK", File.ReadAllText(result.LogPath));
         Assert.Equal(["Steam", "Deleting permanently", "Done"], progress.Select(p => p.Phase).Distinct());
         Assert.Equal(1.0, progress[^1].Fraction);
+    }
+
+    [Fact]
+    public async Task RunningLaunchers_BlockWorkshopWork_ButALocalServerMayStay()
+    {
+        using var launcher = StartNamed("DZSALauncher");
+        var blocked = await WorkshopDownloader.StartDownloadsAsync([Cf]);
+        Assert.True(blocked.Aborted);
+        Assert.Contains($"DZSALauncher (pid {launcher.Id})", blocked.Message);
+        launcher.Kill();
+        launcher.WaitForExit();
+
+        using var server = StartNamed("DayZServer");
+        Assert.True(ProcessLock.IsDayZServerRunning());
+        Assert.Contains($"DayZServer (pid {server.Id})", WorkshopDownloader.EnsureSteamReadyForWorkshop());
+        Assert.Null(WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer: true));
+        server.Kill();
+    }
+
+    // A long sleep under the given process name.
+    private Process StartNamed(string name)
+    {
+        var exe = Path.Combine(_dir, name);
+        File.Copy("/bin/sleep", exe, overwrite: true);
+        return Process.Start(exe, "600");
     }
 
     [Fact]
