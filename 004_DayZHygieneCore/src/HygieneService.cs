@@ -513,10 +513,13 @@ public sealed class HygieneService
 
     /// <summary>
     /// Active rows whose known pack is mostly not on disk (under half) leave Active, so their mods
-    /// stop counting as installed packs. Owner and local servers stay.
+    /// stop counting as installed packs. Owner and local servers stay, and nothing is demoted
+    /// while the Workshop folder is unknown.
     /// </summary>
     public void DemoteIncompleteActive()
     {
+        if (!Directory.Exists(Paths.WorkshopContent))
+            return;
         var disk = DiskWorkshopIds();
         var changed = false;
         foreach (var e in ActiveState.Servers.Where(s => s.IsActive && !s.IsMine && !IsLocalServer(s)))

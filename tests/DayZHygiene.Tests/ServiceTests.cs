@@ -189,6 +189,11 @@ public sealed class ServiceTests : IDisposable
         var svc = Start();
         var beta = Row(svc, "10.0.0.2");
         var gamma = Row(svc, "10.0.0.3");
+        // While the Workshop folder is unknown nothing can be judged incomplete.
+        svc.RediscoverPaths(null, Path.Combine(_root, "gone"));
+        svc.DemoteIncompleteActive();
+        Assert.True(Row(svc, "10.0.0.1").IsActive);
+        svc.RediscoverPaths(null, null);
         gamma.IsActive = true;
         svc.DemoteIncompleteActive();
         // Gamma has half its pack: it stays; Beta is vanilla (nothing to miss).
