@@ -199,11 +199,11 @@ public sealed class UtilQueryTests : IDisposable
 
     [Theory]
     [InlineData("battleye,privHive,1.26.159040", ServerAudienceFilter.Community, true)]
-    [InlineData("battleye,privHive,1.26.159040", ServerAudienceFilter.Official, false)]
-    [InlineData("battleye, officialHive, 1.26.159040", ServerAudienceFilter.Official, true)]
-    [InlineData("official 1.26", ServerAudienceFilter.Community, false)]
-    [InlineData("1.26.159040", ServerAudienceFilter.Official, false)] // says nothing about the hive
-    [InlineData("1.26.159040", ServerAudienceFilter.Community, false)]
+    [InlineData("battleye,privHive,official,1.26", ServerAudienceFilter.Official, false)] // privHive wins
+    [InlineData("battleye,officialHive,1.26.159040", ServerAudienceFilter.Official, true)]
+    [InlineData("battleye,officialHive,1.26.159040", ServerAudienceFilter.Community, false)]
+    [InlineData("", ServerAudienceFilter.Official, false)] // not in the cache: not official
+    [InlineData("", ServerAudienceFilter.Community, true)]
     [InlineData("", ServerAudienceFilter.All, true)]
     public void VersionFilter_MatchesTheHiveTag(string version, ServerAudienceFilter audience, bool match) =>
         Assert.Equal(match, VersionFilterMatcher.MatchesAudience(version, audience));
