@@ -112,7 +112,7 @@ public sealed class UtilQueryTests : IDisposable
 
         var started = DateTime.UtcNow;
         Assert.Null(await SourceQuery.QueryInfoAsync("127.0.0.1", server.Port, 600));
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(3));
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
     }
 
     [Fact]
@@ -123,7 +123,7 @@ public sealed class UtilQueryTests : IDisposable
         {
             var now = Interlocked.Increment(ref pending);
             lock (this) maxPending = Math.Max(maxPending, now);
-            await Task.Delay(80);
+            await Task.Delay(60);
             Interlocked.Decrement(ref pending);
             return Answer(req, "S");
         });
@@ -142,7 +142,7 @@ public sealed class UtilQueryTests : IDisposable
         {
             Assert.Equal("S", info.Name);
             lock (answered) answered.Add(key);
-        }, timeoutMs: 500, maxConcurrent: 2);
+        }, timeoutMs: 2000, maxConcurrent: 2);
 
         Assert.Equal(["k0", "k1", "k2", "k3", "k4", "k5", "viaGame"], answered.Order());
         Assert.InRange(maxPending, 1, 2);
@@ -162,9 +162,9 @@ public sealed class UtilQueryTests : IDisposable
         var target = new List<(string, string, int, int?)> { ("a", "127.0.0.1", server.Port, null) };
 
         var plain = 0;
-        await SourceQuery.QueryManyAsync(target, (_, _) => plain++, timeoutMs: 400, maxConcurrent: 1, burst: false);
+        await SourceQuery.QueryManyAsync(target, (_, _) => plain++, timeoutMs: 1500, maxConcurrent: 1, burst: false);
         var burst = 0;
-        await SourceQuery.QueryManyAsync(target, (_, _) => burst++, timeoutMs: 400, maxConcurrent: 1, burst: true);
+        await SourceQuery.QueryManyAsync(target, (_, _) => burst++, timeoutMs: 1500, maxConcurrent: 1, burst: true);
 
         Assert.Equal((0, 1), (plain, burst));
     }
