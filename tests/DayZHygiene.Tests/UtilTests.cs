@@ -356,9 +356,12 @@ public sealed class UtilStoreTests
     public void Backup_RoundTrip_RestoresSettingsListAndTips_AndClearsPathOverrides()
     {
         var dir = NewDir("util-backup-");
+        var dataDir = Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
+        // The files this test overwrites are put back afterwards for the tests that run after it.
+        var kept = new[] { HygieneSettings.DefaultPath(), DevBuilderStore.DefaultPath(), Path.Combine(dataDir, "active-servers.json"), TipProgressStore.DefaultPath() }
+            .ToDictionary(f => f, f => File.Exists(f) ? File.ReadAllBytes(f) : null);
         try
         {
-            var dataDir = Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
             var s = HygieneSettings.Load();
             s.PlayerName = "Survivor";
             s.DayZClientOverride = @"D:\DayZ";
@@ -393,6 +396,9 @@ public sealed class UtilStoreTests
         }
         finally
         {
+            foreach (var (f, bytes) in kept)
+                if (bytes != null) File.WriteAllBytes(f, bytes);
+                else File.Delete(f);
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }
