@@ -284,18 +284,16 @@ public sealed class HygieneService
                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>
-    /// Official means the official hive: the hive tag of the version string when it carries one
-    /// (<see cref="VersionFilterMatcher"/>), else the official naming ("DayZ US 1-23 …").
+    /// Official means the official hive: the version's official tag (<see cref="VersionFilterMatcher"/>),
+    /// or the official naming ("DayZ US 1-23 …") unless the version says privHive.
     /// </summary>
     public static bool MatchesAudience(ServerInfo info, ServerAudienceFilter filter)
     {
         if (filter == ServerAudienceFilter.All)
             return true;
         var version = info.Version ?? "";
-        if (VersionFilterMatcher.MatchesAudience(version, ServerAudienceFilter.Official)
-            || VersionFilterMatcher.MatchesAudience(version, ServerAudienceFilter.Community))
-            return VersionFilterMatcher.MatchesAudience(version, filter);
-        var official = OfficialName.IsMatch(info.Name);
+        var official = VersionFilterMatcher.MatchesAudience(version, ServerAudienceFilter.Official)
+                       || (!version.Contains("privHive", StringComparison.OrdinalIgnoreCase) && OfficialName.IsMatch(info.Name));
         return filter == ServerAudienceFilter.Official ? official : !official;
     }
 
