@@ -65,7 +65,7 @@ public sealed class HygieneService
         catch (Exception ex)
         {
             Pins = PinPolicyLoader.LoadDefaults();
-            Paths.Warnings.Add($"pins.json could not be read, built-in pins used ({ex.Message})");
+            Warn($"pins.json could not be read, built-in pins used ({ex.Message})");
         }
 
         ReloadServersCache();
@@ -151,6 +151,12 @@ public sealed class HygieneService
         };
     }
 
+    private void Warn(string warning)
+    {
+        if (!Paths.Warnings.Contains(warning))
+            Paths.Warnings.Add(warning);
+    }
+
     private static IEnumerable<string> Under(string root, params string[] parts) =>
         string.IsNullOrWhiteSpace(root) ? [] : [Path.Combine([root, .. parts])];
 
@@ -200,7 +206,7 @@ public sealed class HygieneService
         catch (Exception ex)
         {
             // A broken file keeps the list already loaded.
-            Paths.Warnings.Add("Server list could not be read: " + ex.Message);
+            Warn("Server list could not be read: " + ex.Message);
         }
     }
 
@@ -278,16 +284,16 @@ public sealed class HygieneService
                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>
-    /// Official means the official hive: a version tag that says so, else the official naming
-    /// ("DayZ US 1-23 …"). A privHive tag always means community.
+    /// Official means the official hive: the version's official tag (<see cref="VersionFilterMatcher"/>),
+    /// or the official naming ("DayZ US 1-23 …") unless the version says privHive.
     /// </summary>
     public static bool MatchesAudience(ServerInfo info, ServerAudienceFilter filter)
     {
         if (filter == ServerAudienceFilter.All)
             return true;
         var version = info.Version ?? "";
-        var official = !version.Contains("privHive", StringComparison.OrdinalIgnoreCase)
-                       && (version.Contains("official", StringComparison.OrdinalIgnoreCase) || OfficialName.IsMatch(info.Name));
+        var official = VersionFilterMatcher.MatchesAudience(version, ServerAudienceFilter.Official)
+                       || (!version.Contains("privHive", StringComparison.OrdinalIgnoreCase) && OfficialName.IsMatch(info.Name));
         return filter == ServerAudienceFilter.Official ? official : !official;
     }
 
@@ -304,7 +310,7 @@ public sealed class HygieneService
         }
         catch (Exception ex)
         {
-            Paths.Warnings.Add("Saved server list could not be read: " + ex.Message);
+            Warn("Saved server list could not be read: " + ex.Message);
         }
 
         ActiveState.Servers.Clear();
@@ -353,7 +359,7 @@ public sealed class HygieneService
             }
             catch (Exception ex)
             {
-                Paths.Warnings.Add("DZSA settings.json could not be read: " + ex.Message);
+                Warn("DZSA settings.json could not be read: " + ex.Message);
             }
         }
 
@@ -365,7 +371,7 @@ public sealed class HygieneService
             }
             catch (Exception ex)
             {
-                Paths.Warnings.Add("DayZ_Favourites.xml could not be read: " + ex.Message);
+                Warn("DayZ_Favourites.xml could not be read: " + ex.Message);
             }
         }
 
@@ -505,10 +511,13 @@ public sealed class HygieneService
 
     /// <summary>
     /// Active rows whose known pack is mostly not on disk (under half) leave Active, so their mods
-    /// stop counting as installed packs. Owner and local servers stay.
+    /// stop counting as installed packs. Owner and local servers stay, and nothing is demoted
+    /// while the Workshop folder is unknown.
     /// </summary>
     public void DemoteIncompleteActive()
     {
+        if (!Directory.Exists(Paths.WorkshopContent))
+            return;
         var disk = DiskWorkshopIds();
         var changed = false;
         foreach (var e in ActiveState.Servers.Where(s => s.IsActive && !s.IsMine && !IsLocalServer(s)))
@@ -579,8 +588,10 @@ public sealed class HygieneService
     private static bool SameEndpoint(ActiveServerEntry s, string ip, int port) =>
         s.Port == port && s.Ip.Equals(ip, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>Readers name rows "ip:port" when the launcher gives no name (with the port as read).</summary>
     private static bool IsPlaceholderName(ActiveServerEntry e) =>
-        string.IsNullOrWhiteSpace(e.Name) || e.Name == $"{e.Ip}:{e.Port}";
+        string.IsNullOrWhiteSpace(e.Name)
+        || (e.Name.StartsWith(e.Ip + ":", StringComparison.OrdinalIgnoreCase) && int.TryParse(e.Name[(e.Ip.Length + 1)..], out _));
 
     // ---------------------------------------------------------------- favourites in both launchers
 

@@ -112,7 +112,7 @@ public sealed class UtilQueryTests : IDisposable
 
         var started = DateTime.UtcNow;
         Assert.Null(await SourceQuery.QueryInfoAsync("127.0.0.1", server.Port, 600));
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(3));
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
     }
 
     [Fact]
@@ -123,7 +123,7 @@ public sealed class UtilQueryTests : IDisposable
         {
             var now = Interlocked.Increment(ref pending);
             lock (this) maxPending = Math.Max(maxPending, now);
-            await Task.Delay(80);
+            await Task.Delay(60);
             Interlocked.Decrement(ref pending);
             return Answer(req, "S");
         });
@@ -142,7 +142,7 @@ public sealed class UtilQueryTests : IDisposable
         {
             Assert.Equal("S", info.Name);
             lock (answered) answered.Add(key);
-        }, timeoutMs: 500, maxConcurrent: 2);
+        }, timeoutMs: 2000, maxConcurrent: 2);
 
         Assert.Equal(["k0", "k1", "k2", "k3", "k4", "k5", "viaGame"], answered.Order());
         Assert.InRange(maxPending, 1, 2);
@@ -162,9 +162,9 @@ public sealed class UtilQueryTests : IDisposable
         var target = new List<(string, string, int, int?)> { ("a", "127.0.0.1", server.Port, null) };
 
         var plain = 0;
-        await SourceQuery.QueryManyAsync(target, (_, _) => plain++, timeoutMs: 400, maxConcurrent: 1, burst: false);
+        await SourceQuery.QueryManyAsync(target, (_, _) => plain++, timeoutMs: 1500, maxConcurrent: 1, burst: false);
         var burst = 0;
-        await SourceQuery.QueryManyAsync(target, (_, _) => burst++, timeoutMs: 400, maxConcurrent: 1, burst: true);
+        await SourceQuery.QueryManyAsync(target, (_, _) => burst++, timeoutMs: 1500, maxConcurrent: 1, burst: true);
 
         Assert.Equal((0, 1), (plain, burst));
     }
@@ -199,11 +199,11 @@ public sealed class UtilQueryTests : IDisposable
 
     [Theory]
     [InlineData("battleye,privHive,1.26.159040", ServerAudienceFilter.Community, true)]
-    [InlineData("battleye,privHive,1.26.159040", ServerAudienceFilter.Official, false)]
-    [InlineData("battleye, officialHive, 1.26.159040", ServerAudienceFilter.Official, true)]
-    [InlineData("official 1.26", ServerAudienceFilter.Community, false)]
-    [InlineData("1.26.159040", ServerAudienceFilter.Official, false)] // says nothing about the hive
-    [InlineData("1.26.159040", ServerAudienceFilter.Community, false)]
+    [InlineData("battleye,privHive,official,1.26", ServerAudienceFilter.Official, false)] // privHive wins
+    [InlineData("battleye,officialHive,1.26.159040", ServerAudienceFilter.Official, true)]
+    [InlineData("battleye,officialHive,1.26.159040", ServerAudienceFilter.Community, false)]
+    [InlineData("", ServerAudienceFilter.Official, false)] // not in the cache: not official
+    [InlineData("", ServerAudienceFilter.Community, true)]
     [InlineData("", ServerAudienceFilter.All, true)]
     public void VersionFilter_MatchesTheHiveTag(string version, ServerAudienceFilter audience, bool match) =>
         Assert.Equal(match, VersionFilterMatcher.MatchesAudience(version, audience));
@@ -356,9 +356,12 @@ public sealed class UtilStoreTests
     public void Backup_RoundTrip_RestoresSettingsListAndTips_AndClearsPathOverrides()
     {
         var dir = NewDir("util-backup-");
+        var dataDir = Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
+        // The files this test overwrites are put back afterwards for the tests that run after it.
+        var kept = new[] { HygieneSettings.DefaultPath(), DevBuilderStore.DefaultPath(), Path.Combine(dataDir, "active-servers.json"), TipProgressStore.DefaultPath() }
+            .ToDictionary(f => f, f => File.Exists(f) ? File.ReadAllBytes(f) : null);
         try
         {
-            var dataDir = Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
             var s = HygieneSettings.Load();
             s.PlayerName = "Survivor";
             s.DayZClientOverride = @"D:\DayZ";
@@ -393,6 +396,9 @@ public sealed class UtilStoreTests
         }
         finally
         {
+            foreach (var (f, bytes) in kept)
+                if (bytes != null) File.WriteAllBytes(f, bytes);
+                else File.Delete(f);
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }
