@@ -123,7 +123,10 @@ public partial class MainWindow : Window
         if ((object)OwnerPathsPane is not Panel pane)
             return;
 
-        pane.Children.Clear();
+        // Only the lines added here are replaced; the pane's own heading stays.
+        const string lineTag = "owner-path-line";
+        foreach (var old in pane.Children.OfType<FrameworkElement>().Where(c => Equals(c.Tag, lineTag)).ToList())
+            pane.Children.Remove(old);
         var text = (Brush)FindResource("TextBrush");
         var muted = (Brush)FindResource("MutedBrush");
 
@@ -135,7 +138,8 @@ public partial class MainWindow : Window
                 FontSize = size,
                 FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
                 TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(8, 4, 8, 4),
+                Margin = new Thickness(0, 4, 0, 4),
+                Tag = lineTag,
             });
 
         Line("DayZ Server on this PC", text, 14, true);
