@@ -168,6 +168,18 @@ public partial class MainWindow : Window
             };
             steamBtn.Click += DevBuilderExtraSteam_Click;
 
+            var mapBtn = new Button
+            {
+                Content = "Map",
+                Padding = new Thickness(6, 2, 6, 2),
+                Margin = new Thickness(0, 0, 4, 0),
+                FontSize = 11,
+                Tag = id,
+                VerticalAlignment = VerticalAlignment.Center,
+                ToolTip = "Use this Workshop mod as the profile's map"
+            };
+            mapBtn.Click += DevBuilderExtraUseAsMap_Click;
+
             var row = new DockPanel
             {
                 Margin = new Thickness(4),
@@ -177,6 +189,8 @@ public partial class MainWindow : Window
             // added last takes the remaining width between the checkbox and the button.
             DockPanel.SetDock(steamBtn, Dock.Right);
             row.Children.Add(steamBtn);
+            DockPanel.SetDock(mapBtn, Dock.Right);
+            row.Children.Add(mapBtn);
             DockPanel.SetDock(launchBox, Dock.Left);
             row.Children.Add(launchBox);
             row.Children.Add(new TextBlock
