@@ -38,7 +38,7 @@ public sealed class CoreRulesTests : IDisposable
         Assert.True(all.HasHardFlags);
 
         var one = WorkshopModFileAudit.ScanModFolders(_dir, [222, 0, 333], maxHits: 1);
-        Assert.Equal(1, one.Hits.Count);
+        Assert.Single(one.Hits);
         Assert.StartsWith("\u2022 222", WorkshopModFileAudit.FormatHits(one));
         Assert.Equal("No red-flag executables, scripts, or archives in Workshop folders.",
             WorkshopModFileAudit.FormatHits(new() { FilesScanned = 1, Hits = [] }, hardOnly: true));

@@ -34,6 +34,7 @@ public sealed class CoreSteamHostTests : IDisposable
     public void Dispose()
     {
         _steam.Kill();
+        _steam.WaitForExit();
         _steam.Dispose();
         Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", _savedCatalogue);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
@@ -154,6 +155,7 @@ public sealed class CoreSteamHostTests : IDisposable
         Assert.Contains($"DayZServer (pid {server.Id})", WorkshopDownloader.EnsureSteamReadyForWorkshop());
         Assert.Null(WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer: true));
         server.Kill();
+        server.WaitForExit();
     }
 
     // A long sleep under the given process name.
@@ -178,8 +180,14 @@ public sealed class CoreSteamHostTests : IDisposable
         Assert.Equal((-1, "SteamHost ready timed out after 1500 ms.", "{}"), (timedOut.ExitCode, timedOut.Error, timedOut.DataJson));
         using var cts = new CancellationTokenSource(500);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SteamHostClient.RunAsync("ready", null, 60_000, cts.Token));
-        await Task.Delay(200);
-        Assert.False(SteamHostClient.IsHostRunning());
+        // Other test runs on the machine may have helpers of their own; only ours must be gone.
+        Assert.DoesNotContain(Process.GetProcessesByName(SteamHostClient.HostProcessName), p => ReadsCatalogue(p, fifo));
+    }
+
+    private static bool ReadsCatalogue(Process p, string catalogue)
+    {
+        try { return File.ReadAllText($"/proc/{p.Id}/environ").Contains("STEAMWORKS_CATALOGUE=" + catalogue + "\0"); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
 
     [Fact]
