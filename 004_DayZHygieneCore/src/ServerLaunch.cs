@@ -155,7 +155,7 @@ public static class ServerLaunch
         foreach (var name in ModFolderOrder(dirMods, modOrder))
         {
             if (!byFolder.TryGetValue(name, out var mod)) continue;
-            // Workshop copies and local builds (no-id or linked folders) always go to -mod. Any other folder goes there only if it
+            // Workshop copies and local builds always go to -mod. Any other folder goes there only if it
             // carries a .bisign, either its own or under its link target.
             if (mod.Kind is ServerModKind.WorkshopCopy or ServerModKind.LocalBuild
                 || HasClientSignature(mod))
