@@ -155,9 +155,9 @@ public static class ServerLaunch
         foreach (var name in ModFolderOrder(dirMods, modOrder))
         {
             if (!byFolder.TryGetValue(name, out var mod)) continue;
-            // Workshop copies and local builds always go to -mod. Any other folder goes there only if it
+            // Workshop and no-id folders always go to -mod. Any other folder goes there only if it
             // carries a .bisign, either its own or under its link target.
-            if (mod.Kind is ServerModKind.WorkshopCopy or ServerModKind.LocalBuild
+            if (mod.Kind is ServerModKind.WorkshopCopy || mod is { Kind: ServerModKind.LocalBuild, PublishedId: 0 }
                 || HasClientSignature(mod))
                 clientMods.Add(name);
             else
