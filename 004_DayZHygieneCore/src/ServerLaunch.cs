@@ -155,7 +155,7 @@ public static class ServerLaunch
         foreach (var name in ModFolderOrder(dirMods, modOrder))
         {
             if (!byFolder.TryGetValue(name, out var mod)) continue;
-            // Workshop copies and local builds (no-id or linked folders) always go to -mod. Any other folder goes there only if it
+            // Workshop and no-id folders always go to -mod. Any other folder goes there only if it
             // carries a .bisign, either its own or under its link target.
             if (mod.Kind is ServerModKind.WorkshopCopy || mod is { Kind: ServerModKind.LocalBuild, PublishedId: 0 }
                 || HasClientSignature(mod))
