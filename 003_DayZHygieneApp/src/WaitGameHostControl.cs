@@ -162,16 +162,34 @@ public sealed class WaitGameHostControl : UserControl
     }
 
     /// <summary>
-    /// Pushes the app's wait-game settings into the game. The game's own state (level, bests,
-    /// sounds, difficulty) is kept across rebinds; only what the app stores is replaced.
+    /// Pushes the app's wait-game settings, the game's saved state included, into the game. The
+    /// panel only raises bests and the unlock on a rebind, so progress made meanwhile is kept.
     /// </summary>
     public void BindSettings(HygieneSettings settings, string appVersion)
     {
         _settings = settings;
         _appVersion = appVersion ?? "";
-        var rs = _panel.GetSettings();
-        rs.Collapsed = settings.WaitGameCollapsed;
-        rs.AutoFullscreen = settings.WaitGameAutoFullscreen;
+        var rs = new RangeSettings
+        {
+            Collapsed = settings.WaitGameCollapsed,
+            AutoFullscreen = settings.WaitGameAutoFullscreen,
+            Difficulty = (Difficulty)settings.WaitGameRangeDifficulty,
+            Level = settings.WaitGameRangeLevel,
+            UnlockedLevel = settings.WaitGameRangeUnlockedLevel,
+            Mute = settings.WaitGameRangeMute,
+            FireSoundId = settings.WaitGameRangeFireSoundId ?? "",
+            ReloadSoundId = settings.WaitGameRangeReloadSoundId ?? "",
+            Bests = settings.WaitGameRangeBests?.ToDictionary(kv => kv.Key, kv => new PersonalBest
+            {
+                Score = kv.Value.Score,
+                Accuracy = kv.Value.Accuracy,
+                BestStreak = kv.Value.BestStreak,
+                Headshots = kv.Value.Headshots,
+                AchievedUtc = kv.Value.AchievedUtc,
+            }) ?? new(),
+        };
+        if (settings.WaitGameRangeThemeId is { } theme)
+            rs.ThemeId = theme;
         _binding = true;
         try
         {
@@ -188,11 +206,27 @@ public sealed class WaitGameHostControl : UserControl
     {
         if (_binding)
             return;
-        // Collapsed is the one stored setting the game changes itself (auto full screen is only
-        // set from the app), so it is written back and saved before the app hears of it.
-        if (_settings is not null && _settings.WaitGameCollapsed != _panel.IsCollapsed)
+        // The game's state (auto full screen is only set from the app) is written back and saved
+        // before the app hears of it: the app reloads the settings file on SettingsChanged.
+        if (_settings is not null)
         {
-            _settings.WaitGameCollapsed = _panel.IsCollapsed;
+            var rs = _panel.GetSettings();
+            _settings.WaitGameCollapsed = rs.Collapsed;
+            _settings.WaitGameRangeDifficulty = (WaitGameDifficulty)rs.Difficulty;
+            _settings.WaitGameRangeLevel = rs.Level;
+            _settings.WaitGameRangeUnlockedLevel = rs.UnlockedLevel;
+            _settings.WaitGameRangeThemeId = rs.ThemeId;
+            _settings.WaitGameRangeMute = rs.Mute;
+            _settings.WaitGameRangeFireSoundId = rs.FireSoundId;
+            _settings.WaitGameRangeReloadSoundId = rs.ReloadSoundId;
+            _settings.WaitGameRangeBests = rs.Bests.ToDictionary(kv => kv.Key, kv => new WaitGameRangeBest
+            {
+                Score = kv.Value.Score,
+                Accuracy = kv.Value.Accuracy,
+                BestStreak = kv.Value.BestStreak,
+                Headshots = kv.Value.Headshots,
+                AchievedUtc = kv.Value.AchievedUtc,
+            });
             _settings.Save();
         }
         SettingsChanged?.Invoke();

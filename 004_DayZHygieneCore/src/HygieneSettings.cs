@@ -72,6 +72,15 @@ public sealed partial class HygieneSettings
     public bool WaitGameEnabled { get; set; } = true;
     public bool WaitGameAutoFullscreen { get; set; }
     public bool WaitGameCollapsed { get; set; }
+    // The Range wait game's own state, mapped to and from its RangeSettings by the app's host.
+    public Dictionary<string, WaitGameRangeBest>? WaitGameRangeBests { get; set; }
+    public WaitGameDifficulty WaitGameRangeDifficulty { get; set; } = WaitGameDifficulty.Medium;
+    public int WaitGameRangeLevel { get; set; }
+    public int WaitGameRangeUnlockedLevel { get; set; } = 1;
+    public string? WaitGameRangeThemeId { get; set; }
+    public bool WaitGameRangeMute { get; set; }
+    public string? WaitGameRangeFireSoundId { get; set; }
+    public string? WaitGameRangeReloadSoundId { get; set; }
     public double? WindowLeft { get; set; }
     public double? WindowTop { get; set; }
     public double? WindowWidth { get; set; }
