@@ -40,6 +40,8 @@ public sealed class CoreStateTests : IDisposable
         s.OwnerServerFolders = new() { ["1.2.3.4:2302"] = @"C:\srv" };
         s.ShowDevBuilder = true;
         s.DevBuilderProfiles = [new DevBuilderProfile { Name = "P" }];
+        s.WaitGameRangeBests = new() { ["level2:Hard"] = new WaitGameRangeBest { Score = 9, Accuracy = 0.5 } };
+        s.WaitGameRangeDifficulty = WaitGameDifficulty.Hard;
         s.SaveIncludingDevBuilder();
 
         var back = HygieneSettings.Load();
@@ -49,6 +51,8 @@ public sealed class CoreStateTests : IDisposable
         Assert.Equal(ServerAudienceFilter.Community, back.ServerAudience);
         Assert.Equal(@"C:\srv", back.OwnerServerFolders!["1.2.3.4:2302"]);
         Assert.Equal("P", Assert.Single(back.DevBuilderProfiles!).Name);
+        // The wait game's bests keep their level keys as written.
+        Assert.Equal((9, 0.5, WaitGameDifficulty.Hard), (back.WaitGameRangeBests!["level2:Hard"].Score, back.WaitGameRangeBests["level2:Hard"].Accuracy, back.WaitGameRangeDifficulty));
         Assert.True(DevBuilderStore.TryLoad()!.ShowDevBuilder);
 
         // The sidecar wins over the settings file's own copy.
