@@ -106,10 +106,12 @@ public sealed class WaitGameHostControl : UserControl
 
     /// <summary>
     /// Starts a round unless one is already going: the download desk calls this again on each
-    /// refresh, and that must not throw away the round being played.
+    /// refresh, and that must not throw away the round being played. The host is shown too: it
+    /// waits hidden under the download list, and the app hides it when the game is turned off.
     /// </summary>
     public void Start()
     {
+        Visibility = Visibility.Visible;
         if (!_panel.IsRunning)
             _panel.Start();
     }
@@ -125,7 +127,16 @@ public sealed class WaitGameHostControl : UserControl
             _panel.SetPaused(true);
     }
 
-    public void SetCollapsed(bool collapsed) => _panel.SetCollapsed(collapsed);
+    /// <summary>
+    /// Showing the game again shows the host as well: the app hides the docked host while the game
+    /// is hidden, and only re-shows a host it had to dock again.
+    /// </summary>
+    public void SetCollapsed(bool collapsed)
+    {
+        if (!collapsed)
+            Visibility = Visibility.Visible;
+        _panel.SetCollapsed(collapsed);
+    }
 
     public void SetFullscreen(bool fullscreen) => _panel.SetFullscreen(fullscreen);
 
