@@ -106,10 +106,12 @@ public sealed class WaitGameHostControl : UserControl
 
     /// <summary>
     /// Starts a round unless one is already going: the download desk calls this again on each
-    /// refresh, and that must not throw away the round being played.
+    /// refresh, and that must not throw away the round being played. The host is shown too: it
+    /// waits hidden under the download list, and the app hides it when the game is turned off.
     /// </summary>
     public void Start()
     {
+        Visibility = Visibility.Visible;
         if (!_panel.IsRunning)
             _panel.Start();
     }
@@ -125,7 +127,16 @@ public sealed class WaitGameHostControl : UserControl
             _panel.SetPaused(true);
     }
 
-    public void SetCollapsed(bool collapsed) => _panel.SetCollapsed(collapsed);
+    /// <summary>
+    /// Showing the game again shows the host as well: the app hides the docked host while the game
+    /// is hidden, and only re-shows a host it had to dock again.
+    /// </summary>
+    public void SetCollapsed(bool collapsed)
+    {
+        if (!collapsed)
+            Visibility = Visibility.Visible;
+        _panel.SetCollapsed(collapsed);
+    }
 
     public void SetFullscreen(bool fullscreen) => _panel.SetFullscreen(fullscreen);
 
@@ -162,16 +173,34 @@ public sealed class WaitGameHostControl : UserControl
     }
 
     /// <summary>
-    /// Pushes the app's wait-game settings into the game. The game's own state (level, bests,
-    /// sounds, difficulty) is kept across rebinds; only what the app stores is replaced.
+    /// Pushes the app's wait-game settings, the game's saved state included, into the game. The
+    /// panel only raises bests and the unlock on a rebind, so progress made meanwhile is kept.
     /// </summary>
     public void BindSettings(HygieneSettings settings, string appVersion)
     {
         _settings = settings;
         _appVersion = appVersion ?? "";
-        var rs = _panel.GetSettings();
-        rs.Collapsed = settings.WaitGameCollapsed;
-        rs.AutoFullscreen = settings.WaitGameAutoFullscreen;
+        var rs = new RangeSettings
+        {
+            Collapsed = settings.WaitGameCollapsed,
+            AutoFullscreen = settings.WaitGameAutoFullscreen,
+            Difficulty = (Difficulty)settings.WaitGameRangeDifficulty,
+            Level = settings.WaitGameRangeLevel,
+            UnlockedLevel = settings.WaitGameRangeUnlockedLevel,
+            Mute = settings.WaitGameRangeMute,
+            FireSoundId = settings.WaitGameRangeFireSoundId ?? "",
+            ReloadSoundId = settings.WaitGameRangeReloadSoundId ?? "",
+            Bests = settings.WaitGameRangeBests?.ToDictionary(kv => kv.Key, kv => new PersonalBest
+            {
+                Score = kv.Value.Score,
+                Accuracy = kv.Value.Accuracy,
+                BestStreak = kv.Value.BestStreak,
+                Headshots = kv.Value.Headshots,
+                AchievedUtc = kv.Value.AchievedUtc,
+            }) ?? new(),
+        };
+        if (settings.WaitGameRangeThemeId is { } theme)
+            rs.ThemeId = theme;
         _binding = true;
         try
         {
@@ -188,11 +217,27 @@ public sealed class WaitGameHostControl : UserControl
     {
         if (_binding)
             return;
-        // Collapsed is the one stored setting the game changes itself (auto full screen is only
-        // set from the app), so it is written back and saved before the app hears of it.
-        if (_settings is not null && _settings.WaitGameCollapsed != _panel.IsCollapsed)
+        // The game's state (auto full screen is only set from the app) is written back and saved
+        // before the app hears of it: the app reloads the settings file on SettingsChanged.
+        if (_settings is not null)
         {
-            _settings.WaitGameCollapsed = _panel.IsCollapsed;
+            var rs = _panel.GetSettings();
+            _settings.WaitGameCollapsed = rs.Collapsed;
+            _settings.WaitGameRangeDifficulty = (WaitGameDifficulty)rs.Difficulty;
+            _settings.WaitGameRangeLevel = rs.Level;
+            _settings.WaitGameRangeUnlockedLevel = rs.UnlockedLevel;
+            _settings.WaitGameRangeThemeId = rs.ThemeId;
+            _settings.WaitGameRangeMute = rs.Mute;
+            _settings.WaitGameRangeFireSoundId = rs.FireSoundId;
+            _settings.WaitGameRangeReloadSoundId = rs.ReloadSoundId;
+            _settings.WaitGameRangeBests = rs.Bests.ToDictionary(kv => kv.Key, kv => new WaitGameRangeBest
+            {
+                Score = kv.Value.Score,
+                Accuracy = kv.Value.Accuracy,
+                BestStreak = kv.Value.BestStreak,
+                Headshots = kv.Value.Headshots,
+                AchievedUtc = kv.Value.AchievedUtc,
+            });
             _settings.Save();
         }
         SettingsChanged?.Invoke();
