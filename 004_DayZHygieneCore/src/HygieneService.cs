@@ -950,10 +950,7 @@ public sealed class HygieneService
     /// <summary>Classifies every Workshop mod on disk against the keep set (see <see cref="Classifier"/>).</summary>
     public ClassifyResult Refresh(bool preloadDetails, HashSet<ulong>? protectIds)
     {
-        var keep = new HashSet<ulong>(Settings.KeepWorkshopIds);
-        if (protectIds != null)
-            keep.UnionWith(protectIds);
-        return Classifier.Classify(BuildInventory(preloadDetails), keep);
+        return Classifier.Classify(BuildInventory(preloadDetails), protectIds);
     }
 
     /// <summary>

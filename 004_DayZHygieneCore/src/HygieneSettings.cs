@@ -35,13 +35,9 @@ public sealed partial class HygieneSettings
     public string? PlayerName { get; set; }
 
     // --- Cleanup ---
-    public HashSet<ulong> KeepWorkshopIds { get; set; } = new();
     /// <summary>Ids the player removed on purpose; auto-download skips them until allowed again.</summary>
     public HashSet<ulong> BlockedRedownloadIds { get; set; } = new();
     public bool ShowAlwaysKeep { get; set; }
-    public bool IncludeWorkshopWhenDeletingMarked { get; set; }
-    public bool PackQualityGateOnDelete { get; set; }
-    public bool BackupBeforeTrashInDeleteMarked { get; set; }
     public bool ScanModsAfterDownload { get; set; }
     public bool PlayerAutoUpdateMods { get; set; }
 
@@ -118,7 +114,6 @@ public sealed partial class HygieneSettings
         }
 
         s ??= new HygieneSettings();
-        s.KeepWorkshopIds ??= new();
         s.BlockedRedownloadIds ??= new();
         try
         {

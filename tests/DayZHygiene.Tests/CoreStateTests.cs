@@ -35,7 +35,6 @@ public sealed class CoreStateTests : IDisposable
         s.PlayerName = HygieneSettings.SanitizePlayerName("  \"Ann\u0007 Smith\"  ");
         s.BlockWorkshopRedownload([5, 6, 0]);
         s.AllowWorkshopRedownload([6]);
-        s.KeepWorkshopIds.Add(7);
         s.ServerAudience = ServerAudienceFilter.Community;
         s.OwnerServerFolders = new() { ["1.2.3.4:2302"] = @"C:\srv" };
         s.ShowDevBuilder = true;
@@ -45,7 +44,6 @@ public sealed class CoreStateTests : IDisposable
         var back = HygieneSettings.Load();
         Assert.Equal(("Ann Smith", "Ann Smith"), (back.PlayerName, back.ResolvedPlayerName()));
         Assert.Equal((true, false, false), (back.IsWorkshopRedownloadBlocked(5), back.IsWorkshopRedownloadBlocked(6), back.IsWorkshopRedownloadBlocked(0)));
-        Assert.Equal([7UL], back.KeepWorkshopIds);
         Assert.Equal(ServerAudienceFilter.Community, back.ServerAudience);
         Assert.Equal(@"C:\srv", back.OwnerServerFolders!["1.2.3.4:2302"]);
         Assert.Equal("P", Assert.Single(back.DevBuilderProfiles!).Name);
