@@ -40,7 +40,6 @@ public sealed class HygieneService
     public DayzServersCacheIndex? Cache { get; private set; }
     public HygienePaths Paths { get; private set; } = new();
     public PinPolicy Pins { get; private set; } = PinPolicyLoader.LoadDefaults();
-    public HygieneSettings Settings { get; private set; } = new();
 
     /// <summary>The app folder (LocalAppData\DayZHygiene), beside the settings file.</summary>
     internal static string AppFolder => Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
@@ -50,13 +49,12 @@ public sealed class HygieneService
     // ---------------------------------------------------------------- start-up and paths
 
     /// <summary>
-    /// Loads settings and pins, finds the paths, loads the server list cache and the working list,
+    /// Loads pins, finds the paths, loads the server list cache and the working list,
     /// then merges the launchers' favourites and joins into it. On the first run (no saved list)
     /// the launchers' favourites start out Active.
     /// </summary>
     public void Initialize(string? pinsJson, string? dayZClientOverride, string? workshopOverride)
     {
-        Settings = HygieneSettings.Load();
         RediscoverPaths(dayZClientOverride, workshopOverride);
         try
         {
