@@ -103,10 +103,11 @@ public partial class MainWindow
         void ApplyPickList()
         {
             var source = showLastJoined ? lastJoined : onLists;
-            list.ItemsSource = source;
+            var rows = source.Select(new StuckServerPickClosure { owner = this }.ToPickRow).ToList();
+            list.ItemsSource = rows;
             // The first row is preselected so Use this server works without an extra click; an
             // empty source leaves no selection and shows the hint.
-            list.SelectedItem = source.FirstOrDefault();
+            list.SelectedItem = rows.FirstOrDefault();
             if (chipLast != null) chipLast.IsChecked = showLastJoined;
             if (chipLists != null) chipLists.IsChecked = !showLastJoined;
             if (source.Count == 0)
@@ -172,7 +173,7 @@ public partial class MainWindow
             {
                 pick = label;
                 if (label == "Use this server")
-                    chosen = list.SelectedItem as ActiveServerEntry;
+                    chosen = (list.SelectedItem as StuckServerPickRow)?.Entry;
                 dlg.DialogResult = true;
             };
             buttons.Children.Add(b);
