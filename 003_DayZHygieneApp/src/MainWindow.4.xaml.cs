@@ -852,6 +852,19 @@ public partial class MainWindow
         }
     }
 
+    private void ShowDevBuilder_Changed(object sender, RoutedEventArgs e)
+    {
+        if (!IsLoaded)
+        {
+            return;
+        }
+
+        // The sidecar wins on load, so the flag is written there too.
+        _settings.ShowDevBuilder = ShowDevBuilderToggle.IsChecked == true;
+        _settings.SaveIncludingDevBuilder();
+        ApplyDeskChrome();
+    }
+
     private void OwnerDiscordWebhook_LostFocus(object sender, RoutedEventArgs e)
     {
         var url = (OwnerDiscordWebhookBox.Text ?? "").Trim();
