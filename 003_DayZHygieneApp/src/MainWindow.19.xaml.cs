@@ -624,9 +624,9 @@ public partial class MainWindow
     {
         dlg.SourceInitialized += (_, _) =>
         {
-            // Centering only applies when the dialog opted into CenterOwner. If the window-handle
+            // Centering only applies when the dialog opted into Manual placement. If the window-handle
             // centering fails, the layout size is used instead.
-            if (dlg.WindowStartupLocation != WindowStartupLocation.CenterOwner)
+            if (dlg.WindowStartupLocation != WindowStartupLocation.Manual)
                 return;
             dlg.Owner = owner;
             if (!CenterHwndOnWindow(dlg, owner))
@@ -637,7 +637,7 @@ public partial class MainWindow
         };
         dlg.ContentRendered += (_, _) =>
         {
-            if (dlg.WindowStartupLocation != WindowStartupLocation.CenterOwner)
+            if (dlg.WindowStartupLocation != WindowStartupLocation.Manual)
                 return;
             if (!CenterHwndOnWindow(dlg, owner))
             {
@@ -647,7 +647,7 @@ public partial class MainWindow
         };
         dlg.SizeChanged += (_, _) =>
         {
-            if (dlg.WindowStartupLocation == WindowStartupLocation.CenterOwner)
+            if (dlg.WindowStartupLocation == WindowStartupLocation.Manual)
                 CenterHwndOnWindow(dlg, owner);
         };
     }
