@@ -103,10 +103,11 @@ public partial class MainWindow
         void ApplyPickList()
         {
             var source = showLastJoined ? lastJoined : onLists;
-            list.ItemsSource = source;
+            var rows = source.Select(new StuckServerPickClosure { owner = this }.ToPickRow).ToList();
+            list.ItemsSource = rows;
             // The first row is preselected so Use this server works without an extra click; an
             // empty source leaves no selection and shows the hint.
-            list.SelectedItem = source.FirstOrDefault();
+            list.SelectedItem = rows.FirstOrDefault();
             if (chipLast != null) chipLast.IsChecked = showLastJoined;
             if (chipLists != null) chipLists.IsChecked = !showLastJoined;
             if (source.Count == 0)
@@ -172,7 +173,7 @@ public partial class MainWindow
             {
                 pick = label;
                 if (label == "Use this server")
-                    chosen = list.SelectedItem as ActiveServerEntry;
+                    chosen = (list.SelectedItem as StuckServerPickRow)?.Entry;
                 dlg.DialogResult = true;
             };
             buttons.Children.Add(b);
@@ -623,9 +624,9 @@ public partial class MainWindow
     {
         dlg.SourceInitialized += (_, _) =>
         {
-            // Centering only applies when the dialog opted into CenterOwner. If the window-handle
+            // Centering only applies when the dialog opted into Manual placement. If the window-handle
             // centering fails, the layout size is used instead.
-            if (dlg.WindowStartupLocation != WindowStartupLocation.CenterOwner)
+            if (dlg.WindowStartupLocation != WindowStartupLocation.Manual)
                 return;
             dlg.Owner = owner;
             if (!CenterHwndOnWindow(dlg, owner))
@@ -636,7 +637,7 @@ public partial class MainWindow
         };
         dlg.ContentRendered += (_, _) =>
         {
-            if (dlg.WindowStartupLocation != WindowStartupLocation.CenterOwner)
+            if (dlg.WindowStartupLocation != WindowStartupLocation.Manual)
                 return;
             if (!CenterHwndOnWindow(dlg, owner))
             {
@@ -646,7 +647,7 @@ public partial class MainWindow
         };
         dlg.SizeChanged += (_, _) =>
         {
-            if (dlg.WindowStartupLocation == WindowStartupLocation.CenterOwner)
+            if (dlg.WindowStartupLocation == WindowStartupLocation.Manual)
                 CenterHwndOnWindow(dlg, owner);
         };
     }
