@@ -279,9 +279,9 @@ public partial class MainWindow : Window
         _serverTab = ServerListTab.Mine;
         ApplyDeskChrome();
         ReloadServers();
-        // With servers already marked, their mods pane opens straight away; with none marked,
+        // With servers already marked, the diagnostic pane opens straight away; with none marked,
         // the pane stays empty.
-        SetPane(ServerList.SelectedItems.Count > 0 ? PaneMode.Selection : PaneMode.Empty);
+        SetPane(ServerList.SelectedItems.Count > 0 ? PaneMode.Diagnostic : PaneMode.Empty);
     }
 
     private void OwnerPaths_Click(object sender, RoutedEventArgs e)
