@@ -149,17 +149,24 @@ public sealed partial class HygieneSettings
         DevBuilderStore.CaptureFrom(this);
     }
 
+    /// <summary>Blocks the ids and saves at once: callers never save after it, and a block must outlive a restart.</summary>
     public void BlockWorkshopRedownload(IEnumerable<ulong> ids)
     {
+        var changed = false;
         foreach (var id in ids)
             if (id > 0)
-                BlockedRedownloadIds.Add(id);
+                changed |= BlockedRedownloadIds.Add(id);
+        if (changed)
+            Save();
     }
 
     public void AllowWorkshopRedownload(IEnumerable<ulong> ids)
     {
+        var changed = false;
         foreach (var id in ids)
-            BlockedRedownloadIds.Remove(id);
+            changed |= BlockedRedownloadIds.Remove(id);
+        if (changed)
+            Save();
     }
 
     public bool IsWorkshopRedownloadBlocked(ulong id) => BlockedRedownloadIds.Contains(id);

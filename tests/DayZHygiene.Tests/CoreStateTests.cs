@@ -35,6 +35,8 @@ public sealed class CoreStateTests : IDisposable
         s.PlayerName = HygieneSettings.SanitizePlayerName("  \"Ann\u0007 Smith\"  ");
         s.BlockWorkshopRedownload([5, 6, 0]);
         s.AllowWorkshopRedownload([6]);
+        // The block list is saved by the calls themselves (the app never saves after them).
+        Assert.Equal((true, false), (HygieneSettings.Load().IsWorkshopRedownloadBlocked(5), HygieneSettings.Load().IsWorkshopRedownloadBlocked(6)));
         s.KeepWorkshopIds.Add(7);
         s.ServerAudience = ServerAudienceFilter.Community;
         s.OwnerServerFolders = new() { ["1.2.3.4:2302"] = @"C:\srv" };
