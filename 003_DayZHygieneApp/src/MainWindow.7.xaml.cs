@@ -148,8 +148,9 @@ namespace DayZHygiene.App
                 var audience = CurrentAudienceFilter();
                 if (audience != ServerAudienceFilter.All)
                 {
-                    fromManager = fromManager.Where(e =>
-                        VersionFilterMatcher.MatchesAudience(_service.Cache?.Resolve(e.Ip, e.Port)?.Version ?? "", audience));
+                    fromManager = fromManager.Where(e => _service.Cache?.Resolve(e.Ip, e.Port) is { } info
+                        ? HygieneService.MatchesAudience(info, audience)
+                        : VersionFilterMatcher.MatchesAudience("", audience));
                 }
             }
 
@@ -377,6 +378,8 @@ namespace DayZHygiene.App
         private async Task RefreshLivePlayersAsync(int gen, List<(string Key, string Ip, int Port, int? GamePort)> snapshot)
         {
             _liveQueryPassDone = false;
+            // The rows' keys leave the answered batch, so only this pass's answers count as online.
+            foreach (var s in snapshot) { _liveAnsweredKeys.Remove(s.Key); _liveQuery.Remove(s.Key); }
             // onResult can run on worker threads during QueryManyAsync, so answered keys need a
             // concurrent set.
             var answeredThisPass = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
