@@ -6,8 +6,8 @@ namespace DayZHygiene.App;
 
 /// <summary>
 /// The server list shown in the center pane. Active is the default, so a fresh window opens on
-/// it. Mine belongs to the owner desk; Recent and Community are desk tabs the owner code tests
-/// for.
+/// it. Mine belongs to the owner desk; Community is a tab the owner code tests for. Favourites and
+/// LastJoined open the favourite desk (Download / Play).
 /// </summary>
 public enum ServerListTab
 {
@@ -16,7 +16,6 @@ public enum ServerListTab
     Favourites,
     Find,
     LastJoined,
-    Recent,
     Community,
 }
 

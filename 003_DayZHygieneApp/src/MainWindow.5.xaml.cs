@@ -56,7 +56,7 @@ public partial class MainWindow : Window
 
     private bool IsActiveTab => _serverTab == ServerListTab.Active;
     private bool IsFindTab => _serverTab == ServerListTab.Find;
-    private bool IsDeskTab => _serverTab is ServerListTab.Mine or ServerListTab.Recent;
+    private bool IsDeskTab => _serverTab is ServerListTab.Favourites or ServerListTab.LastJoined;
 
     private readonly HygieneService _service = new();
     private readonly ObservableCollection<ServerRow> _servers = [];
