@@ -458,6 +458,9 @@ namespace DayZHygiene.App
                 if (AllLiveFiltersOff())
                     FilterPopulator.ClearLivePlayerFields(_servers);
                 ApplyLiveQueryToRows();
+                // With the pass over, Find hides the rows its live filters now rule out.
+                if (IsFindTab && AnyFindLiveFilter)
+                    ApplyFindFilters(resort: false);
                 // A Find pass started with a resort request uses the population sort only when no
                 // column sort is set. Otherwise a chosen column sort is re-applied.
                 if (_findResortAfterLivePass)

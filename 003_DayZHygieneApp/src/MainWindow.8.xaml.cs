@@ -513,7 +513,7 @@ public partial class MainWindow : Window
     private void CullFindFiltersInPlace()
     {
         var drop = new List<ServerRow>();
-        foreach (var r in _servers)
+        foreach (var r in _servers.ToList())
         {
             if (ServerHostNote.IsDemoEntry(r.Entry)) continue;
             if (r.IsClusterHeader)
