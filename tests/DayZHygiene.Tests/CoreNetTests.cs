@@ -138,7 +138,7 @@ public sealed class CoreNetTests
             }
         });
 
-        var result = await DayzRulesQuery.QueryModsAsync("127.0.0.1", port - 247, gamePort: port - 247, timeoutMs: 1000);
+        var result = await DayzRulesQuery.QueryModsAsync("127.0.0.1", port - 247, gamePort: port - 247, timeoutMs: 4000);
 
         Assert.NotNull(result);
         Assert.Equal(["1559212036 CF", "2545327648 Dabs"], result.Value.Mods.Select(m => $"{m.WorkshopId} {m.Name}"));

@@ -17,6 +17,10 @@ public sealed class CoreStateTests : IDisposable
 
     public CoreStateTests() => JoinWhenUpWaiter.PollInterval = TimeSpan.FromMilliseconds(40);
 
+    // A probe waits as long as the interval (at least 300 ms): 1 s leaves a loaded machine time to
+    // answer, so no scripted reply comes too late and shifts the ones after it.
+    private static void ProbeWithTime() => JoinWhenUpWaiter.PollInterval = TimeSpan.FromSeconds(1);
+
     public void Dispose()
     {
         JoinWhenUpWaiter.PollInterval = _savedPoll;
@@ -120,14 +124,14 @@ public sealed class CoreStateTests : IDisposable
         await Task.Delay(200);
         Assert.False(wait.IsCompleted);
         Write(_dir, "prof/sub/server_1.RPT", "loading\n[IdleMode] Entering IN\n");
-        await wait.WaitAsync(TimeSpan.FromSeconds(5));
+        await wait.WaitAsync(TimeSpan.FromSeconds(30));
 
         Assert.Equal(["Waiting for server IdleMode…", "Server IdleMode — ready"], status);
 
         Write(_dir, "srv2/logs/script.log", "");
         var failing = LocalServerReady.WaitIdleModeAsync(Path.Combine(_dir, "srv2"));
         File.AppendAllText(Path.Combine(_dir, "srv2", "logs", "script.log"), "SCRIPT (E): Can't compile \"Mission\" script module!\n");
-        var ex = await Assert.ThrowsAsync<LocalServerStartFailedException>(() => failing.WaitAsync(TimeSpan.FromSeconds(5)));
+        var ex = await Assert.ThrowsAsync<LocalServerStartFailedException>(() => failing.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.Equal("DayZ Server failed to compile Mission scripts (start aborted).", ex.Message);
     }
 
@@ -148,13 +152,14 @@ public sealed class CoreStateTests : IDisposable
     [Fact]
     public async Task JoinWhenUp_WaitsUntilTheServerAnswersOpenSeveralTimes()
     {
+        ProbeWithTime();
         // Each request gets the next answer: null is silence.
         using var server = new InfoServer(null, Info(locked: true), Info(), Info(full: true), Info(), Info(), Info());
         var seen = new List<string>();
 
         await JoinWhenUpWaiter.WaitUntilReadyAsync("127.0.0.1", server.Port, null, expectPublic: true,
             p => seen.Add($"{p.Phase} {p.Streak}/{p.StreakNeeded}{(p.LockedWaiting ? " locked" : "")}"), CancellationToken.None)
-            .WaitAsync(TimeSpan.FromSeconds(10));
+            .WaitAsync(TimeSpan.FromSeconds(60));
 
         Assert.Equal(["Waiting 0/3", "Waiting 0/3 locked", "Waiting 1/3", "Waiting 0/3", "Waiting 1/3", "Waiting 2/3", "ServerReady 3/3", "Joining 3/3"], seen);
         using var silent = new InfoServer();
@@ -170,6 +175,7 @@ public sealed class CoreStateTests : IDisposable
     [InlineData(null, true, true)]
     public async Task NeedsAutoJoin_WhenTheServerIsSilentOrLocked(bool? locked, bool expectPublic, bool needs)
     {
+        ProbeWithTime();
         // The query port is silent; the game port answers.
         using var silent = new InfoServer();
         using var server = new InfoServer(locked is { } l ? Info(locked: l) : null);

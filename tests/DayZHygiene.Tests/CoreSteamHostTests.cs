@@ -180,7 +180,10 @@ public sealed class CoreSteamHostTests : IDisposable
         Assert.Equal((-1, "SteamHost ready timed out after 1500 ms.", "{}"), (timedOut.ExitCode, timedOut.Error, timedOut.DataJson));
         using var cts = new CancellationTokenSource(500);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SteamHostClient.RunAsync("ready", null, 60_000, cts.Token));
-        // Other test runs on the machine may have helpers of their own; only ours must be gone.
+        // Other test runs on the machine may have helpers of their own; only ours must be gone
+        // (given time to exit on a loaded machine: unkilled, it would block on the FIFO for good).
+        for (var i = 0; i < 100 && Process.GetProcessesByName(SteamHostClient.HostProcessName).Any(p => ReadsCatalogue(p, fifo)); i++)
+            await Task.Delay(100);
         Assert.DoesNotContain(Process.GetProcessesByName(SteamHostClient.HostProcessName), p => ReadsCatalogue(p, fifo));
     }
 

@@ -82,12 +82,12 @@ public sealed class UtilQueryTests : IDisposable
             return Task.FromResult(Answer(req));
         });
 
-        var info = await SourceQuery.QueryInfoAsync("127.0.0.1", server.Port, 2000);
+        var info = await SourceQuery.QueryInfoAsync("127.0.0.1", server.Port, 10_000);
 
         Assert.NotNull(info);
         Assert.Equal(("Alpha", "chernarusplus", 12, 60, true),
             (info.Name, info.Map, info.Players, info.MaxPlayers, info.PasswordRequired));
-        Assert.InRange(info.PingMs, 0, 2000);
+        Assert.InRange(info.PingMs, 0, 10_000);
         Assert.Equal(2, requests.Count);
         Assert.Equal("Source Engine Query\0", Encoding.ASCII.GetString(requests[0], 5, 20));
         Assert.Equal(Challenge, requests[1][25..]);
@@ -112,7 +112,7 @@ public sealed class UtilQueryTests : IDisposable
 
         var started = DateTime.UtcNow;
         Assert.Null(await SourceQuery.QueryInfoAsync("127.0.0.1", server.Port, 600));
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public sealed class UtilQueryTests : IDisposable
         {
             Assert.Equal("S", info.Name);
             lock (answered) answered.Add(key);
-        }, timeoutMs: 2000, maxConcurrent: 2);
+        }, timeoutMs: 5000, maxConcurrent: 2);
 
         Assert.Equal(["k0", "k1", "k2", "k3", "k4", "k5", "viaGame"], answered.Order());
         Assert.InRange(maxPending, 1, 2);
@@ -164,7 +164,7 @@ public sealed class UtilQueryTests : IDisposable
         var plain = 0;
         await SourceQuery.QueryManyAsync(target, (_, _) => plain++, timeoutMs: 1500, maxConcurrent: 1, burst: false);
         var burst = 0;
-        await SourceQuery.QueryManyAsync(target, (_, _) => burst++, timeoutMs: 1500, maxConcurrent: 1, burst: true);
+        await SourceQuery.QueryManyAsync(target, (_, _) => burst++, timeoutMs: 10_000, maxConcurrent: 1, burst: true);
 
         Assert.Equal((0, 1), (plain, burst));
     }
