@@ -41,6 +41,9 @@ public sealed class HygieneService
     public HygienePaths Paths { get; private set; } = new();
     public PinPolicy Pins { get; private set; } = PinPolicyLoader.LoadDefaults();
 
+    /// <summary>This session's live mod lists, put back over the list file each time it is reloaded.</summary>
+    private readonly Dictionary<EndpointKey, ServerInfo> _liveLists = new();
+
     /// <summary>The app folder (LocalAppData\DayZHygiene), beside the settings file.</summary>
     internal static string AppFolder => Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
 
@@ -200,6 +203,8 @@ public sealed class HygieneService
         try
         {
             Cache = DayzServersCacheIndex.Load(path);
+            foreach (var live in _liveLists.Values)
+                Cache.Upsert(live);
         }
         catch (Exception ex)
         {
@@ -214,6 +219,8 @@ public sealed class HygieneService
         var (ok, count, message) = await DzsaServerListFetch.DownloadAsync();
         if (ok)
         {
+            // The fresh list is newer than the live answers asked before it.
+            _liveLists.Clear();
             ReloadServersCache();
             RememberModListsFromCache();
         }
@@ -1063,7 +1070,7 @@ public sealed class HygieneService
         entry.CachedModNames = names;
         entry.CachedModListTruncated = truncated;
         Cache ??= new DayzServersCacheIndex();
-        Cache.Upsert(new ServerInfo
+        var answer = new ServerInfo
         {
             Endpoint = info?.Endpoint ?? new EndpointKey(entry.Ip, queryPort),
             Name = info?.Name ?? entry.Name,
@@ -1079,7 +1086,9 @@ public sealed class HygieneService
             ModListKnown = true,
             ModListTruncated = truncated,
             Source = "live-rules",
-        });
+        };
+        _liveLists[answer.Endpoint] = answer;
+        Cache.Upsert(answer);
         if (ActiveState.Servers.Contains(entry))
             SaveActive();
     }

@@ -357,6 +357,35 @@ public sealed class ServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task LiveModList_OutlivesAReloadOfAnOlderListFile()
+    {
+        using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)server.Client.LocalEndPoint!).Port;
+        var reply = RulesReply(overflow: 0, (1001, "CF"), (1004, "New"));
+        _ = Task.Run(async () =>
+        {
+            var r = await server.ReceiveAsync();
+            await server.SendAsync(reply, r.RemoteEndPoint);
+        });
+        // The list file still names the server's old pack (CF + Guns).
+        Write(_docs, "DZSALauncher/dayz-servers.json", $$"""
+            [{"endpoint":{"ip":"127.0.0.1","port":{{port}}},"name":"Local","map":"enoch",
+              "mods":[{"steamWorkshopId":1001,"name":"CF"},{"steamWorkshopId":1002,"name":"Guns"}]}]
+            """);
+        var svc = Start();
+        svc.NoteServerJoined("127.0.0.1", port);
+        var row = Row(svc, "127.0.0.1");
+
+        await svc.EnsureLiveModListAsync(row).WaitAsync(TimeSpan.FromSeconds(10));
+        // As the end of a download does: the list file is read again, then the rows refreshed.
+        svc.ReloadServersCache();
+        svc.RememberModListsFromCache();
+
+        Assert.Equal([1001ul, 1004ul], svc.ResolveModList(row)!.ModIds);
+        Assert.Equal([(1004ul, "New")], svc.GetMissingMods(row));
+    }
+
+    [Fact]
     public void DownloadWatch_FollowsStagingThenWorkshop_AndItsStateSurvivesARestart()
     {
         var svc = Start();
