@@ -939,12 +939,15 @@ public sealed class HygieneService
             .ToList();
     }
 
-    /// <summary>The mods only this server needs: on disk, not pinned, used by no other Active or owner server.</summary>
+    /// <summary>
+    /// The mods only this server needs: on disk, not pinned, used by no other Active, favourite or
+    /// owner server (the Unfav dialog promises other Active and Fav packs stay).
+    /// </summary>
     public IReadOnlyList<WorkshopModInfo> GetUniqueModsForKeepServer(ActiveServerEntry entry)
     {
         var pack = ResolveModList(entry)?.ModIds.ToHashSet() ?? [];
         var others = ActiveState.Servers
-            .Where(s => !ReferenceEquals(s, entry) && !SameEndpoint(s, entry.Ip, entry.Port) && InModKeepSet(s))
+            .Where(s => !ReferenceEquals(s, entry) && !SameEndpoint(s, entry.Ip, entry.Port) && (InModKeepSet(s) || s.IsFavorite))
             .SelectMany(s => ResolveModList(s)?.ModIds ?? [])
             .ToHashSet();
         return BuildInventory(preloadDetails: true)

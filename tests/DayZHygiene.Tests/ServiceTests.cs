@@ -147,6 +147,9 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal(0, svc.Refresh(preloadDetails: false, protectIds: [9999]).UnusedCount);
         // The Unique mods of one server: on disk, not pinned, used by no other Active server.
         Assert.Equal([1002ul], svc.GetUniqueModsForKeepServer(Row(svc, "10.0.0.1")).Select(m => m.Id));
+        // A favourite that is not Active still needs its mods: Guns is no longer Alpha's alone.
+        svc.AddFavourites([new ActiveServerEntry { Ip = "10.0.0.9", Port = 2302, CachedModIds = [1002] }]);
+        Assert.Empty(svc.GetUniqueModsForKeepServer(Row(svc, "10.0.0.1")));
     }
 
     [Fact]
