@@ -22,7 +22,6 @@ public sealed class DownloadWatchState
     public int GamePort { get; set; }
     public bool JoinWhenDone { get; set; }
     public List<DownloadWatchMod> Mods { get; set; } = new();
-    public DateTimeOffset SavedAt { get; set; }
 
     private static string FilePath => Path.Combine(HygieneService.AppFolder, "download-watch.json");
 
@@ -55,7 +54,6 @@ public sealed class DownloadWatchState
 
     public void Save()
     {
-        SavedAt = DateTimeOffset.UtcNow;
         var path = FilePath;
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, JsonOptions));
         File.Move(path + ".tmp", path, overwrite: true);
