@@ -825,9 +825,12 @@ public sealed class HygieneService
         return info;
     }
 
-    /// <summary><see cref="ResolveModList"/> for an endpoint, through its row when it has one.</summary>
+    /// <summary>
+    /// <see cref="ResolveModList"/> for an endpoint, through its row when it has one; null while its
+    /// mod list is unknown (the Selection pane warns about such same-IP maps).
+    /// </summary>
     public ServerInfo? TryGetServerMods(string ip, int port) =>
-        ResolveModList(FindEntry(ip, port) ?? new ActiveServerEntry { Ip = ip, Port = port });
+        ResolveModList(FindEntry(ip, port) ?? new ActiveServerEntry { Ip = ip, Port = port }) is { ModListKnown: true } info ? info : null;
 
     /// <summary>Workshop ids with a folder in the Workshop content folder.</summary>
     public HashSet<ulong> DiskWorkshopIds()

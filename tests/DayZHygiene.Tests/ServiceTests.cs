@@ -184,6 +184,9 @@ public sealed class ServiceTests : IDisposable
         // No list at all, and a server the service knows only by endpoint.
         Assert.Equal(PackPresence.None, svc.GetPackPresence(new ActiveServerEntry { Ip = "10.9.9.9", Port = 1 }));
         Assert.Equal("Alpha", svc.TryGetServerMods("10.0.0.1", 2302)!.Name);
+        // A listed server whose mods the list does not give has no mods to offer yet.
+        svc.Cache!.Upsert(new ServerInfo { Endpoint = new EndpointKey("10.0.0.8", 27016), Name = "Delta" });
+        Assert.Null(svc.TryGetServerMods("10.0.0.8", 27016));
     }
 
     [Fact]
