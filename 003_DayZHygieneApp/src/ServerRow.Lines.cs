@@ -45,7 +45,9 @@ public sealed partial class ServerRow
                 return "No Workshop mods";
             var missing = s.Total - s.Overlap;
             if (missing <= 0)
-                return $"Ready · all {s.Total} mods on disk";
+                return _presence == PackPresence.Partial
+                    ? $"All {s.Total} mod folders on disk · some hold no files yet"
+                    : $"Ready · all {s.Total} mods on disk";
             return missing == 1
                 ? $"1 of {s.Total} mods to download"
                 : $"{missing} of {s.Total} mods to download";

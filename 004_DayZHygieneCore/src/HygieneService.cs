@@ -872,8 +872,9 @@ public sealed class HygieneService
         score is { ModListKnown: true } && score.Overlap >= score.Total;
 
     /// <summary>
-    /// None: no known list. Partial: mods missing on disk. CutOff: all listed mods are on disk but
-    /// the list itself was cut short. Complete: every mod of a full list is on disk.
+    /// None: no known list. Partial: mods missing on disk, or a folder with no .pbo yet (the desk
+    /// then offers Download / update for folders that look present). CutOff: all listed mods are on
+    /// disk but the list itself was cut short. Complete: every mod of a full list is on disk.
     /// </summary>
     public Presence GetPackPresence(ActiveServerEntry entry, HashSet<ulong>? disk = null)
     {
@@ -881,7 +882,8 @@ public sealed class HygieneService
         if (info is not { ModListKnown: true })
             return Presence.None;
         disk ??= DiskWorkshopIds();
-        if (info.ModIds.Any(id => !disk.Contains(id)))
+        var ws = Paths.WorkshopContent;
+        if (info.ModIds.Any(id => !disk.Contains(id) || (ws != null && !WorkshopModReadyOnDisk(id))))
             return Presence.Partial;
         return info.ModListTruncated || entry.CachedModListTruncated ? Presence.CutOff : Presence.Complete;
     }

@@ -177,8 +177,10 @@ public sealed class ServiceTests : IDisposable
         Assert.Empty(svc.GetMissingMods(gamma));
         Assert.Equal([1003ul], svc.GetModsMissingPbo(gamma).Select(m => m.Id));
         Assert.False(svc.WorkshopModReadyOnDisk(1003));
+        Assert.Equal(PackPresence.Partial, svc.GetPackPresence(gamma));
 
         // Everything on disk, but the server's own list was cut short.
+        Mod(1003, "Map", "map.pbo");
         gamma.CachedModListTruncated = true;
         Assert.Equal(PackPresence.CutOff, svc.GetPackPresence(gamma));
         // No list at all, and a server the service knows only by endpoint.
