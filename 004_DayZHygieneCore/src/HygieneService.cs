@@ -41,6 +41,9 @@ public sealed class HygieneService
     public HygienePaths Paths { get; private set; } = new();
     public PinPolicy Pins { get; private set; } = PinPolicyLoader.LoadDefaults();
 
+    /// <summary>Whether a mod's folder held a .pbo, as found since the last <see cref="DiskWorkshopIds"/> look.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<ulong, bool> _readyAtLastLook = new();
+
     /// <summary>This session's live mod lists, put back over the list file each time it is reloaded.</summary>
     private readonly Dictionary<EndpointKey, ServerInfo> _liveLists = new();
 
@@ -836,6 +839,7 @@ public sealed class HygieneService
     public HashSet<ulong> DiskWorkshopIds()
     {
         var ids = new HashSet<ulong>();
+        _readyAtLastLook.Clear();
         var ws = Paths.WorkshopContent;
         if (ws == null || !Directory.Exists(ws))
             return ids;
@@ -883,7 +887,7 @@ public sealed class HygieneService
             return Presence.None;
         disk ??= DiskWorkshopIds();
         var ws = Paths.WorkshopContent;
-        if (info.ModIds.Any(id => !disk.Contains(id) || (ws != null && !WorkshopModReadyOnDisk(id))))
+        if (info.ModIds.Any(id => !disk.Contains(id) || (ws != null && !_readyAtLastLook.GetOrAdd(id, WorkshopModReadyOnDisk))))
             return Presence.Partial;
         return info.ModListTruncated || entry.CachedModListTruncated ? Presence.CutOff : Presence.Complete;
     }
