@@ -41,6 +41,12 @@ public sealed class HygieneService
     public HygienePaths Paths { get; private set; } = new();
     public PinPolicy Pins { get; private set; } = PinPolicyLoader.LoadDefaults();
 
+    /// <summary>Whether a mod's folder held a .pbo, as found since the last <see cref="DiskWorkshopIds"/> look.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<ulong, bool> _readyAtLastLook = new();
+
+    /// <summary>This session's live mod lists, put back over the list file each time it is reloaded.</summary>
+    private readonly Dictionary<EndpointKey, ServerInfo> _liveLists = new();
+
     /// <summary>The app folder (LocalAppData\DayZHygiene), beside the settings file.</summary>
     internal static string AppFolder => Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
 
@@ -200,6 +206,8 @@ public sealed class HygieneService
         try
         {
             Cache = DayzServersCacheIndex.Load(path);
+            foreach (var live in _liveLists.Values)
+                Cache.Upsert(live);
         }
         catch (Exception ex)
         {
@@ -214,6 +222,8 @@ public sealed class HygieneService
         var (ok, count, message) = await DzsaServerListFetch.DownloadAsync();
         if (ok)
         {
+            // The fresh list is newer than the live answers asked before it.
+            _liveLists.Clear();
             ReloadServersCache();
             RememberModListsFromCache();
         }
@@ -818,14 +828,18 @@ public sealed class HygieneService
         return info;
     }
 
-    /// <summary><see cref="ResolveModList"/> for an endpoint, through its row when it has one.</summary>
+    /// <summary>
+    /// <see cref="ResolveModList"/> for an endpoint, through its row when it has one; null while its
+    /// mod list is unknown (the Selection pane warns about such same-IP maps).
+    /// </summary>
     public ServerInfo? TryGetServerMods(string ip, int port) =>
-        ResolveModList(FindEntry(ip, port) ?? new ActiveServerEntry { Ip = ip, Port = port });
+        ResolveModList(FindEntry(ip, port) ?? new ActiveServerEntry { Ip = ip, Port = port }) is { ModListKnown: true } info ? info : null;
 
     /// <summary>Workshop ids with a folder in the Workshop content folder.</summary>
     public HashSet<ulong> DiskWorkshopIds()
     {
         var ids = new HashSet<ulong>();
+        _readyAtLastLook.Clear();
         var ws = Paths.WorkshopContent;
         if (ws == null || !Directory.Exists(ws))
             return ids;
@@ -862,8 +876,9 @@ public sealed class HygieneService
         score is { ModListKnown: true } && score.Overlap >= score.Total;
 
     /// <summary>
-    /// None: no known list. Partial: mods missing on disk. CutOff: all listed mods are on disk but
-    /// the list itself was cut short. Complete: every mod of a full list is on disk.
+    /// None: no known list. Partial: mods missing on disk, or a folder with no .pbo yet (the desk
+    /// then offers Download / update for folders that look present). CutOff: all listed mods are on
+    /// disk but the list itself was cut short. Complete: every mod of a full list is on disk.
     /// </summary>
     public Presence GetPackPresence(ActiveServerEntry entry, HashSet<ulong>? disk = null)
     {
@@ -871,7 +886,8 @@ public sealed class HygieneService
         if (info is not { ModListKnown: true })
             return Presence.None;
         disk ??= DiskWorkshopIds();
-        if (info.ModIds.Any(id => !disk.Contains(id)))
+        var ws = Paths.WorkshopContent;
+        if (info.ModIds.Any(id => !disk.Contains(id) || (ws != null && !_readyAtLastLook.GetOrAdd(id, WorkshopModReadyOnDisk))))
             return Presence.Partial;
         return info.ModListTruncated || entry.CachedModListTruncated ? Presence.CutOff : Presence.Complete;
     }
@@ -932,12 +948,15 @@ public sealed class HygieneService
             .ToList();
     }
 
-    /// <summary>The mods only this server needs: on disk, not pinned, used by no other Active or owner server.</summary>
+    /// <summary>
+    /// The mods only this server needs: on disk, not pinned, used by no other Active, favourite or
+    /// owner server (the Unfav dialog promises other Active and Fav packs stay).
+    /// </summary>
     public IReadOnlyList<WorkshopModInfo> GetUniqueModsForKeepServer(ActiveServerEntry entry)
     {
         var pack = ResolveModList(entry)?.ModIds.ToHashSet() ?? [];
         var others = ActiveState.Servers
-            .Where(s => !ReferenceEquals(s, entry) && !SameEndpoint(s, entry.Ip, entry.Port) && InModKeepSet(s))
+            .Where(s => !ReferenceEquals(s, entry) && !SameEndpoint(s, entry.Ip, entry.Port) && (InModKeepSet(s) || s.IsFavorite))
             .SelectMany(s => ResolveModList(s)?.ModIds ?? [])
             .ToHashSet();
         return BuildInventory(preloadDetails: true)
@@ -1063,7 +1082,7 @@ public sealed class HygieneService
         entry.CachedModNames = names;
         entry.CachedModListTruncated = truncated;
         Cache ??= new DayzServersCacheIndex();
-        Cache.Upsert(new ServerInfo
+        var answer = new ServerInfo
         {
             Endpoint = info?.Endpoint ?? new EndpointKey(entry.Ip, queryPort),
             Name = info?.Name ?? entry.Name,
@@ -1079,7 +1098,9 @@ public sealed class HygieneService
             ModListKnown = true,
             ModListTruncated = truncated,
             Source = "live-rules",
-        });
+        };
+        _liveLists[answer.Endpoint] = answer;
+        Cache.Upsert(answer);
         if (ActiveState.Servers.Contains(entry))
             SaveActive();
     }

@@ -147,6 +147,9 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal(0, svc.Refresh(preloadDetails: false, protectIds: [9999]).UnusedCount);
         // The Unique mods of one server: on disk, not pinned, used by no other Active server.
         Assert.Equal([1002ul], svc.GetUniqueModsForKeepServer(Row(svc, "10.0.0.1")).Select(m => m.Id));
+        // A favourite that is not Active still needs its mods: Guns is no longer Alpha's alone.
+        svc.AddFavourites([new ActiveServerEntry { Ip = "10.0.0.9", Port = 2302, CachedModIds = [1002] }]);
+        Assert.Empty(svc.GetUniqueModsForKeepServer(Row(svc, "10.0.0.1")));
     }
 
     [Fact]
@@ -174,13 +177,18 @@ public sealed class ServiceTests : IDisposable
         Assert.Empty(svc.GetMissingMods(gamma));
         Assert.Equal([1003ul], svc.GetModsMissingPbo(gamma).Select(m => m.Id));
         Assert.False(svc.WorkshopModReadyOnDisk(1003));
+        Assert.Equal(PackPresence.Partial, svc.GetPackPresence(gamma));
 
         // Everything on disk, but the server's own list was cut short.
+        Mod(1003, "Map", "map.pbo");
         gamma.CachedModListTruncated = true;
         Assert.Equal(PackPresence.CutOff, svc.GetPackPresence(gamma));
         // No list at all, and a server the service knows only by endpoint.
         Assert.Equal(PackPresence.None, svc.GetPackPresence(new ActiveServerEntry { Ip = "10.9.9.9", Port = 1 }));
         Assert.Equal("Alpha", svc.TryGetServerMods("10.0.0.1", 2302)!.Name);
+        // A listed server whose mods the list does not give has no mods to offer yet.
+        svc.Cache!.Upsert(new ServerInfo { Endpoint = new EndpointKey("10.0.0.8", 27016), Name = "Delta" });
+        Assert.Null(svc.TryGetServerMods("10.0.0.8", 27016));
     }
 
     [Fact]
@@ -354,6 +362,35 @@ public sealed class ServiceTests : IDisposable
         Assert.False(info.ModListTruncated);
         Assert.Equal([1001ul, 1004ul, 1005ul], Row(Start(), "127.0.0.1").CachedModIds);
         Assert.Equal([(1004ul, "New"), (1005ul, "1005")], svc.GetMissingMods(row));
+    }
+
+    [Fact]
+    public async Task LiveModList_OutlivesAReloadOfAnOlderListFile()
+    {
+        using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)server.Client.LocalEndPoint!).Port;
+        var reply = RulesReply(overflow: 0, (1001, "CF"), (1004, "New"));
+        _ = Task.Run(async () =>
+        {
+            var r = await server.ReceiveAsync();
+            await server.SendAsync(reply, r.RemoteEndPoint);
+        });
+        // The list file still names the server's old pack (CF + Guns).
+        Write(_docs, "DZSALauncher/dayz-servers.json", $$"""
+            [{"endpoint":{"ip":"127.0.0.1","port":{{port}}},"name":"Local","map":"enoch",
+              "mods":[{"steamWorkshopId":1001,"name":"CF"},{"steamWorkshopId":1002,"name":"Guns"}]}]
+            """);
+        var svc = Start();
+        svc.NoteServerJoined("127.0.0.1", port);
+        var row = Row(svc, "127.0.0.1");
+
+        await svc.EnsureLiveModListAsync(row).WaitAsync(TimeSpan.FromSeconds(10));
+        // As the end of a download does: the list file is read again, then the rows refreshed.
+        svc.ReloadServersCache();
+        svc.RememberModListsFromCache();
+
+        Assert.Equal([1001ul, 1004ul], svc.ResolveModList(row)!.ModIds);
+        Assert.Equal([(1004ul, "New")], svc.GetMissingMods(row));
     }
 
     [Fact]
