@@ -9,14 +9,12 @@ public partial class MainWindow : Window
     /// <summary>How long Play waits for the DayZ process to appear before giving up.</summary>
     private static readonly TimeSpan PlayStartTimeout = TimeSpan.FromSeconds(90);
 
-    /// <summary>How long Play follows a running client before it stops waiting for the join.</summary>
-    private static readonly TimeSpan PlayJoinTimeout = TimeSpan.FromMinutes(15);
-
     /// <summary>
     /// Follows one Play launch: waits for the DayZ process, then its game window, then the
     /// world-loaded marker in the client script log, and moves the banner and busy state along.
-    /// A client that closes first, or never starts, ends the launch UI with a note. Every step is
-    /// dropped once a newer launch replaced <paramref name="cts"/>.
+    /// A window up for <see cref="PlayWorldFallbackAfterWindow"/> without the marker counts as
+    /// joined. A client that closes first, or never starts, ends the launch UI with a note. Every
+    /// step is dropped once a newer launch replaced <paramref name="cts"/>.
     /// </summary>
     private async Task WatchPlayUntilReadyAsync(string serverLabel, CancellationTokenSource cts, bool busyAlreadyHeld)
     {
@@ -45,9 +43,13 @@ public partial class MainWindow : Window
                 await Task.Delay(1000, token).ConfigureAwait(true);
             }
 
+            // The game is starting: the launch UI clears itself shortly unless its window or the
+            // join ends it first (both stop this timer).
+            if (ReferenceEquals(_playWatchCts, cts))
+                SchedulePlayLaunchUiClear();
             var window = new PlayWindowClosure { parent = watch, firstWindow = true };
             var seenWindow = false;
-            var running = DateTime.UtcNow;
+            var windowSince = DateTime.UtcNow;
             while (true)
             {
                 if (DayZClientJoinWatch.HasJoinedWorld(logPath, watermark))
@@ -69,6 +71,8 @@ public partial class MainWindow : Window
 
                 if (ProcessLock.IsDayZGameWindowReady())
                 {
+                    if (!seenWindow)
+                        windowSince = DateTime.UtcNow;
                     window.HandleWindow();
                     window.firstWindow = false;
                     seenWindow = true;
@@ -78,15 +82,11 @@ public partial class MainWindow : Window
                     watch.ShowLoadingIfCurrent();
                 }
 
-                if (DateTime.UtcNow - running > PlayJoinTimeout)
+                if (seenWindow && DateTime.UtcNow - windowSince > PlayWorldFallbackAfterWindow)
                 {
-                    // Still loading after this long: stop following, and leave the window free.
-                    if (ReferenceEquals(_playWatchCts, cts))
-                    {
-                        EndPlayLaunchUi();
-                        while (_appBusyDepth > 0)
-                            SetAppBusy(false);
-                    }
+                    // No world-loaded line long after the window came up (the log may not say
+                    // it): the client is taken as in the world.
+                    watch.HandleJoined();
                     return;
                 }
 
@@ -152,16 +152,9 @@ public partial class MainWindow : Window
             .Select(m => (m.Id, m.Name))
             .ToList();
 
-        IReadOnlyList<ulong> tipIds;
-        try
-        {
-            tipIds = await UnstuckTipService.GetTipWorkshopIdsAsync().ConfigureAwait(true);
-        }
-        catch
-        {
-            // No tip list (offline): the plan rests on names and packs alone.
-            tipIds = Array.Empty<ulong>();
-        }
+        // Offline, the tip list is the last one cached (or empty): the plan then rests on names
+        // and packs alone.
+        IReadOnlyList<ulong> tipIds = await UnstuckTipService.GetTipWorkshopIdsAsync().ConfigureAwait(true);
 
         return StuckSurgicalCleanup.BuildUnstuck(sticky, snapshots, closure.names,
             names.Select(n => (n.Item1, (string?)n.Item2)), tipIds);
