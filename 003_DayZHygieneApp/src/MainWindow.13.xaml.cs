@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             }
             PopulateFindPackModsList(row.Entry);
             // Find always uses the not-ready tone, whatever is on disk.
-            SetFavDeskDetailTone(warningNotMissing: true);
+            SetFavDeskDetailTone(warningNotMissing: false);
             return;
         }
 
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
                     "Some mods are missing from the list this server sent. The ones Hygiene could " +
                     "see are on disk. Play can still kick for a mod that never arrived.";
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(warningNotMissing: false);
+                SetFavDeskDetailTone(warningNotMissing: true);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
                     : $"Ready · kick risk ({conflictCount} shared file{(conflictCount == 1 ? "" : "s")})";
                 FavDeskMissingList.Text = conflictList;
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(warningNotMissing: false);
+                SetFavDeskDetailTone(warningNotMissing: true);
                 FavDeskDownloadBtn.Visibility = Visibility.Collapsed;
                 FavDeskPlayBtn.Visibility = Visibility.Visible;
                 FavDeskPlayBtn.IsEnabled = true;
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
                 FavDeskStatus.Text = $"Missing {missingForDisk.Count} · {focusScore.Overlap}/{focusScore.Total} on disk";
                 FavDeskMissingList.Text = FormatFavPackGapBlock(missingForDisk, presentMods, conflictList);
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(warningNotMissing: true);
+                SetFavDeskDetailTone(warningNotMissing: false);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
                 FavDeskStatus.Text = $"Missing {missingForDisk.Count} — download to join";
                 FavDeskMissingList.Text = FormatFavPackGapBlock(missingForDisk, presentMods, conflictList);
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(warningNotMissing: true);
+                SetFavDeskDetailTone(warningNotMissing: false);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                     "Hygiene doesn’t know which Workshop mods this pack needs while the host is down.\n" +
                     "When it’s up: Sync (or Play once) — then gaps show by name here.";
                 FavDeskMissingList.Visibility = Visibility.Visible;
-                SetFavDeskDetailTone(warningNotMissing: true);
+                SetFavDeskDetailTone(warningNotMissing: false);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 // If ModListKnown is true here then Total is zero, so Download remains enabled.
                 FavDeskDownloadBtn.IsEnabled = focusScore.ModListKnown;
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
                     + (packConflicts.Count > 0 ? "\n\n" + conflictList : "");
                 FavDeskMissingList.Visibility = Visibility.Visible;
                 // The tone turns ready once every listed folder counts as present.
-                SetFavDeskDetailTone(warningNotMissing: focusScore.Overlap < focusScore.Total);
+                SetFavDeskDetailTone(warningNotMissing: focusScore.Overlap >= focusScore.Total);
                 FavDeskDownloadBtn.Visibility = Visibility.Visible;
                 FavDeskDownloadBtn.IsEnabled = true;
                 FavDeskDownloadBtn.FontWeight = FontWeights.Bold;
