@@ -454,6 +454,11 @@ public partial class MainWindow : Window
             }
         }
 
+        string? etaDoubt = null;
+        // Direct-connect entries pass their address as etaDoubt. Other sources pass null.
+        if (entry.Source.Contains("direct-connect", StringComparison.OrdinalIgnoreCase))
+            etaDoubt = $"{entry.Ip}:{entry.Port}";
+
         trust = JoinTrustEvaluator.Evaluate(
             entry,
             connectPort,
@@ -462,7 +467,8 @@ public partial class MainWindow : Window
             livePlayers: livePlayers,
             cachePlayers: cachePlayers,
             liveQueryAttempted: liveQueryAttempted,
-            liveAnswered: liveAnswered);
+            liveAnswered: liveAnswered,
+            listNameOverride: etaDoubt);
 
         if (!trust.HasRisk)
             return (JoinTrustDecision.Proceed, trust);
