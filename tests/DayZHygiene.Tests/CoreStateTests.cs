@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using DayZHygiene.Core;
 using static DayZHygiene.Tests.CoreTestEnv;
 
@@ -158,7 +155,7 @@ public sealed class CoreStateTests : IDisposable
     {
         ProbeWithTime();
         // Each request gets the next answer: null is silence.
-        using var server = new InfoServer(null, Info(locked: true), Info(), Info(full: true), Info(), Info(), Info());
+        using var server = InfoServer(null, Info(locked: true), Info(), Info(full: true), Info(), Info(), Info());
         var seen = new List<string>();
 
         await JoinWhenUpWaiter.WaitUntilReadyAsync("127.0.0.1", server.Port, null, expectPublic: true,
@@ -166,7 +163,7 @@ public sealed class CoreStateTests : IDisposable
             .WaitAsync(TimeSpan.FromSeconds(60));
 
         Assert.Equal(["Waiting 0/3", "Waiting 0/3 locked", "Waiting 1/3", "Waiting 0/3", "Waiting 1/3", "Waiting 2/3", "ServerReady 3/3", "Joining 3/3"], seen);
-        using var silent = new InfoServer();
+        using var silent = InfoServer();
         using var cts = new CancellationTokenSource(200);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             JoinWhenUpWaiter.WaitUntilReadyAsync("127.0.0.1", silent.Port, null, true, _ => { }, cts.Token));
@@ -181,45 +178,19 @@ public sealed class CoreStateTests : IDisposable
     {
         ProbeWithTime();
         // The query port is silent; the game port answers.
-        using var silent = new InfoServer();
-        using var server = new InfoServer(locked is { } l ? Info(locked: l) : null);
+        using var silent = InfoServer();
+        using var server = InfoServer(locked is { } l ? Info(locked: l) : null);
 
         Assert.Equal(needs, await JoinWhenUpWaiter.NeedsAutoJoinAsync("127.0.0.1", silent.Port, server.Port, expectPublic));
     }
 
-    private static byte[] Info(bool locked = false, bool full = false)
-    {
-        var b = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 0x11 };
-        foreach (var s in new[] { "Test", "chernarusplus", "dayz", "DayZ" })
-            b.AddRange([.. Encoding.ASCII.GetBytes(s), 0]);
-        b.AddRange([0x1C, 0x36, (byte)(full ? 60 : 12), 60, 0, (byte)'d', (byte)'w', (byte)(locked ? 1 : 0), 1]);
-        return b.ToArray();
-    }
+    private static byte[] Info(bool locked = false, bool full = false) =>
+        InfoReply("Test", "chernarusplus", (byte)(full ? 60 : 12), 60, locked);
 
     // A loopback A2S_INFO server answering requests in turn from a script (null: no answer).
-    private sealed class InfoServer : IDisposable
+    private static UdpServer InfoServer(params byte[]?[] answers)
     {
-        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-
-        public InfoServer(params byte[]?[] answers)
-        {
-            Port = ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
-            _ = Task.Run(async () =>
-            {
-                for (var i = 0; ; i++)
-                {
-                    UdpReceiveResult r;
-                    try { r = await _udp.ReceiveAsync(); }
-                    catch (Exception) { return; }
-                    var answer = answers.Length == 0 ? null : answers[Math.Min(i, answers.Length - 1)];
-                    if (answer != null)
-                        await _udp.SendAsync(answer, r.RemoteEndPoint);
-                }
-            });
-        }
-
-        public int Port { get; }
-
-        public void Dispose() => _udp.Dispose();
+        var i = 0;
+        return new UdpServer(_ => answers.Length == 0 ? null : answers[Math.Min(i++, answers.Length - 1)]);
     }
 }

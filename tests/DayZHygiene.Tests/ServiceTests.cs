@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using DayZHygiene.Core;
@@ -290,24 +287,7 @@ public sealed class ServiceTests : IDisposable
     {
         var status = 200;
         var body = ServerList("Alpha Reborn");
-        var listener = new HttpListener();
-        var url = $"http://127.0.0.1:{FreeTcpPort()}/";
-        listener.Prefixes.Add(url);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    var ctx = await listener.GetContextAsync();
-                    ctx.Response.StatusCode = status;
-                    ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
-                    ctx.Response.Close();
-                }
-                catch (Exception) { return; }
-            }
-        });
+        var (listener, url) = Serve((_, _) => (status, body));
         var savedUrl = DzsaServerListFetch.ServerListUrl;
         DzsaServerListFetch.ServerListUrl = url;
         try
@@ -341,14 +321,9 @@ public sealed class ServiceTests : IDisposable
     [Fact]
     public async Task LiveModList_FromTheServer_IsRemembered_AndACutOffReplyKeepsKnownMods()
     {
-        using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = ((IPEndPoint)server.Client.LocalEndPoint!).Port;
         var reply = RulesReply(overflow: 1, (1001, "CF"), (1004, "New"));
-        _ = Task.Run(async () =>
-        {
-            var r = await server.ReceiveAsync();
-            await server.SendAsync(reply, r.RemoteEndPoint);
-        });
+        using var server = new UdpServer(_ => reply);
+        var port = server.Port;
         var svc = Start();
         svc.NoteServerJoined("127.0.0.1", port);
         var row = Row(svc, "127.0.0.1");
@@ -367,14 +342,9 @@ public sealed class ServiceTests : IDisposable
     [Fact]
     public async Task LiveModList_OutlivesAReloadOfAnOlderListFile()
     {
-        using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = ((IPEndPoint)server.Client.LocalEndPoint!).Port;
         var reply = RulesReply(overflow: 0, (1001, "CF"), (1004, "New"));
-        _ = Task.Run(async () =>
-        {
-            var r = await server.ReceiveAsync();
-            await server.SendAsync(reply, r.RemoteEndPoint);
-        });
+        using var server = new UdpServer(_ => reply);
+        var port = server.Port;
         // The list file still names the server's old pack (CF + Guns).
         Write(_docs, "DZSALauncher/dayz-servers.json", $$"""
             [{"endpoint":{"ip":"127.0.0.1","port":{{port}}},"name":"Local","map":"enoch",
@@ -519,15 +489,6 @@ public sealed class ServiceTests : IDisposable
     }
 
     // An A2S_RULES reply carrying the DayZ mod table (01-escaped) in one rule.
-    private static byte[] RulesReply(byte overflow, params (uint Id, string Name)[] mods)
-    {
-        var raw = new List<byte> { 1, overflow, 1, 0, 9, 9, 9, 9, (byte)mods.Length };
-        foreach (var (id, name) in mods)
-        {
-            raw.AddRange([0, 0xFF, 1, 2, 4, .. BitConverter.GetBytes(id), (byte)name.Length, .. Encoding.UTF8.GetBytes(name)]);
-        }
-
-        var table = raw.SelectMany(b => b switch { 1 => new byte[] { 1, 1 }, 0 => [1, 2], 0xFF => [1, 3], _ => [b] });
-        return [0xFF, 0xFF, 0xFF, 0xFF, 0x45, 1, 0, .. "\u0001\u0001"u8, 0, .. table, 0];
-    }
+    private static byte[] RulesReply(byte overflow, params (ulong Id, string Name)[] mods) =>
+        Rules(("\u0001\u0001", ModTable(overflow, mods)));
 }

@@ -20,49 +20,7 @@ public sealed class UtilQueryTests : IDisposable
 
     private static readonly byte[] Challenge = [1, 2, 3, 4];
 
-    /// <summary>A loopback UDP server; the handler returns the reply (or null for none) after an optional delay.</summary>
-    private sealed class A2SServer : IDisposable
-    {
-        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-        private readonly CancellationTokenSource _cts = new();
-        public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
-
-        public A2SServer(Func<byte[], IPEndPoint, Task<byte[]?>> handle)
-        {
-            _ = Task.Run(async () =>
-            {
-                while (!_cts.IsCancellationRequested)
-                {
-                    UdpReceiveResult r;
-                    try { r = await _udp.ReceiveAsync(_cts.Token); }
-                    catch (Exception) { return; }
-                    _ = Task.Run(async () =>
-                    {
-                        if (await handle(r.Buffer, r.RemoteEndPoint) is { } reply)
-                            try { await _udp.SendAsync(reply, r.RemoteEndPoint); } catch (Exception) { }
-                    });
-                }
-            });
-        }
-
-        public void Dispose() { _cts.Cancel(); _udp.Dispose(); }
-    }
-
     private static byte[] ChallengeReply() => [0xFF, 0xFF, 0xFF, 0xFF, 0x41, .. Challenge];
-
-    private static byte[] InfoReply(string name, string map, byte players, byte max, bool password)
-    {
-        var ms = new MemoryStream();
-        ms.Write([0xFF, 0xFF, 0xFF, 0xFF, 0x49, 0x11]);
-        foreach (var s in new[] { name, map, "dayz", "DayZ" })
-        {
-            ms.Write(Encoding.UTF8.GetBytes(s));
-            ms.WriteByte(0);
-        }
-        ms.Write([0x2C, 0x6F, players, max, 0, (byte)'d', (byte)'w', (byte)(password ? 1 : 0), 1]);
-        ms.Write("1.26.159040\0"u8);
-        return ms.ToArray();
-    }
 
     /// <summary>A server that asks for the challenge first, as current DayZ servers do.</summary>
     private static byte[]? Answer(byte[] req, string name = "Alpha")
@@ -76,7 +34,7 @@ public sealed class UtilQueryTests : IDisposable
     public async Task QueryInfo_AnswersTheChallenge_AndReadsNameMapPlayersPassword()
     {
         var requests = new List<byte[]>();
-        using var server = new A2SServer((req, _) =>
+        using var server = new UdpServer((req, _) =>
         {
             lock (requests) requests.Add(req);
             return Task.FromResult(Answer(req));
@@ -101,7 +59,7 @@ public sealed class UtilQueryTests : IDisposable
     [InlineData("rules")]       // a reply of another type
     public async Task QueryInfo_GivesNull_ForSilenceAndMalformedReplies(string mode)
     {
-        using var server = new A2SServer((req, _) => Task.FromResult<byte[]?>(mode switch
+        using var server = new UdpServer((req, _) => Task.FromResult<byte[]?>(mode switch
         {
             "silent" => null,
             "truncated" => InfoReply("Alpha", "chernarusplus", 1, 2, false)[..^16],
@@ -119,7 +77,7 @@ public sealed class UtilQueryTests : IDisposable
     public async Task QueryMany_KeepsToMaxConcurrent_ReportsOnlyAnswers_AndFallsBackToTheGamePort()
     {
         int pending = 0, maxPending = 0;
-        using var server = new A2SServer(async (req, _) =>
+        using var server = new UdpServer(async (req, _) =>
         {
             var now = Interlocked.Increment(ref pending);
             lock (this) maxPending = Math.Max(maxPending, now);
@@ -153,7 +111,7 @@ public sealed class UtilQueryTests : IDisposable
     {
         // Drops the first datagram of every client socket, as a lossy line would.
         var seen = new HashSet<IPEndPoint>();
-        using var server = new A2SServer((req, from) =>
+        using var server = new UdpServer((req, from) =>
         {
             lock (seen)
                 if (seen.Add(from)) return Task.FromResult<byte[]?>(null);
@@ -223,35 +181,10 @@ public sealed class UtilQueryTests : IDisposable
 [Collection(nameof(CoreProcessWide))]
 public sealed class UtilStoreTests
 {
-    private static (HttpListener Listener, string BaseUrl, List<string> Bodies) Serve(
-        Func<HttpListenerRequest, (int Status, string Body)> handle)
-    {
-        var baseUrl = $"http://127.0.0.1:{FreeTcpPort()}/";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
-        var bodies = new List<string>();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                lock (bodies) bodies.Add(new StreamReader(ctx.Request.InputStream).ReadToEnd());
-                var (status, reply) = handle(ctx.Request);
-                ctx.Response.StatusCode = status;
-                ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
-                ctx.Response.Close();
-            }
-        });
-        return (listener, baseUrl.TrimEnd('/'), bodies);
-    }
-
     [Fact]
     public async Task HostNotes_FetchCacheIndexAndCuratedMaps()
     {
-        var (listener, url, _) = Serve(req => (req.Url!.AbsolutePath, req.QueryString["ip"]) switch
+        var (listener, url) = Serve((req, _) => (req.Url!.AbsolutePath, req.QueryString["ip"]) switch
         {
             ("/api/host-note", "10.0.0.1") => (200, """{"tagline":"PvE","about":"  ","discord":"https://d.example/x"}"""),
             ("/api/host-note", _) => (404, ""),
@@ -310,7 +243,12 @@ public sealed class UtilStoreTests
     public async Task TipSubmit_PostsTheTipAsJson_AndReportsServerErrors()
     {
         var status = 200;
-        var (listener, url, bodies) = Serve(_ => (status, ""));
+        var bodies = new List<string>();
+        var (listener, url) = Serve((_, body) =>
+        {
+            lock (bodies) bodies.Add(body);
+            return (status, "");
+        });
         try
         {
             var ok = await TipSubmitter.SubmitAsync(url + "/api/tip",
