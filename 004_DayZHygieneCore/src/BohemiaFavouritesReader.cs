@@ -42,7 +42,7 @@ public static class BohemiaFavouritesReader
         return list;
     }
 
-    private static (string Host, int Port)? ParseHostPort(string? value)
+    internal static (string Host, int Port)? ParseHostPort(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

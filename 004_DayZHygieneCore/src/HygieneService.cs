@@ -710,7 +710,7 @@ public sealed class HygieneService
             {
                 var gone = doc.Descendants("Server").Where(s =>
                     new[] { (string?)s.Attribute("ConnectionEndPoint"), (string?)s.Attribute("QueryEndPoint") }
-                        .Select(ParseHostPort).Any(hp => hp != null && keys.Contains(Key(CanonicalEndpoint(hp.Value.Host, hp.Value.Port)))))
+                        .Select(BohemiaFavouritesReader.ParseHostPort).Any(hp => hp != null && keys.Contains(Key(CanonicalEndpoint(hp.Value.Host, hp.Value.Port)))))
                     .ToList();
                 gone.ForEach(s => s.Remove());
                 return gone.Count;
@@ -787,12 +787,6 @@ public sealed class HygieneService
         }
 
         return (dzsa, bohemia);
-    }
-
-    private static (string Host, int Port)? ParseHostPort(string? value)
-    {
-        var i = value?.LastIndexOf(':') ?? -1;
-        return i > 0 && int.TryParse(value![(i + 1)..], out var port) ? (value[..i], port) : null;
     }
 
     // ---------------------------------------------------------------- packs against the disk
@@ -1019,7 +1013,7 @@ public sealed class HygieneService
                 Id = id,
                 Name = name,
                 FolderPath = dir,
-                SizeBytes = preloadDetails ? ModDownloadTracker.FolderBytes(dir) : state.SizeBytes ?? 0,
+                SizeBytes = preloadDetails ? ServerFolderMods.TryFolderStats(dir).bytes : state.SizeBytes ?? 0,
                 UpdatedUtc = updated,
                 UpdatedFromWorkshop = state.UpdatedUtc != null,
                 IsPinned = PinPolicyLoader.IsPinned(Pins, id, name, dir),
@@ -1137,7 +1131,7 @@ public sealed class HygieneService
 
     /// <summary>Steam still holds files for the mod in its downloads or temp staging folder.</summary>
     public bool WorkshopDownloadStagingPresent(ulong id) =>
-        Paths.WorkshopContent is { } ws && StagingFolders(ws, id).Any(d => ModDownloadTracker.FolderBytes(d) > 0);
+        Paths.WorkshopContent is { } ws && StagingFolders(ws, id).Any(d => ServerFolderMods.TryFolderStats(d).bytes > 0);
 
     public bool WorkshopLocalBehindRemote(ulong id, DateTime? remoteUpdatedUtc, long? remoteSizeBytes) =>
         Paths.WorkshopContent is { } ws && WorkshopDownloader.LocalBehindRemote(ws, id, remoteUpdatedUtc, remoteSizeBytes);

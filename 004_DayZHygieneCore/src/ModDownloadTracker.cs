@@ -102,33 +102,16 @@ public sealed class ModDownloadTracker
         if (string.IsNullOrWhiteSpace(_workshopContent))
             return (0, null);
         var content = Path.Combine(_workshopContent, id.ToString());
-        var bytes = FolderBytes(content);
+        var bytes = ServerFolderMods.TryFolderStats(content).bytes;
         if (bytes > 0)
             return (bytes, "Workshop");
         foreach (var staging in HygieneService.StagingFolders(_workshopContent, id))
         {
-            bytes = FolderBytes(staging);
+            bytes = ServerFolderMods.TryFolderStats(staging).bytes;
             if (bytes > 0)
                 return (bytes, "Steam staging");
         }
 
         return (0, null);
-    }
-
-    internal static long FolderBytes(string dir)
-    {
-        if (!Directory.Exists(dir))
-            return 0;
-        long sum = 0;
-        try
-        {
-            foreach (var f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
-            {
-                try { sum += new FileInfo(f).Length; }
-                catch { /* a file Steam is moving */ }
-            }
-        }
-        catch { /* folder moved mid-scan */ }
-        return sum;
     }
 }
