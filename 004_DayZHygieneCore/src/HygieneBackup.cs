@@ -16,10 +16,9 @@ public static class HygieneBackup
     /// <summary>The files a backup carries, by name inside the backup and path on this PC.</summary>
     private static IEnumerable<(string Name, string Path)> Files()
     {
-        var dir = Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
         yield return ("settings.json", HygieneSettings.DefaultPath());
         yield return ("dev-builder.json", DevBuilderStore.DefaultPath());
-        yield return ("active-servers.json", Path.Combine(dir, "active-servers.json"));
+        yield return ("active-servers.json", HygieneService.ActiveStorePath);
         yield return ("tip-progress.json", TipProgressStore.DefaultPath());
     }
 

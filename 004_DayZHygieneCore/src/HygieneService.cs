@@ -50,7 +50,7 @@ public sealed class HygieneService
     /// <summary>The app folder (LocalAppData\DayZHygiene), beside the settings file.</summary>
     internal static string AppFolder => Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
 
-    private static string ActiveStorePath => Path.Combine(AppFolder, "active-servers.json");
+    internal static string ActiveStorePath => Path.Combine(AppFolder, "active-servers.json");
 
     // ---------------------------------------------------------------- start-up and paths
 

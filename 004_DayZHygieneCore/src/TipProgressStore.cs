@@ -21,7 +21,7 @@ public static class TipProgressStore
     };
 
     public static string DefaultPath() =>
-        Path.Combine(Path.GetDirectoryName(HygieneSettings.DefaultPath())!, "tip-progress.json");
+        Path.Combine(HygieneService.AppFolder, "tip-progress.json");
 
     /// <summary>Null when nothing was saved yet or the file is unreadable.</summary>
     public static TipProgress? Load()
