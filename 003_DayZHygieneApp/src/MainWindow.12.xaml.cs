@@ -349,7 +349,7 @@ public partial class MainWindow : Window
     {
         // Clicks on buttons inside the tip body, such as pause or prev/next, bubble up here. They
         // are skipped so one click does not also advance the tip.
-        if (e.OriginalSource is DependencyObject src && FindAncestor<Button>(src) is not null)
+        if (e.OriginalSource is DependencyObject src && FindVisualAncestor<Button>(src) is not null)
             return;
         AdvanceTip(+1);
         e.Handled = true;

@@ -156,13 +156,13 @@ namespace DayZHygiene.App
 
             // Scoring and pack presence are computed per entry when rows is enumerated, which
             // happens once, in the loop below.
-            rows = fromManager.Select(e => (e, _service.ScoreFolderMods(e), _service.PackPresence(e)));
+            rows = fromManager.Select(e => (e, _service.ScoreAgainstDisk(e), _service.GetPackPresence(e)));
             // Every branch ends with Name, so equal keys still give a stable alphabetical order.
             rows = _serverTab switch
             {
-                ServerListTab.Active => rows.OrderByDescending(x => DisplayRecency(x.Entry)).ThenBy(x => x.Entry.Name),
+                ServerListTab.Active => rows.OrderByDescending(x => x.Entry.EffectiveJoined).ThenBy(x => x.Entry.Name),
                 ServerListTab.LastJoined => rows.OrderByDescending(x => x.Entry.LastJoined).ThenBy(x => x.Entry.Name),
-                ServerListTab.Mine => rows.OrderByDescending(x => MineTabHasPriority(x.Entry)).ThenBy(x => x.Entry.Name),
+                ServerListTab.Mine => rows.OrderByDescending(x => UsesThisServerFolder(x.Entry)).ThenBy(x => x.Entry.Name),
                 _ => rows.OrderByDescending(x => x.Presence).ThenByDescending(x => x.Disk.Fraction).ThenBy(x => x.Entry.Name)
             };
 
@@ -455,7 +455,7 @@ namespace DayZHygiene.App
                 _liveQueryPassDone = true;
                 // With no live filter active, the live player fields are cleared before the full
                 // apply rewrites them from _liveQuery.
-                if (AllLiveFiltersOff())
+                if (!AnyFindLiveFilter)
                     FilterPopulator.ClearLivePlayerFields(_servers);
                 ApplyLiveQueryToRows();
                 // With the pass over, Find hides the rows its live filters now rule out.

@@ -220,16 +220,6 @@ public partial class MainWindow : Window
     private static bool CopyHeldBecauseServerIsRunning(string folder) =>
         !string.IsNullOrWhiteSpace(folder) && ProcessLock.IsDayZServerRunning(folder);
 
-    /// <summary>When the player last joined this server, for the Active tab's order.</summary>
-    private static DateTimeOffset? DisplayRecency(ActiveServerEntry entry) =>
-        entry.EffectiveJoined ?? entry.LastJoined;
-
-    /// <summary>The Mine tab lists servers on this PC (the ones Hygiene can start) first.</summary>
-    private static bool MineTabHasPriority(ActiveServerEntry entry) => UsesThisServerFolder(entry);
-
-    /// <summary>True when no Find live filter (online, not full, no password, players) is set.</summary>
-    private bool AllLiveFiltersOff() => !AnyFindLiveFilter;
-
     /// <summary>
     /// Find after a live pass with no column sort: answering servers first, busiest first, then by
     /// name; a cluster takes the place of its busiest member.
@@ -315,7 +305,4 @@ public partial class MainWindow : Window
         }
         return null;
     }
-
-    private static T? FindAncestor<T>(DependencyObject start) where T : DependencyObject =>
-        FindVisualAncestor<T>(start);
 }

@@ -863,8 +863,6 @@ public sealed class HygieneService
         };
     }
 
-    public ServerDiskScore ScoreFolderMods(ActiveServerEntry entry) => ScoreAgainstDisk(entry);
-
     /// <summary>A known list with every mod on disk (a known empty list is vanilla, also playable).</summary>
     public static bool IsPlayableScore(ServerDiskScore? score) =>
         score is { ModListKnown: true } && score.Overlap >= score.Total;
@@ -885,8 +883,6 @@ public sealed class HygieneService
             return Presence.Partial;
         return info.ModListTruncated || entry.CachedModListTruncated ? Presence.CutOff : Presence.Complete;
     }
-
-    public Presence PackPresence(ActiveServerEntry e) => GetPackPresence(e);
 
     /// <summary>The server's mods with no folder in the Workshop (what a download must fetch).</summary>
     public List<(ulong Id, string Name)> GetMissingMods(ActiveServerEntry entry, HashSet<ulong>? disk = null)

@@ -157,10 +157,9 @@ public sealed class ServiceTests : IDisposable
         var gamma = Row(svc, "10.0.0.3");
 
         Assert.Equal(PackPresence.Complete, svc.GetPackPresence(alpha));
-        Assert.Equal(PackPresence.Partial, svc.PackPresence(gamma));
+        Assert.Equal(PackPresence.Partial, svc.GetPackPresence(gamma));
         var score = svc.ScoreAgainstDisk(gamma);
         Assert.Equal((2, 1, 0.5, true), (score.Total, score.Overlap, score.Fraction, score.ModListKnown));
-        Assert.Equal(score.Overlap, svc.ScoreFolderMods(gamma).Overlap);
         Assert.True(HygieneService.IsPlayableScore(svc.ScoreAgainstDisk(alpha)));
         Assert.False(HygieneService.IsPlayableScore(score));
         Assert.Equal([(1003ul, "Map")], svc.GetMissingMods(gamma));
