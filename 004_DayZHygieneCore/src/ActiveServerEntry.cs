@@ -22,16 +22,17 @@ public sealed partial class ActiveServerEntry
     public bool IsMine { get; set; }
     public bool ActiveDismissed { get; set; }
 
-    /// <summary>Who listed the row (compared with HygieneService.FromManager).</summary>
-    public string From { get; set; } = "";
-    /// <summary>Keep state (compared with HygieneService.KeepStateNormal).</summary>
-    public string Keep { get; set; } = "";
+    // The tab filters the app reads, worked out from the row's own flags.
+    /// <summary>Who listed the row (compared with HygieneService.FromManager): the working list is the service's.</summary>
+    public string From => HygieneService.FromManager;
+    /// <summary>Keep state (compared with HygieneService.KeepStateNormal): owner servers are kept always.</summary>
+    public string Keep => IsMine ? HygieneService.KeepStateAlways : HygieneService.KeepStateNormal;
     /// <summary>Shown on the Active tab.</summary>
-    public bool Manageable { get; set; }
+    public bool Manageable => IsActive && !ActiveDismissed;
     /// <summary>Shown on the Mine tab.</summary>
-    public bool Owner { get; set; }
+    public bool Owner => IsMine;
     /// <summary>Shown on the history tab.</summary>
-    public bool History { get; set; }
+    public bool History => LastJoined != null;
 
     public List<ulong>? CachedModIds { get; set; }
     public Dictionary<ulong, string>? CachedModNames { get; set; }

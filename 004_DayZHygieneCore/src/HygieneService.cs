@@ -19,7 +19,7 @@ public sealed class HygieneService
     public const string FromManager = "manager";
     /// <summary>Rows the player may hide in Favourites and Recent; owner servers are kept always.</summary>
     public const string KeepStateNormal = "normal";
-    private const string KeepStateAlways = "always";
+    internal const string KeepStateAlways = "always";
 
     /// <summary>Joins older than this no longer count as recent plays.</summary>
     private static readonly TimeSpan RecentJoinWindow = TimeSpan.FromDays(45);
@@ -323,27 +323,13 @@ public sealed class HygieneService
 
         ActiveState.Servers.Clear();
         ActiveState.Servers.AddRange((list ?? []).Where(e => !string.IsNullOrWhiteSpace(e.Ip) && e.Port > 0));
-        foreach (var e in ActiveState.Servers)
-            UpdateFlags(e);
     }
 
     public void SaveActive()
     {
-        foreach (var e in ActiveState.Servers)
-            UpdateFlags(e);
         var tmp = ActiveStorePath + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(ActiveState.Servers, StoreJson));
         File.Move(tmp, ActiveStorePath, overwrite: true);
-    }
-
-    /// <summary>The tab filters the app reads, worked out from the row's own flags.</summary>
-    private static void UpdateFlags(ActiveServerEntry e)
-    {
-        e.From = FromManager;
-        e.Manageable = e.IsActive && !e.ActiveDismissed;
-        e.Owner = e.IsMine;
-        e.History = e.LastJoined != null;
-        e.Keep = e.IsMine ? KeepStateAlways : KeepStateNormal;
     }
 
     /// <summary>
@@ -586,7 +572,6 @@ public sealed class HygieneService
             storeChanged = true;
         }
 
-        UpdateFlags(e);
         return e;
     }
 
