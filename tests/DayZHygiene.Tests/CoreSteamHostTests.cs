@@ -11,8 +11,6 @@ namespace DayZHygiene.Tests;
 [Collection(nameof(CoreProcessWide))]
 public sealed class CoreSteamHostTests : IDisposable
 {
-    private const ulong Cf = 1559212036, Dabs = 2545327648;
-
     private readonly string _dir = NewDir("core-steamhost-");
     private readonly string _catalogue;
     private readonly string _content;
@@ -25,7 +23,7 @@ public sealed class CoreSteamHostTests : IDisposable
         _content = Path.Combine(_dir, "steamapps", "workshop", "content", "221100");
         Write(_dir, $"remote/{Cf}/meta.cpp", "name = \"CF\";");
         Write(_dir, $"remote/{Cf}/addons/cf.pbo", new string('x', 100));
-        WriteCatalogue("2024-05-01T10:00:00Z");
+        WriteCatalogue(_catalogue, "steamapps/workshop/content/221100", "2024-05-01T10:00:00Z");
         Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", _catalogue);
 
         _steam = StartNamed("steam");
@@ -39,17 +37,6 @@ public sealed class CoreSteamHostTests : IDisposable
         Environment.SetEnvironmentVariable("STEAMWORKS_CATALOGUE", _savedCatalogue);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
-
-    private void WriteCatalogue(string cfUpdated) => File.WriteAllText(_catalogue, JsonSerializer.Serialize(new
-    {
-        appId = 221100,
-        installDir = "steamapps/workshop/content/221100",
-        items = new object[]
-        {
-            new { id = Cf, title = "Community Framework", updated = cfUpdated, contentDir = $"remote/{Cf}" },
-            new { id = Dabs, title = "Dabs Framework", updated = "2023-11-02T17:00:00Z" },
-        },
-    }));
 
     [Fact]
     public async Task Download_InstallsThroughTheHelper_AndQueryReportsInstalledState()
@@ -95,7 +82,7 @@ public sealed class CoreSteamHostTests : IDisposable
         var current = await WorkshopDownloader.VerifyOrUpdateAsync([Cf], forceRepair: false, workshopContentPath: _content);
         Assert.Equal((1, 0, "All 1 mod(s) look current."), (current.AlreadyCurrent, current.Outdated, current.Message));
 
-        WriteCatalogue("2030-01-01T00:00:00Z");
+        WriteCatalogue(_catalogue, "steamapps/workshop/content/221100", "2030-01-01T00:00:00Z");
         var verify = await WorkshopDownloader.VerifyOrUpdateAsync([Cf], forceRepair: false, workshopContentPath: _content);
 
         Assert.False(verify.Aborted, verify.Message);

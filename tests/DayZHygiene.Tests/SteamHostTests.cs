@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using static DayZHygiene.Tests.CoreTestEnv;
 
 namespace DayZHygiene.Tests;
 
@@ -7,7 +8,6 @@ namespace DayZHygiene.Tests;
 // catalogue made in a temp folder; the catalogue is passed only to the child's environment.
 public sealed class SteamHostTests : IDisposable
 {
-    private const ulong Cf = 1559212036, Dabs = 2545327648;
     private const long CfSize = 12 + 100;
 
     private readonly string _dir = Directory.CreateTempSubdirectory("steamhost-").FullName;
@@ -22,7 +22,7 @@ public sealed class SteamHostTests : IDisposable
         Directory.CreateDirectory(Path.Combine(remote, "addons"));
         File.WriteAllText(Path.Combine(remote, "meta.cpp"), "name = \"CF\";");
         File.WriteAllBytes(Path.Combine(remote, "addons", "cf.pbo"), new byte[100]);
-        WriteCatalogue(221100, "2024-05-01T10:00:00Z");
+        WriteCatalogue(_catalogue, "workshop", "2024-05-01T10:00:00Z");
     }
 
     public void Dispose()
@@ -58,7 +58,7 @@ public sealed class SteamHostTests : IDisposable
         Assert.Equal(JsonValueKind.Null, rows[2].GetProperty("title").ValueKind);
 
         // A newer remote time makes the installed copy Outdated; a deleted folder makes it Missing.
-        WriteCatalogue(221100, "2025-01-01T00:00:00Z");
+        WriteCatalogue(_catalogue, "workshop", "2025-01-01T00:00:00Z");
         var outdated = Host(_catalogue, "query", Cf.ToString()).Json.GetProperty("payload").GetProperty("states")[0];
         Assert.Equal("Outdated", outdated.GetProperty("freshness").GetString());
         Assert.True(outdated.GetProperty("needsUpdate").GetBoolean());
@@ -177,17 +177,6 @@ public sealed class SteamHostTests : IDisposable
         Assert.Equal("Steam API init failed: Steam is not running (no workshop catalogue: STEAMWORKS_CATALOGUE is not set)",
             json.GetProperty("error").GetString());
     }
-
-    private void WriteCatalogue(uint appId, string cfUpdated) => File.WriteAllText(_catalogue, JsonSerializer.Serialize(new
-    {
-        appId,
-        installDir = "workshop",
-        items = new object[]
-        {
-            new { id = Cf, title = "Community Framework", updated = cfUpdated, contentDir = $"remote/{Cf}" },
-            new { id = Dabs, title = "Dabs Framework", updated = "2023-11-02T17:00:00Z" }
-        }
-    }));
 
     private static string[] Strings(JsonElement array) => array.EnumerateArray().Select(e => e.GetString() ?? "").ToArray();
 
