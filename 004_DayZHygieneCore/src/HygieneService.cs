@@ -19,7 +19,7 @@ public sealed class HygieneService
     public const string FromManager = "manager";
     /// <summary>Rows the player may hide in Favourites and Recent; owner servers are kept always.</summary>
     public const string KeepStateNormal = "normal";
-    private const string KeepStateAlways = "always";
+    internal const string KeepStateAlways = "always";
 
     /// <summary>Joins older than this no longer count as recent plays.</summary>
     private static readonly TimeSpan RecentJoinWindow = TimeSpan.FromDays(45);
@@ -50,7 +50,7 @@ public sealed class HygieneService
     /// <summary>The app folder (LocalAppData\DayZHygiene), beside the settings file.</summary>
     internal static string AppFolder => Path.GetDirectoryName(HygieneSettings.DefaultPath())!;
 
-    private static string ActiveStorePath => Path.Combine(AppFolder, "active-servers.json");
+    internal static string ActiveStorePath => Path.Combine(AppFolder, "active-servers.json");
 
     // ---------------------------------------------------------------- start-up and paths
 
@@ -323,27 +323,13 @@ public sealed class HygieneService
 
         ActiveState.Servers.Clear();
         ActiveState.Servers.AddRange((list ?? []).Where(e => !string.IsNullOrWhiteSpace(e.Ip) && e.Port > 0));
-        foreach (var e in ActiveState.Servers)
-            UpdateFlags(e);
     }
 
     public void SaveActive()
     {
-        foreach (var e in ActiveState.Servers)
-            UpdateFlags(e);
         var tmp = ActiveStorePath + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(ActiveState.Servers, StoreJson));
         File.Move(tmp, ActiveStorePath, overwrite: true);
-    }
-
-    /// <summary>The tab filters the app reads, worked out from the row's own flags.</summary>
-    private static void UpdateFlags(ActiveServerEntry e)
-    {
-        e.From = FromManager;
-        e.Manageable = e.IsActive && !e.ActiveDismissed;
-        e.Owner = e.IsMine;
-        e.History = e.LastJoined != null;
-        e.Keep = e.IsMine ? KeepStateAlways : KeepStateNormal;
     }
 
     /// <summary>
@@ -586,7 +572,6 @@ public sealed class HygieneService
             storeChanged = true;
         }
 
-        UpdateFlags(e);
         return e;
     }
 
@@ -710,7 +695,7 @@ public sealed class HygieneService
             {
                 var gone = doc.Descendants("Server").Where(s =>
                     new[] { (string?)s.Attribute("ConnectionEndPoint"), (string?)s.Attribute("QueryEndPoint") }
-                        .Select(ParseHostPort).Any(hp => hp != null && keys.Contains(Key(CanonicalEndpoint(hp.Value.Host, hp.Value.Port)))))
+                        .Select(BohemiaFavouritesReader.ParseHostPort).Any(hp => hp != null && keys.Contains(Key(CanonicalEndpoint(hp.Value.Host, hp.Value.Port)))))
                     .ToList();
                 gone.ForEach(s => s.Remove());
                 return gone.Count;
@@ -789,12 +774,6 @@ public sealed class HygieneService
         return (dzsa, bohemia);
     }
 
-    private static (string Host, int Port)? ParseHostPort(string? value)
-    {
-        var i = value?.LastIndexOf(':') ?? -1;
-        return i > 0 && int.TryParse(value![(i + 1)..], out var port) ? (value[..i], port) : null;
-    }
-
     // ---------------------------------------------------------------- packs against the disk
 
     /// <summary>
@@ -869,8 +848,6 @@ public sealed class HygieneService
         };
     }
 
-    public ServerDiskScore ScoreFolderMods(ActiveServerEntry entry) => ScoreAgainstDisk(entry);
-
     /// <summary>A known list with every mod on disk (a known empty list is vanilla, also playable).</summary>
     public static bool IsPlayableScore(ServerDiskScore? score) =>
         score is { ModListKnown: true } && score.Overlap >= score.Total;
@@ -891,8 +868,6 @@ public sealed class HygieneService
             return Presence.Partial;
         return info.ModListTruncated || entry.CachedModListTruncated ? Presence.CutOff : Presence.Complete;
     }
-
-    public Presence PackPresence(ActiveServerEntry e) => GetPackPresence(e);
 
     /// <summary>The server's mods with no folder in the Workshop (what a download must fetch).</summary>
     public List<(ulong Id, string Name)> GetMissingMods(ActiveServerEntry entry, HashSet<ulong>? disk = null)
@@ -1019,7 +994,7 @@ public sealed class HygieneService
                 Id = id,
                 Name = name,
                 FolderPath = dir,
-                SizeBytes = preloadDetails ? ModDownloadTracker.FolderBytes(dir) : state.SizeBytes ?? 0,
+                SizeBytes = preloadDetails ? ServerFolderMods.TryFolderStats(dir).bytes : state.SizeBytes ?? 0,
                 UpdatedUtc = updated,
                 UpdatedFromWorkshop = state.UpdatedUtc != null,
                 IsPinned = PinPolicyLoader.IsPinned(Pins, id, name, dir),
@@ -1137,7 +1112,7 @@ public sealed class HygieneService
 
     /// <summary>Steam still holds files for the mod in its downloads or temp staging folder.</summary>
     public bool WorkshopDownloadStagingPresent(ulong id) =>
-        Paths.WorkshopContent is { } ws && StagingFolders(ws, id).Any(d => ModDownloadTracker.FolderBytes(d) > 0);
+        Paths.WorkshopContent is { } ws && StagingFolders(ws, id).Any(d => ServerFolderMods.TryFolderStats(d).bytes > 0);
 
     public bool WorkshopLocalBehindRemote(ulong id, DateTime? remoteUpdatedUtc, long? remoteSizeBytes) =>
         Paths.WorkshopContent is { } ws && WorkshopDownloader.LocalBehindRemote(ws, id, remoteUpdatedUtc, remoteSizeBytes);
