@@ -369,6 +369,10 @@ public sealed class HygieneService
             }
         }
 
+        // Rows saved before the server list was known keep the port they were saved under: they
+        // move to their canonical endpoint first, so an incoming row finds them.
+        foreach (var s in ActiveState.Servers)
+            (s.Ip, s.Port) = CanonicalEndpoint(s.Ip, s.Port);
         var added = 0;
         foreach (var e in incoming)
         {

@@ -221,9 +221,31 @@ public sealed class ServiceTests : IDisposable
     }
 
     [Fact]
-    public void WorkingList_JoinsOwnerServersAndResetToRecentPlays()
+    public async Task WorkingList_JoinsOwnerServersAndResetToRecentPlays()
     {
+        // Before the list is known, Beta is saved under its launcher's game port and removed from
+        // Active; once the list is downloaded, Sync finds it: nothing added twice, the removal stands.
+        File.Delete(Path.Combine(_docs, "DZSALauncher", "dayz-servers.json"));
         var svc = Start();
+        Assert.Equal(2402, Row(svc, "10.0.0.2").Port);
+        (Row(svc, "10.0.0.2").IsActive, Row(svc, "10.0.0.2").ActiveDismissed) = (false, true);
+        var (listener, url) = Serve((_, _) => (200, ServerList("Alpha")));
+        var savedUrl = DzsaServerListFetch.ServerListUrl;
+        DzsaServerListFetch.ServerListUrl = url;
+        try
+        {
+            Assert.True((await svc.RefreshServerListOnlineAsync().WaitAsync(TimeSpan.FromSeconds(20))).Ok);
+        }
+        finally
+        {
+            DzsaServerListFetch.ServerListUrl = savedUrl;
+            listener.Close();
+        }
+        Assert.Equal(0, svc.MergeLaunchersIntoActive(false));
+        svc.CanonicalizeActiveEndpoints();
+        Assert.Equal(3, svc.ActiveState.Servers.Count);
+        Assert.False(Row(svc, "10.0.0.2").IsActive);
+
         svc.NoteServerJoined("10.0.0.5", 2302);
         var owner = svc.EnsureOwnerServer("My box", "127.0.0.1", 2302, addIfMissing: false, out var changed);
         Assert.True(changed);
