@@ -114,6 +114,8 @@ public static class LocalServerReady
 
         Add(Path.Combine(serverRoot, "profiles"));
         Add(Path.Combine(serverRoot, "logs"));
+        // Without a logs folder, ServerLaunch's start script sets -profiles to the server folder.
+        if (!Directory.Exists(Path.Combine(serverRoot, "logs"))) Add(serverRoot);
 
         foreach (var script in EnumerateLaunchScripts(serverRoot))
         {

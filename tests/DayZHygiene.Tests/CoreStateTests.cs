@@ -118,7 +118,8 @@ public sealed class CoreStateTests : IDisposable
         Write(_dir, "srv/start.bat", $"set \"PROFILES={profiles}\"\r\nDayZServer_x64.exe\r\n");
         Write(_dir, "prof/old.RPT", "[IdleMode] Entering IN\n");
         var root = Path.Combine(_dir, "srv");
-        Assert.Equal([profiles], LocalServerReady.ProfileRoots(root));
+        // Without a logs folder the server folder is watched too: ServerLaunch sends -profiles there.
+        Assert.Equal([root, profiles], LocalServerReady.ProfileRoots(root));
         var status = new List<string>();
 
         var wait = LocalServerReady.WaitIdleModeAsync(root, status.Add);
@@ -128,6 +129,9 @@ public sealed class CoreStateTests : IDisposable
         await wait.WaitAsync(TimeSpan.FromSeconds(30));
 
         Assert.Equal(["Waiting for server IdleMode…", "Server IdleMode — ready"], status);
+        wait = LocalServerReady.WaitIdleModeAsync(root);
+        Write(_dir, "srv/DayZServer_x64.RPT", "[IdleMode] Entering IN\n");
+        await wait.WaitAsync(TimeSpan.FromSeconds(30));
 
         Write(_dir, "srv2/logs/script.log", "");
         var failing = LocalServerReady.WaitIdleModeAsync(Path.Combine(_dir, "srv2"));
