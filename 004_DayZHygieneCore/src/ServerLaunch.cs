@@ -283,10 +283,11 @@ public static class ServerLaunch
             foreach (var line in File.ReadLines(path))
             {
                 // Only "-mod=" matches. "-serverMod=" has an "r" before "Mod=", so server-only
-                // mods are never read back. The match stops at the first space or quote.
-                var m = Regex.Match(line, @"-mod=([^\s""]+)", RegexOptions.IgnoreCase);
+                // mods are never read back. A quoted argument is read up to its closing quote
+                // (folder names may hold spaces); an unquoted one stops at the first space.
+                var m = Regex.Match(line, @"""-mod=([^""]+)|-mod=([^\s""]+)", RegexOptions.IgnoreCase);
                 if (!m.Success) continue;
-                foreach (var name in m.Groups[1].Value.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (var name in (m.Groups[1].Value + m.Groups[2].Value).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     // The leading @ is dropped, so "@CF" and "CF" count as the same entry in the
                     // set.

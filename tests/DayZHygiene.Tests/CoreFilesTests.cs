@@ -163,12 +163,13 @@ public sealed class CoreFilesTests : IDisposable
         Write(_dir, "server/@CF/meta.cpp", "publishedid = 1559212036;\nname = \"Community Framework\";\n");
         Write(_dir, "server/@Local/addons/local.pbo", "");
         Write(_dir, "server/@Keys/keys/k.bisign", "");
+        Write(_dir, "server/@Namalsk Island/addons/map.pbo", "");
         Write(_dir, "server/servermods/@Admin/meta.cpp", "publishedid = 1564026768;\nname = \"VPP\";\n");
         Directory.CreateDirectory(Path.Combine(root, "logs"));
 
         var mods = ServerFolderMods.Read(root);
 
-        Assert.Equal(["@CF WorkshopCopy 1559212036", "@Keys LocalBuild 0", "@Local LocalBuild 0", "@Admin ServerSide 1564026768"],
+        Assert.Equal(["@CF WorkshopCopy 1559212036", "@Keys LocalBuild 0", "@Local LocalBuild 0", "@Namalsk Island LocalBuild 0", "@Admin ServerSide 1564026768"],
             mods.Select(m => $"{m.FolderName} {m.Kind} {m.PublishedId}"));
         Assert.Equal("My Test Server", ServerFolderMods.ReadHostname(root));
         Assert.Equal("enoch", ServerFolderMods.ReadMissionMap(root));
@@ -182,11 +183,12 @@ public sealed class CoreFilesTests : IDisposable
         var psi = ServerLaunch.CreateStartInfo(root, 2402, [1559212036]);
         var script = File.ReadAllText(Path.Combine(root, ".hygiene-start.cmd"));
         Assert.Equal("cmd.exe", psi.FileName);
-        Assert.Contains("-mod=@CF;@Keys;@Local", script);
+        Assert.Contains("\"-mod=@CF;@Keys;@Local;@Namalsk Island\"", script);
         Assert.Contains(@"-serverMod=servermods\@Admin", script);
         Assert.Contains($"-profiles={Path.Combine(root, "logs")}", script);
         Assert.Contains("-port=2402", script);
-        Assert.Equal(["CF", "Keys", "Local"], ServerLaunch.ReadStartCmdClientMods(root).Order());
+        // A quoted -mod= is read back whole, spaces and all.
+        Assert.Equal(["CF", "Keys", "Local", "Namalsk Island"], ServerLaunch.ReadStartCmdClientMods(root).Order());
     }
 
     [Fact]
