@@ -96,8 +96,6 @@ public sealed partial class HygieneSettings
     public List<PartnerEntry>? PartnerEntries { get; set; }
     /// <summary>Overrides the update feed; null uses <see cref="DefaultUpdateFeedUrl"/>.</summary>
     public string? UpdateFeedUrl { get; set; }
-    /// <summary>Overrides the tip worker base; null uses <see cref="UnstuckTipService.WorkerBase"/>.</summary>
-    public string? TipWorkerUrl { get; set; }
 
     // --- Dev Builder (mirrored in the sidecar) ---
     public bool ShowDevBuilder { get; set; }
@@ -179,8 +177,7 @@ public sealed partial class HygieneSettings
         string.IsNullOrWhiteSpace(UpdateFeedUrl) ? DefaultUpdateFeedUrl : UpdateFeedUrl.Trim();
 
     public string ResolveSuggestTipUrl() =>
-        (string.IsNullOrWhiteSpace(TipWorkerUrl) ? UnstuckTipService.WorkerBase : TipWorkerUrl.Trim()).TrimEnd('/')
-        + SuggestTipPath;
+        UnstuckTipService.WorkerBase.TrimEnd('/') + SuggestTipPath;
 
     public string? ResolvedPlayerName() => SanitizePlayerName(PlayerName);
 
