@@ -249,6 +249,33 @@ namespace DayZHygiene.App
             WatchPlayUntilReady(FriendlyName(pick), false);
         }
 
+        private void OwnerFolderChoose_Click(object sender, RoutedEventArgs e)
+        {
+            var pick = FocusedMineServer();
+            if (pick == null) return;
+            var dlg = new Microsoft.Win32.OpenFolderDialog
+            {
+                Title = "Select this server's folder on this PC"
+            };
+            if (FolderForServer(pick) is { } folder)
+                dlg.InitialDirectory = folder;
+            if (dlg.ShowDialog(this) != true)
+                return;
+            _settings.OwnerServerFolders ??= new(StringComparer.OrdinalIgnoreCase);
+            _settings.OwnerServerFolders[$"{pick.Ip}:{pick.Port}"] = dlg.FolderName;
+            _settings.Save();
+            UpdateOwnerDesk();
+        }
+
+        private void OwnerFolderClear_Click(object sender, RoutedEventArgs e)
+        {
+            var pick = FocusedMineServer();
+            if (pick == null || _settings.OwnerServerFolders == null) return;
+            _settings.OwnerServerFolders.Remove($"{pick.Ip}:{pick.Port}");
+            _settings.Save();
+            UpdateOwnerDesk();
+        }
+
         private void ApplyOwnerStartButton(string? folder)
         {
             if (string.IsNullOrWhiteSpace(folder) || !ServerFolderMods.IsServerInstall(folder))
