@@ -620,6 +620,7 @@ public partial class MainWindow : Window
         DownloadHeaderRow.Visibility = _dlTrackerUiOpen ? Visibility.Visible : Visibility.Collapsed;
         if (_dlTrackerUiOpen)
         {
+            SetRightJobOpen(true);
             HomePane.Visibility = Visibility.Collapsed;
             FavouriteDeskPane.Visibility = Visibility.Collapsed;
             OwnerDeskPane.Visibility = Visibility.Collapsed;
