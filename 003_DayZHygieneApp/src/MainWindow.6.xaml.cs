@@ -199,11 +199,11 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            // When the ACF check reports stale, the row is set to UpToDate, and this overrides
-            // whatever status it had.
+            // When the ACF check reports stale (Steam has an update pending), the row is set to
+            // Outdated, and this overrides whatever status it had.
             if (_service.WorkshopModAcfStale(row.Id))
             {
-                row.UpdateStatus = ModSteamFreshness.UpToDate;
+                row.UpdateStatus = ModSteamFreshness.Outdated;
                 continue;
             }
 
