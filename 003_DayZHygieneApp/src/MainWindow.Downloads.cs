@@ -347,6 +347,10 @@ public partial class MainWindow
                                 (first.Tracker.LogPath != null ? "\nLog: " + first.Tracker.LogPath : "");
     }
 
+    /// <summary>Steam still holds staging files for the mod, or its manifest is behind the latest one.</summary>
+    private bool UpdateNotYetApplied(ulong id) =>
+        _service.WorkshopDownloadStagingPresent(id) || _service.WorkshopModAcfStale(id);
+
     private void TickDownloadWatch()
     {
         if (_dlJobs.Count == 0)
@@ -361,13 +365,15 @@ public partial class MainWindow
         var allMods = _dlJobs.SelectMany(j => j.Tracker.Mods).ToList();
         // Disk state overrides the tracker in both directions. A Done mod whose files are not
         // ready drops back to Downloading if staging files exist, else to Extracting. A mod ready
-        // on disk is promoted to Done only after at least one stable tick.
+        // on disk is promoted to Done only after at least one stable tick, and not while Steam
+        // has yet to apply an update to it.
         foreach (var m in allMods)
         {
             var diskOk = _service.WorkshopModReadyOnDisk(m.Id);
             if (m.Stage == ModDlStage.Done && !diskOk)
                 m.Stage = _service.WorkshopDownloadStagingPresent(m.Id) ? ModDlStage.Growing : ModDlStage.NearlyThere;
-            else if (diskOk && m.StableTicks >= 1 && m.Stage is ModDlStage.Appeared or ModDlStage.Growing or ModDlStage.NearlyThere)
+            else if (diskOk && m.StableTicks >= 1 && m.Stage is ModDlStage.Appeared or ModDlStage.Growing or ModDlStage.NearlyThere
+                     && !UpdateNotYetApplied(m.Id))
             {
                 m.Stage = ModDlStage.Done;
                 m.EverGrew = true;
@@ -387,7 +393,7 @@ public partial class MainWindow
                     continue;
                 var fromLog = m.Bytes > 0 || !string.IsNullOrEmpty(m.FoundIn);
                 var diskOk = _service.WorkshopModReadyOnDisk(m.Id);
-                if (f >= 1f && diskOk)
+                if (f >= 1f && diskOk && !UpdateNotYetApplied(m.Id))
                 {
                     m.Stage = ModDlStage.Done;
                     m.EverGrew = true;
