@@ -25,8 +25,8 @@ public static class LocalServerReady
     {
         var roots = ProfileRoots(serverRoot).ToList();
         // Each log's length is captured before waiting so lines left from earlier runs cannot
-        // count as IdleMode or as a fatal error. These offsets never move forward, so every tick
-        // rereads everything written since this snapshot.
+        // count as IdleMode or as a fatal error. These offsets never move forward (a rewritten log's
+        // goes back to 0), so every tick rereads everything written since this snapshot.
         var offsets = SnapshotLogOffsets(roots);
         onStatus?.Invoke("Waiting for server IdleMode…");
 
@@ -104,9 +104,9 @@ public static class LocalServerReady
             try
             {
                 // Quotes and whitespace are stripped, %VAR% is expanded, and the result is made
-                // absolute. Only existing folders are kept, de-duplicated without regard to case.
-                // Invalid paths are ignored.
-                var full = Path.GetFullPath(Environment.ExpandEnvironmentVariables(path.Trim().Trim('"')));
+                // absolute against the server folder. Only existing folders are kept, de-duplicated
+                // without regard to case. Invalid paths are ignored.
+                var full = Path.GetFullPath(Path.Combine(serverRoot, Environment.ExpandEnvironmentVariables(path.Trim().Trim('"'))));
                 if (Directory.Exists(full) && seen.Add(full)) list.Add(full);
             }
             catch { }
@@ -213,10 +213,11 @@ public static class LocalServerReady
                 // writing. Files that are locked, missing or unreadable are skipped for this tick
                 // by the empty catch.
                 using var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                // Skipped when nothing is new, and also when the file shrank below its snapshot
-                // offset.
-                if (fs.Length <= start) continue;
-                fs.Seek(start, SeekOrigin.Begin);
+                // A file that shrank below its offset was rewritten: all of it is new.
+                var from = fs.Length < start ? offsets[file] = 0 : start;
+                // Skipped when nothing is new.
+                if (fs.Length <= from) continue;
+                fs.Seek(from, SeekOrigin.Begin);
                 using var sr = new StreamReader(fs);
                 var tail = sr.ReadToEnd();
                 if (tail.Contains("[IdleMode] Entering IN", StringComparison.OrdinalIgnoreCase))
