@@ -71,6 +71,8 @@ public static class ServerLaunch
         var exeName = Path.GetFileName(exe);
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        // The script is UTF-8, so paths and folder names outside ASCII reach the server as they are.
+        sb.AppendLine("chcp 65001 >nul");
         // The script switches to its own folder first, so the bare exe name below resolves inside
         // the server root.
         sb.AppendLine("cd /d \"%~dp0\"");
@@ -87,7 +89,7 @@ public static class ServerLaunch
         sb.AppendLine("echo Server exited. Code=%ERRORLEVEL%");
         sb.AppendLine("pause");
         // The script is overwritten on every launch, so it always matches the current mod order.
-        File.WriteAllText(cmdPath, sb.ToString(), Encoding.ASCII);
+        File.WriteAllText(cmdPath, sb.ToString(), new UTF8Encoding(false));
 
         // The generated script runs through cmd /c with a visible window, and the server console
         // lives in that window.

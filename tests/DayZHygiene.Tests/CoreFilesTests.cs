@@ -189,6 +189,11 @@ public sealed class CoreFilesTests : IDisposable
         Assert.Contains("-port=2402", script);
         // A quoted -mod= is read back whole, spaces and all.
         Assert.Equal(["CF", "Keys", "Local", "Namalsk Island"], ServerLaunch.ReadStartCmdClientMods(root).Order());
+        // A server folder whose name is not ASCII is written into the script as it is.
+        var accented = Path.Combine(_dir, "Serveur été");
+        Directory.Move(root, accented);
+        ServerLaunch.CreateStartInfo(accented, 2402, []);
+        Assert.Contains($"-profiles={Path.Combine(accented, "logs")}", File.ReadAllText(Path.Combine(accented, ".hygiene-start.cmd")));
     }
 
     [Fact]
