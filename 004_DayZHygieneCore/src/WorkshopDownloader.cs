@@ -611,11 +611,11 @@ public static class WorkshopDownloader
             : "-name=" + QuoteArg(playerName.Trim()) + " ";
 
         var modArg = "";
-        // Explicit folders take precedence over ids. Trailing slashes are stripped and entries are
-        // joined with ';'.
+        // Explicit folders take precedence over ids. Trailing slashes are stripped, entries are
+        // joined with ';' and the argument is quoted when a path holds a space.
         if (modFolders is not null && modFolders.Count > 0)
         {
-            modArg = "-mod=" + string.Join(";", modFolders.Select(f => f.TrimEnd('\\', '/'))) + " ";
+            modArg = QuoteArg("-mod=" + string.Join(";", modFolders.Select(f => f.TrimEnd('\\', '/')))) + " ";
         }
         else if (modIds is not null && modIds.Count > 0 && !string.IsNullOrWhiteSpace(workshopContent))
         {
@@ -630,7 +630,7 @@ public static class WorkshopDownloader
             }
 
             if (paths.Count > 0)
-                modArg = "-mod=" + string.Join(";", paths) + " ";
+                modArg = QuoteArg("-mod=" + string.Join(";", paths)) + " ";
         }
 
         // A local dedicated server never blocks a client launch.
