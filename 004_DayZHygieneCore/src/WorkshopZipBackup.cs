@@ -71,19 +71,20 @@ namespace DayZHygiene.Core
 
             var parent = Path.GetDirectoryName(Path.GetFullPath(zipPath));
             if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
-            // The archive is rebuilt from scratch each time. Create mode would fail on an existing
-            // file.
-            if (File.Exists(zipPath)) File.Delete(zipPath);
+            // The archive is rebuilt from scratch each time beside the target, and replaces it only
+            // once it is whole: a cancel or an error keeps the previous backup. Create mode would
+            // fail on an existing file.
+            var partPath = zipPath + ".part";
+            if (File.Exists(partPath)) File.Delete(partPath);
 
-            await Task.Run(() =>
+            var zipping = Task.Run(() =>
             {
-                using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+                using (var archive = ZipFile.Open(partPath, ZipArchiveMode.Create))
                 {
                     long bytesDone = 0;
                     for (var i = 0; i < files.Count; i++)
                     {
-                        // Checked once per file, so cancel takes effect only between files and
-                        // leaves a partial zip behind.
+                        // Checked once per file, so cancel takes effect only between files.
                         ct.ThrowIfCancellationRequested();
 
                         var full = files[i];
@@ -91,17 +92,13 @@ namespace DayZHygiene.Core
                         // Zip entry names use forward slashes whatever the host separator.
                         var entryName = rel.Replace('\\', '/');
 
-                        try
-                        {
-                            var entry = archive.CreateEntry(entryName, CompressionLevel.NoCompression);
-                            using var dest = entry.Open();
-                            // ReadWrite sharing lets files still open in the game or store client
-                            // be read.
-                            using var source = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        // A file that is locked or cannot be read fails the backup: an archive
+                        // without it, or with it cut short, is not a backup.
+                        var entry = archive.CreateEntry(entryName, CompressionLevel.NoCompression);
+                        using (var dest = entry.Open())
+                        // ReadWrite sharing lets files still open in the game or store client be read.
+                        using (var source = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             source.CopyTo(dest);
-                        }
-                        catch (IOException) { /* locked file — still counts progress */ }
-                        catch (UnauthorizedAccessException) { /* ditto */ }
 
                         bytesDone += sizes.TryGetValue(full, out var len) ? len : 0;
                         progress?.Report(new WorkshopZipProgress
@@ -114,7 +111,14 @@ namespace DayZHygiene.Core
                         });
                     }
                 }
-            }, ct).ConfigureAwait(false);
+            }, ct);
+            try { await zipping.ConfigureAwait(false); }
+            catch
+            {
+                File.Delete(partPath);
+                throw;
+            }
+            File.Move(partPath, zipPath, overwrite: true);
         }
     }
 }

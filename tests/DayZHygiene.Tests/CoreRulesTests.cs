@@ -60,6 +60,13 @@ public sealed class CoreRulesTests : IDisposable
         Assert.Equal(WorkshopZipBackup.EstimateBytes(Path.Combine(_dir, "ws")), reports[^1].BytesTotal);
         Assert.Equal((2, 2, 1.0), (reports[^1].FilesDone, reports[^1].FilesTotal, reports[^1].Fraction));
         await Assert.ThrowsAsync<DirectoryNotFoundException>(() => WorkshopZipBackup.ZipAsync(Path.Combine(_dir, "nope"), zip));
+
+        // A file that cannot be read fails the backup, and the previous backup stays whole.
+        using (new FileStream(Path.Combine(_dir, "ws/111/meta.cpp"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Assert.ThrowsAsync<IOException>(() => WorkshopZipBackup.ZipAsync(Path.Combine(_dir, "ws"), zip));
+        using var kept = ZipFile.OpenRead(zip);
+        Assert.Equal(2, kept.Entries.Count);
+        Assert.Equal(["backup.zip"], Directory.GetFiles(Path.GetDirectoryName(zip)!).Select(Path.GetFileName));
     }
 
     private sealed class SyncProgress(Action<WorkshopZipProgress> report) : IProgress<WorkshopZipProgress>
