@@ -122,9 +122,12 @@ public static class ProcessLock
                     else
                     {
                         string exe = TryGetProcessPath(p);
-                        // A server whose image path can't be read is left out and not disposed.
+                        // A server whose image path can't be read is left out and disposed.
                         if (string.IsNullOrWhiteSpace(exe))
+                        {
+                            p.Dispose();
                             continue;
+                        }
                         string dir = Path.GetDirectoryName(Path.GetFullPath(exe)) ?? "";
                         // The separator suffix stops a sibling folder such as "Server2" from
                         // matching a root of "Server".
@@ -261,17 +264,20 @@ public static class ProcessLock
         {
             try
             {
+                var ready = false;
                 foreach (var p in Process.GetProcessesByName(name))
                 {
                     try
                     {
                         // A zero handle means no main window yet, so the process is still loading.
+                        // The rest are still looked at, so each one is disposed.
                         if (p.MainWindowHandle != IntPtr.Zero)
-                            return true;
+                            ready = true;
                     }
                     catch { }
                     finally { p.Dispose(); }
                 }
+                if (ready) return true;
             }
             catch { }
         }

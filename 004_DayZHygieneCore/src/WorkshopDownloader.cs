@@ -107,8 +107,9 @@ public static class WorkshopDownloader
             if (!res.Ok)
                 return res.Error;
         }
-        catch
+        catch (Exception ex)
         {
+            return ex.Message;
         }
 
         return null;

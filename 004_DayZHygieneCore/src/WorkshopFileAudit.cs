@@ -83,14 +83,14 @@ namespace DayZHygiene.Core
             new() { FilesScanned = 0, Hits = Array.Empty<WorkshopFileAuditHit>() };
 
         /// <summary>
-        /// Only errors raised when enumeration starts are caught here. An error thrown later while
-        /// iterating surfaces in ScanFiles.
+        /// Errors raised when enumeration starts are caught here; subfolders that are denied or
+        /// removed while iterating are skipped.
         /// </summary>
         private static IEnumerable<string> EnumerateSafe(string root)
         {
             try
             {
-                return Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories);
+                return Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
             }
             catch
             {
