@@ -125,7 +125,8 @@ namespace EvnoZa.Range
             }
 
             RefreshHud();
-            ShowStartCard();
+            // The error card of a failed theme stays up.
+            if (_theme is not null) ShowStartCard();
         }
 
         private void BuildLayers()
@@ -811,6 +812,7 @@ namespace EvnoZa.Range
                 _theme = loaded;
                 _settings.ThemeId = loaded.Pack.Id;
                 _lit = new LitBoardCache(loaded.Pack);
+                _sfx.LoadFolder(loaded.SfxDir);
                 _variantBmps.Clear();
                 // Reset to the default before BuildLayers, which only ever raises the ratio. The
                 // old theme's wider boards must not carry over.

@@ -19,9 +19,9 @@ public sealed class GameSession
     public double ReloadProgress => Reloading ? Math.Clamp(_reloadT / Weapon.ReloadSeconds, 0, 1) : 0;
     private double _spawnCooldown;
     private double _reloadT;
-    /// <summary>True while the weapon can't fire yet: a burst is in flight or its cooldown, or the minimum shot interval hasn't passed.</summary>
+    /// <summary>True while the weapon can't fire yet: a burst is in flight, not yet settled or in its cooldown, or the minimum shot interval hasn't passed.</summary>
     public bool Cycling => Weapon.IsBurst
-        ? BurstActive || Elapsed - _burstEndAt < Weapon.Burst.Cooldown - 1e-9
+        ? _burstOpen || Elapsed - _burstEndAt < Weapon.Burst.Cooldown - 1e-9
         : Elapsed - _lastShotAt < Weapon.MinShotInterval - 1e-9;
     public RoundStats Stats { get; } = new();
     public Difficulty Difficulty { get; private set; } = Difficulty.Medium;
