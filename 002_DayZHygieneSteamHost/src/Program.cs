@@ -209,8 +209,12 @@ internal static class Program
                     continue;
                 }
 
-                // Subscribe first.
-                WaitSteam(item.Value.Subscribe(), 20_000);
+                // Subscribe first. A subscription Steam refuses fails this id before any download.
+                if (!WaitSteam(item.Value.Subscribe(), 20_000))
+                {
+                    errors.Add($"{id}: Subscribe failed");
+                    continue;
+                }
                 subscribed++;
                 log.Add($"Sub OK {id} ({item.Value.Title})");
 
