@@ -443,6 +443,8 @@ public partial class MainWindow : Window
             Padding = new Thickness(12, 4, 12, 4),
             IsDefault = true,
         };
+        // The title-bar close and Alt+F4 are held while a tip is sending, as the buttons are.
+        dlg.Closing += (_, e) => e.Cancel = !cancel.IsEnabled;
         submit.Click += async (_, _) =>
         {
             // The text is trimmed before the empty check, and the name may be empty.
@@ -473,8 +475,10 @@ public partial class MainWindow : Window
                     Alert(dlg, "Suggest a tip", result.Message);
                     return;
                 }
-                // Setting DialogResult closes the modal dialog. The success alert is queued so it
-                // shows after the dialog is gone, owned by the main window.
+                // Setting DialogResult closes the modal dialog, once Cancel is enabled again so the
+                // close is not held. The success alert is queued so it shows after the dialog is
+                // gone, owned by the main window.
+                cancel.IsEnabled = true;
                 dlg.DialogResult = true;
                 _ = Dispatcher.BeginInvoke(() => Alert("Suggest a tip", result.Message));
             }
