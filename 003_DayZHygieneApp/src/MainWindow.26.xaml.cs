@@ -87,14 +87,11 @@ public partial class MainWindow : Window
         if (choice is null) return;
         // Join after download only when the caller allows it and the user picked Yes; a closed
         // dialog or Cancel does nothing.
-        _dlJoinWhenDone = joinWhenDone && string.Equals(choice, "Yes", StringComparison.OrdinalIgnoreCase);
+        var joinAfter = joinWhenDone && string.Equals(choice, "Yes", StringComparison.OrdinalIgnoreCase);
         if (string.Equals(choice, "No", StringComparison.OrdinalIgnoreCase))
-            _dlJoinWhenDone = false;
+            joinAfter = false;
         else if (!string.Equals(choice, "Yes", StringComparison.OrdinalIgnoreCase))
             return;
-
-        _dlJoinIp = entry.Ip;
-        _dlJoinPort = gamePort;
 
         // A non-null result is the message to show; Steam is not launched here.
         var steam = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer: false);
@@ -119,6 +116,12 @@ public partial class MainWindow : Window
                 + "This one starts when a section finishes.");
             return;
         }
+
+        // The shared join target is set only once this download is taken, so a refused one
+        // leaves the running download's join as it was.
+        _dlJoinWhenDone = joinAfter;
+        _dlJoinIp = entry.Ip;
+        _dlJoinPort = gamePort;
 
         PersistDownloadWatch(entry, gamePort, needs, null);
         if (!StartDownloadWatch(entry, needs, DownloadJobKind.Chosen, false))
