@@ -507,9 +507,9 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // Waiting can take long and the focus may change; the row is read again, keeping the
-            // old one if nothing is focused.
-            row = FocusFavouriteRow() ?? row;
+            // Waiting can take long and the focus may change; the awaited server's row is read
+            // again by its key, keeping the old one if it is no longer listed.
+            row = FindServerRowByKey(row.Key) ?? row;
         }
 
         // Taken after any wait, because DayZ may have opened or closed in the meantime; the Steam
@@ -520,7 +520,7 @@ public partial class MainWindow : Window
         {
             await EnsureLiveModsForEntryAsync(row.Entry, force: true)
                 .ConfigureAwait(true);
-            row = FocusFavouriteRow() ?? row;
+            row = FindServerRowByKey(row.Key) ?? row;
 
             if (dayZAlreadyOpen)
             {
@@ -636,17 +636,18 @@ public partial class MainWindow : Window
                 return;
             }
 
-            _service.NoteServerJoined(row.Entry.Ip, row.Entry.Port, dayZAlreadyOpen: true);
+            _service.NoteServerJoined(row.Entry.Ip, row.Entry.Port, dayZAlreadyOpen: false);
             ReloadServers();
             BannerSubText.Text = "Starting DayZ (BattlEye + mods)…";
             FavDeskStatus.Text = "Loading server…";
             WatchPlayUntilReady(FriendlyName(row.Entry), busyAlreadyHeld: true);
         }
-        catch
+        catch (Exception ex)
         {
             CancelPlayStatusWatch();
             EndPlayLaunchUi();
             UpdateFavouriteDesk();
+            Alert("Play", "Play failed:\n\n" + ex.Message);
         }
     }
 

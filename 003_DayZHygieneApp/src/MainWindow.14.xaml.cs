@@ -89,7 +89,9 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
-            BannerSubText.Text = "Auto-Join cancelled.";
+            // A wait cancelled by a newer one leaves the banner to the newer wait.
+            if (ReferenceEquals(_joinWhenUpCts, cts))
+                BannerSubText.Text = "Auto-Join cancelled.";
             return false;
         }
         finally

@@ -148,7 +148,7 @@ public partial class MainWindow : Window
             LiveListSort.Ping when _liveListSortAsc => flat
                 .OrderBy(r => ServerListOnline.IsOffline(r.LiveOnline))
                 .ThenBy(r => ServerListOnline.IsCheckingLivePlayers(r.LivePingMs, r.LivePlayers, r.LiveOnline))
-                .ThenBy(r => ClusterSortPing(flat, r) ?? (int?)null)
+                .ThenBy(r => ClusterSortPing(flat, r) ?? int.MaxValue)
                 .ThenBy(r => r.Entry.Name, StringComparer.OrdinalIgnoreCase),
             _ => flat
                 .OrderBy(r => ServerListOnline.IsOffline(r.LiveOnline))
@@ -519,7 +519,8 @@ public partial class MainWindow : Window
             if (r.IsClusterHeader)
             {
                 // Members that fail are removed from the header itself; a header left with one
-                // member is swapped for that plain row, and with none it is dropped.
+                // member is swapped for that plain row (or just dropped when the open cluster
+                // already lists that row below it), and with none it is dropped.
                 r.ClusterMembers.RemoveAll(m => !PassesFindLiveFilters(m));
                 if (r.ClusterMembers.Count == 0)
                     drop.Add(r);
@@ -531,7 +532,10 @@ public partial class MainWindow : Window
                     {
                         single.SetClusterChildTitle(null);
                         single.SetClusterPlacement(false, false);
-                        _servers[idx] = single;
+                        if (_servers.Contains(single))
+                            drop.Add(r);
+                        else
+                            _servers[idx] = single;
                     }
                 }
                 else

@@ -173,9 +173,8 @@ namespace DayZHygiene.App
             var localIps = ServerHostNoteService.ListLocalNoteIps();
             AddFindRowsForNoteIps(disk, localIps, q, mapFilter);
 
-            // The count is compared with one, not zero, because the demo row may already be
-            // counted.
-            if (_servers.Count <= 1)
+            // Only real rows count; the demo row may already be listed.
+            if (_servers.All(r => ServerHostNote.IsDemoEntry(r.Entry)))
             {
                 ServersHintText.Text = "No server cards cached yet — open servers in Find to discover them, or check back after the index updates.";
                 ServersHintText.Visibility = Visibility.Visible;
@@ -202,9 +201,9 @@ namespace DayZHygiene.App
                 return;
             }
 
-            // The user may have switched tab or cleared the filter during the await, so rows are
-            // not added into a different view.
-            if (!IsFindTab || !FindHostNotesOnly)
+            // The user may have switched tab, cleared the filter or changed the search during the
+            // await, so rows are not added into a different view.
+            if (!IsFindTab || !FindHostNotesOnly || q != CurrentServerSearch())
                 return;
 
             int before = _servers.Count;
