@@ -335,6 +335,8 @@ public partial class MainWindow : Window
     private void SetRightJobOpen(bool open)
     {
         var wasOpen = _rightJobOpen;
+        if (wasOpen && !open)
+            PersistRightWorkspaceWidth();
         _rightJobOpen = open;
         if (open)
         {
@@ -355,8 +357,6 @@ public partial class MainWindow : Window
         }
         else
         {
-            if (wasOpen)
-                PersistRightWorkspaceWidth();
             RightSplitterCol.Width = new GridLength(0);
             RightCol.MinWidth = 0;
             RightCol.MaxWidth = double.PositiveInfinity;

@@ -324,7 +324,8 @@ public partial class MainWindow
             if (mods.Count > 0)
             {
                 // shutdownSteamWhenDone is off, leaving the session open for the id-only unsubscribe
-                // that may follow; UnsubWorkshopIdsOnlyAsync closes it at the end.
+                // that may follow; UnsubWorkshopIdsOnlyAsync closes it at the end, and it is closed
+                // here when none follows.
                 var result = await WorkshopDeleter.DeleteMarkedAsync(
                     mods,
                     _service.Paths.WorkshopJunctions,
@@ -348,6 +349,8 @@ public partial class MainWindow
                     var extra = await UnsubWorkshopIdsOnlyAsync(extraIds).ConfigureAwait(true);
                     cleaned += extra;
                 }
+                else
+                    WorkshopDownloader.ShutdownSteamSession();
 
                 if (!quietAlert)
                     Alert("Stuck cleanup", result.Message
@@ -515,7 +518,7 @@ public partial class MainWindow
                     trySteamUnsub: true,
                     destination: DeleteDestination.RecycleBin,
                     onProgress: p => BannerSubText.Text = p.Phase + ": " + p.Detail,
-                    shutdownSteamWhenDone: false,
+                    shutdownSteamWhenDone: true,
                     allowPinnedMods: true).ConfigureAwait(true);
                 Alert("Stuck cleanup", result.Message + "\n\nReopen Hygiene → Sync, then Direct connect / Favourites with a known IP.");
             }

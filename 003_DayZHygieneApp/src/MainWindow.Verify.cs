@@ -50,7 +50,8 @@ public partial class MainWindow
         }
         catch (OperationCanceledException)
         {
-            BannerSubText.Text = "Verify cancelled.";
+            if (_modVerifyCts == cts)
+                BannerSubText.Text = "Verify cancelled.";
             result = null;
         }
         catch (Exception ex)
@@ -60,18 +61,18 @@ public partial class MainWindow
         }
         finally
         {
-            // Clears the shared field only if it still holds this run's source; a newer run may
-            // have replaced it in the meantime.
+            // Clears the shared field and the cancel buttons only if it still holds this run's
+            // source; a newer run may have replaced it in the meantime and still needs them.
             if (_modVerifyCts == cts)
             {
                 _modVerifyCts.Dispose();
                 _modVerifyCts = null;
+                CancelVerifyBtn.Visibility = Visibility.Collapsed;
+                if (CancelVerifyAllBtn != null)
+                    CancelVerifyAllBtn.Visibility = Visibility.Collapsed;
             }
             else
                 cts.Dispose();
-            CancelVerifyBtn.Visibility = Visibility.Collapsed;
-            if (CancelVerifyAllBtn != null)
-                CancelVerifyAllBtn.Visibility = Visibility.Collapsed;
         }
 
         if (result == null)

@@ -445,6 +445,7 @@ public partial class MainWindow : Window
         profile.MapVanillaKey = "";
         // An id must not be both the map and an extra.
         profile.ExtraModIds.RemoveAll(x => x == id);
+        profile.ExtraLaunchIds?.RemoveAll(x => x == id);
         profile.UpdatedUtc = DateTimeOffset.UtcNow;
         _settings.SaveIncludingDevBuilder();
         RefreshDevBuilderPane();
