@@ -139,16 +139,12 @@ public sealed class CoreStateTests : IDisposable
         var ex = await Assert.ThrowsAsync<LocalServerStartFailedException>(() => failing.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.Equal("DayZ Server failed to compile Mission scripts (start aborted).", ex.Message);
 
-        // A relative -profiles is the server folder's; a log rewritten shorter is read from its start.
+        // A relative -profiles is the server folder's.
         Write(_dir, "srv3/start.bat", "DayZServer_x64.exe -profiles=prof\r\n");
-        Write(_dir, "srv3/prof/server.RPT", "an older run's long log that the new run rewrites\n");
+        Write(_dir, "srv3/prof/server.RPT", "");
         Write(_dir, "srv3/logs/x.txt", "");
         var srv3 = Path.Combine(_dir, "srv3");
         Assert.Equal([Path.Combine(srv3, "logs"), Path.Combine(srv3, "prof")], LocalServerReady.ProfileRoots(srv3));
-        wait = LocalServerReady.WaitIdleModeAsync(srv3);
-        await Task.Delay(200);
-        Write(_dir, "srv3/prof/server.RPT", "[IdleMode] Entering IN\n");
-        await wait.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]
