@@ -209,17 +209,6 @@ public sealed class CoreRulesTests : IDisposable
         Assert.StartsWith("DayZ_x64.exe not found.", noExe);
         Write(_dir, "BattlEye/DayZ_BE.exe", "");
         Assert.Equal(Path.Combine(_dir, "BattlEye", "DayZ_BE.exe"), WorkshopDownloader.FindDayZBattlEyeExe(_dir));
-
-        // A Workshop folder under a path with a space reaches the game as one -mod argument.
-        Write(_dir, "DayZ_x64.exe", "");
-        var be = Write(_dir, "BattlEye/DayZ_BE.exe", "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
-        File.SetUnixFileMode(be, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var mod = Path.Combine(_dir, "Steam Library", "5");
-        Directory.CreateDirectory(mod);
-        Assert.True(WorkshopDownloader.TryLaunchDirectConnect(_dir, "1.2.3.4", 2302, out _, Path.GetDirectoryName(mod), [5]));
-        for (var i = 0; i < 100 && !File.Exists(be + ".args"); i++) Thread.Sleep(100);
-        Thread.Sleep(200);
-        Assert.Equal(["-exe", "DayZ_x64.exe", "-mod=" + mod, "-connect=1.2.3.4", "-port=2302"], File.ReadAllLines(be + ".args"));
     }
 
     [Fact]

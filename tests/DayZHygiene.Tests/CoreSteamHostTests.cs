@@ -92,6 +92,21 @@ public sealed class CoreSteamHostTests : IDisposable
     }
 
     [Fact]
+    public void DirectConnect_PassesModFoldersWithASpaceAsOneArgument()
+    {
+        // The launch stops the helper first, so it runs with the other process-wide tests.
+        Write(_dir, "game/DayZ_x64.exe", "");
+        var be = Write(_dir, "game/DayZ_BE.exe", "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
+        File.SetUnixFileMode(be, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var mod = Path.Combine(_dir, "Steam Library", "5");
+        Directory.CreateDirectory(mod);
+        Assert.True(WorkshopDownloader.TryLaunchDirectConnect(Path.Combine(_dir, "game"), "1.2.3.4", 2302, out _, Path.GetDirectoryName(mod), [5]));
+        for (var i = 0; i < 100 && !File.Exists(be + ".args"); i++) Thread.Sleep(100);
+        Thread.Sleep(200);
+        Assert.Equal(["-exe", "DayZ_x64.exe", "-mod=" + mod, "-connect=1.2.3.4", "-port=2302"], File.ReadAllLines(be + ".args"));
+    }
+
+    [Fact]
     public void GameFileVerify_MarksTheGameContentCorrupt()
     {
         Assert.Null(WorkshopDownloader.RequestDayZGameFileVerify());
