@@ -460,16 +460,10 @@ namespace DayZHygiene.App
                 }, cts.Token).ConfigureAwait(true);
 
                 // Cancellation can arrive after the wait completes without throwing, so the token
-                // and the current source are checked again before Play, and the exit matches the
-                // cancelled one below.
+                // and the current source are checked again before Play, and leave through the
+                // cancelled exit below.
                 if (cts.IsCancellationRequested || _ownerStartPlayCts != cts)
-                {
-                    while (_appBusyDepth > 0)
-                        SetAppBusy(false);
-                    ApplyOwnerStartButton(folder);
-                    ApplyBannerStatus();
-                    return;
-                }
+                    throw new OperationCanceledException(cts.Token);
 
                 BannerSubText.Text = "Server IdleMode — settling before Play…";
                 // Waits a fixed 8 seconds after IdleMode before joining; cancellation during this
