@@ -68,10 +68,11 @@ public sealed class PersonalBestBook
         foreach (var kv in src)
         {
             if (string.IsNullOrWhiteSpace(kv.Key) || kv.Value is null) continue;
-            var cur = Get(kv.Key.Trim());
+            var key = kv.Key.Trim();
+            var cur = Get(key);
             // Equal scores never overwrite. The stored value is a clone, so the caller's
             // dictionary does not alias the book.
-            if (cur == null || kv.Value.Score > cur.Score) { _d[kv.Key.Trim()] = kv.Value.Clone(); any = true; }
+            if (cur == null || kv.Value.Score > cur.Score) { _d[key] = kv.Value.Clone(); any = true; }
         }
         return any;
     }
