@@ -249,23 +249,23 @@ public static class DayzRulesQuery
                 if (pos >= data.Length) break;
                 // Only the low nibble is the ID length, at most 15 bytes, though an ulong holds 8;
                 // bytes are little-endian.
-                int nameSize = data[pos++] & 0x0F;
-                if (nameSize <= 0 || pos + nameSize > data.Length) break;
+                int idLength = data[pos++] & 0x0F;
+                if (idLength <= 0 || pos + idLength > data.Length) break;
 
                 ulong wsId = 0;
-                for (int k = 0; k < nameSize; k++)
+                for (int k = 0; k < idLength; k++)
                     wsId |= (ulong)data[pos++] << (8 * k);
 
                 if (pos >= data.Length) break;
-                byte authorLen = data[pos++];
-                if (pos + authorLen > data.Length) break;
-                string author = Encoding.UTF8.GetString(data, pos, authorLen);
-                pos += authorLen;
+                byte nameLength = data[pos++];
+                if (pos + nameLength > data.Length) break;
+                string modName = Encoding.UTF8.GetString(data, pos, nameLength);
+                pos += nameLength;
 
                 // Zero IDs and repeats are dropped; a truncated record stops parsing but keeps the
                 // mods read so far.
                 if (wsId != 0 && seen.Add(wsId))
-                    entries.Add(new ModEntry(wsId, author));
+                    entries.Add(new ModEntry(wsId, modName));
             }
 
             return entries.Count > 0
