@@ -81,7 +81,7 @@ public static class DayzRulesQuery
             {
                 // The four challenge bytes after the type byte are echoed back unchanged in the
                 // second request.
-                var challenge = firstReply[5..9].ToArray();
+                var challenge = firstReply[5..9];
                 var second = await ExchangeAsync(udp, ip, port, BuildRules(challenge), timeout.Token)
                     .ConfigureAwait(false);
                 if (second == null || second.Length < 5)

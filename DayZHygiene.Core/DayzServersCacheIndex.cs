@@ -136,10 +136,9 @@ public sealed class DayzServersCacheIndex
                 }
             }
 
-            var resolvedEndpoint = new EndpointKey(ip!, queryPort);
             var info = new ServerInfo
             {
-                Endpoint = resolvedEndpoint,
+                Endpoint = new EndpointKey(ip!, queryPort),
                 Name = name,
                 Map = map,
                 GamePort = gamePort,

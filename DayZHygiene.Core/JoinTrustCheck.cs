@@ -98,7 +98,7 @@ public static class JoinTrustEvaluator
 
         // Any single reason is enough for LooksOff; there is no graded level in between.
         var risk = reasons.Count == 0 ? JoinTrustRisk.None : JoinTrustRisk.LooksOff;
-        var result = new JoinTrustResult
+        return new JoinTrustResult
         {
             Risk = risk,
             Reasons = reasons,
@@ -109,7 +109,6 @@ public static class JoinTrustEvaluator
             LivePlayers = livePlayers,
             CachePlayers = cachePlayers
         };
-        return result;
     }
 
     public static string? FindSoftCue(string listName, string? liveHostname, int? livePlayers, int? cachePlayers)

@@ -199,8 +199,7 @@ public static class StuckSurgicalCleanup
         // is therefore not counted for either.
         foreach (var pack in bait)
         {
-            var otherKeys = Collect(pack.Key);
-            var other = otherKeys.ToHashSet();
+            var other = Collect(pack.Key).ToHashSet();
             foreach (var id in pack.ModIds.Where(i => i > 0))
                 if (!other.Contains(id))
                     openerUnique.Add(id);

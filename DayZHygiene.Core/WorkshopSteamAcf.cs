@@ -95,11 +95,10 @@ namespace DayZHygiene.Core
                 // up to date.
                 var staleFromManifest = !string.IsNullOrWhiteSpace(manifest) && !string.IsNullOrWhiteSpace(latest)
                                         && !manifest.Equals(latest, StringComparison.OrdinalIgnoreCase);
-                var stale = staleFromManifest;
                 // Keeps the later of the two timestamps across duplicate blocks.
                 updated = Newer(updated, prev.UpdatedUtc);
 
-                result[id] = new ItemState(id, manifest, latest, size, stale, updated);
+                result[id] = new ItemState(id, manifest, latest, size, staleFromManifest, updated);
             }
 
             return result;
