@@ -13,19 +13,19 @@ public static class DevBuilder
 
     public static readonly DevBuilderCatalogEntry[] Required =
     [
-        new DevBuilderCatalogEntry { Id = 1_559_212_036, Name = "Community Framework", Tip = "Required framework.", Role = DevBuilderModRole.Required },
-        new DevBuilderCatalogEntry { Id = 2_545_327_648, Name = "Dabs Framework", Tip = "Required framework.", Role = DevBuilderModRole.Required },
-        new DevBuilderCatalogEntry { Id = 2_250_764_298, Name = "DayZ Editor", Tip = "Offline map editor.", Role = DevBuilderModRole.Required },
+        new DevBuilderCatalogEntry { Id = CfId, Name = "Community Framework", Tip = "Required framework.", Role = DevBuilderModRole.Required },
+        new DevBuilderCatalogEntry { Id = DabsId, Name = "Dabs Framework", Tip = "Required framework.", Role = DevBuilderModRole.Required },
+        new DevBuilderCatalogEntry { Id = EditorId, Name = "DayZ Editor", Tip = "Offline map editor.", Role = DevBuilderModRole.Required },
     ];
 
     public static readonly DevBuilderCatalogEntry[] Recommended =
     [
-        new DevBuilderCatalogEntry { Id = 2_276_010_135, Name = "DayZ Editor Loader", Tip = "Load .dze edits on the server (mission EditorFiles).", Role = DevBuilderModRole.ServerDeploy },
-        new DevBuilderCatalogEntry { Id = 2_428_566_326, Name = "BuildLoader", Tip = "Alternative: load init.c-style exports without editing mission init.c (often -serverMod=).", Role = DevBuilderModRole.ServerDeploy },
-        new DevBuilderCatalogEntry { Id = 2_353_800_408, Name = "VanillaRoadsPartsPack", Tip = "Place vanilla roads on any map in the Editor.", Role = DevBuilderModRole.BuilderSession },
-        new DevBuilderCatalogEntry { Id = 2_363_104_791, Name = "BetterClutterCutters", Tip = "More grass / clutter cutter sizes for building.", Role = DevBuilderModRole.BuilderSession },
-        new DevBuilderCatalogEntry { Id = 2_393_499_239, Name = "TerrainIslands", Tip = "Extra islands and terrain pieces.", Role = DevBuilderModRole.BuilderSession },
-        new DevBuilderCatalogEntry { Id = 3_547_799_357, Name = "Underground Trigger Creator", Tip = "Editor only — export cfgundergroundtriggers.json; do not put on the live server -mod=.", Role = DevBuilderModRole.EditorOnly },
+        new DevBuilderCatalogEntry { Id = EditorLoaderId, Name = "DayZ Editor Loader", Tip = "Load .dze edits on the server (mission EditorFiles).", Role = DevBuilderModRole.ServerDeploy },
+        new DevBuilderCatalogEntry { Id = BuildLoaderId, Name = "BuildLoader", Tip = "Alternative: load init.c-style exports without editing mission init.c (often -serverMod=).", Role = DevBuilderModRole.ServerDeploy },
+        new DevBuilderCatalogEntry { Id = VanillaRoadsId, Name = "VanillaRoadsPartsPack", Tip = "Place vanilla roads on any map in the Editor.", Role = DevBuilderModRole.BuilderSession },
+        new DevBuilderCatalogEntry { Id = BetterClutterId, Name = "BetterClutterCutters", Tip = "More grass / clutter cutter sizes for building.", Role = DevBuilderModRole.BuilderSession },
+        new DevBuilderCatalogEntry { Id = TerrainIslandsId, Name = "TerrainIslands", Tip = "Extra islands and terrain pieces.", Role = DevBuilderModRole.BuilderSession },
+        new DevBuilderCatalogEntry { Id = UgTriggerCreatorId, Name = "Underground Trigger Creator", Tip = "Editor only — export cfgundergroundtriggers.json; do not put on the live server -mod=.", Role = DevBuilderModRole.EditorOnly },
     ];
 
     public static readonly (string Key, string Label)[] VanillaMaps =
@@ -83,8 +83,8 @@ public static class DevBuilder
     }
 
     /// <summary>
-    /// These must stay equal to the Id values in Required and Recommended; the warning checks
-    /// compare against these constants.
+    /// The Workshop ids of the Required and Recommended entries; the warning checks compare
+    /// against these constants.
     /// </summary>
     public const ulong CfId = 1_559_212_036;
     public const ulong DabsId = 2_545_327_648;

@@ -6,7 +6,7 @@ namespace DayZHygiene.Core
 {
     public sealed class WaitGameScoreEvent
     {
-        public string GameId { get; set; } = "evnoza-snap-v1";
+        public string GameId { get; set; } = WaitGameIds.SnapV1;
         public string Difficulty { get; set; } = "Medium";
         public string Mode { get; set; } = "Snap";
         public string WeaponId { get; set; } = "";

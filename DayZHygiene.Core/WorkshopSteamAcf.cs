@@ -37,7 +37,7 @@ namespace DayZHygiene.Core
                 // acf file is kept.
                 var steamapps = contentDir.Parent?.Parent;
                 if (steamapps == null || !steamapps.Exists) return null;
-                var path = Path.Combine(steamapps.FullName, $"appworkshop_{221100u}.acf");
+                var path = Path.Combine(steamapps.FullName, $"appworkshop_{WorkshopDownloader.DayZAppId}.acf");
                 return File.Exists(path) ? path : null;
             }
             catch
