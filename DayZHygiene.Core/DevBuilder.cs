@@ -232,9 +232,9 @@ public static class DevBuilder
 
         // An extra only launches when it appears in both ExtraModIds and ExtraLaunchIds;
         // ExtraModIds supplies the order.
-        var catalog = new HashSet<ulong>(profile.ExtraLaunchIds ?? new List<ulong>());
+        var launchExtras = new HashSet<ulong>(profile.ExtraLaunchIds ?? new List<ulong>());
         foreach (var id in profile.ExtraModIds)
-            if (catalog.Contains(id)) Take(id);
+            if (launchExtras.Contains(id)) Take(id);
 
         return ordered;
     }

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace DayZHygiene.Core;
 
 /// <summary>
-/// Recency / active-session hints from DayZ Server Admin settings.json.
+/// Recency / active-session hints from the DZSA Launcher's settings.json.
 /// </summary>
 public static class DzsaSettingsReader
 {

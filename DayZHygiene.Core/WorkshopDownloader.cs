@@ -550,8 +550,8 @@ public static class WorkshopDownloader
         if (string.IsNullOrWhiteSpace(dayZClientDir) || !Directory.Exists(dayZClientDir))
             return null;
 
-        var launcher = Path.Combine(dayZClientDir, "DayZ_x64.exe");
-        return File.Exists(launcher) ? launcher : null;
+        var gameExe = Path.Combine(dayZClientDir, "DayZ_x64.exe");
+        return File.Exists(gameExe) ? gameExe : null;
     }
 
     public static string? FindDayZBattlEyeExe(string? dayZClientDir)
