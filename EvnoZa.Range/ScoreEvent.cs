@@ -5,7 +5,7 @@ public sealed class ScoreEvent
     /// <summary>
     /// Reports carry this fixed game tag unless a caller overrides it.
     /// </summary>
-    public string GameId { get; set; } = "evnoza-range-v1";
+    public string GameId { get; set; } = WarehouseRangePanel.GameId;
 
     public string Difficulty { get; set; } = "Medium";
 

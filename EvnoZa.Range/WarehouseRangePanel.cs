@@ -383,7 +383,7 @@ namespace EvnoZa.Range
             {
                 bool fake = _session.RollFake(variant.IsFriendly);
                 slide = new SlideSpec(sdef, _session.PickPeek(sdef, fake), cfg.SlideInSeconds,
-                              fake ? 0.12 : cfg.SlideLingerSeconds, cfg.SlideOutSeconds, fake);
+                              fake ? DifficultyConfig.FakePeekLinger : cfg.SlideLingerSeconds, cfg.SlideOutSeconds, fake);
             }
             var actor = new TargetActor(socket, variant, _lit.Get(variant, bmp, socket), _lit.Alpha(variant, bmp),
                 cfg.RiseSeconds, cfg.LingerSeconds, cfg.HideSeconds, _view.SceneW, _view.SceneH, slide);
@@ -845,7 +845,7 @@ namespace EvnoZa.Range
         public void SetFireSound(string id, bool preview = true)
         {
             // A blank id falls back to "fire_01". Ids are trimmed and compared ignoring case.
-            id = string.IsNullOrWhiteSpace(id) ? "fire_01" : id.Trim();
+            id = string.IsNullOrWhiteSpace(id) ? SoundOptions.DefaultFire : id.Trim();
             bool changed = !string.Equals(_settings.FireSoundId, id, StringComparison.OrdinalIgnoreCase);
             // Without a preview and with no change there is nothing to do, so SettingsChanged is
             // not raised.
@@ -854,7 +854,7 @@ namespace EvnoZa.Range
             if (preview)
             {
                 // If the chosen sound is not loaded, the generic gunshot plays instead.
-                _sfx.Play(_sfx.Has(id) ? id : "gunshot", 1.0, 0, permitOverlap: true);
+                _sfx.Play(_sfx.Has(id) ? id : SoundOptions.FallbackFire, 1.0, 0, permitOverlap: true);
                 Hint(SoundHint(id), 2);
             }
             SettingsChanged?.Invoke(this, EventArgs.Empty);
@@ -863,13 +863,13 @@ namespace EvnoZa.Range
         public void SetReloadSound(string id, bool preview = true)
         {
             // A blank id falls back to "reload_01", like the fire sound.
-            id = string.IsNullOrWhiteSpace(id) ? "reload_01" : id.Trim();
+            id = string.IsNullOrWhiteSpace(id) ? SoundOptions.DefaultReload : id.Trim();
             bool changed = !string.Equals(_settings.ReloadSoundId, id, StringComparison.OrdinalIgnoreCase);
             if (!changed && !preview) return;
             _settings.ReloadSoundId = id;
             if (preview)
             {
-                _sfx.Play(_sfx.Has(id) ? id : "reload", 1.0, 0, permitOverlap: true);
+                _sfx.Play(_sfx.Has(id) ? id : SoundOptions.FallbackReload, 1.0, 0, permitOverlap: true);
                 Hint(SoundHint(id), 2);
             }
             SettingsChanged?.Invoke(this, EventArgs.Empty);
@@ -896,8 +896,8 @@ namespace EvnoZa.Range
         public void BindSettings(RangeSettings s)
         {
             _settings.Difficulty = s.Difficulty;
-            _settings.FireSoundId = string.IsNullOrWhiteSpace(s.FireSoundId) ? "fire_01" : s.FireSoundId;
-            _settings.ReloadSoundId = string.IsNullOrWhiteSpace(s.ReloadSoundId) ? "reload_01" : s.ReloadSoundId;
+            _settings.FireSoundId = string.IsNullOrWhiteSpace(s.FireSoundId) ? SoundOptions.DefaultFire : s.FireSoundId;
+            _settings.ReloadSoundId = string.IsNullOrWhiteSpace(s.ReloadSoundId) ? SoundOptions.DefaultReload : s.ReloadSoundId;
             _settings.Mute = s.Mute;
             _sfx.Mute = s.Mute;
             _settings.AutoFullscreen = s.AutoFullscreen;
@@ -1064,7 +1064,7 @@ namespace EvnoZa.Range
         private TimeSpan _last = TimeSpan.Zero;
         private readonly HashSet<TargetActor> _burstBoards = new();
         private readonly List<(Ellipse ring, double age)> _marks = new();
-        private PipLayout _pipLayout = PipLayout.For(15);
+        private PipLayout _pipLayout = PipLayout.For(DifficultyConfig.MagSize);
         private readonly List<(Rectangle pip, int row, int col)> _pipCells = new();
         private readonly List<StackPanel> _pipRowPanels = new();
         private readonly List<(TextBlock btn, int level)> _lvlBtns = new();
@@ -1140,7 +1140,7 @@ namespace EvnoZa.Range
             // Some weapons keep their own sound. The player's choice applies only when
             // UserSoundOverride is set.
             string id = w.UserSoundOverride ? _settings.FireSoundId : w.FireSoundId;
-            _sfx.Play(_sfx.Has(id) ? id : "gunshot", permitOverlap: true);
+            _sfx.Play(_sfx.Has(id) ? id : SoundOptions.FallbackFire, permitOverlap: true);
         }
 
         private void PlayBurstSound(int rounds)
@@ -1158,7 +1158,7 @@ namespace EvnoZa.Range
             string id = w.UserSoundOverride ? _settings.ReloadSoundId : w.ReloadSoundId;
             // The reload sound can start after a weapon-set delay, given in seconds and converted
             // to ms.
-            _sfx.Play(_sfx.Has(id) ? id : "reload", delayMs: w.ReloadSoundDelay * 1000, permitOverlap: true);
+            _sfx.Play(_sfx.Has(id) ? id : SoundOptions.FallbackReload, delayMs: w.ReloadSoundDelay * 1000, permitOverlap: true);
         }
 
         private string SoundHint(string id)
@@ -1746,7 +1746,7 @@ namespace EvnoZa.Range
                 _popups[i] = (pop, age, x, y);
                 // A popup rises 22 px times the HUD scale over 0.9 s. It holds full opacity for
                 // 0.45 s, then fades to 0.
-                Canvas.SetTop(pop, y - 22 * _hm.Scale * Math.Min(1, age / 0.9));
+                Canvas.SetTop(pop, y - PopupLayout.Rise(_hm) * Math.Min(1, age / 0.9));
                 pop.Opacity = age < 0.45 ? 1 : 1 - (age - 0.45) / 0.45;
             }
         }

@@ -48,7 +48,7 @@ public sealed class SfxPlayer : IDisposable
             if (!_paths.TryGetValue(key, out var l)) _paths[key] = l = new List<string>();
             l.Add(f);
         }
-        foreach (var sub in new[] { "options", "weapons" })
+        foreach (var sub in new[] { SoundOptions.Folder, SoundOptions.WeaponsFolder })
         {
             var p = Path.Combine(dir, sub);
             if (!Directory.Exists(p)) continue;

@@ -31,7 +31,7 @@ public sealed class GameSession
     public int Level { get; private set; } = 1;
     /// <summary>Seconds of unpaused play into the round — the reload and cycling gates measure against it.</summary>
     public double Elapsed { get; private set; }
-    public int Ammo { get; private set; } = 15;
+    public int Ammo { get; private set; } = DifficultyConfig.MagSize;
     private double _lastShotAt = double.NegativeInfinity;
     /// <summary>When the last burst's last round was fired — the burst cooldown is measured from here.</summary>
     private double _burstEndAt = double.NegativeInfinity;
@@ -284,7 +284,7 @@ public sealed class GameSession
         if (hitFriendly)
         {
             Stats.FriendlyHits++; Stats.Misses++; Stats.Streak = 0;
-            Stats.Score = Math.Max(0, Stats.Score - 150);
+            Stats.Score = Math.Max(0, Stats.Score - DifficultyConfig.FriendlyPenalty);
             // A friendly hit during a burst takes 150 and resets the streak at once, like any
             // other shot, and it is also counted in the burst ledger.
             if (earned) _bCiv++;
@@ -433,7 +433,7 @@ public sealed class GameSession
     }
 
     public static int Points(string tier, bool headshot, int streak, bool moving = false, double levelMultiplier = 1) =>
-        (int)Math.Round(DifficultyConfig.HostileScore(tier) * (headshot ? 1.5 : 1) * (moving ? 1.2 : 1) * (1 + Math.Min(streak, 10) * 0.05) * levelMultiplier);
+        (int)Math.Round(DifficultyConfig.HostileScore(tier) * (headshot ? DifficultyConfig.HeadshotMultiplier : 1) * (moving ? SlidePlan.MovingMultiplier : 1) * (1 + Math.Min(streak, 10) * 0.05) * levelMultiplier);
 
     public bool TryReload()
     {
@@ -449,7 +449,7 @@ public sealed class GameSession
 
     public ScoreEvent ToScoreEvent() => new()
     {
-        GameId = "evnoza-range-v1", Difficulty = Difficulty.ToString(), Score = Stats.Score, Accuracy = Stats.Accuracy,
+        GameId = WarehouseRangePanel.GameId, Difficulty = Difficulty.ToString(), Score = Stats.Score, Accuracy = Stats.Accuracy,
         Streak = Stats.BestStreak, Hits = Stats.Hits, Misses = Stats.Misses, Headshots = Stats.Headshots, CivHits = Stats.FriendlyHits, ShotsFired = Stats.ShotsFired, MovingHits = Stats.MovingHits, Bursts = Stats.Bursts, FullBursts = Stats.FullBursts, BurstBonus = Stats.BurstBonus, BurstDeductions = Stats.BurstDeductions, Level = Level, WeaponId = Weapon.Id, Timestamp = DateTimeOffset.UtcNow
     };
 

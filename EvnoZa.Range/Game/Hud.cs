@@ -67,6 +67,6 @@ public readonly record struct HudMetrics(
 /// <summary>What the HUD shows of the current weapon: its name and magazine size.</summary>
 public readonly record struct HudWeapon(string Name, int Mag)
 {
-    public static readonly HudWeapon Default = new("9mm", 15);
+    public static readonly HudWeapon Default = new("9mm", DifficultyConfig.MagSize);
     public string Label => $"{Name} · {Mag}";
 }

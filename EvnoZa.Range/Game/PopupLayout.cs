@@ -24,7 +24,7 @@ public static class PopupLayout {
   /// </summary>
   public static (double W, double H) EstimateSize(HudMetrics m, string text) {
     double f = FontSize(m);
-    return (HudLayout.TextW(text, f, HudLayout.Face.Bold) + 1.6 * m.Pad, f * 1.36 + 0.5 * m.Pad);
+    return (HudLayout.TextW(text, f, HudLayout.Face.Bold) + 1.6 * m.Pad, f * HudLayout.LineUi + 0.5 * m.Pad);
   }
 
   // The swept footprint of a frame at its resting place: everything the
@@ -46,18 +46,18 @@ public static class PopupLayout {
     bool Ok(double hz, double id) {
       // The bounds repeat Edge with a tiny tolerance so a place computed exactly on the padding
       // still counts as inside.
-      if (hz < 1.999999999 || hz + pw > fw - 2.0 + 1e-09 || id - rise < 1.999999999 || id + ph > fh - 2.0 + 1e-09)
+      if (hz < 1.999999999 || hz + pw > fw - Edge + 1e-09 || id - rise < 1.999999999 || id + ph > fh - Edge + 1e-09)
         return false;
       UiRect sw = Swept(hz, id, pw, ph, m);
       foreach (UiRect r in block) if (sw.Intersects(r)) return false;
       return true;
     }
 
-    double maxX = Math.Max(2.0, fw - pw - 2.0);
+    double maxX = Math.Max(Edge, fw - pw - Edge);
     // The low band never drops below the top band, so the clamp below stays valid when the frame
     // is taller than the field allows.
-    double topBand = 2.0 + rise, lowBand = Math.Max(topBand, fh - ph - 2.0);
-    double px = Math.Clamp(ax - pw / 2.0, 2.0, maxX), py = Math.Clamp(ay - ph - Gap(m), topBand, lowBand);
+    double topBand = Edge + rise, lowBand = Math.Max(topBand, fh - ph - Edge);
+    double px = Math.Clamp(ax - pw / 2.0, Edge, maxX), py = Math.Clamp(ay - ph - Gap(m), topBand, lowBand);
 
     if (Ok(px, py)) return new Placement(px, py, 0);
 
@@ -97,7 +97,7 @@ public static class PopupLayout {
     double bestScore = double.MaxValue, bx = 0, by = 0;
     // The 4-DIP step bounds the work; a clear gap narrower than that step can be missed.
     for (double cy = topBand; cy <= lowBand + 1e-09; cy += 4.0)
-      for (double cx = 2.0; cx <= maxX + 1e-09; cx += 4.0) {
+      for (double cx = Edge; cx <= maxX + 1e-09; cx += 4.0) {
         if (!Ok(cx, cy)) continue;
         // Vertical moves cost twice as much as horizontal ones, so the scan prefers staying on the
         // target's row.
