@@ -17,7 +17,6 @@ public static class SlidePlan {
 
   // `leanDeg` defaults to the general value; a caller may pass its own.
   public static Sample At(double t, double inSec, double linger, double outSec, double leanDeg = LeanDeg) {
-    const double O = 6.283185307179586;
     if (t < 0) return new Sample(0.0, 0.0, false, false);
     if (t < inSec) {
       // Decisive landing: 1-(1-a)^3. The lean is largest at the start and
@@ -32,7 +31,7 @@ public static class SlidePlan {
     if (t < linger) {
       // The wobble swings opposite the landing lean, has a 0.16 s period, and decays with a 0.09 s
       // time constant; after WobbleSeconds it stops outright.
-      double lean = t < WobbleSeconds ? -leanDeg * 0.45 * Math.Exp(-t / 0.09) * Math.Sin(O * t / 0.16) : 0.0;
+      double lean = t < WobbleSeconds ? -leanDeg * 0.45 * Math.Exp(-t / 0.09) * Math.Sin(Math.Tau * t / 0.16) : 0.0;
       return new Sample(1.0, lean, false, false);
     }
     t -= linger;
