@@ -26,12 +26,8 @@ public sealed class LitBoardCache
     public LitBoardCache(ThemePack pack)
     {
         var c = pack.HazeColor;
-        // The fallback colour reuses the AoBandM value, so changing AoBandM also changes this haze
-        // colour.
-        _haze = c is { Count: >= 3 } ? [c[0], c[1], c[2]] : [AoBandM, AoBandM, 0.13];   // deep navy: R 0.12 G 0.12 B 0.13
-        // The default tier amounts reuse AoBandM and Desat, so editing either constant moves them
-        // too.
-        _hazeAmt = pack.Haze ?? new() { ["near"] = 0, ["mid"] = AoBandM, ["far"] = Desat };
+        _haze = c is { Count: >= 3 } ? [c[0], c[1], c[2]] : [0.12, 0.12, 0.13];   // deep navy: R 0.12 G 0.12 B 0.13
+        _hazeAmt = pack.Haze ?? new() { ["near"] = 0, ["mid"] = 0.12, ["far"] = 0.25 };
     }
 
     /// <summary>Board gain: linear in luminance up to RefLum, floored at GainMin.</summary>
