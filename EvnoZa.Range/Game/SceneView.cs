@@ -49,27 +49,27 @@ public readonly record struct SceneView(double FieldW, double FieldH, double The
   public static SceneView Compute(double w, double h, double tw, double th,
                                   IReadOnlyList<SocketDef> sockets, double boardAspect, double headFrac,
                                   double insetTop = 0, double insetBottom = 0) {
-    double owA = w / h, thA = tw / th, q = owA / thA;
-    double b = double.MaxValue, rr = double.MinValue, up = double.MaxValue, low = double.MinValue;
+    double windowAspect = w / h, themeAspect = tw / th, q = windowAspect / themeAspect;
+    double left = double.MaxValue, right = double.MinValue, up = double.MaxValue, low = double.MinValue;
     foreach (SocketDef s in sockets) {
       BoardModel m = new(s, boardAspect, tw, th, tw, th);
-      b = Math.Min(b, Math.Min(m.Left, s.Lid.LeftX * tw));
-      rr = Math.Max(rr, Math.Max(m.Left + m.Width, s.Lid.RightX * tw));
+      left = Math.Min(left, Math.Min(m.Left, s.Lid.LeftX * tw));
+      right = Math.Max(right, Math.Max(m.Left + m.Width, s.Lid.RightX * tw));
       up = Math.Min(up, m.FullUpTop);
       low = Math.Max(low, m.LidY);
     }
     // With no sockets, the whole theme canvas becomes the area to show.
-    if (sockets.Count == 0) { b = 0; rr = tw; up = 0; low = th; }
+    if (sockets.Count == 0) { left = 0; right = tw; up = 0; low = th; }
     // The union width is padded by 8% of the theme width so edge sockets keep some margin.
-    double uw = rr - b + 0.08 * tw;
-    double cx = (b + rr) / 2.0;
+    double uw = right - left + 0.08 * tw;
+    double cx = (left + right) / 2.0;
     // Space is added above the heads (12% of the socket height span) and below the lids (25%)
     // before centring.
-    double ch = low - up, up2 = 0.12 * ch, lw = 0.25 * ch;
-    double cy = (up - up2 + low + lw) / 2.0;
-    double uh = ch + up2 + lw;
+    double ch = low - up, headPad = 0.12 * ch, lidPad = 0.25 * ch;
+    double cy = (up - headPad + low + lidPad) / 2.0;
+    double uh = ch + headPad + lidPad;
 
-    double r;
+    double zoom;
     if (q >= 1.0) {
       double fit = w / tw;
       // The fill zoom never goes below the full-width fit, and the HUD insets never shrink the
@@ -78,19 +78,19 @@ public readonly record struct SceneView(double FieldW, double FieldH, double The
       // The zoom blends from the full-width fit at aspect ratio 1.25 to the fill zoom at 2.0; at q
       // = 1.625 it is halfway.
       double t = Math.Clamp((q - 1.25) / 0.75, 0.0, 1.0);
-      r = fit + (fill - fit) * t;
+      zoom = fit + (fill - fit) * t;
     } else {
       // Narrow windows are covered edge to edge in width and zoom no further than the full height
       // or the union width allows.
-      r = Math.Max(w / tw, Math.Min(h / th, w / uw));
+      zoom = Math.Max(w / tw, Math.Min(h / th, w / uw));
     }
-    double sw = tw * r, sh = th * r;
+    double sw = tw * zoom, sh = th * zoom;
     // When the scene is wider than the window, it centres on the sockets but is clamped so no gap
     // opens at either side.
-    double ox = sw >= w ? Math.Clamp(w / 2.0 - cx * r, w - sw, 0) : (w - sw) / 2.0;
+    double ox = sw >= w ? Math.Clamp(w / 2.0 - cx * zoom, w - sw, 0) : (w - sw) / 2.0;
 
     // A scene that fits the height is centred vertically and skips the offset search.
-    if (sh <= h) return new SceneView(w, h, tw, th, r, ox, (h - sh) / 2.0);
+    if (sh <= h) return new SceneView(w, h, tw, th, zoom, ox, (h - sh) / 2.0);
 
     // Height-fit: each candidate offset aligns an edge of one socket with the
     // band the HUD does not cover, or with the field's top or bottom. The
@@ -100,21 +100,21 @@ public readonly record struct SceneView(double FieldW, double FieldH, double The
     double minOff = h - sh, maxOff = 0.0;
     // The first candidate centres the padded sockets within the band left free by the HUD insets,
     // and serves as the reference for closeness.
-    List<double> zone = new() { Math.Clamp((insetTop + h - insetBottom) / 2.0 - cy * r, minOff, maxOff) };
-    SceneView probe = new(w, h, tw, th, r, ox, 0);
+    List<double> candidates = new() { Math.Clamp((insetTop + h - insetBottom) / 2.0 - cy * zoom, minOff, maxOff) };
+    SceneView probe = new(w, h, tw, th, zoom, ox, 0);
     foreach (SocketDef s in sockets) {
       BoardModel m = probe.Board(s, boardAspect);
-      zone.Add(Math.Clamp(insetTop - m.FullUpTop, minOff, maxOff));          // head edge in the clear band
-      zone.Add(Math.Clamp(h - insetBottom - m.LidY - lw * r, minOff, maxOff)); // lid front edge in the clear band
-      zone.Add(Math.Clamp(h - m.LidY, minOff, maxOff));                      // front socket pinned to the floor
-      zone.Add(Math.Clamp(-m.FullUpTop, minOff, maxOff));                    // far head flush at the ceiling
+      candidates.Add(Math.Clamp(insetTop - m.FullUpTop, minOff, maxOff));          // head edge in the clear band
+      candidates.Add(Math.Clamp(h - insetBottom - m.LidY - lidPad * zoom, minOff, maxOff)); // lid front edge in the clear band
+      candidates.Add(Math.Clamp(h - m.LidY, minOff, maxOff));                      // front socket pinned to the floor
+      candidates.Add(Math.Clamp(-m.FullUpTop, minOff, maxOff));                    // far head flush at the ceiling
     }
-    double oy = zone[0], bestScore = double.MinValue;
-    foreach (double t in zone) {
-      SceneView c2 = probe with { OffsetY = t };
-      double sc = -Math.Abs(t - zone[0]);
+    double oy = candidates[0], bestScore = double.MinValue;
+    foreach (double t in candidates) {
+      SceneView candidate = probe with { OffsetY = t };
+      double sc = -Math.Abs(t - candidates[0]);
       foreach (SocketDef s in sockets)
-        if (c2.IsUsable(s, boardAspect, headFrac)) sc += Weight(s) * 1.0e6;
+        if (candidate.IsUsable(s, boardAspect, headFrac)) sc += Weight(s) * 1.0e6;
       // Only a strictly better score replaces the current one, so ties keep the earlier candidate,
       // starting with the centred one.
       if (sc > bestScore + 1e-9) { bestScore = sc; oy = t; }
