@@ -38,17 +38,17 @@ public static class PopupLayout {
 
   public static Placement Place(double ax, double ay, double pw, double ph, HudMetrics m,
                                 double fw, double fh, IReadOnlyList<UiRect> hud) {
-    double rise = Rise(m), b = Clearance(m);
+    double rise = Rise(m), clearance = Clearance(m);
     // A place is acceptable when the whole sweep stays inside the screen
     // padding and clear of every inflated HUD block.
     List<UiRect> block = new();
-    foreach (UiRect r in hud) if (!r.IsEmpty) block.Add(r.Inflate(b));
-    bool Ok(double hz, double id) {
+    foreach (UiRect r in hud) if (!r.IsEmpty) block.Add(r.Inflate(clearance));
+    bool Ok(double x, double y) {
       // The bounds repeat Edge with a tiny tolerance so a place computed exactly on the padding
       // still counts as inside.
-      if (hz < 1.999999999 || hz + pw > fw - Edge + 1e-09 || id - rise < 1.999999999 || id + ph > fh - Edge + 1e-09)
+      if (x < 1.999999999 || x + pw > fw - Edge + 1e-09 || y - rise < 1.999999999 || y + ph > fh - Edge + 1e-09)
         return false;
-      UiRect sw = Swept(hz, id, pw, ph, m);
+      UiRect sw = Swept(x, y, pw, ph, m);
       foreach (UiRect r in block) if (sw.Intersects(r)) return false;
       return true;
     }
