@@ -366,11 +366,11 @@ namespace EvnoZa.Range
             var variant = _session.PickVariant(_theme);
             // Only hostiles that are still up count here. Boards that are folding or dead are left
             // out, so their sockets do not hold back the next pick.
-            var occupiedFriendly = _targets.Where(t => !t.IsFriendly && t.Phase is not (TargetPhase.HitFold or TargetPhase.Dead))
+            var liveHostiles = _targets.Where(t => !t.IsFriendly && t.Phase is not (TargetPhase.HitFold or TargetPhase.Dead))
                 .Select(t => t.Socket.Id).ToList();
             var (socket, wantSlide) = _session.PickSpawn(_theme.Pack.Sockets, occupied,
                 s => _usable.Contains(s.Id), s => _slideUsable.Contains(s.Id), _boardAspect,
-                _theme.Pack.Resolution.Width, _theme.Pack.Resolution.Height, variant.IsFriendly, occupiedFriendly);
+                _theme.Pack.Resolution.Width, _theme.Pack.Resolution.Height, variant.IsFriendly, liveHostiles);
             // A null socket means nothing fits this frame. The next frame tries again.
             if (socket is null) return;
 
@@ -523,7 +523,7 @@ namespace EvnoZa.Range
             double zu = 0, zv = 0;
             // -1 means no extra fold tolerance. Single shots and boards not yet hit in this burst
             // use it.
-            double peek = burst ? _session.Weapon.Burst!.FollowUpFoldMax : -1; // nth round may land on a lid it already exposed
+            double followUpFold = burst ? _session.Weapon.Burst!.FollowUpFoldMax : -1; // nth round may land on a lid it already exposed
             // Covers are added farthest first, so a lower WorldDepth is drawn on top. Testing in
             // ascending depth makes the nearest board that passes take the round.
             foreach (var t in _targets.OrderBy(t => t.Socket.WorldDepth))
@@ -531,7 +531,7 @@ namespace EvnoZa.Range
                 // A board already hit in this burst is tested with the weapon's follow-up fold
                 // limit. A folding board can then still take later rounds; any other board uses
                 // -1.
-                if (!t.HitTest(hitPoint, out zu, out zv, _burstBoards.Contains(t) ? peek : -1)) continue;
+                if (!t.HitTest(hitPoint, out zu, out zv, _burstBoards.Contains(t) ? followUpFold : -1)) continue;
                 // A board under the cursor still does not count if a cover at its depth or nearer
                 // is opaque at that point. The round then goes on to farther boards, not straight
                 // to a miss.
@@ -910,9 +910,9 @@ namespace EvnoZa.Range
 
             // The current unlock and level are passed in, so a rebind cannot lower progress
             // already made.
-            var (maxUnlocked, maxLevel) = LevelProgress.Bind(LevelCatalog, _settings.UnlockedLevel, CurrentLevel, s);
+            var (maxUnlocked, level) = LevelProgress.Bind(LevelCatalog, _settings.UnlockedLevel, CurrentLevel, s);
             _settings.UnlockedLevel = maxUnlocked;
-            ApplyLevel(maxLevel);
+            ApplyLevel(level);
             // A difficulty change mid-round only marks the round abandoned here. The round keeps
             // running on the settings it started with.
             if (_session.Running && _session.Difficulty != s.Difficulty) _session.MarkAbandoned();

@@ -257,14 +257,14 @@ public sealed class GameSession
     public ShotResult Fire(bool hitHostile, bool hitFriendly)
     {
         if (!Running || Paused || RoundOver) return ShotResult.Miss;
-        var earned = false;                  // is this shot one of the burst's rounds?
+        var burstRound = false;                  // is this shot one of the burst's rounds?
         if (Weapon.IsBurst && BurstActive)
         {
             // While a burst is in flight, the reload, cycling and ammo checks are skipped. The
             // burst reserved its rounds from the magazine when it started, so each round only has
             // to wait until it is due.
             if (!BurstRoundDue) return ShotResult.Cycling;   // the next round isn't due yet
-            earned = true;
+            burstRound = true;
         }
         else
         {
@@ -275,19 +275,19 @@ public sealed class GameSession
             if (Ammo <= 0) { _lastShotAt = Elapsed; return ShotResult.DryFire; }
             // The round that fires on the trigger press is round 0 of the new burst, so it counts
             // toward _burstFired like every later round.
-            if (Weapon.IsBurst) { StartBurst(); earned = true; }
+            if (Weapon.IsBurst) { StartBurst(); burstRound = true; }
         }
         _lastShotAt = Elapsed;
         Ammo--;
         Stats.ShotsFired++;
-        if (earned) _burstFired++;
+        if (burstRound) _burstFired++;
         if (hitFriendly)
         {
             Stats.FriendlyHits++; Stats.Misses++; Stats.Streak = 0;
             Stats.Score = Math.Max(0, Stats.Score - DifficultyConfig.FriendlyPenalty);
             // A friendly hit during a burst takes 150 and resets the streak at once, like any
             // other shot, and it is also counted in the burst ledger.
-            if (earned) _bCiv++;
+            if (burstRound) _bCiv++;
             return ShotResult.FriendlyHit;
         }
         if (!hitHostile)
@@ -295,7 +295,7 @@ public sealed class GameSession
             Stats.Misses++;
             // A miss inside a burst leaves the streak alone here. The streak breaks only when the
             // whole burst settles with no hits, and the miss penalty is charged at that point.
-            if (earned) { _bMiss++; }            // a burst miss is charged when the burst settles
+            if (burstRound) { _bMiss++; }            // a burst miss is charged when the burst settles
             else Stats.Streak = 0;
             return ShotResult.Miss;
         }

@@ -53,9 +53,9 @@ public sealed class LitBoardCache
         var px = Pixels(src, out int w, out int h);   // BGRA32, straight alpha, arbitrary source size
 
         // A socket without light uses luminance 0.20, for a board gain of 0.20 / 0.28 ≈ 0.714.
-        double bias = s.Light?.Luminance ?? 0.20;
-        double[] kc = s.Light?.Color is { Count: >= 3 } lc ? [lc[0], lc[1], lc[2]] : [1, 1, 1];
-        double gBoard = Gain(bias);
+        double luminance = s.Light?.Luminance ?? 0.20;
+        double[] lightColor = s.Light?.Color is { Count: >= 3 } lc ? [lc[0], lc[1], lc[2]] : [1, 1, 1];
+        double gBoard = Gain(luminance);
 
         // haze: the depth tier's amount scales the per-channel weights
         _hazeAmt.TryGetValue(s.DepthTier, out double amt);
@@ -94,7 +94,7 @@ public sealed class LitBoardCache
                 double b = px[o] / 255.0, g = px[o + 1] / 255.0, r = px[o + 2] / 255.0;
                 double lum = 0.2126 * r + 0.7152 * g + 0.0722 * b;
                 r += (lum - r) * Desat; g += (lum - g) * Desat; b += (lum - b) * Desat;
-                r *= gain * kc[0]; g *= gain * kc[1]; b *= gain * kc[2];
+                r *= gain * lightColor[0]; g *= gain * lightColor[1]; b *= gain * lightColor[2];
                 // haze: per-channel depth weights
                 r *= weight[0]; g *= weight[1]; b *= weight[2];
                 // channels clamp to 1 independently
