@@ -106,19 +106,19 @@ public static class HudLayout
         UiRect controls = default;
 
         if (m.ShowControls) {
-            double aDiff = 0;
+            double controlsW = 0;
             // Each button is its text plus 1.1 em of padding, and each group adds 9 px.
-            foreach (string s in new[] { "Easy", "Med", "Hard", "Sound on", "Resume" }) aDiff += TextW(s, m.Ctrl, Face.Ui) + 1.1 * m.Ctrl;
-            aDiff += 9 + 0.8 * pad;
+            foreach (string s in new[] { "Easy", "Med", "Hard", "Sound on", "Resume" }) controlsW += TextW(s, m.Ctrl, Face.Ui) + 1.1 * m.Ctrl;
+            controlsW += 9 + 0.8 * pad;
             if (levels > 1) {
-                for (int L = 1; L <= levels; L++) aDiff += TextW($"L{L}", m.Ctrl, Face.Ui) + 1.1 * m.Ctrl;
-                aDiff += 9;
+                for (int L = 1; L <= levels; L++) controlsW += TextW($"L{L}", m.Ctrl, Face.Ui) + 1.1 * m.Ctrl;
+                controlsW += 9;
             }
             double ch = LineUi * m.Ctrl + 0.45 * m.Ctrl + 0.8 * pad;
             // Compact puts the controls bottom-left. Otherwise they sit top-left on the same row
             // as the timer and panel.
             double cy = m.Compact ? h - m.Margin - ch : m.Margin;
-            controls = UiRect.Xywh(m.Margin, cy, aDiff + 1, ch + 1);
+            controls = UiRect.Xywh(m.Margin, cy, controlsW + 1, ch + 1);
         }
 
         return new Blocks(timer, panel, controls);

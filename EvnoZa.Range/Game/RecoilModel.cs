@@ -48,8 +48,8 @@ public sealed class RecoilModel
     /// <summary>Current jolt in field units: kick plus climb, scaled by screen height.</summary>
     public (double x, double y) Offset(double h)
     {
-        double a = FieldScale(h);
-        return (_r.KickX * _kickT * a, (_r.KickY * _kickT + _climb) * a);
+        double scale = FieldScale(h);
+        return (_r.KickX * _kickT * scale, (_r.KickY * _kickT + _climb) * scale);
     }
 
     /// <summary>Upper bound on |Offset| for screen height h, for the edge-overscan contract.</summary>
