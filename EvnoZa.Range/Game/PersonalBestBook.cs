@@ -5,8 +5,8 @@ namespace EvnoZa.Range.Game;
 /// replaces it; merges only ever raise a key's best.</summary>
 public sealed class PersonalBestBook
 {
-    private readonly Dictionary<string, PersonalBest> _d = new(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlyDictionary<string, PersonalBest> All => _d;
+    private readonly Dictionary<string, PersonalBest> _bests = new(StringComparer.OrdinalIgnoreCase);
+    public IReadOnlyDictionary<string, PersonalBest> All => _bests;
 
     /// <summary>
     /// " Soap " with Hard becomes "soap:Hard". Lookups are case-insensitive as well.
@@ -31,11 +31,11 @@ public sealed class PersonalBestBook
             var cur = Get(k);
             // A tie keeps the current best. The clone keeps the two keys from sharing one
             // instance.
-            if (cur is null || old.Score > cur.Score) { _d[k] = old.Clone(); any = true; }
+            if (cur is null || old.Score > cur.Score) { _bests[k] = old.Clone(); any = true; }
         }
         return any;
     }
-    public PersonalBest? Get(string key) => _d.TryGetValue(key, out var v) ? v : null;
+    public PersonalBest? Get(string key) => _bests.TryGetValue(key, out var v) ? v : null;
 
     /// <summary>Fills the event's PreviousBest and IsPersonalBest and stores the round as the new best when it
     /// counts and beats the stored score.</summary>
@@ -49,7 +49,7 @@ public sealed class PersonalBestBook
         if (!ev.IsPersonalBest) return false;
         // The whole record is replaced from this round, so accuracy, streak and headshots can drop
         // below the previous best's.
-        _d[key] = new PersonalBest
+        _bests[key] = new PersonalBest
         {
             Score = ev.Score,
             Accuracy = Math.Clamp(ev.Accuracy, 0, 1),
@@ -72,7 +72,7 @@ public sealed class PersonalBestBook
             var cur = Get(key);
             // Equal scores never overwrite. The stored value is a clone, so the caller's
             // dictionary does not alias the book.
-            if (cur == null || kv.Value.Score > cur.Score) { _d[key] = kv.Value.Clone(); any = true; }
+            if (cur == null || kv.Value.Score > cur.Score) { _bests[key] = kv.Value.Clone(); any = true; }
         }
         return any;
     }
@@ -80,13 +80,13 @@ public sealed class PersonalBestBook
     public Dictionary<string, PersonalBest> Snapshot()
     {
         var o = new Dictionary<string, PersonalBest>();
-        foreach (var kv in _d) o[kv.Key] = kv.Value.Clone();
+        foreach (var kv in _bests) o[kv.Key] = kv.Value.Clone();
         return o;
     }
 
     public bool Reset(string? key = null)
     {
-        if (key == null) { bool any = _d.Count > 0; _d.Clear(); return any; }
-        return _d.Remove(key);
+        if (key == null) { bool any = _bests.Count > 0; _bests.Clear(); return any; }
+        return _bests.Remove(key);
     }
 }

@@ -4,7 +4,7 @@ namespace EvnoZa.Range.Game;
 /// shots and recovers once you stop.</summary>
 public sealed class RecoilModel
 {
-    private RecoilDef _r = new();
+    private RecoilDef _recoil = new();
     private double _kickT;          // 1→0 decay envelope (kick)
     private double _climb;          // accumulated climb offset
     /// <summary>
@@ -13,7 +13,7 @@ public sealed class RecoilModel
     private double _sinceShot = 1e9;
 
     /// <summary>Adopt the active weapon's recoil (null → neutral zeros) and drop any shake.</summary>
-    public void Use(RecoilDef r) { _r = r ?? new RecoilDef(); Reset(); }
+    public void Use(RecoilDef r) { _recoil = r ?? new RecoilDef(); Reset(); }
 
     public void Reset() { _kickT = 0; _climb = 0; _sinceShot = 1e9; }
 
@@ -22,7 +22,7 @@ public sealed class RecoilModel
     {
         // Climb grows by ClimbPerShot only when this shot comes within ClimbWindowSeconds of the
         // previous one, and never beyond ClimbMax.
-        if (_r.ClimbPerShot > 0 && _sinceShot <= _r.ClimbWindowSeconds) _climb = Math.Min(_r.ClimbMax, _climb + _r.ClimbPerShot);
+        if (_recoil.ClimbPerShot > 0 && _sinceShot <= _recoil.ClimbWindowSeconds) _climb = Math.Min(_recoil.ClimbMax, _climb + _recoil.ClimbPerShot);
         _kickT = 1;
         _sinceShot = 0;
     }
@@ -34,10 +34,10 @@ public sealed class RecoilModel
         _sinceShot += dt;
         // Kick falls linearly to zero over SettleSeconds, so 0.2 s at 60 fps takes 12 frames. The
         // 0.001 floor keeps a zero setting from dividing by zero.
-        _kickT = Math.Max(0, _kickT - dt / Math.Max(0.001, _r.SettleSeconds));
+        _kickT = Math.Max(0, _kickT - dt / Math.Max(0.001, _recoil.SettleSeconds));
         // Recovery waits until the window has passed, then drains a full ClimbMax in
         // ClimbRecoverSeconds.
-        if (_sinceShot > _r.ClimbWindowSeconds && _climb > 0) _climb = Math.Max(0, _climb - dt * (_r.ClimbMax > 0 ? _r.ClimbMax : 1) / Math.Max(0.001, _r.ClimbRecoverSeconds));
+        if (_sinceShot > _recoil.ClimbWindowSeconds && _climb > 0) _climb = Math.Max(0, _climb - dt * (_recoil.ClimbMax > 0 ? _recoil.ClimbMax : 1) / Math.Max(0.001, _recoil.ClimbRecoverSeconds));
     }
 
     public bool Active => _kickT > 0 || _climb > 0;
@@ -49,7 +49,7 @@ public sealed class RecoilModel
     public (double x, double y) Offset(double h)
     {
         double scale = FieldScale(h);
-        return (_r.KickX * _kickT * scale, (_r.KickY * _kickT + _climb) * scale);
+        return (_recoil.KickX * _kickT * scale, (_recoil.KickY * _kickT + _climb) * scale);
     }
 
     /// <summary>Upper bound on |Offset| for screen height h, for the edge-overscan contract.</summary>
