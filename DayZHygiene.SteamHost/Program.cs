@@ -316,11 +316,10 @@ internal static class Program
                 // One retry only; a second false result is reported as a failure for this id.
                 if (!unsubOk)
                 {
-                    var retry = WaitSteam(item.Value.Unsubscribe(), 15_000);
+                    unsubOk = WaitSteam(item.Value.Unsubscribe(), 15_000);
                     Pump();
                     Thread.Sleep(300);
                     Pump();
-                    unsubOk = retry;
                     if (unsubOk)
                         log.Add($"Unsub OK {id} (retry)");
                 }
