@@ -116,8 +116,8 @@ public partial class MainWindow : Window
         // counted pinned mods, the mods exist on disk but are not in _allMods, so the summary
         // points to the show setting instead.
         var pinned = _allMods.Where(m => m.Tag == ModTag.Pinned).Select(m => m.Name).Distinct().OrderBy(n => n).ToList();
-        if (pinned.Count == 0 && _last is { PinnedCount: > 0 })
-            SettingsPinnedSummary.Text = $"{_last.PinnedCount} always-keep mod(s) on disk (enable show to list them).";
+        if (pinned.Count == 0 && _lastClassify is { PinnedCount: > 0 })
+            SettingsPinnedSummary.Text = $"{_lastClassify.PinnedCount} always-keep mod(s) on disk (enable show to list them).";
         else if (pinned.Count == 0)
             SettingsPinnedSummary.Text = "No always-keep mods matched on disk right now.";
         else
@@ -141,9 +141,9 @@ public partial class MainWindow : Window
             protect.Add(id);
         // _allMods is rebuilt from the fresh result before freshness seeding and the view refresh,
         // so those steps see only the new rows.
-        _last = _service.Refresh(preloadDetails: true, protectIds: protect);
+        _lastClassify = _service.Refresh(preloadDetails: true, protectIds: protect);
         _allMods.Clear();
-        foreach (var m in _last.Mods)
+        foreach (var m in _lastClassify.Mods)
             _allMods.Add(new ModRow(m));
         // Disk says "downloaded?" only — never assume a fully current build without a fresh Steam compare.
         SeedDiskModFreshness(_allMods);
@@ -319,15 +319,15 @@ public partial class MainWindow : Window
 
         BannerText.ToolTip = "Open Unused mods — no Active server needed";
 
-        if (_last == null)
+        if (_lastClassify == null)
         {
             BannerText.Content = "Looking at your mods…";
             return;
         }
 
-        var unusedGb = FormatGb(_last.UnusedBytes);
-        BannerText.Content = _last.UnusedCount > 0
-            ? $"{unusedGb} unused ({_last.UnusedCount} mods)"
+        var unusedGb = FormatGb(_lastClassify.UnusedBytes);
+        BannerText.Content = _lastClassify.UnusedCount > 0
+            ? $"{unusedGb} unused ({_lastClassify.UnusedCount} mods)"
             : "No unused mods";
 
         // The Steam session is released whenever the client runs, even mid-download (see
@@ -351,8 +351,8 @@ public partial class MainWindow : Window
 
         _playingBannerLabel = null;
         BannerSubText.Foreground = (Brush)FindResource("MutedBrush");
-        BannerSubText.Text = $"{_last.UnusedCount} unused · {_last.UniqueCount} unique · {_last.SharedCount} shared" +
-                             (_settings.ShowAlwaysKeep ? $" · {_last.PinnedCount} always-keep" : "");
+        BannerSubText.Text = $"{_lastClassify.UnusedCount} unused · {_lastClassify.UniqueCount} unique · {_lastClassify.SharedCount} shared" +
+                             (_settings.ShowAlwaysKeep ? $" · {_lastClassify.PinnedCount} always-keep" : "");
     }
 
     /// <summary>DayZ actually running — HUB stays open, Steam session released, banner only.</summary>
@@ -379,10 +379,10 @@ public partial class MainWindow : Window
             return;
 
         BannerSubText.Foreground = (Brush)FindResource("MutedBrush");
-        if (_last != null)
+        if (_lastClassify != null)
         {
-            BannerSubText.Text = $"{_last.UnusedCount} unused · {_last.UniqueCount} unique · {_last.SharedCount} shared" +
-                                 (_settings.ShowAlwaysKeep ? $" · {_last.PinnedCount} always-keep" : "");
+            BannerSubText.Text = $"{_lastClassify.UnusedCount} unused · {_lastClassify.UniqueCount} unique · {_lastClassify.SharedCount} shared" +
+                                 (_settings.ShowAlwaysKeep ? $" · {_lastClassify.PinnedCount} always-keep" : "");
         }
         else
             BannerSubText.Text = "";

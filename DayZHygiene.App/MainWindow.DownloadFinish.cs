@@ -320,10 +320,10 @@ public partial class MainWindow : Window
             .Select(s => $"{s.Ip}:{s.Port}")
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        // Unused counts are read before the suggestion; Reclassify updates _last afterwards, so
+        // Unused counts are read before the suggestion; Reclassify updates _lastClassify afterwards, so
         // both snapshots can be shown.
-        var unusedMods0 = _last?.UnusedCount ?? 0;
-        var unusedSize0 = FormatGb(_last?.UnusedBytes ?? 0);
+        var unusedMods0 = _lastClassify?.UnusedCount ?? 0;
+        var unusedSize0 = FormatGb(_lastClassify?.UnusedBytes ?? 0);
 
         var added = _service.SuggestServersFromInstalledMods();
         ReloadServers();
@@ -337,8 +337,8 @@ public partial class MainWindow : Window
         var netAdded = after.Count(k => !before.Contains(k));
         var netRemoved = before.Count(k => !after.Contains(k));
 
-        var unusedMods1 = _last?.UnusedCount ?? 0;
-        var unusedSize1 = FormatGb(_last?.UnusedBytes ?? 0);
+        var unusedMods1 = _lastClassify?.UnusedCount ?? 0;
+        var unusedSize1 = FormatGb(_lastClassify?.UnusedBytes ?? 0);
 
         string body;
         if (added == 0)

@@ -63,9 +63,9 @@ namespace DayZHygiene.App
 
             if (_pane == PaneMode.Leftovers)
             {
-                var n = _last?.UnusedCount ?? 0;
+                var n = _lastClassify?.UnusedCount ?? 0;
                 ModsHintText.Text = n > 0
-                    ? $"{n} unused · {FormatGb(_last?.UnusedBytes ?? 0)}."
+                    ? $"{n} unused · {FormatGb(_lastClassify?.UnusedBytes ?? 0)}."
                     : (_ownerMods
                         ? "Unused = not on any Active server. Server-side mods stay protected."
                         : "Unused = not on any Active server.");

@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         if (ownerDesk)
             UpdateOwnerDesk();
 
-        var showLeftovers = modsPane && _pane == PaneMode.Leftovers && (_last?.UnusedCount ?? 0) == 0;
+        var showLeftovers = modsPane && _pane == PaneMode.Leftovers && (_lastClassify?.UnusedCount ?? 0) == 0;
         UnusedEmptyPane.Visibility = showLeftovers ? Visibility.Visible : Visibility.Collapsed;
         ModList.Visibility = modsPane && !showLeftovers ? Visibility.Visible : Visibility.Collapsed;
         ModFilterPanel.Visibility = modsPane && _pane != PaneMode.DiskAll ? Visibility.Visible : Visibility.Collapsed;
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
     {
         HomeTrimBlurb.Visibility = Visibility.Collapsed;
         HomeNextStep.Visibility = Visibility.Visible;
-        var n = _last?.UnusedCount ?? 0;
+        var n = _lastClassify?.UnusedCount ?? 0;
         if (n > 0)
         {
             HomeUnusedCta.Visibility = Visibility.Visible;

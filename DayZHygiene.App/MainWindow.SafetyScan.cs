@@ -538,7 +538,7 @@ public partial class MainWindow
         var row = marked[0];
         // Unfav only uses Hygiene host+set — never requires mod PBO or load state (e.g. not OFFLN).
         // Do not gate on Selected row: grid may not list this server after re-sync.
-        if (_last is null)
+        if (_lastClassify is null)
             Reclassify();
         var uniques = _service.GetUniqueModsForKeepServer(row.Entry);
         var mb = FormatGb(uniques.Sum(m => m.SizeBytes));

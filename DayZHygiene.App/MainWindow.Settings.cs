@@ -47,10 +47,10 @@ public partial class MainWindow
         ApplyModView();
         // Rebuilds the banner counts from the last classification so the always-keep tally appears
         // or disappears right away; skipped while settings is open, which owns the banner.
-        if (_last != null && !_settingsOpen)
+        if (_lastClassify != null && !_settingsOpen)
             BannerSubText.Text =
-                $"{_last.UnusedCount} unused · {_last.UniqueCount} unique · {_last.SharedCount} shared" +
-                (_settings.ShowAlwaysKeep ? $" · {_last.PinnedCount} always-keep" : "");
+                $"{_lastClassify.UnusedCount} unused · {_lastClassify.UniqueCount} unique · {_lastClassify.SharedCount} shared" +
+                (_settings.ShowAlwaysKeep ? $" · {_lastClassify.PinnedCount} always-keep" : "");
         if (_settingsOpen)
             FillSettingsPaths();
     }

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             SelectionText.Text = _pane switch
             {
                 PaneMode.Empty => "",
-                PaneMode.Leftovers when (_last?.UnusedCount ?? 0) == 0 => "Nothing to mark",
+                PaneMode.Leftovers when (_lastClassify?.UnusedCount ?? 0) == 0 => "Nothing to mark",
                 PaneMode.DiskAll when _mods.Count == 0 => "No Workshop folders on disk",
                 _ => "Nothing marked — Mark visible"
             };

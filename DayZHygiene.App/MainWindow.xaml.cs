@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     private bool _suppressServerSelection;
     private PaneMode _pane;
     private SelectionSlice _selSlice;
-    private ClassifyResult? _last;
+    private ClassifyResult? _lastClassify;
     private bool _sortAscending;
     private ModDownloadTracker? _dlTracker;
     /// <summary>
