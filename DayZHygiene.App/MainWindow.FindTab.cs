@@ -132,7 +132,7 @@ namespace DayZHygiene.App
                 // ip:port. A stale cached result from an earlier pass is not enough.
                 if (liveCached is { } liveFind && _liveQueryPassDone && liveAnswered == true)
                 {
-                    ApplyFindTrustCue(row, liveFind.Item6, liveFind.Item1, true);
+                    ApplyFindTrustCue(row, liveFind.Hostname, liveFind.Players, true);
                 }
 
                 _servers.Add(row);
@@ -299,7 +299,7 @@ namespace DayZHygiene.App
                 row.SetHasHostNote(true);
 
                 if (liveCached is { } liveFind && _liveQueryPassDone && liveAnswered == true)
-                    ApplyFindTrustCue(row, liveFind.Item6, liveFind.Item1, true);
+                    ApplyFindTrustCue(row, liveFind.Hostname, liveFind.Players, true);
 
                 _servers.Add(row);
             }

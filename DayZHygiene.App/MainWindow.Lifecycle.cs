@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _ownerWatchTimer = new() { Interval = TimeSpan.FromMinutes(3) };
     private readonly DispatcherTimer _ownerStartBtnTimer = new() { Interval = TimeSpan.FromMilliseconds(750) };
 
-    private readonly Dictionary<string, List<(ulong ModId, string Path)>> _ownerNeeds =
+    private readonly Dictionary<string, List<(ulong Id, string Name)>> _ownerNeeds =
         new(StringComparer.OrdinalIgnoreCase);
 
     private readonly HashSet<int> _ownerStartServerPids = [];

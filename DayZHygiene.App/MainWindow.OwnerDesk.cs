@@ -62,7 +62,7 @@ namespace DayZHygiene.App
                 else
                 {
                     OwnerDeskStatus.Text = shown.Count == 1 ? $"{name} — 1 outdated mod" : $"{name} — {shown.Count} outdated mods";
-                    OwnerDeskMods.Text = string.Join("\n", shown.Select(n => "• " + n.Item2));
+                    OwnerDeskMods.Text = string.Join("\n", shown.Select(n => "• " + n.Name));
                 }
             }
             else

@@ -27,7 +27,7 @@ public partial class MainWindow
 
         // Only the ids matter here, so the missing set is reduced to a hash set for a
         // constant-time check per listed mod.
-        var missingIds = _service.GetMissingMods(entry, null).Select(m => m.Item1).ToHashSet();
+        var missingIds = _service.GetMissingMods(entry, null).Select(m => m.Id).ToHashSet();
         var okBrush = (Brush)FindResource("ModUpToDateBrush");
         // A fresh brush per call; freezing it makes it immutable and cheaper for WPF to render,
         // and lets it be shared by every row built below.
