@@ -298,10 +298,10 @@ public partial class MainWindow : Window
 
             var brand = ClusterBrand(members);
             // The last member is marked, which lets the row draw the end of the cluster.
-            var headerKey = members[^1];
+            var lastMember = members[^1];
             foreach (var m in members)
             {
-                m.SetClusterPlacement(true, ReferenceEquals(m, headerKey));
+                m.SetClusterPlacement(true, ReferenceEquals(m, lastMember));
                 var sub = ShortClusterName(m.Entry.Name, brand);
                 // On the Mine tab, a child title that adds nothing beyond the brand or full name
                 // is replaced by the map label when one resolves.

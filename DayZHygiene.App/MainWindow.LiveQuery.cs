@@ -166,10 +166,10 @@ namespace DayZHygiene.App
                 _ => rows.OrderByDescending(x => x.Presence).ThenByDescending(x => x.Disk.Fraction).ThenBy(x => x.Entry.Name)
             };
 
-            var isFavTab = _serverTab is ServerListTab.Active or ServerListTab.Favourites;
-            var showMapLine = _serverTab == ServerListTab.LastJoined;
+            var colorByPack = _serverTab is ServerListTab.Active or ServerListTab.Favourites;
+            var showJoinedAt = _serverTab == ServerListTab.LastJoined;
             var showPresence = _serverTab is ServerListTab.Active or ServerListTab.Favourites;
-            var showTrust = showPresence || _serverTab == ServerListTab.Mine;
+            var uniformStatusSlot = showPresence || _serverTab == ServerListTab.Mine;
             // The Active tab never shows live data, so live stays null there and liveHit is null.
             var showLive = _serverTab != ServerListTab.Active;
 
@@ -189,8 +189,8 @@ namespace DayZHygiene.App
                     x.Entry,
                     x.Presence,
                     x.Disk,
-                    isFavTab,
-                    showMapLine,
+                    colorByPack,
+                    showJoinedAt,
                     showPresence,
                     live?.Players,
                     live?.Max,
@@ -200,7 +200,7 @@ namespace DayZHygiene.App
                     liveHit,
                     _ownerDesk ? 16 : 13,
                     _serverTab == ServerListTab.Mine ? OwnerRowStatus(x.Entry) : null,
-                    showTrust));
+                    uniformStatusSlot));
             }
 
             SyncServerTabButtons();

@@ -389,8 +389,8 @@ namespace DayZHygiene.App
             foreach (ServerRow row in ServerList.SelectedItems)
                 roster.Add(row);
             // With no multi-selection, the focused server alone is refreshed.
-            if (roster.Count == 0 && ServerList.SelectedItem is ServerRow focus1)
-                roster.Add(focus1);
+            if (roster.Count == 0 && ServerList.SelectedItem is ServerRow focused)
+                roster.Add(focused);
 
             foreach (var row in roster)
             {
@@ -499,10 +499,10 @@ namespace DayZHygiene.App
         {
             // A non-null result is an error message. It aborts before Steam's validate page opens
             // or any Workshop verify starts.
-            var vanilla = WorkshopDownloader.RequestDayZGameFileVerify();
-            if (vanilla != null)
+            var gameVerifyError = WorkshopDownloader.RequestDayZGameFileVerify();
+            if (gameVerifyError != null)
             {
-                Alert("Verify Steam mods", vanilla);
+                Alert("Verify Steam mods", gameVerifyError);
                 return;
             }
 

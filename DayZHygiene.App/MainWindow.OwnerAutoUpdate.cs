@@ -628,10 +628,10 @@ public partial class MainWindow
     {
         // A known, non-empty live list replaces the cached ids completely. Id 0 is never yielded
         // from either source.
-        var server2 = _service.ResolveModList(server);
-        if (server2?.ModListKnown == true && server2.ModIds is { Count: > 0 })
+        var live = _service.ResolveModList(server);
+        if (live?.ModListKnown == true && live.ModIds is { Count: > 0 })
         {
-            foreach (var id in server2.ModIds)
+            foreach (var id in live.ModIds)
             {
                 if (id > 0) { yield return id; }
             }

@@ -264,9 +264,9 @@ public partial class MainWindow : Window
         if (ownerDesk)
             UpdateOwnerDesk();
 
-        var showLeftovers = modsPane && _pane == PaneMode.Leftovers && (_lastClassify?.UnusedCount ?? 0) == 0;
-        UnusedEmptyPane.Visibility = showLeftovers ? Visibility.Visible : Visibility.Collapsed;
-        ModList.Visibility = modsPane && !showLeftovers ? Visibility.Visible : Visibility.Collapsed;
+        var showUnusedEmpty = modsPane && _pane == PaneMode.Leftovers && (_lastClassify?.UnusedCount ?? 0) == 0;
+        UnusedEmptyPane.Visibility = showUnusedEmpty ? Visibility.Visible : Visibility.Collapsed;
+        ModList.Visibility = modsPane && !showUnusedEmpty ? Visibility.Visible : Visibility.Collapsed;
         ModFilterPanel.Visibility = modsPane && _pane != PaneMode.DiskAll ? Visibility.Visible : Visibility.Collapsed;
         FilterUnusedSel.Visibility = Visibility.Visible;
         if (_ownerMods)
@@ -283,8 +283,8 @@ public partial class MainWindow : Window
             FilterSharedSel.ToolTip = "Other Active servers still need these too";
             FilterUnusedSel.ToolTip = "No Active server needs these — safe Steam cleanup";
         }
-        ModVerifyActions.Visibility = modsPane && !showLeftovers ? Visibility.Visible : Visibility.Collapsed;
-        ModSearchRow.Visibility = modsPane && !showLeftovers ? Visibility.Visible : Visibility.Collapsed;
+        ModVerifyActions.Visibility = modsPane && !showUnusedEmpty ? Visibility.Visible : Visibility.Collapsed;
+        ModSearchRow.Visibility = modsPane && !showUnusedEmpty ? Visibility.Visible : Visibility.Collapsed;
         UpdateModsOutdatedChip();
         // Cleanup footer belongs to the mods panes.
         var showFooterCta = modsPane;
@@ -314,10 +314,10 @@ public partial class MainWindow : Window
                 if (_ownerMods)
                     SyncDiskKindColumn();
                 var activeCount = _service.ActiveState.Servers.Count(s => s.IsActive);
-                var selCount2 = ServerList.SelectedItems.Count;
-                var allActive = _pane == PaneMode.Selection && selCount2 > 0 && selCount2 >= activeCount;
+                var markedCount = ServerList.SelectedItems.Count;
+                var allActive = _pane == PaneMode.Selection && markedCount > 0 && markedCount >= activeCount;
                 if (_pane == PaneMode.Selection && allActive)
-                    ModsHintText.Text = $"All {selCount2} Active marked — Unique ≈ keep pile. Prefer fewer servers.";
+                    ModsHintText.Text = $"All {markedCount} Active marked — Unique ≈ keep pile. Prefer fewer servers.";
                 else
                     ApplyModsPaneContext();
             }

@@ -339,8 +339,8 @@ public partial class MainWindow
         }
         else if (IsDeskTab)
         {
-            var expsel = FocusFavouriteRow();
-            if (expsel != null && IsWatchingServer(expsel.Entry))
+            var focusRow = FocusFavouriteRow();
+            if (focusRow != null && IsWatchingServer(focusRow.Entry))
             {
                 OpenDownloadTrackerUi();
                 UpdateSelectionText();
@@ -413,27 +413,27 @@ public partial class MainWindow
     void UpdateLeftActions()
     {
         UpdateServerActionButtons();
-        var favN = ServerList.SelectedItems.Count;
-        var showRemoveActive = IsActiveTab && favN > 0;
-        var showUnfav = _serverTab == ServerListTab.Favourites && favN > 0
+        var selectedCount = ServerList.SelectedItems.Count;
+        var showRemoveActive = IsActiveTab && selectedCount > 0;
+        var showUnfav = _serverTab == ServerListTab.Favourites && selectedCount > 0
             && ServerList.SelectedItems.Cast<ServerRow>().Any(r => HygieneService.LooksFavourited(r.Entry));
         RemoveFromActiveBtn.Visibility = showRemoveActive ? Visibility.Visible : Visibility.Collapsed;
         UnfavSelectedBtn.Visibility = showUnfav ? Visibility.Visible : Visibility.Collapsed;
 
-        var showMine = _ownerDesk && !_ownerPaths && favN > 0;
+        var showMine = _ownerDesk && !_ownerPaths && selectedCount > 0;
         MineServerBtn.Visibility = showMine ? Visibility.Visible : Visibility.Collapsed;
 
         // The count suffix appears only for two or more rows, e.g. "Unfav selected (3)".
-        UnfavSelectedBtn.Content = favN <= 1 ? "Unfav selected" : $"Unfav selected ({favN})";
+        UnfavSelectedBtn.Content = selectedCount <= 1 ? "Unfav selected" : $"Unfav selected ({selectedCount})";
         ActiveActions.Visibility = Visibility.Collapsed;
         FindActions.Visibility = IsFindTab && (_service.Cache != null || _servers.Count > 0)
             ? Visibility.Visible
             : Visibility.Collapsed;
 
-        MineServerBtn.Content = favN <= 1 ? "Remove" : $"Remove ({favN})";
-        if ((IsActiveTab || _serverTab == ServerListTab.Favourites || IsMineTab) && favN > 0)
+        MineServerBtn.Content = selectedCount <= 1 ? "Remove" : $"Remove ({selectedCount})";
+        if ((IsActiveTab || _serverTab == ServerListTab.Favourites || IsMineTab) && selectedCount > 0)
         {
-            ActiveMarkedChip.Text = favN == 1 ? "1 marked" : $"{favN} marked";
+            ActiveMarkedChip.Text = selectedCount == 1 ? "1 marked" : $"{selectedCount} marked";
             ActiveMarkedChip.Visibility = Visibility.Visible;
             return;
         }
