@@ -367,16 +367,14 @@ public partial class MainWindow : Window
                     : PackPresence.None;
 
         var ownerTab = _serverTab is ServerListTab.Mine or ServerListTab.Community;
-        // ownerTab already covers Mine, so this equals ownerTab.
-        var clusterSub = ownerTab || _serverTab == ServerListTab.Mine;
         var header = new ServerRow(
             members[0].Entry,
             agg,
             members[0].Score,
             showPackStatus: ownerTab,
             titleFontSize: _ownerDesk ? 16 : 13,
-            statusOverride: clusterSub ? sub : null,
-            uniformStatusSlot: clusterSub);
+            statusOverride: ownerTab ? sub : null,
+            uniformStatusSlot: ownerTab);
         // The label falls back to the IP, then to "Cluster", when members share no usable name
         // prefix.
         header.MarkAsCluster(members, brand.Length > 0 ? brand : (members[0].Entry.Ip ?? "Cluster"), "", expanded);

@@ -681,7 +681,7 @@ namespace DayZHygiene.App
 
         private void MineServer_Click(object sender, RoutedEventArgs e)
         {
-            var rows = ((ListBox)ServerList).SelectedItems.Cast<ServerRow>().ToList();
+            var rows = ServerList.SelectedItems.Cast<ServerRow>().ToList();
             if (rows.Count == 0)
             {
                 Alert("Remove", "Mark one or more servers first.");

@@ -181,7 +181,7 @@ namespace DayZHygiene.App
                 var live = !showLive ? null : ResolveLiveQuery(x.Entry.Ip, x.Entry.Port);
                 // Null means unknown. The online chip stays neutral until a query pass has
                 // finished, and only then does a miss read as offline.
-                var liveHit = !showLive || Equals(_liveQueryPassDone, false) ? (bool?)null : _liveAnsweredKeys.Contains(k);
+                var liveHit = !showLive || !_liveQueryPassDone ? (bool?)null : _liveAnsweredKeys.Contains(k);
                 var ownerMapLine = _serverTab == ServerListTab.Mine
                     ? ResolveOwnerMapLabel(x.Entry, live?.Map)
                     : null;
@@ -384,14 +384,10 @@ namespace DayZHygiene.App
             // concurrent set.
             var answeredThisPass = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
 
-            var targets = snapshot
-                .Select(s => (s.Key, s.Ip, s.Port, s.GamePort))
-                .ToList();
-
             try
             {
                 await SourceQuery.QueryManyAsync(
-                    targets,
+                    snapshot,
                     timeoutMs: 900,
                     maxConcurrent: 24,
                     burst: false,
@@ -417,7 +413,7 @@ namespace DayZHygiene.App
                     return;
 
                 // Give the unanswered rows one slower, lower-concurrency retry.
-                var retry = targets.Where(t => !answeredThisPass.ContainsKey(t.Key)).ToList();
+                var retry = snapshot.Where(t => !answeredThisPass.ContainsKey(t.Key)).ToList();
                 if (retry.Count > 0)
                 {
                     await SourceQuery.QueryManyAsync(
@@ -522,7 +518,7 @@ namespace DayZHygiene.App
                         {
                             // A cluster member with no live data stays unknown until the pass
                             // finishes. After that it shows answered or offline.
-                            m.SetLiveOnline(Equals(_liveQueryPassDone, false) ? null : answeredM);
+                            m.SetLiveOnline(!_liveQueryPassDone ? null : answeredM);
                         }
                     }
                     ApplyClusterHeaderLiveGlance(r, r.ClusterMembers);
@@ -544,7 +540,7 @@ namespace DayZHygiene.App
                     r.SetTrustCue(null);
                 }
 
-                r.SetLiveOnline(Equals(_liveQueryPassDone, false) ? null : answered);
+                r.SetLiveOnline(!_liveQueryPassDone ? null : answered);
             }
         }
 

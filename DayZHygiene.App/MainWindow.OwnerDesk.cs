@@ -438,8 +438,7 @@ namespace DayZHygiene.App
             CancelPlayStatusWatch();
             var cts = new CancellationTokenSource();
             _ownerStartPlayCts = cts;
-            var entry = pick;
-            var label = FriendlyName(entry);
+            var label = FriendlyName(pick);
 
             _playingBannerLabel = null;
             BannerSubText.Foreground = (Brush)FindResource("MutedBrush");
@@ -470,7 +469,7 @@ namespace DayZHygiene.App
                 // delay throws OperationCanceledException and lands in the handler below.
                 await Task.Delay(TimeSpan.FromSeconds(8), cts.Token).ConfigureAwait(true);
 
-                if (!TryPlayServer(entry, out var playError))
+                if (!TryPlayServer(pick, out var playError))
                 {
                     Alert("Start & Play", playError);
                     // Busy calls can nest, so the depth is drained to zero rather than popped
@@ -482,7 +481,7 @@ namespace DayZHygiene.App
                     return;
                 }
 
-                _service.NoteServerJoined(entry.Ip, entry.Port, true);
+                _service.NoteServerJoined(pick.Ip, pick.Port, true);
                 BannerSubText.Text = "Starting DayZ (BattlEye + mods)…";
                 WatchPlayUntilReady(label, true);
             }

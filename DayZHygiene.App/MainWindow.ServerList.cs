@@ -204,10 +204,9 @@ public partial class MainWindow
         // Only Ctrl and Shift count as modifiers; with either held, normal multi-select runs
         // instead of the click-to-deselect below.
         var noModifier = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) == 0;
-        var tab = _serverTab;
         // On these tabs clicking the single selected row again deselects it, unless that server is
         // being watched and the tracker is closed, in which case the tracker opens instead.
-        if ((tab == ServerListTab.Favourites || tab == ServerListTab.Find)
+        if ((_serverTab == ServerListTab.Favourites || _serverTab == ServerListTab.Find)
             && noModifier
             && listItem.IsSelected
             && ServerList.SelectedItems.Count == 1)
@@ -548,10 +547,9 @@ public partial class MainWindow
             ? (Brush)FindResource("MapChosenBrush")
             : (Brush)FindResource("TextBrush");
         MapFilterCaptionStar.Visibility = favStarred ? Visibility.Visible : Visibility.Collapsed;
-        var border = named
+        MapFilterToggle.BorderBrush = named
             ? (Brush)FindResource("MapChosenBrush")
             : (Brush)FindResource("ButtonBorderBrush");
-        MapFilterToggle.BorderBrush = border;
         MapFilterChevron.Stroke = named
             ? (Brush)FindResource("MapChosenBrush")
             : (Brush)FindResource("MutedBrush");
