@@ -86,7 +86,7 @@ public partial class MainWindow : Window
     private readonly HashSet<ulong> _modJustUpdatedIds = [];
     private IReadOnlyList<DayZTip> _tips = DayZTipLoader.BuiltInFallback;
     private Task _liveRefreshTask = Task.CompletedTask;
-    private double _kindColRestore = 120;
+    private double _kindColRestore = DefaultModKindColWidth;
 
     public MainWindow()
     {
@@ -165,15 +165,15 @@ public partial class MainWindow : Window
     {
         // Saved widths outside the allowed range, or missing, fall back to the defaults. The
         // ranges match the clamps used by the drag grips.
-        ColPlayers.Width = _settings.ServerListPlayersColWidth is >= 56 and <= 160
+        ColPlayers.Width = _settings.ServerListPlayersColWidth is >= MinPlayersColWidth and <= MaxPlayersColWidth
             ? _settings.ServerListPlayersColWidth.Value
-            : 72;
-        ColPing.Width = _settings.ServerListPingColWidth is >= 72 and <= 160
+            : DefaultPlayersColWidth;
+        ColPing.Width = _settings.ServerListPingColWidth is >= MinPingColWidth and <= MaxPingColWidth
             ? _settings.ServerListPingColWidth.Value
             : DefaultPingColWidth;
-        ColServer.Width = _settings.ServerListServerColWidth is >= 160 and <= 900
+        ColServer.Width = _settings.ServerListServerColWidth is >= MinServerColWidth and <= 900
             ? _settings.ServerListServerColWidth.Value
-            : 420;
+            : DefaultServerColWidth;
         UpdateServerListLiveColumns();
         FitServerColumnToViewport();
     }
@@ -184,12 +184,12 @@ public partial class MainWindow : Window
         // the title width is saved, since it then fills the whole row.
         if (ServerList.View is GridView gv && gv.Columns.Contains(ColPlayers))
         {
-            if (ColPlayers.Width >= 56)
+            if (ColPlayers.Width >= MinPlayersColWidth)
                 _settings.ServerListPlayersColWidth = ColPlayers.Width;
-            if (ColPing.Width >= 72)
+            if (ColPing.Width >= MinPingColWidth)
                 _settings.ServerListPingColWidth = ColPing.Width;
         }
-        else if (ColServer.Width >= 160)
+        else if (ColServer.Width >= MinServerColWidth)
         {
             _settings.ServerListServerColWidth = ColServer.Width;
         }
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         {
             // Dragging the left edge of Players moves opposite to the pointer: a drag left
             // (negative change) widens the column, clamped to 56–160.
-            ColPlayers.Width = Math.Clamp(ColPlayers.Width - e.HorizontalChange, 56, 160);
+            ColPlayers.Width = Math.Clamp(ColPlayers.Width - e.HorizontalChange, MinPlayersColWidth, MaxPlayersColWidth);
         }
         finally
         {
@@ -255,9 +255,9 @@ public partial class MainWindow : Window
             // the pair keeps its total. Example: Players 150, Ping 80, drag +20 wants Players 170
             // → clamped 160 (+10); Ping 70 → clamped 72, which frees only 8, so Players ends at
             // 158.
-            var newPlayers = Math.Clamp(ColPlayers.Width + dx, 56, 160);
+            var newPlayers = Math.Clamp(ColPlayers.Width + dx, MinPlayersColWidth, MaxPlayersColWidth);
             var dPlayers = newPlayers - ColPlayers.Width;
-            var newPing = Math.Clamp(ColPing.Width - dPlayers, 72, 160);
+            var newPing = Math.Clamp(ColPing.Width - dPlayers, MinPingColWidth, MaxPingColWidth);
             var dPing = ColPing.Width - newPing;
             ColPlayers.Width += dPing;
             ColPing.Width = newPing;
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         _suppressServerColFit = true;
         try
         {
-            ColPing.Width = Math.Clamp(ColPing.Width + e.HorizontalChange, 72, 160);
+            ColPing.Width = Math.Clamp(ColPing.Width + e.HorizontalChange, MinPingColWidth, MaxPingColWidth);
         }
         finally
         {
@@ -294,10 +294,10 @@ public partial class MainWindow : Window
         _suppressServerColFit = true;
         try
         {
-            if (ColPlayers.Width < 56 || ColPlayers.Width > 160)
-                ColPlayers.Width = Math.Clamp(ColPlayers.Width, 56, 160);
-            if (ColPing.Width < 72 || ColPing.Width > 160)
-                ColPing.Width = Math.Clamp(ColPing.Width, 72, 160);
+            if (ColPlayers.Width < MinPlayersColWidth || ColPlayers.Width > MaxPlayersColWidth)
+                ColPlayers.Width = Math.Clamp(ColPlayers.Width, MinPlayersColWidth, MaxPlayersColWidth);
+            if (ColPing.Width < MinPingColWidth || ColPing.Width > MaxPingColWidth)
+                ColPing.Width = Math.Clamp(ColPing.Width, MinPingColWidth, MaxPingColWidth);
         }
         finally
         {
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         // Before layout, or when the list is narrower than the kind-column width, ActualWidth is
         // not usable. The current title width is kept, with a floor of 160.
         if (vw < DefaultModKindColWidth)
-            return Math.Max(160, ColServer.Width);
+            return Math.Max(MinServerColWidth, ColServer.Width);
 
         double liveW = 0;
         if (ServerList.View is GridView gv && gv.Columns.Contains(ColPlayers))
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
 
         // The 36 is the margin left for the list chrome. The title never goes below 160. Example:
         // viewport 800 with Players 72 and Ping 90 gives a title width of 602.
-        return Math.Max(160, vw - 36 - liveW);
+        return Math.Max(MinServerColWidth, vw - 36 - liveW);
     }
 
     private void FitServerColumnToViewport()
@@ -362,9 +362,9 @@ public partial class MainWindow : Window
                 // Widths are saved before the columns are removed, because the settings only
                 // accept widths in the valid range. When the columns come back they are restored
                 // from these values.
-                if (ColPlayers.Width >= 56)
+                if (ColPlayers.Width >= MinPlayersColWidth)
                     _settings.ServerListPlayersColWidth = ColPlayers.Width;
-                if (ColPing.Width >= 72)
+                if (ColPing.Width >= MinPingColWidth)
                     _settings.ServerListPingColWidth = ColPing.Width;
                 gv.Columns.Remove(ColPlayers);
                 gv.Columns.Remove(ColPing);
@@ -378,10 +378,10 @@ public partial class MainWindow : Window
         ApplyServerListHeaderVisible(true);
         if (!hasLive)
         {
-            ColPlayers.Width = _settings.ServerListPlayersColWidth is >= 56 and <= 160
+            ColPlayers.Width = _settings.ServerListPlayersColWidth is >= MinPlayersColWidth and <= MaxPlayersColWidth
                 ? _settings.ServerListPlayersColWidth.Value
-                : 72;
-            ColPing.Width = _settings.ServerListPingColWidth is >= 72 and <= 160
+                : DefaultPlayersColWidth;
+            ColPing.Width = _settings.ServerListPingColWidth is >= MinPingColWidth and <= MaxPingColWidth
                 ? _settings.ServerListPingColWidth.Value
                 : DefaultPingColWidth;
             gv.Columns.Add(ColPlayers);

@@ -210,7 +210,7 @@ public partial class MainWindow
     {
         // The same three gates as StartSilentWorkshopDownloadAsync are checked here before any
         // probe runs. Together they cap concurrent jobs at 3 and allow one Player job at a time.
-        if (_dlVerifyMode || HasDownloadRole(DownloadJobKind.Player) || _dlJobs.Count >= 3)
+        if (_dlVerifyMode || HasDownloadRole(DownloadJobKind.Player) || _dlJobs.Count >= MaxDownloadSections)
         {
             return;
         }
@@ -356,7 +356,7 @@ public partial class MainWindow
             return IsWatchingServer(entry);
         }
 
-        if (_dlVerifyMode || HasDownloadRole(kind) || _dlJobs.Count >= 3)
+        if (_dlVerifyMode || HasDownloadRole(kind) || _dlJobs.Count >= MaxDownloadSections)
         {
             return false;
         }

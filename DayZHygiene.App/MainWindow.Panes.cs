@@ -348,7 +348,7 @@ public partial class MainWindow : Window
             {
                 var w = _settings.RightWorkspaceWidth is { } saved && saved >= MinCenterFilterFloor
                     ? saved
-                    : (wantWideDesk ? 420 : DefaultDeskRightWidth);
+                    : (wantWideDesk ? DefaultActiveRightWidth : DefaultDeskRightWidth);
                 RightCol.Width = new GridLength(w);
             }
 
