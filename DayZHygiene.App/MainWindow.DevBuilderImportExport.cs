@@ -285,7 +285,7 @@ namespace DayZHygiene.App
             {
                 Title = "Import from server",
                 Width = 420,
-                Height = MinCenterFaqFloor,
+                Height = 360,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = this,
                 Background = (Brush)FindResource("BgBrush"),
@@ -367,7 +367,7 @@ namespace DayZHygiene.App
             var win = new Window
             {
                 Title = title,
-                Width = MinCenterFaqFloor,
+                Width = 360,
                 Height = 160,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = this,

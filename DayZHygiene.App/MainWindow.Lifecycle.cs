@@ -309,9 +309,9 @@ public partial class MainWindow : Window
     private double ComputeFittedServerWidth()
     {
         var vw = ServerList.ActualWidth;
-        // Before layout, or when the list is narrower than the kind-column width, ActualWidth is
-        // not usable. The current title width is kept, with a floor of 160.
-        if (vw < DefaultModKindColWidth)
+        // Before layout, or when the list is narrower than 120, ActualWidth is not usable. The
+        // current title width is kept, with a floor of 160.
+        if (vw < 120)
             return Math.Max(MinServerColWidth, ColServer.Width);
 
         double liveW = 0;

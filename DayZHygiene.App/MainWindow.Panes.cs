@@ -346,7 +346,7 @@ public partial class MainWindow : Window
             RightSplitter.Visibility = Visibility.Visible;
             if (!wasOpen)
             {
-                var w = _settings.RightWorkspaceWidth is { } saved && saved >= MinCenterFilterFloor
+                var w = _settings.RightWorkspaceWidth is { } saved && saved >= 200
                     ? saved
                     : (wantWideDesk ? DefaultActiveRightWidth : DefaultDeskRightWidth);
                 RightCol.Width = new GridLength(w);
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         if (!_rightJobOpen)
             return;
         var w = RightCol.Width.IsAbsolute ? RightCol.Width.Value : RightCol.ActualWidth;
-        if (w >= MinCenterFilterFloor)
+        if (w >= 200)
             _settings.RightWorkspaceWidth = w;
     }
 
@@ -432,7 +432,7 @@ public partial class MainWindow : Window
 
         double rightFloor;
         if (IsActiveTab || _pane == PaneMode.DiskAll || _ownerMods)
-            rightFloor = Math.Min(MinCenterFaqFloor, rightCap);
+            rightFloor = Math.Min(360, rightCap);
         else
             rightFloor = Math.Min(260, rightCap);
         if (rightFloor < 180)
