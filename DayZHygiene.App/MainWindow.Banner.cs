@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             if (row.IsLocalBuild || row.IsServerSide || row.JustUpdatedFlash || row.UpdateStatus == ModSteamFreshness.Updated)
                 continue;
             // A mod that is not ready on disk, has zero or negative size and whose status is
-            // Unknown or UpdateAvailable is marked UpdateAvailable. Other statuses are left as
+            // Unknown or Outdated is marked Outdated. Other statuses are left as
             // they are.
             if (!_service.WorkshopModReadyOnDisk(row.Id))
             {
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            // Only Unknown becomes Downloaded, so an existing UpdateAvailable or UpToDate status
+            // Only Unknown becomes Downloaded, so an existing Outdated or UpToDate status
             // survives a reclassify.
             if (row.UpdateStatus == ModSteamFreshness.Unknown)
                 row.UpdateStatus = ModSteamFreshness.Downloaded;

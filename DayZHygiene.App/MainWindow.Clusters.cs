@@ -356,8 +356,8 @@ public partial class MainWindow : Window
         else
             sub = "";
 
-        // Aggregate presence: Ready only if all members are ready, else TuningChanges beats
-        // MissingWorkshopModIds beats Unknown.
+        // Aggregate presence: Complete only if all members are complete, else Partial beats
+        // CutOff beats None.
         var agg = members.All(m => m.Presence == PackPresence.Complete)
             ? PackPresence.Complete
             : members.Any(m => m.Presence == PackPresence.Partial)

@@ -21,7 +21,7 @@ namespace DayZHygiene.App
                         _service.ActiveState.Servers,
                         static (ActiveServerEntry s) => s.IsMine);
                     // Local and server-side rows have no Workshop copy, so they are left out of
-                    // the outdated total. Both NeedsUpdate and Missing count here.
+                    // the outdated total. Both Outdated and Missing count here.
                     var needsUpdate = System.Linq.Enumerable.Count(
                         _mods,
                         static (ModRow m) => !m.IsLocalBuild && !m.IsServerSide
@@ -330,7 +330,7 @@ namespace DayZHygiene.App
 
             // The checks run in priority order: an active download or staging folder wins over
             // missing, and missing wins over outdated. A half-downloaded mod therefore never shows
-            // as Missing or NeedsUpdate.
+            // as Missing or Outdated.
             if (stagingBusy)
             {
                 row.UpdateStatus = ModSteamFreshness.Updating;
@@ -416,7 +416,7 @@ namespace DayZHygiene.App
                 }
             }
 
-            // Apply the refreshed lists without stuffing every row into JustUpdatedIds.
+            // Apply the refreshed lists without stuffing every row into _modJustUpdatedIds.
             _modJustUpdatedIds.Clear();
             foreach (var m in _allMods)
                 m.JustUpdatedFlash = false;

@@ -650,7 +650,7 @@ namespace DayZHygiene.App
             var seed = _service.EnsureOwnerServer(seedName, "127.0.0.1", port,
                 addIfMissing: false, out var storeChanged);
 
-            // FixedLocal mods and mods without a published id are left out, since only Workshop
+            // LocalBuild mods and mods without a published id are left out, since only Workshop
             // items can be checked against Steam.
             var workshop = installed.Where(m => m.Kind != ServerModKind.LocalBuild && m.PublishedId != 0).ToList();
             // The same published id can appear in more than one mod folder; ids are de-duplicated
