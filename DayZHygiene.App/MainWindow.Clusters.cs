@@ -7,12 +7,7 @@ using System.Windows.Threading;
 using DayZHygiene.Core;
 using Velopack;
 
-using WpfApplication = System.Windows.Application;
-using WpfColor = System.Windows.Media.Color;
-using WpfUri = System.Uri;
-using MediaColor = System.Windows.Media.Color;
 using Brush = System.Windows.Media.Brush;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace DayZHygiene.App;
 
