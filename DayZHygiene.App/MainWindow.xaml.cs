@@ -187,8 +187,8 @@ public partial class MainWindow : Window
             : "Active only. Every Workshop folder on this PC, not one server's mods. Click again to close.";
         // Paths and Builder both hide the server list; only Paths shows the paths pane, and the
         // Builder pane has its own visibility below.
-        var pathsPane = _ownerPaths || _ownerBuilder;
-        ServerList.Visibility = pathsPane ? Visibility.Collapsed : Visibility.Visible;
+        var hideServerList = _ownerPaths || _ownerBuilder;
+        ServerList.Visibility = hideServerList ? Visibility.Collapsed : Visibility.Visible;
         OwnerPathsPane.Visibility = _ownerPaths ? Visibility.Visible : Visibility.Collapsed;
         if (OwnerDevBuilderPane != null)
             OwnerDevBuilderPane.Visibility = _ownerBuilder ? Visibility.Visible : Visibility.Collapsed;
