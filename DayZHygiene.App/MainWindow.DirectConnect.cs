@@ -545,7 +545,7 @@ public partial class MainWindow : Window
             // When added alongside other jobs, a lane is refused during verify mode, when its role
             // already has a lane, or when three lanes exist. That allows one chosen, one owner and
             // one auto update at once.
-            if (_dlVerifyMode || HasDownloadRole(kind) || _dlJobs.Count >= 3)
+            if (_dlVerifyMode || HasDownloadRole(kind) || _dlJobs.Count >= MaxDownloadSections)
                 return false;
         }
 

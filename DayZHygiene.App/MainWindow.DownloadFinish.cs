@@ -555,18 +555,18 @@ public partial class MainWindow : Window
         {
             // A stored width outside 56 to 220 falls back to 72; the > 1 test is already covered
             // by the lower bound.
-            ColUpdate.Width = _settings.ModListUpdateColWidth is > 1 and >= 56 and <= 220
+            ColUpdate.Width = _settings.ModListUpdateColWidth is > 1 and >= MinModUpdateColWidth and <= MaxModUpdateColWidth
                 ? _settings.ModListUpdateColWidth!.Value
-                : 72;
-            ColSize.Width = _settings.ModListSizeColWidth is > 1 and >= MinModSizeColWidth and <= 180
+                : DefaultModUpdateColWidth;
+            ColSize.Width = _settings.ModListSizeColWidth is > 1 and >= MinModSizeColWidth and <= MaxModSizeColWidth
                 ? _settings.ModListSizeColWidth!.Value
                 : DefaultModSizeColWidth;
-            ColKind.Width = _settings.ModListKindColWidth is > 1 and >= 108 and <= 220
+            ColKind.Width = _settings.ModListKindColWidth is > 1 and >= MinModKindColWidth and <= MaxModKindColWidth
                 ? _settings.ModListKindColWidth!.Value
                 : DefaultModKindColWidth;
-            var idW = _settings.ModListIdColWidth is > 1 and >= 72 and <= 180
+            var idW = _settings.ModListIdColWidth is > 1 and >= MinModIdColWidth and <= MaxModIdColWidth
                 ? _settings.ModListIdColWidth!.Value
-                : 108;
+                : DefaultModIdColWidth;
             // Width 0 hides the Id column when Always Keep is off; the fit and clamp code treat
             // widths of 1 or less as hidden.
             ColId.Width = active ? idW : 0;
@@ -613,15 +613,15 @@ public partial class MainWindow : Window
         _suppressModColFit = true;
         try
         {
-            if (ColUpdate.Width is < 56 or > 220)
-                ColUpdate.Width = Math.Clamp(ColUpdate.Width, 56, 220);
-            if (ColSize.Width < MinModSizeColWidth || ColSize.Width > 180)
-                ColSize.Width = Math.Clamp(ColSize.Width, MinModSizeColWidth, 180);
-            if (ColKind.Width < 108 || ColKind.Width > 220)
-                ColKind.Width = Math.Clamp(ColKind.Width, 108, 220);
+            if (ColUpdate.Width is < MinModUpdateColWidth or > MaxModUpdateColWidth)
+                ColUpdate.Width = Math.Clamp(ColUpdate.Width, MinModUpdateColWidth, MaxModUpdateColWidth);
+            if (ColSize.Width < MinModSizeColWidth || ColSize.Width > MaxModSizeColWidth)
+                ColSize.Width = Math.Clamp(ColSize.Width, MinModSizeColWidth, MaxModSizeColWidth);
+            if (ColKind.Width < MinModKindColWidth || ColKind.Width > MaxModKindColWidth)
+                ColKind.Width = Math.Clamp(ColKind.Width, MinModKindColWidth, MaxModKindColWidth);
             // The Id column is clamped only when it is visible, so its hidden width of 0 is kept.
-            if (ColId.Width > 1 && ColId.Width is < 72 or > 180)
-                ColId.Width = Math.Clamp(ColId.Width, 72, 180);
+            if (ColId.Width > 1 && ColId.Width is < MinModIdColWidth or > MaxModIdColWidth)
+                ColId.Width = Math.Clamp(ColId.Width, MinModIdColWidth, MaxModIdColWidth);
         }
         finally
         {
@@ -633,13 +633,13 @@ public partial class MainWindow : Window
     {
         // Only widths at or above each minimum are saved, so a hidden column's 0 never overwrites
         // the stored width.
-        if (ColUpdate.Width >= 56)
+        if (ColUpdate.Width >= MinModUpdateColWidth)
             _settings.ModListUpdateColWidth = ColUpdate.Width;
         if (ColSize.Width >= MinModSizeColWidth)
             _settings.ModListSizeColWidth = ColSize.Width;
-        if (ColKind.Width >= 108)
+        if (ColKind.Width >= MinModKindColWidth)
             _settings.ModListKindColWidth = ColKind.Width;
-        if (ColId.Width >= 72)
+        if (ColId.Width >= MinModIdColWidth)
             _settings.ModListIdColWidth = ColId.Width;
     }
 

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         }
 
         // Refuse if a verify is running, a chosen download is open, or we're full (3 in‑flight).
-        if (_dlVerifyMode || HasDownloadRole(DownloadJobKind.Chosen) || _dlJobs.Count >= 3)
+        if (_dlVerifyMode || HasDownloadRole(DownloadJobKind.Chosen) || _dlJobs.Count >= MaxDownloadSections)
         {
             Alert("Download mods",
                 "A download section is already open for a chosen server, or three downloads are already on screen.\n\n"
