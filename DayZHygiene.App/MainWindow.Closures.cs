@@ -663,7 +663,7 @@ namespace DayZHygiene.App
                 Button val = new Button
                 {
                     Content = label,
-                    MinWidth = DefaultModSizeColWidth,
+                    MinWidth = 88,
                     Margin = new Thickness(8.0, 4.0, 0.0, 0.0),
                     Padding = new Thickness(12.0, 4.0, 12.0, 4.0)
                 };

@@ -573,7 +573,7 @@ public partial class MainWindow : Window
             if (active)
                 ColNotes.Width = ColNotes.Width >= 72 ? ColNotes.Width : 100;
             else if (_ownerNotesVisible)
-                ColNotes.Width = ColNotes.Width >= 72 ? ColNotes.Width : MinCenterFilterFloor;
+                ColNotes.Width = ColNotes.Width >= 72 ? ColNotes.Width : 200;
             else
                 ColNotes.Width = 0;
         }

@@ -98,16 +98,16 @@ public partial class MainWindow
         var avail = DownloadDeskPane.ActualHeight;
         if (avail < 80)
             avail = RightJobPane.ActualHeight > 80
-                ? Math.Max(MinCenterFilterFloor, RightJobPane.ActualHeight - ModsHeaderStack.ActualHeight - 16)
-                : MinCenterFaqFloor;
+                ? Math.Max(200, RightJobPane.ActualHeight - ModsHeaderStack.ActualHeight - 16)
+                : 360;
 
         // The game takes 34% of the height, clamped to 140–280, while the list keeps at least 180.
         // For example, avail 500 gives gameH 170 and leaves 330 for the list. Avail 300 gives 140,
-        // which is cut to max(MinModNameColWidth, 120).
+        // which is cut to max(96, 120).
         var gameH = Math.Min(280, Math.Max(140, avail * 0.34));
         const double listMin = 180;
         if (avail - gameH < listMin)
-            gameH = Math.Max(MinModNameColWidth, avail - listMin);
+            gameH = Math.Max(96, avail - listMin);
 
         WaitGameHost.FitCompactStrip(gameH);
     }

@@ -607,7 +607,7 @@ public partial class MainWindow : Window
         {
             // The column fit is suppressed while the width is set directly, then run once.
             _suppressModColFit = true;
-            ColNotes.Width = MinCenterFilterFloor;
+            ColNotes.Width = 200;
             _suppressModColFit = false;
             FitModNameColumnToViewport();
         }

@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             var btn = new Button
             {
                 Content = label,
-                MinWidth = DefaultModSizeColWidth,
+                MinWidth = 88,
                 Margin = new Thickness(8, 4, 0, 0),
                 Padding = new Thickness(12, 4, 12, 4),
                 IsCancel = isCancel,

@@ -59,7 +59,7 @@ public partial class MainWindow
             Width = 540,
             Height = 460,
             MinWidth = 440,
-            MinHeight = MinCenterWorkspaceWidth,
+            MinHeight = 320,
             WindowStartupLocation = WindowStartupLocation.Manual,
             ResizeMode = ResizeMode.CanResize,
             ShowInTaskbar = false,
