@@ -307,7 +307,6 @@ public partial class MainWindow : Window
         // gaps are returned and the result is marked as not confirmed by Steam.
         if (info is null || !info.ModListKnown || info.ModIds.Count == 0)
             return new PackNeedsResult(diskMissingEffective, false, "No live mod list for this server yet.");
-        var resolved = info;
 
         // Steam — does Workshop report a missing, outdated or downloading mod?
         if (!allowSteamInit || ProcessLock.IsDayZClientRunning())
@@ -324,7 +323,7 @@ public partial class MainWindow : Window
                 var steamInitError = WorkshopDownloader.EnsureSteamReadyForWorkshop(allowDedicatedServer);
                 if (steamInitError != null)
                     return new PackNeedsResult(diskMissingEffective, false, steamInitError);
-                states = await WorkshopDownloader.QueryModSteamStateAsync(resolved.ModIds, ct, allowDedicatedServer)
+                states = await WorkshopDownloader.QueryModSteamStateAsync(info.ModIds, ct, allowDedicatedServer)
                     .ConfigureAwait(true);
             }
             catch (Exception ex)
@@ -357,21 +356,21 @@ public partial class MainWindow : Window
                 // Name order: the Steam title, then the resolved pack name, then the numeric id.
                 var name = !string.IsNullOrWhiteSpace(s.Title)
                     ? s.Title
-                    : resolved.ModNames.TryGetValue(s.Id, out var n) && !string.IsNullOrWhiteSpace(n)
+                    : info.ModNames.TryGetValue(s.Id, out var n) && !string.IsNullOrWhiteSpace(n)
                         ? n
                         : s.Id.ToString();
                 merged[s.Id] = name;
             }
 
             // Mods on disk whose .acf predates the Workshop revision are added as well.
-            foreach (var mod in resolved.ModIds)
+            foreach (var mod in info.ModIds)
             {
                 ct.ThrowIfCancellationRequested();
                 if (merged.ContainsKey(mod)) continue;
                 var stale = _service.WorkshopModAcfStale(mod);
                 if (!stale) continue;
                 if (respectRedownloadBlock && _settings.IsWorkshopRedownloadBlocked(mod)) continue;
-                var name = resolved.ModNames.TryGetValue(mod, out var nm) && !string.IsNullOrWhiteSpace(nm)
+                var name = info.ModNames.TryGetValue(mod, out var nm) && !string.IsNullOrWhiteSpace(nm)
                     ? nm
                     : mod.ToString();
                 merged[mod] = name;
@@ -435,18 +434,18 @@ public partial class MainWindow : Window
             // Marked as attempted even if both queries fail, so the evaluator can tell "no answer"
             // from "not asked".
             liveQueryAttempted = true;
-            SourceInfo? info2 = null;
+            SourceInfo? liveInfo = null;
             try
             {
-                info2 = await SourceQuery.QueryInfoAsync(entry.Ip, queryPort).ConfigureAwait(true);
+                liveInfo = await SourceQuery.QueryInfoAsync(entry.Ip, queryPort).ConfigureAwait(true);
                 // If the query port is silent and differs from the game port, the game port is
                 // tried once as a fallback.
-                if (info2 == null && connectPort != queryPort)
-                    info2 = await SourceQuery.QueryInfoAsync(entry.Ip, connectPort).ConfigureAwait(true);
+                if (liveInfo == null && connectPort != queryPort)
+                    liveInfo = await SourceQuery.QueryInfoAsync(entry.Ip, connectPort).ConfigureAwait(true);
             }
             catch { }
 
-            if (info2 is { } s)
+            if (liveInfo is { } s)
             {
                 liveAnswered = true;
                 liveHostname = s.Name;
@@ -456,10 +455,10 @@ public partial class MainWindow : Window
             }
         }
 
-        string? etaDoubt = null;
-        // Direct-connect entries pass their address as etaDoubt. Other sources pass null.
+        string? listNameOverride = null;
+        // Direct-connect entries pass their address as listNameOverride. Other sources pass null.
         if (entry.Source.Contains("direct-connect", StringComparison.OrdinalIgnoreCase))
-            etaDoubt = $"{entry.Ip}:{entry.Port}";
+            listNameOverride = $"{entry.Ip}:{entry.Port}";
 
         trust = JoinTrustEvaluator.Evaluate(
             entry,
@@ -470,7 +469,7 @@ public partial class MainWindow : Window
             cachePlayers: cachePlayers,
             liveQueryAttempted: liveQueryAttempted,
             liveAnswered: liveAnswered,
-            listNameOverride: etaDoubt);
+            listNameOverride: listNameOverride);
 
         if (!trust.HasRisk)
             return (JoinTrustDecision.Proceed, trust);
