@@ -44,9 +44,9 @@ public partial class MainWindow
                     return;
                 // Server removal must succeed before any Steam cleanup; on failure the message is
                 // shown and nothing is unsubscribed or deleted.
-                if (!RemoveModsFromOwnedServers(owned.Select(m => m.Id).ToList(), out var onMsg))
+                if (!RemoveModsFromOwnedServers(owned.Select(m => m.Id).ToList(), out var removeError))
                 {
-                    Alert("Remove", onMsg);
+                    Alert("Remove", removeError);
                     return;
                 }
 

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     /// Offers to download the needed mods for one server, then opens a Chosen download section.
     /// Returns early on an empty list, a declined prompt, Steam not ready, or a busy downloader.
     /// </summary>
-    private async Task ServiceDownloadForActiveAsync(ActiveServerEntry entry, IReadOnlyList<(ulong WorkshopId, string Diag)> needs, bool joinWhenDone)
+    private async Task ServiceDownloadForActiveAsync(ActiveServerEntry entry, IReadOnlyList<(ulong WorkshopId, string Name)> needs, bool joinWhenDone)
     {
         if (needs.Count == 0) return;
 

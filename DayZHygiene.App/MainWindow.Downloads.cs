@@ -560,8 +560,8 @@ public partial class MainWindow
             return 0;
 
         var serverFolder = FolderForServer(server);
-        var publishedMods = _service.Paths.WorkshopContent;
-        if (string.IsNullOrWhiteSpace(serverFolder) || string.IsNullOrWhiteSpace(publishedMods))
+        var workshopRoot = _service.Paths.WorkshopContent;
+        if (string.IsNullOrWhiteSpace(serverFolder) || string.IsNullOrWhiteSpace(workshopRoot))
             return 0;
 
         // A running server blocks the copy, and the note explains the wait. Mods the user dropped
@@ -577,7 +577,7 @@ public partial class MainWindow
             .Where(id => server.DroppedModIds == null || !server.DroppedModIds.Contains(id))
             .ToList();
 
-        var staged = ServerFolderMods.StageWorkshopCopies(serverFolder, publishedMods, ids);
+        var staged = ServerFolderMods.StageWorkshopCopies(serverFolder, workshopRoot, ids);
         foreach (var id in staged)
         {
             _ownerJustCopied.Add(id);

@@ -424,7 +424,7 @@ public partial class MainWindow : Window
         var gamePort = cached?.GamePort;
 
         var missingMods = _service.GetMissingMods(row.Entry);
-        var needsLoadReady = HygieneService.IsPlayableScore(row.Score)
+        var loadReady = HygieneService.IsPlayableScore(row.Score)
                              || missingMods.Count == 0;
         var missingPbo = _service.GetModsMissingPbo(row.Entry);
         var needsFirstModSync =
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
         // Refreshes live mods from Steam first when the mods are not playable, any PBO is missing,
         // or the list is unknown. All three checks are rerun afterwards because the refresh may
         // have changed them.
-        if (!needsLoadReady || missingPbo.Count > 0 || needsFirstModSync)
+        if (!loadReady || missingPbo.Count > 0 || needsFirstModSync)
         {
             BeginPlayLaunchUi(row, "Checking which mods this server uses…");
             try
@@ -453,7 +453,7 @@ public partial class MainWindow : Window
             gamePort = cached?.GamePort;
 
             missingMods = _service.GetMissingMods(row.Entry);
-            needsLoadReady = HygieneService.IsPlayableScore(row.Score)
+            loadReady = HygieneService.IsPlayableScore(row.Score)
                              || missingMods.Count == 0;
             missingPbo = _service.GetModsMissingPbo(row.Entry);
             needsFirstModSync =
@@ -461,7 +461,7 @@ public partial class MainWindow : Window
                 || !cached.ModListKnown
                 || cached.ModIds.Count == 0;
 
-            if (!needsLoadReady || missingPbo.Count > 0 || needsFirstModSync)
+            if (!loadReady || missingPbo.Count > 0 || needsFirstModSync)
             {
                 UpdateFavouriteDesk();
                 // The alert names the first unmet condition; an unplayable score with no named

@@ -158,14 +158,14 @@ public partial class MainWindow : Window
             }
             else
             {
-                var selectedMods = SelectedEndpoints();
-                var keepMods = KeepEndpoints();
-                var otherKeepServers = keepMods.Where(k => !selectedMods.Contains(k)).ToList();
-                var selectedIps = selectedMods.Select(e => e.Ip).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                HashSet<EndpointKey> showMods = EndpointsIncludingCutOffSiblings(selectedMods, keepMods);
+                var selectedEndpoints = SelectedEndpoints();
+                var keepEndpoints = KeepEndpoints();
+                var otherKeepServers = keepEndpoints.Where(k => !selectedEndpoints.Contains(k)).ToList();
+                var selectedIps = selectedEndpoints.Select(e => e.Ip).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                HashSet<EndpointKey> shownEndpoints = EndpointsIncludingCutOffSiblings(selectedEndpoints, keepEndpoints);
                 // A mod is listed if any server in the widened endpoint set uses it, not only the
                 // selected servers.
-                source = source.Where(m => m.Model.UsedBy.Any(showMods.Contains));
+                source = source.Where(m => m.Model.UsedBy.Any(shownEndpoints.Contains));
 
                 // Roles are written onto the shared ModRow objects as a side effect during
                 // enumeration. The slice filter below reads them in the same pass.
@@ -178,15 +178,15 @@ public partial class MainWindow : Window
                         return m;
                     }
 
-                    var keptHere = m.Model.UsedBy.Where(keepMods.Contains).ToList();
+                    var keptHere = m.Model.UsedBy.Where(keepEndpoints.Contains).ToList();
                     // A mod counts as shared only when another kept, unselected server on a
                     // different IP also uses it. A server on a selected IP never makes it shared.
                     var shared = keptHere.Any(u => otherKeepServers.Any(o => o.Equals(u)) && !selectedIps.Contains(u.Ip));
                     // Same-IP only flags a unique mod that a sibling on a selected IP might still
                     // need. It is never set on a shared row.
                     var sameIp = otherKeepServers.Any(o =>
-                                     selectedMods.Any(s => o.Ip.Equals(s.Ip, StringComparison.OrdinalIgnoreCase) && ShortListCannotRuleOut(o, s)))
-                                 || keptHere.Any(u => selectedIps.Contains(u.Ip) && !selectedMods.Contains(u));
+                                     selectedEndpoints.Any(s => o.Ip.Equals(s.Ip, StringComparison.OrdinalIgnoreCase) && ShortListCannotRuleOut(o, s)))
+                                 || keptHere.Any(u => selectedIps.Contains(u.Ip) && !selectedEndpoints.Contains(u));
 
                     m.SelectionRole = shared ? SelectionRole.SharedWithOtherActive : SelectionRole.UniqueToSelection;
                     m.SameIpOnly = !shared && sameIp;

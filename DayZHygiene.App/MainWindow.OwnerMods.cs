@@ -221,10 +221,10 @@ public partial class MainWindow : Window
                 var altCount = ModCountFor(alt);
                 // The count rule means at least 8 more and at least double. For example, 10
                 // against 20 passes, but 3 against 10 fails because 10 is less than 3 + 8.
-                var curatedSibling = ListWasCutOff(sel)
+                var cutOffSibling = ListWasCutOff(sel)
                     || (altCount >= selCount + 8 && altCount >= Math.Max(1, selCount) * 2);
                 // Even when a cut-off flag is set, only siblings with more mods are added.
-                if (!curatedSibling || altCount <= selCount) continue;
+                if (!cutOffSibling || altCount <= selCount) continue;
                 expanded.Add(alt);
                 _cutOffSiblingList = true;
             }
@@ -310,8 +310,8 @@ public partial class MainWindow : Window
                     if (id != 0)
                     {
                         ids.Add(id);
-                        if (live.ModNames.TryGetValue(id, out var lid) && !string.IsNullOrWhiteSpace(lid))
-                            nameHints[id] = lid;
+                        if (live.ModNames.TryGetValue(id, out var liveName) && !string.IsNullOrWhiteSpace(liveName))
+                            nameHints[id] = liveName;
                     }
             }
             else if (e.CachedModIds != null)
@@ -347,11 +347,11 @@ public partial class MainWindow : Window
             // by the id itself.
             if (!rowById.TryGetValue(id, out row!))
             {
-                nameHints.TryGetValue(id, out var ip);
+                nameHints.TryGetValue(id, out var hint);
                 row = new ModRow(new WorkshopModInfo
                 {
                     Id = id,
-                    Name = string.IsNullOrWhiteSpace(ip) ? id.ToString() : ip,
+                    Name = string.IsNullOrWhiteSpace(hint) ? id.ToString() : hint,
                     Tag = ModTag.NotInData,
                 });
                 row.UpdateStatus = ModSteamFreshness.NotInDataset;

@@ -24,7 +24,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> TryPostDownloadFileScanAsync(
         IReadOnlyList<ulong> workshopIds,
-        bool cancelJoin)
+        bool joinAfter)
     {
         // An empty id list or a missing Workshop folder skips both scans and returns true, so
         // nothing is scanned in that case.
@@ -72,7 +72,7 @@ public partial class MainWindow
                 "Hygiene stopped on file types DayZ packs should not need:\n\n" +
                 WorkshopModFileAudit.FormatHits(audit, 18, true) +
                 "\n\nGame was not started.";
-            // File-type hard flags pass cancelJoin through as offerPlayAnyway. When not joining,
+            // File-type hard flags pass joinAfter through as offerPlayAnyway. When not joining,
             // the dialog offers only delete or OK.
             return await OfferSafetyScanRiskChoiceAsync(
                 title,
@@ -80,7 +80,7 @@ public partial class MainWindow
                 folder,
                 deleteIds,
                 names,
-                cancelJoin).ConfigureAwait(true);
+                joinAfter).ConfigureAwait(true);
         }
 
         // Non-hard hits only add a count to the log and never block.
@@ -107,14 +107,14 @@ public partial class MainWindow
         {
             AppendDownloadWatchLog("SAFETY Defender UNAVAILABLE · " + scan.Message.Replace('\n', ' '));
 
-            if (!cancelJoin)
+            if (!joinAfter)
             {
                 Alert("Defender unavailable", scan.Message);
                 return true;
             }
 
             // For a join with Defender unavailable, the choice is offered with play-anyway always
-            // on (true, not cancelJoin). Names here are just the id strings.
+            // on (true, not joinAfter). Names here are just the id strings.
             var idsFallback = workshopIds.ToList();
             var namesFallback = workshopIds.ToDictionary(id => id, id => id.ToString());
             return await OfferSafetyScanRiskChoiceAsync(
@@ -143,7 +143,7 @@ public partial class MainWindow
                 folder,
                 idsDef,
                 namesDef,
-                cancelJoin).ConfigureAwait(true);
+                joinAfter).ConfigureAwait(true);
         }
 
         AppendDownloadWatchLog(
@@ -158,10 +158,10 @@ public partial class MainWindow
             "No threats found.\n\n" +
             $"• File-type — OK ({audit.FilesScanned} files)\n" +
             $"• Windows Defender — OK ({workshopIds.Count} mod folder(s))\n\n" +
-            (cancelJoin ? "Loading game…" : "Files are on disk only — Play when you want.");
+            (joinAfter ? "Loading game…" : "Files are on disk only — Play when you want.");
         // Join-only banner text, shown before the modeless dialog so the banner already says the
         // game is loading.
-        if (cancelJoin)
+        if (joinAfter)
         {
             BannerText.Content = DownloadWatchLabel(48) + " — loading game…";
             BannerSubText.Text =
@@ -171,7 +171,7 @@ public partial class MainWindow
         // Modeless, so the method returns true at once and the launch is not held up until the
         // user clicks OK.
         ShowInfoNoBlock(
-            cancelJoin ? "No threats found — loading game" : "No threats found",
+            joinAfter ? "No threats found — loading game" : "No threats found",
             body);
         return true;
     }
@@ -541,7 +541,7 @@ public partial class MainWindow
         if (_lastClassify is null)
             Reclassify();
         var uniques = _service.GetUniqueModsForKeepServer(row.Entry);
-        var mb = FormatGb(uniques.Sum(m => m.SizeBytes));
+        var uniqueSize = FormatGb(uniques.Sum(m => m.SizeBytes));
         var name = FriendlyName(row.Entry);
         // Long names are cut to 49 characters plus "…", 50 characters in all, to fit the dialog.
         if (name.Length > 52)
@@ -549,7 +549,7 @@ public partial class MainWindow
 
         var unfavDetail = uniques.Count == 0
             ? "No Unique mods for this server — Shared / other Active·Fav packs stay."
-            : $"{uniques.Count} Unique mod(s) ({mb}) only this server needs.\n" +
+            : $"{uniques.Count} Unique mod(s) ({uniqueSize}) only this server needs.\n" +
               "Shared mods and pins are never deleted here.";
         var pick = AskCentered(
             "Unfav server",
@@ -574,7 +574,7 @@ public partial class MainWindow
         {
             var destPick = AskCentered(
                 "Delete Unique mods",
-                $"Steam-cleanup {uniques.Count} Unique mods ({mb})?\n\n" +
+                $"Steam-cleanup {uniques.Count} Unique mods ({uniqueSize})?\n\n" +
                 "Recycle Bin = recoverable\nDelete permanently = cannot undo\n\n" +
                 "Leave Steam running · close DayZ / DZSA / DayZ Launcher.",
                 new[] { "Recycle Bin", "Delete permanently", "Cancel" });

@@ -63,10 +63,10 @@ public partial class MainWindow : Window
         var label = FormatGb(total);
         // This is a byte total of marked rows that are also used by another active entry. It is
         // shown only in the Selection pane, and only when it is above zero.
-        var sharedMb = marked.Where(m => m.SelectionRole == SelectionRole.SharedWithOtherActive)
+        var sharedBytes = marked.Where(m => m.SelectionRole == SelectionRole.SharedWithOtherActive)
             .Sum(m => m.Model.SizeBytes);
-        SelectionText.Text = _pane == PaneMode.Selection && sharedMb > 0
-            ? $"Marked {label} · {FormatGb(sharedMb)} shared"
+        SelectionText.Text = _pane == PaneMode.Selection && sharedBytes > 0
+            ? $"Marked {label} · {FormatGb(sharedBytes)} shared"
             : $"Marked {label} ({marked.Count})";
         DeleteCta.Content = $"Steam cleanup ({label})";
         DeleteCta.IsEnabled = true;

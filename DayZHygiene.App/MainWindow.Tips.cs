@@ -250,11 +250,11 @@ public partial class MainWindow : Window
         if (_tipIndex < 0 || _tipIndex >= _tips.Count) _tipIndex = 0;
         var tip = _tips[_tipIndex];
         // Shown 1-based, e.g. index 0 of 12 reads "1/12".
-        var pauseIndex = _tipPaused ? $"In-game tip · Paused · {_tipIndex + 1}/{_tips.Count}" : $"In-game tip · {_tipIndex + 1}/{_tips.Count}";
+        var indexText = _tipPaused ? $"In-game tip · Paused · {_tipIndex + 1}/{_tips.Count}" : $"In-game tip · {_tipIndex + 1}/{_tips.Count}";
         var credit = string.IsNullOrWhiteSpace(tip.By) ? null : $"— {tip.By}";
 
         FooterTipText.Text = tip.Text;
-        FooterTipIndex.Text = pauseIndex;
+        FooterTipIndex.Text = indexText;
         FooterTipResume.Visibility = Visibility.Collapsed;
         ApplyTipPauseChrome();
         if (credit is null)
