@@ -227,8 +227,8 @@ public partial class MainWindow
             // The workshop content path is expected two levels below steamapps
             // (steamapps\workshop\content\221100, so Parent is content), which puts the .acf under
             // steamapps\workshop. The root of steamapps is checked as a fallback.
-            var common = Directory.GetParent(ws)?.FullName;
-            var steamapps = common == null ? null : Directory.GetParent(common)?.FullName;
+            var content = Directory.GetParent(ws)?.FullName;
+            var steamapps = content == null ? null : Directory.GetParent(content)?.FullName;
             if (!string.IsNullOrWhiteSpace(steamapps))
             {
                 var acf = Path.Combine(steamapps, "workshop", "appworkshop_221100.acf");
@@ -346,8 +346,7 @@ public partial class MainWindow
                 var extraIds = ids.Where(id => mods.All(m => m.Id != id)).ToList();
                 if (extraIds.Count > 0)
                 {
-                    var extra = await UnsubWorkshopIdsOnlyAsync(extraIds).ConfigureAwait(true);
-                    cleaned += extra;
+                    cleaned += await UnsubWorkshopIdsOnlyAsync(extraIds).ConfigureAwait(true);
                 }
                 else
                     WorkshopDownloader.ShutdownSteamSession();
@@ -358,8 +357,7 @@ public partial class MainWindow
             }
             else
             {
-                var unsubOk = await UnsubWorkshopIdsOnlyAsync(ids).ConfigureAwait(true);
-                cleaned = unsubOk;
+                cleaned = await UnsubWorkshopIdsOnlyAsync(ids).ConfigureAwait(true);
                 if (!quietAlert)
                     Alert("Stuck cleanup",
                         $"Unsubscribed about {cleaned}/{ids.Count} item(s) (no local folders).\n\n"
@@ -464,7 +462,7 @@ public partial class MainWindow
             else
                 name = id.ToString();
 
-            // Every entry is tagged Garbage and left unpinned so the deleter removes it, whatever
+            // Every entry is tagged Unused and left unpinned so the deleter removes it, whatever
             // its normal classification.
             mods.Add(new WorkshopModInfo
             {
