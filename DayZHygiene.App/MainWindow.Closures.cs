@@ -66,12 +66,12 @@ namespace DayZHygiene.App
                 // reset choice stay visible while the user types.
                 if (!i.IsSeparator && i.MapKey != null)
                 {
-                    var r0 = i.Display;
-                    if (r0 != null)
+                    var display = i.Display;
+                    if (display != null)
                     {
                         // The match is case-insensitive, so "cherno" finds "Chernarus". An entry
                         // with a key but no display text never matches.
-                        return r0.Contains(query, StringComparison.OrdinalIgnoreCase);
+                        return display.Contains(query, StringComparison.OrdinalIgnoreCase);
                     }
 
                     return false;
@@ -406,7 +406,7 @@ namespace DayZHygiene.App
             {
             }
 
-            internal void OnClick(object a, RoutedEventArgs b)
+            internal void OnClick(object sender, RoutedEventArgs e)
             {
                 dialog.chosen = label;
                 // A cancel button closes with DialogResult false while still recording its label
@@ -453,17 +453,16 @@ namespace DayZHygiene.App
                 // The service's resolved list is tried first, then the cache by ip and port. A
                 // resolved server whose list is unknown or empty falls back to the ids stored on
                 // the entry; if none exist the result is empty, never null.
-                ServerInfo? val = owner._service.ResolveModList(s);
-                if (val == null)
+                ServerInfo? info = owner._service.ResolveModList(s);
+                if (info == null)
                 {
-                    val = owner._service.Cache?.Resolve(s.Ip, s.Port);
+                    info = owner._service.Cache?.Resolve(s.Ip, s.Port);
                 }
 
-                resolved = val;
-                ServerInfo? val2 = resolved;
-                if (val2 != null && val2.ModListKnown)
+                resolved = info;
+                if (resolved != null && resolved.ModListKnown)
                 {
-                    List<ulong> modIds = val2.ModIds;
+                    List<ulong> modIds = resolved.ModIds;
                     if (modIds != null && modIds.Count > 0)
                     {
                         return resolved!.ModIds;
@@ -530,21 +529,21 @@ namespace DayZHygiene.App
                     return true;
                 }
 
-                ServerInfo? val = owner._service.ResolveModList(s);
+                ServerInfo? info = owner._service.ResolveModList(s);
                 List<ulong> modIds;
-                if (val != null && val.ModListKnown)
+                if (info != null && info.ModListKnown)
                 {
-                    modIds = val.ModIds;
+                    modIds = info.ModIds;
                     if (modIds != null && modIds.Count > 0)
                     {
                         return true;
                     }
                 }
 
-                val = owner._service.Cache?.Resolve(s.Ip, s.Port);
-                if (val != null && val.ModListKnown)
+                info = owner._service.Cache?.Resolve(s.Ip, s.Port);
+                if (info != null && info.ModListKnown)
                 {
-                    modIds = val.ModIds;
+                    modIds = info.ModIds;
                     if (modIds != null)
                     {
                         return modIds.Count > 0;
@@ -584,21 +583,20 @@ namespace DayZHygiene.App
 
             internal StuckServerPickRow ToPickRow(ActiveServerEntry s)
             {
-                ServerInfo? val = owner._service.ResolveModList(s) ?? owner._service.Cache?.Resolve(s.Ip, s.Port);
-                int num;
-                if (val != null)
+                ServerInfo? info = owner._service.ResolveModList(s) ?? owner._service.Cache?.Resolve(s.Ip, s.Port);
+                int modCount;
+                if (info != null)
                 {
                     // When a server info is found its count is used even if its list is not marked
                     // known, so this count can differ from what HasRememberedPack accepted.
-                    num = val.ModIds.Count;
+                    modCount = info.ModIds.Count;
                 }
                 else
                 {
                     List<ulong>? cachedModIds = s.CachedModIds;
-                    num = ((cachedModIds != null) ? cachedModIds.Count : 0);
+                    modCount = ((cachedModIds != null) ? cachedModIds.Count : 0);
                 }
 
-                int num2 = num;
                 string text = MainWindow.FriendlyName(s);
                 // Names longer than 42 characters are cut to 39 plus an ellipsis, so a
                 // 50-character name shows as 40 characters.
@@ -608,7 +606,7 @@ namespace DayZHygiene.App
                     text = string.Concat(text.AsSpan(0, 39), "…");
                 }
 
-                return new StuckServerPickRow(s, $"{text}  ·  {s.Ip}:{s.Port}  ·  {num2} mods");
+                return new StuckServerPickRow(s, $"{text}  ·  {s.Ip}:{s.Port}  ·  {modCount} mods");
             }
 
             internal void RefreshList()
@@ -648,30 +646,29 @@ namespace DayZHygiene.App
                 RefreshList();
             }
 
-            internal void OnLastJoinedChecked(object a, RoutedEventArgs b)
+            internal void OnLastJoinedChecked(object sender, RoutedEventArgs e)
             {
                 SelectChip(wantLast: true);
             }
 
-            internal void OnListsChecked(object a, RoutedEventArgs b)
+            internal void OnListsChecked(object sender, RoutedEventArgs e)
             {
                 SelectChip(wantLast: false);
             }
 
             internal void AddButton(string label, bool isCancel = false)
             {
-                Button val = new Button
+                Button button = new Button
                 {
                     Content = label,
                     MinWidth = 88,
                     Margin = new Thickness(8.0, 4.0, 0.0, 0.0),
                     Padding = new Thickness(12.0, 4.0, 12.0, 4.0)
                 };
-                val.IsCancel = isCancel;
+                button.IsCancel = isCancel;
                 // "Use this server" is the default button, so Enter confirms the highlighted row.
-                val.IsDefault = string.Equals(label, "Use this server", StringComparison.OrdinalIgnoreCase);
-                Button b = val;
-                b.Click += delegate
+                button.IsDefault = string.Equals(label, "Use this server", StringComparison.OrdinalIgnoreCase);
+                button.Click += delegate
                 {
                     pick = label;
                     // chosen is set only for "Use this server" with a row selected; any other
@@ -683,7 +680,7 @@ namespace DayZHygiene.App
 
                     dlg.DialogResult = !isCancel;
                 };
-                buttons.Children.Add(b);
+                buttons.Children.Add(button);
             }
         }
     }
@@ -713,17 +710,17 @@ namespace DayZHygiene.App
                 }
             }
 
-            internal void OnFirstEvent(object a, EventArgs b)
+            internal void OnFirstEvent(object sender, EventArgs e)
             {
                 CenterOnOwner();
             }
 
-            internal void OnSecondEvent(object a, EventArgs b)
+            internal void OnSecondEvent(object sender, EventArgs e)
             {
                 CenterOnOwner();
             }
 
-            internal void OnSizeChanged(object a, SizeChangedEventArgs b)
+            internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
             {
                 CenterOnOwner();
             }
@@ -752,12 +749,12 @@ namespace DayZHygiene.App
                 dlg.DialogResult = true;
             }
 
-            internal void OnConnectClick(object a, RoutedEventArgs b)
+            internal void OnConnectClick(object sender, RoutedEventArgs e)
             {
                 Connect();
             }
 
-            internal void OnCancelClick(object a, RoutedEventArgs b)
+            internal void OnCancelClick(object sender, RoutedEventArgs e)
             {
                 chosen = "Cancel";
                 dlg.DialogResult = false;
@@ -776,7 +773,7 @@ namespace DayZHygiene.App
                 Connect();
             }
 
-            internal void OnLoaded(object a, RoutedEventArgs b)
+            internal void OnLoaded(object sender, RoutedEventArgs e)
             {
                 // Both the logical and the keyboard focus are set, so typing goes straight into
                 // the address box once the dialog is shown.

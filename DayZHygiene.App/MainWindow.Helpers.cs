@@ -120,7 +120,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void RefreshOwnerServerPath()
     {
-        if ((object)OwnerPathsPane is not Panel pane)
+        if (OwnerPathsPane is not Panel pane)
             return;
 
         // Only the lines added here are replaced; the pane's own heading stays.
