@@ -26,22 +26,22 @@ namespace DayZHygiene.App
         {
             internal bool IsValueMissing(ServerRow r)
             {
-                return !agh(r).HasValue;
+                return !liveValue(r).HasValue;
             }
 
             internal int ValueOrMax(ServerRow r)
             {
-                return agh(r).GetValueOrDefault(int.MaxValue);
+                return liveValue(r).GetValueOrDefault(int.MaxValue);
             }
 
             internal bool IsValueMissingForKey(ServerRow r)
             {
-                return !agh(r).HasValue;
+                return !liveValue(r).HasValue;
             }
 
             internal int ValueOrZero(ServerRow r)
             {
-                return agh(r).GetValueOrDefault();
+                return liveValue(r).GetValueOrDefault();
             }
         }
     }

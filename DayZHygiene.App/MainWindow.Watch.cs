@@ -163,6 +163,6 @@ public partial class MainWindow : Window
     private sealed partial class ServerSortLambdas
     {
         /// <summary>The live value the sort reads from a row (players or ping).</summary>
-        public Func<ServerRow, int?> agh = null!;
+        public Func<ServerRow, int?> liveValue = null!;
     }
 }
