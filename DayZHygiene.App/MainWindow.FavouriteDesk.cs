@@ -654,7 +654,6 @@ public partial class MainWindow : Window
     private static bool ExpectPublicServer(ServerRow row, HygieneService service)
     {
         var cached = service.Cache?.Resolve(row.Entry.Ip, row.Entry.Port);
-        var password = cached?.PasswordProtected;
-        return password != true;
+        return cached?.PasswordProtected != true;
     }
 }
