@@ -66,8 +66,8 @@ public partial class MainWindow : Window
                 ReloadServers();
                 Reclassify();
                 var gone = _service.GetMissingMods(tracker.Server);
-                // Some mods are still absent on disk, so the job goes back to waiting: Mounting
-                // rows drop to Staging, the stable-tick count resets and the timer restarts.
+                // Some mods are still absent on disk, so the job goes back to waiting: NearlyThere
+                // rows drop to Growing, the stable-tick count resets and the timer restarts.
                 if (gone.Count > 0)
                 {
                     var goneIds = gone.Select(m => m.Id).ToHashSet();

@@ -364,7 +364,7 @@ public partial class MainWindow
 
         var allMods = _dlJobs.SelectMany(j => j.Tracker.Mods).ToList();
         // Disk state overrides the tracker in both directions. A Done mod whose files are not
-        // ready drops back to Downloading if staging files exist, else to Extracting. A mod ready
+        // ready drops back to Growing if staging files exist, else to NearlyThere. A mod ready
         // on disk is promoted to Done only after at least one stable tick, and not while Steam
         // has yet to apply an update to it.
         foreach (var m in allMods)
@@ -380,9 +380,9 @@ public partial class MainWindow
             }
         }
 
-        // Polled fractions refine the stage. Bands are: above 0.85 means Extracting when the files
-        // are on disk, else Downloading. Above 0.02 means Downloading, and above 0 means Started.
-        // A mod never seen in the log can only move from Subscribed to Started. Failures are
+        // Polled fractions refine the stage. Bands are: above 0.85 means NearlyThere when the files
+        // are on disk, else Growing. Above 0.02 means Growing, and above 0 means Appeared.
+        // A mod never seen in the log can only move from Waiting to Appeared. Failures are
         // ignored so a tick never aborts.
         try
         {
@@ -415,7 +415,7 @@ public partial class MainWindow
 
         // In verify mode Steam's own state for each mod wins. Unknown freshness leaves the stage
         // untouched. A Done mod that Steam says needs an update, or that is missing on disk, is
-        // reset to Started.
+        // reset to Appeared.
         if (_dlVerifyMode)
         {
             try
@@ -455,7 +455,7 @@ public partial class MainWindow
         var stillGoing = allMods.Any(m => m.Stage != ModDlStage.Done);
         WaitGameHost.NotifyDownloadStillGoing(stillGoing);
 
-        // Runs only while every tracked mod is still Subscribed, meaning nothing has moved yet.
+        // Runs only while every tracked mod is still Waiting, meaning nothing has moved yet.
         // The nudge happens at most once per 20 seconds, and only when Steam is running, no
         // blocking process holds the game session, no host client runs and no nudge is already in
         // flight. If a blocking process exists, the banner lists it instead.
