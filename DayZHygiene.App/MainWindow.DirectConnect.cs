@@ -38,7 +38,7 @@ public partial class MainWindow : Window
                     ApplyBannerStatus();
                     return;
                 }
-                // force: true starts a new live query even if one ran recently. The await below
+                // The kick starts a new live query even if one ran recently. The await below
                 // waits for that run, so the counts reflect it.
                 KickLivePlayerRefresh(findResortAfterPass: true);
                 await _liveRefreshTask!.ConfigureAwait(true);
