@@ -425,7 +425,7 @@ public partial class MainWindow : Window
 
         var missingMods = _service.GetMissingMods(row.Entry);
         var loadReady = HygieneService.IsPlayableScore(row.Score)
-                             || missingMods.Count == 0;
+                        || missingMods.Count == 0;
         var missingPbo = _service.GetModsMissingPbo(row.Entry);
         var needsFirstModSync =
             cached == null
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
 
             missingMods = _service.GetMissingMods(row.Entry);
             loadReady = HygieneService.IsPlayableScore(row.Score)
-                             || missingMods.Count == 0;
+                        || missingMods.Count == 0;
             missingPbo = _service.GetModsMissingPbo(row.Entry);
             needsFirstModSync =
                 cached == null
